@@ -1,0 +1,25 @@
+namespace CaldaDex.Models.Library;
+
+/// <summary>
+/// Runtime deployment status of a bundled model, tracked by ModelLibraryService.
+/// </summary>
+public enum ModelDeploymentStatus
+{
+    /// <summary>No container is running and no n8n outer side checked yet.</summary>
+    Unknown,
+
+    /// <summary>A container is being created (creating tier in-container).</summary>
+    Deploying,
+
+    /// <summary>Container(s) are running and reachable.</summary>
+    Running,
+
+    /// <summary>Container(s) exist but are stopped.</summary>
+    Stopped,
+
+    /// <summary>Deployment failed.</summary>
+    Failed,
+
+    /// <summary>All containers destroyed by user action.</summary>
+    Terminated
+}

@@ -1,0 +1,14 @@
+namespace CaldaDex.ViewModels
+{
+    /// <summary>
+    /// Pricing filters for browsing services; All applies no pricing restriction.
+    /// </summary>
+    public enum PricingModel
+    {
+        All,
+        Free,
+        PayPerUse,
+        Monthly,
+        Annual
+    }
+} 

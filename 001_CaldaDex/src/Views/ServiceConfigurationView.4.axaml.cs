@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace CaldaDex.Views
+{
+    public partial class ServiceConfigurationView : UserControl
+    {
+    }
+}
