@@ -1,6 +1,5 @@
 using CaldaDex.Models.Hosting;
 using CaldaDex.Models.Library;
-using CaldaDex.Models.Mcp;
 using CaldaDex.Services.Mcp.Attributes;
 using Avalonia.Threading;
 using System;

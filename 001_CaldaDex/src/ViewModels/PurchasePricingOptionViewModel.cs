@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using ApiSdk.Models;
+using ServerClients.Models;
 using CaldaDex.Models.Account;
 using CaldaDex.Models.Access;
 using CaldaDex.Services.BrileVo;

@@ -7,12 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using CaldaDex.Services;
 using CaldaDex.Models;
 using Microsoft.Win32;
-using CaldaDex.NoComments;
-using CaldaDex.CustomDialogs;
 using System.Text.Json.Nodes;
-using static CaldaDex.ViewModels.GitOpsConfigurationViewModel;
-using static CaldaDex.ViewModels.ApiViewModel;
-using static CaldaDex.ViewModels.KubernetesConfigurationViewModel;
 using JsonArray = System.Text.Json.Nodes.JsonArray;
 #nullable enable
 namespace CaldaDex.ViewModels

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ApiSdk;
+using ServerClients;
 using CaldaDex.Models.Library;
 
 namespace CaldaDex.ViewModels;

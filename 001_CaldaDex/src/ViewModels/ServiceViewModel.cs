@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CaldaDex.ViewModels.Import;
-using ApiSdk.Models;
+using ServerClients.Models;
 
 namespace CaldaDex.ViewModels
 {

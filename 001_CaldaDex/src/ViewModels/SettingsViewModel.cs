@@ -8,7 +8,6 @@ using Microsoft.Extensions.Logging;
 using CaldaDex.Services.Storage;
 using CaldaDex.Models.Account;
 using CaldaDex.Models.App;
-using CaldaDex.Models.Wallets;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Layout;

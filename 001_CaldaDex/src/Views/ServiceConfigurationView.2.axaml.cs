@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Layout;
 using Avalonia.Threading;
-using CaldaDex.Utilities;
 
 using Avalonia.Interactivity;
 

@@ -14,7 +14,6 @@ using Avalonia.Styling;
 using Avalonia.Interactivity;
 using AvaloniaEdit;
 using AvaloniaEdit.TextMate;
-using StellarRPCSDK;
 using CaldaDex.ViewModels;
 using Avalonia.VisualTree;
 

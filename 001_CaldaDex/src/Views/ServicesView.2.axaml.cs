@@ -11,9 +11,7 @@ using AvaloniaEdit;
 using AvaloniaEdit.Document;
 using CaldaDex.Converters;
 using CaldaDex.ViewModels;
-using CaldaDex.ViewModels.Models;
 using Microsoft.Extensions.DependencyInjection;
-using StellarRPCSDK.Models;
 using Avalonia.Media;
 
 namespace CaldaDex.Views;

@@ -1,5 +1,5 @@
 using CaldaDex.Models.Account;
-using ApiSdk.Models;
+using ServerClients.Models;
 
 namespace CaldaDex.Services.BrileVo;
 

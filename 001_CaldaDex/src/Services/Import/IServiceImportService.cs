@@ -1,5 +1,5 @@
 using CaldaDex.ViewModels.Import;
-using ApiSdk.Models;
+using ServerClients.Models;
 
 namespace CaldaDex.Services.Import;
 
@@ -29,19 +29,4 @@ public interface IServiceImportService
     /// </summary>
     string NormalizeServerUrl(string url);
 }
-
-/// <summary>
-/// Result of fetching services from a server.
-/// </summary>
-public class ServiceFetchResult
-{
-    /// <summary>
-    /// Starts as an empty list rather than null, so callers can enumerate it when a server returns
-    /// no routes.
-    /// </summary>
-    public List<ProxiedRoute> Routes { get; set; } = [];
-    /// <summary>
-    /// Null when the server gave no quote, and TransformToServiceGroups accepts it as nullable.
-    /// </summary>
-    public Quote? Quote { get; set; }
 }

@@ -3,7 +3,7 @@ using CaldaDex.Services.BrileVo;
 using CaldaDex.Services.Library;
 using CaldaDex.Services.Status;
 using CaldaDex.ViewModels.Import;
-using ApiSdk.Models;
+using ServerClients.Models;
 using Microsoft.Extensions.Logging;
 
 namespace CaldaDex.Services.Import;

@@ -3,16 +3,12 @@ using CaldaDex.Models.Hosting;
 using CaldaDex.Models.Library;
 using CaldaDex.Services.Hosts;
 using CaldaDex.Services.Hosts.Vast;
-using CaldaDex.Services.Hosts.Vast.Client.Models;
-using CaldaDex.Services.Hosts.Vast.Configuration;
 using CaldaDex.Services.Storage;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using CaldaDex.Models.Templates;
 using System.Collections.Generic;
-using CaldaDex.Utilities;
 using System.Linq;
-using CaldaDex.Utilities.ScriptGeneration;
 
 namespace CaldaDex.Services.Library;
 

@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using CaldaDex.Configuration;
+using CaldaDex.Models.Configuration;
 using CaldaDex.Models;
 using KeySharp;
 using Microsoft.Extensions.Logging;

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using CaldaDex.Services.Mcp.Attributes;
 using CaldaDex.Services.Mcp;
 using CaldaDex.Services.Storage;
-using CaldaDex.Services.Utilities;
 using CaldaDex.Views.Dialogs;
 using System.ComponentModel;
 using System.Linq;

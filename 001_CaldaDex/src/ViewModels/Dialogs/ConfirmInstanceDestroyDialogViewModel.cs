@@ -1,10 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CaldaDex.Services.Cloud;
 using Microsoft.Extensions.Logging;
 using CaldaDex.Services.Mcp.Attributes;
 using CaldaDex.Views.Dialogs;
-using CaldaDex.Services.Utilities;
 using CaldaDex.ViewModels;
 using ModelContextProtocol.Server;
 using CaldaDex.Services.Mcp;

@@ -19,13 +19,12 @@ using CaldaDex.Services.BrileVo;
 using CaldaDex.Services.ControlPlane;
 using CaldaDex.Services.Mcp;
 using CaldaDex.Services.Mcp.Attributes;
-using CaldaDex.Services.Mcp.Skills;
 using CaldaDex.Services.Status;
 using CaldaDex.Services.Storage;
 using CaldaDex.Services.Hosts.Vast;
 using CaldaDex.Services.Ssh;
 using CaldaDex.ViewModels.Controls;
-using ApiSdk.Models;
+using ServerClients.Models;
 using Microsoft.Extensions.Logging;
 using ModelContextProtocol.Server;
 

@@ -10,7 +10,7 @@ using System.Web;
 using CaldaDex.Models.Access;
 using CaldaDex.Services.Mcp;
 using CaldaDex.Services.Mcp.Attributes;
-using ApiSdk.Models;
+using ServerClients.Models;
 
 namespace CaldaDex.ViewModels.Dialogs;
 

@@ -1,4 +1,4 @@
-using ApiSdk.Models;
+using ServerClients.Models;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 

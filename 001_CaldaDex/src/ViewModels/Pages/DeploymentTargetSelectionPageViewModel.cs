@@ -9,7 +9,6 @@ using Microsoft.Extensions.Logging;
 
 using ModelContextProtocol.Server;
 
-using CaldaDex.Models.Storage;
 using CaldaDex.Models.Hosting;
 using CaldaDex.Services.Mcp;
 using CaldaDex.Services.Mcp.Attributes;

@@ -10,7 +10,6 @@ using ModelContextProtocol.Server;
 using System.ComponentModel;
 using System.Threading.Tasks;
 
-using CaldaDex.Services.Files;
 using CaldaDex.Services.Hosts.HuggingFace;
 using CaldaDex.Services.Hosts; // For IProviderSettings
 using CaldaDex.Models.App;

@@ -11,7 +11,6 @@ using CaldaDex.Services.Mcp.Attributes;
 using ModelContextProtocol.Server;
 using CaldaDex.Models.Hosting;
 using Microsoft.Extensions.Logging;
-using CaldaDex.ViewModels.Library;
 
 namespace CaldaDex.ViewModels.Pages;
 

@@ -6,7 +6,7 @@ using Avalonia.Markup.Xaml;
 
 namespace CaldaDex.Views.Dialogs;
 
-public class DataDeletionSuccessDialog : Window
+public partial class DataDeletionSuccessDialog : Window
 {
     public DataDeletionSuccessDialog()
     {
@@ -41,15 +41,6 @@ public class DataDeletionSuccessDialog : Window
             {
                 Close();
             };
-        }
-    }
-
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
         }
     }
 }

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using CaldaDex.ViewModels.Dialogs;
-using CaldaDex.ViewModels.Base;
 
 namespace CaldaDex.Views.Dialogs;
 

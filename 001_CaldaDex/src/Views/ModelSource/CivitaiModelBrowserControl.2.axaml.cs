@@ -1,10 +1,6 @@
 using CaldaDex.ViewModels.ModelSource;
 using CaldaDex.Services;
-using CaldaDex.Services.PathProviders;
-using CaldaDex.Core.Services;
-using CaldaDex.Core;
 using CaldaDex.Models.Library;
-using CaldaDex.Models.Server;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;

@@ -4,7 +4,7 @@ using Avalonia.Markup.Xaml;
 
 namespace CaldaDex.Views.Pages
 {
-    public class TemplateSelectionPage : UserControl
+    public partial class TemplateSelectionPage : UserControl
     {
         public TemplateSelectionPage()
         {
@@ -18,11 +18,6 @@ namespace CaldaDex.Views.Pages
         {
             // Card buttons cast DataContext to this view model type.
             DataContext = viewModel;
-        }
-
-        private void InitializeComponent()
-        {
-            AvaloniaXamlLoader.Load(this);
         }
     }
 }

@@ -1,0 +1,8 @@
+#!/usr/bin/env bash
+# Starts CaldaDex from a checkout: the stand-ins it needs (as they are added), the settings that
+# point the app at them, then the app itself. Needs a display; without one run it under
+# `xvfb-run -a bash stubs/start.sh` (Debian's xvfb).
+set -euo pipefail
+cd "$(dirname "$0")/.."
+
+exec dotnet run --project 001_CaldaDex/src "$@"
