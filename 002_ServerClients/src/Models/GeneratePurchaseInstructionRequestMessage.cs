@@ -1,0 +1,54 @@
+#pragma warning disable CS0618
+using System;
+using System.Collections.Generic;
+
+namespace ServerClients.Models {
+    /// <summary>
+    /// A request for the instruction to purchase a quoted route
+    /// </summary>
+    [global::System.CodeDom.Compiler.GeneratedCode("Kiota", "1.0.0")]
+    public class GeneratePurchaseInstructionRequestMessage : Microsoft.Kiota.Abstractions.Serialization.IAdditionalDataHolder, Microsoft.Kiota.Abstractions.Serialization.IParsable {
+        /// <summary>Stores additional data not described in the OpenAPI description found when deserializing. Can be used for serialization as well.</summary>
+        public IDictionary<string, object> AdditionalData { get; set; }
+        /// <summary>The account that buys, and is granted, the access</summary>
+        public string ClientAccount { get; set; }
+        /// <summary>The signed route quote to purchase</summary>
+        public global::ServerClients.Models.SignedEntityOfRouteQuote Quote { get; set; }
+        /// <summary>
+        /// Instantiates a new <see cref="global::ServerClients.Models.GeneratePurchaseInstructionRequestMessage"/> and sets the default values.
+        /// </summary>
+        public GeneratePurchaseInstructionRequestMessage() {
+            AdditionalData = new Dictionary<string, object>();
+        }
+        /// <summary>
+        /// Creates a new instance of the appropriate class based on discriminator value
+        /// </summary>
+        /// <returns>A <see cref="global::ServerClients.Models.GeneratePurchaseInstructionRequestMessage"/></returns>
+        /// <param name="parseNode">The parse node to use to read the discriminator value and create the object</param>
+        public static global::ServerClients.Models.GeneratePurchaseInstructionRequestMessage CreateFromDiscriminatorValue(Microsoft.Kiota.Abstractions.Serialization.IParseNode parseNode) {
+            _ = parseNode ?? throw new ArgumentNullException(nameof(parseNode));
+            return new global::ServerClients.Models.GeneratePurchaseInstructionRequestMessage();
+        }
+        /// <summary>
+        /// The deserialization information for the current model
+        /// </summary>
+        /// <returns>A IDictionary<string, Action<IParseNode>></returns>
+        public virtual IDictionary<string, Action<Microsoft.Kiota.Abstractions.Serialization.IParseNode>> GetFieldDeserializers() {
+            return new Dictionary<string, Action<Microsoft.Kiota.Abstractions.Serialization.IParseNode>> {
+                {"clientAccount", n => { ClientAccount = n.GetStringValue(); } },
+                {"quote", n => { Quote = n.GetObjectValue<global::ServerClients.Models.SignedEntityOfRouteQuote>(global::ServerClients.Models.SignedEntityOfRouteQuote.CreateFromDiscriminatorValue); } },
+            };
+        }
+        /// <summary>
+        /// Serializes information the current object
+        /// </summary>
+        /// <param name="writer">Serialization writer to use to serialize this model</param>
+        public virtual void Serialize(Microsoft.Kiota.Abstractions.Serialization.ISerializationWriter writer) {
+            _ = writer ?? throw new ArgumentNullException(nameof(writer));
+            writer.WriteStringValue("clientAccount", ClientAccount);
+            writer.WriteObjectValue<global::ServerClients.Models.SignedEntityOfRouteQuote>("quote", Quote);
+            writer.WriteAdditionalData(AdditionalData);
+        }
+    }
+}
+#pragma warning restore CS0618

@@ -1,0 +1,55 @@
+#pragma warning disable CS0618
+using System;
+using System.Collections.Generic;
+
+namespace ServerClients.Models {
+    [global::System.CodeDom.Compiler.GeneratedCode("Kiota", "1.0.0")]
+    public class PricingStrategy : Microsoft.Kiota.Abstractions.Serialization.IAdditionalDataHolder, Microsoft.Kiota.Abstractions.Serialization.IParsable {
+        /// <summary>Stores additional data not described in the OpenAPI description found when deserializing. Can be used for serialization as well.</summary>
+        public IDictionary<string, object> AdditionalData { get; set; }
+        /// <summary>The duration of the access bought, in seconds</summary>
+        public int? Duration { get; set; }
+        /// <summary>The price in micro units of the currency</summary>
+        public long? MicroUnitPrice { get; set; }
+        /// <summary>The kind of pricing strategy</summary>
+        public string Type { get; set; }
+        /// <summary>
+        /// Instantiates a new <see cref="global::ServerClients.Models.PricingStrategy"/> and sets the default values.
+        /// </summary>
+        public PricingStrategy() {
+            AdditionalData = new Dictionary<string, object>();
+        }
+        /// <summary>
+        /// Creates a new instance of the appropriate class based on discriminator value
+        /// </summary>
+        /// <returns>A <see cref="global::ServerClients.Models.PricingStrategy"/></returns>
+        /// <param name="parseNode">The parse node to use to read the discriminator value and create the object</param>
+        public static global::ServerClients.Models.PricingStrategy CreateFromDiscriminatorValue(Microsoft.Kiota.Abstractions.Serialization.IParseNode parseNode) {
+            _ = parseNode ?? throw new ArgumentNullException(nameof(parseNode));
+            return new global::ServerClients.Models.PricingStrategy();
+        }
+        /// <summary>
+        /// The deserialization information for the current model
+        /// </summary>
+        /// <returns>A IDictionary<string, Action<IParseNode>></returns>
+        public virtual IDictionary<string, Action<Microsoft.Kiota.Abstractions.Serialization.IParseNode>> GetFieldDeserializers() {
+            return new Dictionary<string, Action<Microsoft.Kiota.Abstractions.Serialization.IParseNode>> {
+                {"duration", n => { Duration = n.GetIntValue(); } },
+                {"microUnitPrice", n => { MicroUnitPrice = n.GetLongValue(); } },
+                {"type", n => { Type = n.GetStringValue(); } },
+            };
+        }
+        /// <summary>
+        /// Serializes information the current object
+        /// </summary>
+        /// <param name="writer">Serialization writer to use to serialize this model</param>
+        public virtual void Serialize(Microsoft.Kiota.Abstractions.Serialization.ISerializationWriter writer) {
+            _ = writer ?? throw new ArgumentNullException(nameof(writer));
+            writer.WriteIntValue("duration", Duration);
+            writer.WriteLongValue("microUnitPrice", MicroUnitPrice);
+            writer.WriteStringValue("type", Type);
+            writer.WriteAdditionalData(AdditionalData);
+        }
+    }
+}
+#pragma warning restore CS0618

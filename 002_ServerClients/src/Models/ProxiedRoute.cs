@@ -1,0 +1,54 @@
+#pragma warning disable CS0618
+using System;
+using System.Collections.Generic;
+
+namespace ServerClients.Models {
+    /// <summary>
+    /// A route the server proxies
+    /// </summary>
+    [global::System.CodeDom.Compiler.GeneratedCode("Kiota", "1.0.0")]
+    public class ProxiedRoute : Microsoft.Kiota.Abstractions.Serialization.IAdditionalDataHolder, Microsoft.Kiota.Abstractions.Serialization.IParsable {
+        /// <summary>Stores additional data not described in the OpenAPI description found when deserializing. Can be used for serialization as well.</summary>
+        public IDictionary<string, object> AdditionalData { get; set; }
+        /// <summary>The identifier of the route</summary>
+        public string RouteId { get; set; }
+        /// <summary>The routeMetadata property</summary>
+        public global::ServerClients.Models.ProxiedRoute_routeMetadata RouteMetadata { get; set; }
+        /// <summary>
+        /// Instantiates a new <see cref="global::ServerClients.Models.ProxiedRoute"/> and sets the default values.
+        /// </summary>
+        public ProxiedRoute() {
+            AdditionalData = new Dictionary<string, object>();
+        }
+        /// <summary>
+        /// Creates a new instance of the appropriate class based on discriminator value
+        /// </summary>
+        /// <returns>A <see cref="global::ServerClients.Models.ProxiedRoute"/></returns>
+        /// <param name="parseNode">The parse node to use to read the discriminator value and create the object</param>
+        public static global::ServerClients.Models.ProxiedRoute CreateFromDiscriminatorValue(Microsoft.Kiota.Abstractions.Serialization.IParseNode parseNode) {
+            _ = parseNode ?? throw new ArgumentNullException(nameof(parseNode));
+            return new global::ServerClients.Models.ProxiedRoute();
+        }
+        /// <summary>
+        /// The deserialization information for the current model
+        /// </summary>
+        /// <returns>A IDictionary<string, Action<IParseNode>></returns>
+        public virtual IDictionary<string, Action<Microsoft.Kiota.Abstractions.Serialization.IParseNode>> GetFieldDeserializers() {
+            return new Dictionary<string, Action<Microsoft.Kiota.Abstractions.Serialization.IParseNode>> {
+                {"routeId", n => { RouteId = n.GetStringValue(); } },
+                {"routeMetadata", n => { RouteMetadata = n.GetObjectValue<global::ServerClients.Models.ProxiedRoute_routeMetadata>(global::ServerClients.Models.ProxiedRoute_routeMetadata.CreateFromDiscriminatorValue); } },
+            };
+        }
+        /// <summary>
+        /// Serializes information the current object
+        /// </summary>
+        /// <param name="writer">Serialization writer to use to serialize this model</param>
+        public virtual void Serialize(Microsoft.Kiota.Abstractions.Serialization.ISerializationWriter writer) {
+            _ = writer ?? throw new ArgumentNullException(nameof(writer));
+            writer.WriteStringValue("routeId", RouteId);
+            writer.WriteObjectValue<global::ServerClients.Models.ProxiedRoute_routeMetadata>("routeMetadata", RouteMetadata);
+            writer.WriteAdditionalData(AdditionalData);
+        }
+    }
+}
+#pragma warning restore CS0618
