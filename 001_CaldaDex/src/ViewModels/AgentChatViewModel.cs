@@ -12,14 +12,6 @@ namespace CaldaDex.ViewModels;
 
 public partial class AgentChatViewModel : ViewModelBase, IMcpControllable
 {
-    public const string WelcomeMessage = """
-        Hello! I'm your personal Concierge for BrileVo.
-
-        I can help you manage your wallet, make payments, and handle currency conversions. I can help you discover and buy access to services, and for those who want to, I can even help you to make and publish your own online services or content.
-
-        I'd love to get to know you. What's your name, and what brings you to BrileVo? Based on what you tell me now, I will enable or disable features and style the app to your tastes. If you just want to jump right in, we will start with the basic Wallet in simple mode, and our first step will be to create our first account.
-        """;
-
     private readonly IAgentService _agentService;
     private readonly IAppSettingsService _appSettingsService;
     private readonly ILogger<AgentChatViewModel>? _logger;
@@ -217,10 +209,10 @@ public partial class AgentChatViewModel : ViewModelBase, IMcpControllable
         }
         _agentService.SetOnboardingMode(true);
 
-        ShowWelcomeMessage(WelcomeMessage);
+        ShowWelcomeMessage(AppStrings.ConciergeWelcomeMessage);
         // History was cleared above, so the injected welcome is the agent's record of what the
         // chat now shows.
-        _agentService.InjectAssistantMessage(WelcomeMessage);
+        _agentService.InjectAssistantMessage(AppStrings.ConciergeWelcomeMessage);
     }
 
     /// <summary>
