@@ -3,6 +3,7 @@ using CaldaDex.ViewModels;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -19,63 +20,6 @@ namespace CaldaDex.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        // Must come first; the lookups below resolve names registered during tree construction.
-        InitializeComponent();
-        
-        // Track window initialization
-        this.Opened += (_, _) => Serilog.Log.Information("Window opened");
-        this.Activated += (_, _) => Serilog.Log.Information("Window activated");
-        this.Initialized += (_, _) => Serilog.Log.Information("Window initialized");
-        
-        // Control lookups that fail are only logged, and the window opens without that behaviour.
-        // Exceptions are logged and rethrown, so the window is not created half-wired.
-        try
-        {
-            // Attach drag handler to the title bar area
-            var titleBarArea = this.FindControl<Border>("TitleBarDragArea");
-            if (titleBarArea != null)
-            {
-                titleBarArea.PointerPressed += OnTitleBarPointerPressed;
-                Serilog.Log.Information("TitleBarArea found and drag handler attached");
-            }
-            else
-            {
-                Serilog.Log.Error("Failed to find TitleBarDragArea control");
-            }
-            
-            var minimizeButton = this.FindControl<Button>("MinimizeButton");
-            if (minimizeButton != null)
-            {
-                minimizeButton.Click += OnMinimizeClick;
-                Serilog.Log.Information("MinimizeButton found and click handler attached");
-            }
-            else
-            {
-                Serilog.Log.Error("Failed to find MinimizeButton control");
-            }
-            
-            var maximizeButton = this.FindControl<Button>("MaximizeButton");
-            if (maximizeButton != null)
-            {
-                maximizeButton.Click += OnMaximizeClick;
-                Serilog.Log.Information("MaximizeButton found and click handler attached");
-            }
-            else
-            {
-                Serilog.Log.Error("Failed to find MaximizeButton control");
-            }
-            
-            Serilog.Log.Information("MainWindow constructor completed successfully");
-        }
-        catch (Exception ex)
-        {
-            Serilog.Log.Error(ex, "Error in MainWindow constructor");
-            throw; // Re-throw to ensure error is visible
-        }
-    }
-
     /// <summary>
     /// Builds the whole visual tree in code. Names are registered in a NameScope that is attached
     /// and completed only after all three rows exist. The FindControl calls in the constructor rely
@@ -260,7 +204,10 @@ public partial class MainWindow : Window
 
         var navigationScroller = new ScrollViewer { Margin = new Thickness(10) };
         Grid.SetRow(navigationScroller, 1);
-        var navigationList = new ItemsControl();
+        var navigationList = new ItemsControl
+        {
+            ItemTemplate = new FuncDataTemplate<object>((item, scope) => BuildNavigationItem())
+        };
         navigationList.Bind(ItemsControl.ItemsSourceProperty, new Binding("NavigationItems"));
         navigationScroller.Content = navigationList;
         sidebarGrid.Children.Add(navigationScroller);
@@ -514,7 +461,11 @@ public partial class MainWindow : Window
         sequenceBanner.Child = sequencePanel;
         statusGrid.Children.Add(sequenceBanner);
 
-        var minimizedTasks = new ItemsControl();
+        var minimizedTasks = new ItemsControl
+        {
+            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildHorizontalItemsPanel()),
+            ItemTemplate = new FuncDataTemplate<object>((item, scope) => BuildStatusMiniWindow())
+        };
         Grid.SetColumn(minimizedTasks, 1);
         minimizedTasks.Bind(ItemsControl.ItemsSourceProperty, new Binding("MinimizedTasks"));
         statusGrid.Children.Add(minimizedTasks);
@@ -585,141 +536,5 @@ public partial class MainWindow : Window
     private static void BindResource(AvaloniaObject target, AvaloniaProperty property, string resourceKey)
     {
         target.Bind(property, new DynamicResourceExtension(resourceKey));
-    }
-    
-    /// <summary>
-    /// Pointer handler for the transparent title-bar drag area. The work is queued on the UI thread
-    /// at Input priority and not awaited. The press handler returns at once, and any failure is
-    /// caught and logged inside the queued delegate, so it never reaches the window.
-    /// </summary>
-    private void OnTitleBarPointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        // Completely isolate the drag call to prevent any crashes from affecting the window
-        // Use Dispatcher to ensure it runs on UI thread but don't await to avoid blocking
-        _ = Dispatcher.UIThread.InvokeAsync(() =>
-        {
-            try
-            {
-                // Check window state first
-                if (WindowState == WindowState.Maximized)
-                {
-                    Serilog.Log.Information("Window is maximized, restoring before drag");
-                    RestoreWindow();
-                    // Small delay to let restore complete
-                    Dispatcher.UIThread.Post(() => AttemptDrag(e), DispatcherPriority.Background);
-                    // Return here so the drag is not also attempted synchronously on the maximized
-                    // window.
-                    return;
-                }
-                
-                AttemptDrag(e);
-            }
-            catch (Exception ex)
-            {
-                Serilog.Log.Error(ex.GetType().FullName);
-                Serilog.Log.Error(ex.Message);
-                Serilog.Log.Error(ex.StackTrace);
-                Serilog.Log.Debug("OnTitleBarPointerPressed outer catch");
-            }
-        }, DispatcherPriority.Input);
-    }
-    
-    /// <summary>
-    /// Starts the OS move-drag from the captured press event. Every exception is logged and
-    /// swallowed, so a failed drag only means the window does not move. Access violations are
-    /// logged as Fatal, invalid-state failures as Warning, and all others as Error.
-    /// </summary>
-    private void AttemptDrag(PointerPressedEventArgs e)
-    {
-        try
-        {
-            // BeginMoveDrag needs the press event that started the gesture, so the original args
-            // are passed through even when the call is deferred.
-            BeginMoveDrag(e);
-            Serilog.Log.Information("Window drag started successfully using BeginMoveDrag");
-        }
-        catch (AccessViolationException ex)
-        {
-            // Critical error - don't let it propagate
-            Serilog.Log.Fatal(ex.GetType().FullName);
-            Serilog.Log.Fatal(ex.Message);
-            Serilog.Log.Fatal(ex.StackTrace);
-            Serilog.Log.Debug("Suppressed AccessViolationException in drag");
-            // Silently fail - window will remain at current position
-        }
-        catch (InvalidOperationException ex)
-        {
-            Serilog.Log.Warning(ex.GetType().FullName);
-            Serilog.Log.Warning(ex.Message);
-            Serilog.Log.Debug("BeginMoveDrag failed due to invalid state");
-        }
-        catch (Exception ex)
-        {
-            Serilog.Log.Error(ex.GetType().FullName);
-            Serilog.Log.Error(ex.Message);
-            Serilog.Log.Error(ex.StackTrace);
-            Serilog.Log.Debug("BeginMoveDrag failed, silently ignored");
-        }
-    }
-    
-    private void OnMinimizeClick(object? sender, RoutedEventArgs e)
-    {
-        WindowState = WindowState.Minimized;
-    }
-    
-    /// <summary>
-    /// Toggles between maximized and normal. Minimized is treated as not maximized, so a click
-    /// while minimized maximizes.
-    /// </summary>
-    private void OnMaximizeClick(object? sender, RoutedEventArgs e)
-    {
-        if (WindowState == WindowState.Maximized)
-        {
-            RestoreWindow();
-        }
-        else
-        {
-            MaximizeWindow();
-        }
-    }
-    
-    /// <summary>
-    /// Max size limits are lifted before maximizing so that an earlier cap does not constrain the
-    /// maximized size. The icon changes only through this method and RestoreWindow. A state change
-    /// from anywhere else leaves the glyph as it was.
-    /// </summary>
-    private void MaximizeWindow()
-    {
-        if (WindowState != WindowState.Maximized)
-        {
-            MaxWidth = double.PositiveInfinity;
-            MaxHeight = double.PositiveInfinity;
-            WindowState = WindowState.Maximized;
-            
-            // The icon is updated only if the maximize button is found; each lookup silently does
-            // nothing when its name is not registered.
-            var restoreButton = this.FindControl<Button>("MaximizeButton");
-            if (restoreButton != null)
-            {
-                var icon = this.FindControl<TextBlock>("MaximizeIcon");
-                if (icon != null) icon.Text = "❐";
-            }
-        }
-    }
-    
-    /// <summary>
-    /// Always sets Normal, even when already normal, and resets the glyph to the maximize form. The
-    /// drag handler also calls this before moving a maximized window.
-    /// </summary>
-    private void RestoreWindow()
-    {
-        WindowState = WindowState.Normal;
-        
-        var maximizeButton = this.FindControl<Button>("MaximizeButton");
-        if (maximizeButton != null)
-        {
-            var icon = this.FindControl<TextBlock>("MaximizeIcon");
-            if (icon != null) icon.Text = "□";
-        }
     }
 }

@@ -15,11 +15,6 @@ namespace CaldaDex.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one side-menu entry whose DataContext is a navigation item. It is a button with icon,
     /// name, description and expand arrow, followed by an indented list of its children.

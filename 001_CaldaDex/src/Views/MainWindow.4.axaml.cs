@@ -16,7 +16,7 @@ namespace CaldaDex.Views;
 
 public partial class MainWindow : Window
 {
-    private Control BuildNavigationItem()
+    private Control BuildChildNavigationItem()
     {
         var button = new Button
         {
@@ -147,21 +147,9 @@ public partial class MainWindow : Window
         // An empty binding hands the mini window this panel's DataContext.
         miniWindow.Bind(StyledElement.DataContextProperty, new Binding());
         // Direct and Bubble are both registered so presses on child elements inside the mini
-        // window close it too. Presses that a child already marked handled do not reach this
+        // window expand it too. Presses that a child already marked handled do not reach this
         // handler.
         miniWindow.AddHandler(InputElement.PointerPressedEvent, OnMiniWindowClicked, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         return miniWindow;
-    }
-
-    /// <summary>
-    /// The mini window only closes when the DataContext is a MainWindowViewModel. Otherwise the
-    /// click does nothing.
-    /// </summary>
-    private void OnMiniWindowClicked(object? sender, PointerPressedEventArgs e)
-    {
-        if (DataContext is MainWindowViewModel viewModel)
-        {
-            viewModel.IsMiniWindowVisible = false;
-        }
     }
 }

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using System;
@@ -84,13 +85,13 @@ public partial class MainWindow : Window
             };
             
             // 监听窗口状态变化以更新按钮图标
-            this.GetPropertyChangedObservable(WindowStateProperty).Subscribe(state =>
+            this.GetPropertyChangedObservable(WindowStateProperty).Subscribe(new Avalonia.Reactive.AnonymousObserver<AvaloniaPropertyChangedEventArgs>(state =>
             {
                 // The subscription reads WindowState itself rather than the observed value, and
                 // also catches state changes made by the double-tap, the minimize button or the
                 // system, so the icon stays in step with every path.
                 maximizeIcon.Text = WindowState == WindowState.Maximized ? "⧉" : "□";
-            });
+            }));
         }
         
         if (closeButton != null)
