@@ -76,7 +76,7 @@ public interface IWalletService
     /// <param name="currency">Token currency to transfer</param>
     /// <param name="memo">Optional transaction memo</param>
     /// <returns>Transaction result with hash and execution details</returns>
-    Task<TransactionResult> TransferAsync(string fromPublicKey, string toPublicKey, 
+    Task<Models.Account.TransactionResult> TransferAsync(string fromPublicKey, string toPublicKey, 
         decimal amount, Currency currency, string memo = "");
         
     /// <summary>
@@ -96,7 +96,7 @@ public interface IWalletService
     /// <param name="publicKey">The account's public key</param>
     /// <param name="limit">Maximum number of transactions to retrieve</param>
     /// <returns>List of transaction results</returns>
-    Task<List<TransactionResult>> GetTransactionHistoryAsync(string publicKey, int limit = 50);
+    Task<List<Models.Account.TransactionResult>> GetTransactionHistoryAsync(string publicKey, int limit = 50);
 
     /// <summary>
     /// Get the current ledger number from Horizon
@@ -109,22 +109,22 @@ public interface IWalletService
     /// </summary>
     /// <param name="fromLedger">Ledger number to start scanning from</param>
     /// <param name="accountPublicKeys">Account public keys to filter transactions for</param>
-    /// <returns>Tuple containing (Transactions, LatestLedger, TransactionCount)</returns>
-    Task<(List<TransactionResult> Transactions, long LatestLedger, int TransactionCount)> GetTransactionsSinceLedgerAsync(long fromLedger, IEnumerable<string> accountPublicKeys);
+    /// <returns>Tuple containing (Transactions, NewFromLedger, TransactionsScanned)</returns>
+    Task<(List<Models.Account.TransactionResult> Transactions, long NewFromLedger, int TransactionsScanned)> GetTransactionsSinceLedgerAsync(long fromLedger, IEnumerable<string> accountPublicKeys);
 
     /// <summary>
     /// Get transaction status by transaction ID
     /// </summary>
     /// <param name="transactionId">Transaction hash ID</param>
     /// <returns>Transaction result with status</returns>
-    Task<TransactionResult> GetTransactionStatusAsync(string transactionId);
+    Task<Models.Account.TransactionResult> GetTransactionStatusAsync(string transactionId);
     
     /// <summary>
     /// Funds a testnet account using Stellar's Friendbot service
     /// </summary>
     /// <param name="publicKey">Account public key to fund</param>
     /// <returns>Transaction result with success status</returns>
-    Task<TransactionResult> FundTestnetAccountAsync(string publicKey);
+    Task<Models.Account.TransactionResult> FundTestnetAccountAsync(string publicKey);
     
     /// <summary>
     /// Sets up initial trustlines for an account on testnet

@@ -705,7 +705,7 @@ public class StellarSwapService : ISwapService
             {
                 var txResult = TransactionResultXdr.DecodeFromBase64(result.ResultXdr);
                 
-                if (txResult?.result is TransactionResult.resultUnion.TxSUCCESS success)
+                if (txResult?.result is Stellar.TransactionResult.resultUnion.TxSUCCESS success)
                 {
                     var opResults = success.results;
                     if (opResults != null && opResults.Length > 0)
