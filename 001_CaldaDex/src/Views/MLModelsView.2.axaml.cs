@@ -202,7 +202,7 @@ public partial class MLModelsView : UserControl
         // The item reaches the template only through the inherited DataContext.
         var modelsList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildAvailableModelTemplate())
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildModelItem())
         };
         modelsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("AvailableModels"));
 
@@ -241,7 +241,7 @@ public partial class MLModelsView : UserControl
 
         var groupsList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildDeploymentGroupTemplate())
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_26.Build_2())
         };
         groupsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("DeploymentGroups"));
 

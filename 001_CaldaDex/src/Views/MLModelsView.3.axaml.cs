@@ -23,11 +23,6 @@ public partial class MLModelsView : UserControl
     public static readonly FuncDataTemplate<object> ModelItemTemplate =
         new((_, _) => BuildModelItem());
 
-    public MLModelsView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Dynamic resources re-resolve when the theme changes, so every brush here follows theme
     /// switches.

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
@@ -19,7 +20,7 @@ public partial class MLModelsView : UserControl
 		/// Builds one collapsible card per model group: a header with hosting location, count
 		/// badge, hourly total and a Show Web button, and a body listing the group's deployments.
 		/// </summary>
-		public static object Build_2(IServiceProvider serviceProvider)
+		public static object Build_2()
 		{
 			var expander = new Expander
 			{
@@ -159,7 +160,7 @@ public partial class MLModelsView : UserControl
 			var instancesItemsControl = new ItemsControl
 			{
 				Margin = new Thickness(15, 5, 15, 15),
-				ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_3(serviceProvider))
+				ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildModelEntryRow())
 			};
 			instancesItemsControl.Bind(ItemsControl.ItemsSourceProperty, new Binding("Deployments"));
 			expander.Content = instancesItemsControl;

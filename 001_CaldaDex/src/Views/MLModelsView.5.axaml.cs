@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -13,11 +14,6 @@ namespace CaldaDex.Views;
 
 public partial class MLModelsView: UserControl
 {
-    public MLModelsView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Builds one model card: status dot, name with framework and kind badges,
     /// status line, and the pricing and remove buttons.

@@ -11,7 +11,7 @@ public partial class MLModelsView : UserControl
 {
     public MLModelsView()
     {
-        // Loads the markup layout; named controls are null until this runs.
-        InitializeComponent();
+        // Builds the page in code (MLModelsView.2); there is no markup.
+        InitializeComponent(this);
     }
 }

@@ -28,8 +28,9 @@ public class CivitaiModelProvider : IModelFileProvider, IProviderSettings
     /// </summary>
     private readonly HttpClient _httpClient;
 
-    private const string CivitaiApiBaseUrl = "https://civitai.com/api/v1";
-    private const string CivitaiModelBaseUrl = "https://civitai.com/models";
+    private static readonly string CivitaiBaseUrl = Environment.GetEnvironmentVariable("CALDADEX_CIVITAI_URL") ?? "https://civitai.com";
+    private static readonly string CivitaiApiBaseUrl = $"{CivitaiBaseUrl}/api/v1";
+    private static readonly string CivitaiModelBaseUrl = $"{CivitaiBaseUrl}/models";
     private const string ProviderCredentialId = "Civitai";
 
     public string ProviderId => ProviderCredentialId;
@@ -91,6 +92,11 @@ public class CivitaiModelProvider : IModelFileProvider, IProviderSettings
             // Add generic parameters from the parameters object
             queryParams.Add($"limit={Math.Min(civitaiParams.PageSize, 100)}");
             
+            if (!string.IsNullOrWhiteSpace(civitaiParams.SortOrder))
+            {
+                queryParams.Add($"sort={Uri.EscapeDataString(civitaiParams.SortOrder)}");
+            }
+
             // Handle pagination - use cursor if available, otherwise use page
             if (!string.IsNullOrEmpty(civitaiParams.Cursor))
             {
@@ -274,7 +280,7 @@ public class CivitaiModelProvider : IModelFileProvider, IProviderSettings
             var allImages = versions.SelectMany(v => v.Images ?? Enumerable.Empty<CivitaiImage>()).ToList();
 
             // Build detailed model info
-            var detail = new ModelDetail
+            var detail = new CivitaiModelDetail
             {
                 Id = model.Id.ToString(),
                 Name = model.Name ?? "Unnamed Model",
@@ -287,6 +293,7 @@ public class CivitaiModelProvider : IModelFileProvider, IProviderSettings
                     ?? new List<ModelTag>(),
                 Author = model.Creator?.Username ?? "Unknown",
                 AuthorAvatarUrl = model.Creator?.Image,
+                VersionName = latestVersion?.Name,
                 // Civitai-specific properties
                 CivitaiType = model.Type ?? "Unknown",
                 CivitaiBaseModel = latestVersion?.BaseModel,

@@ -278,8 +278,8 @@ public class DefaultModelDeploymentProvider : IModelDeploymentProvider
         _logger.LogInformation("Finalizing deployment for model {ModelName} on instance {InstanceId}",
             model.Name, instance.Id);
 
-        // Derive model directory and update serving config
-        var remoteModelDir = System.IO.Path.GetDirectoryName(destinationPath)?.Replace('\\', '/') ?? destinationPath;
+        // The destination path is the model's own folder on the instance
+        var remoteModelDir = destinationPath.Replace('\\', '/');
         await UpdateServingConfigAsync(instance, model.Name, remoteModelDir);
 
         _logger.LogInformation("Finalization complete for model {ModelName}", model.Name);
@@ -296,7 +296,8 @@ public class DefaultModelDeploymentProvider : IModelDeploymentProvider
 
             if (framework == ServingFramework.TensorFlowServing)
             {
-                await UpdateTensorFlowConfigAsync(instance, modelName, remoteModelDir);
+                // TensorFlow Serving's base path is the folder above the version folder
+                await UpdateTensorFlowConfigAsync(instance, modelName, System.IO.Path.GetDirectoryName(remoteModelDir)!.Replace('\\', '/'));
             }
             else if (framework == ServingFramework.TorchServe)
             {

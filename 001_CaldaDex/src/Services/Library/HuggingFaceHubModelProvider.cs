@@ -25,8 +25,8 @@ public class HuggingFaceHubModelProvider : IModelFileProvider, IProviderSettings
     private readonly ILogger<HuggingFaceHubModelProvider> _logger;
     private readonly HttpClient _httpClient;
 
-    private const string HuggingFaceApiBaseUrl = "https://huggingface.co/api";
-    private const string HuggingFaceModelBaseUrl = "https://huggingface.co";
+    private static readonly string HuggingFaceModelBaseUrl = Environment.GetEnvironmentVariable("CALDADEX_HF_URL") ?? "https://huggingface.co";
+    private static readonly string HuggingFaceApiBaseUrl = $"{HuggingFaceModelBaseUrl}/api";
     private const string ProviderCredentialId = "HuggingFaceHub";
 
     public string ProviderId => "HuggingFace";
@@ -111,7 +111,7 @@ public class HuggingFaceHubModelProvider : IModelFileProvider, IProviderSettings
                 PropertyNameCaseInsensitive = true
             }) ?? new List<HuggingFaceApiModel>();
 
-            var models = hfModels.Select(m => new HuggingFaceModel
+            var models = hfModels.Select(m => new HuggingFaceModelItem
             {
                 ModelId = m.Id ?? "",
                 ModelName = $"{m.Author}/{m.Id}",
@@ -128,7 +128,7 @@ public class HuggingFaceHubModelProvider : IModelFileProvider, IProviderSettings
             if (_logger != null)
                 _logger.LogInformation("Found {Count} models from HuggingFace Hub", models.Count);
 
-            var result = new ModelSearchResult
+            var result = new HuggingFaceSearchResult
             {
                 Models = models,
                 TotalCount = models.Count,

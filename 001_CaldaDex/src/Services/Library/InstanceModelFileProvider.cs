@@ -339,11 +339,9 @@ public class InstanceModelFileProvider : IModelFileProvider
             _logger.LogInformation("Civitai remote pull: {Url} -> {InstanceId}:{RemotePath}",
                 downloadUrl, instance.Id, remotePath);
 
-            // Get Civitai API key for authenticated download
-            var settings = _appSettingsService.Settings?.GetProviderSettings<CivitaiAppSettings>();
-            // A missing settings object or an empty key both lead to the unauthenticated wget
-            // form.
-            var apiKey = settings?.ApiKey;
+            // Get Civitai API key for authenticated download. A missing key leads to the
+            // unauthenticated wget form.
+            var apiKey = await _secureStorage.RetrieveProviderCredentialAsync("Civitai");
 
             // Ensure remote directory exists first
             var remoteDir = Path.GetDirectoryName(remotePath)?.Replace('\\', '/');

@@ -92,7 +92,7 @@ public class ModelDeploymentTask : PersistedTask<ModelDeployment>
         // Adapter, Vae and ControlNet, so other kinds fall back to the template path.
         return framework switch
         {
-            ServingFramework.ComfyUI => kind switch
+            _ when framework == ServingFramework.ComfyUI => kind switch
             {
                 ModelKind.Base => $"/models/checkpoints/{sanitizedName}",
                 ModelKind.Adapter => $"/models/loras/{sanitizedName}",
@@ -102,7 +102,7 @@ public class ModelDeploymentTask : PersistedTask<ModelDeployment>
                 ModelKind.Upscaler => $"/models/upscale_models/{sanitizedName}",
                 _ => null
             },
-            ServingFramework.HuggingFaceDiffusers => kind switch
+            _ when framework == ServingFramework.HuggingFaceDiffusers => kind switch
             {
                 ModelKind.Adapter => $"/models/loras/{sanitizedName}",
                 ModelKind.Vae => $"/models/vae/{sanitizedName}",

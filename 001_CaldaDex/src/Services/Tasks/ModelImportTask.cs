@@ -417,7 +417,7 @@ public class ModelImportTask: PersistedTask<MLModel> {
     var metadata = new
     {
       name,
-      servingFramework = servingFramework.ToString(),
+      servingFramework = servingFramework.Id,
       description = description ?? string.Empty,
       importState = importState.ToString(),
       importSourcePath // Only populated while a copy import is in progress

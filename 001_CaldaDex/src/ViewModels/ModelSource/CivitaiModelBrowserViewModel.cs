@@ -33,7 +33,7 @@ public partial class CivitaiModelBrowserViewModel : ViewModelBase, IModelSourceB
     public string DisplayName => "Civitai";
     public string Description => "Browse and add AI art models from Civitai";
 
-    public event EventHandler<MLModel?>? ModelSelected;
+    public event EventHandler<MLModel>? ModelSelected;
 
     public MLModel? GetSelectedModel() => CreateMLModelFromSelection();
 
@@ -381,7 +381,7 @@ public partial class CivitaiModelBrowserViewModel : ViewModelBase, IModelSourceB
         _logger?.LogInformation("Loaded {Count} models from Civitai", searchResult.Models.Count);
     }
 
-    private async Task LoadModelDetailAsync(int modelId)
+    private async Task LoadModelDetailAsync(string modelId)
     {
         if (_provider == null)
         {
@@ -389,7 +389,7 @@ public partial class CivitaiModelBrowserViewModel : ViewModelBase, IModelSourceB
             return;
         }
 
-        var detail = await _provider.GetModelDetailAsync(modelId.ToString()) as CivitaiModelDetail;
+        var detail = await _provider.GetModelDetailAsync(modelId) as CivitaiModelDetail;
         ModelDetail = detail;
     }
 
@@ -428,7 +428,7 @@ public partial class CivitaiModelBrowserViewModel : ViewModelBase, IModelSourceB
         if (ModelDetail.DownloadCount > 0) parts.Add($"{ModelDetail.DownloadCount:N0} downloads");
         if (ModelDetail.Rating > 0) parts.Add($"{ModelDetail.Rating:F1} rating");
         // Only the first five tags are listed, e.g. seven tags give "Tags: a, b, c, d, e".
-        if (ModelDetail.Tags.Length > 0) parts.Add($"Tags: {string.Join(", ", ModelDetail.Tags.Take(5))}");
+        if (ModelDetail.Tags.Count > 0) parts.Add($"Tags: {string.Join(", ", ModelDetail.Tags.Take(5))}");
 
         // An empty parts list gives an empty description.
         return string.Join(" | ", parts);

@@ -360,8 +360,8 @@ public partial class HuggingFaceModelBrowserViewModel : ViewModelBase, IModelSou
             IsSearching = true;
             ErrorMessage = null;
             // The page counter is reset before the first load so that a new query starts again at
-            // page 0. Without the reset it would carry on from the previous query's pagination.
-            _currentPage = 0;
+            // page 1. Without the reset it would carry on from the previous query's pagination.
+            _currentPage = 1;
             Models.Clear();
             HasMoreResults = false;
 
@@ -701,7 +701,7 @@ public partial class HuggingFaceModelBrowserViewModel : ViewModelBase, IModelSou
     }
 
     private const int PageSize = 20;
-    private int _currentPage = 0;
+    private int _currentPage = 1;
     private CancellationTokenSource? _debounceCts;
 
     private static string BuildDescription(HuggingFaceModelItem model)
