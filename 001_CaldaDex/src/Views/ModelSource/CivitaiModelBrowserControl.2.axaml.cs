@@ -6,6 +6,8 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Controls.Documents;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -19,15 +21,6 @@ namespace CaldaDex.Views.ModelSource;
 
 public partial class CivitaiModelBrowserControl : UserControl
 {
-    /// <summary>
-    /// All content is built in InitializeComponent. The DataContext is expected to be supplied from
-    /// outside, and bindings resolve once it is set.
-    /// </summary>
-    public CivitaiModelBrowserControl()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// The whole tree is built in code rather than loaded from markup. The NameScope is attached to
     /// this control and completed only after every child exists, so named lookups such as
@@ -508,7 +501,7 @@ public partial class CivitaiModelBrowserControl : UserControl
                     {
                         [!ItemsControl.ItemsSourceProperty] = new Binding("Models"),
                         [!Visual.IsVisibleProperty] = new Binding("!IsSearching"),
-                        ItemsPanel = new FuncTemplate<Panel?>(BuildModelsItemsPanel),
+                        ItemsPanel = new FuncTemplate<Panel?>(CreateModelItemsPanel),
                         ItemTemplate = new FuncDataTemplate<CivitaiModelItem>((_, _) => BuildModelCard())
                     },
                     new Button
@@ -817,8 +810,8 @@ public partial class CivitaiModelBrowserControl : UserControl
                         new ItemsControl
                         {
                             [!ItemsControl.ItemsSourceProperty] = new Binding("Tags"),
-                            ItemsPanel = new FuncTemplate<Panel?>(BuildTagsItemsPanel),
-                            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildTagChip())
+                            ItemsPanel = TagTemplates.TagPanel,
+                            ItemTemplate = TagTemplates.TagChip
                         }
                     }
                 },
@@ -953,35 +946,185 @@ public partial class CivitaiModelBrowserControl : UserControl
         };
     }
 
-    private void GoToSettings_Click(object? sender, RoutedEventArgs e)
+    /// <summary>
+    /// One result card (bound to a CivitaiModelItem): a preview area with the model type, an NSFW
+    /// overlay and a type badge, then name, creator, downloads, rating, favourites and tags. A
+    /// press anywhere on the card opens its details.
+    /// </summary>
+    private Control BuildModelCard()
     {
-        // Find the MainWindow and navigate to Settings
-        var mainWindow = this.FindAncestorOfType<Window>() as Window;
-        // Navigation happens only when the control is hosted inside MainWindow. In any other
-        // window, such as a dialog, the click is ignored.
-        if (mainWindow is MainWindow parentMainWindow)
+        var card = new Border
         {
-            parentMainWindow.NavigateToCategory(ToolCategories.Settings);
-        }
+            [!Border.BackgroundProperty] = Resource("CardBackgroundBrush"),
+            CornerRadius = new CornerRadius(8),
+            Width = 200,
+            Margin = new Thickness(0, 0, 12, 12),
+            Cursor = new Cursor(StandardCursorType.Hand),
+            ClipToBounds = true,
+            Child = new StackPanel
+            {
+                Children =
+                {
+                    new Border
+                    {
+                        Height = 150,
+                        CornerRadius = new CornerRadius(8, 8, 0, 0),
+                        ClipToBounds = true,
+                        [!Border.BackgroundProperty] = Resource("AppBackgroundBrush"),
+                        Child = new Panel
+                        {
+                            Children =
+                            {
+                                new StackPanel
+                                {
+                                    HorizontalAlignment = HorizontalAlignment.Center,
+                                    VerticalAlignment = VerticalAlignment.Center,
+                                    Children =
+                                    {
+                                        new TextBlock
+                                        {
+                                            Text = "\uF03E",
+                                            [!TextBlock.FontFamilyProperty] = Resource("IconFontFamily"),
+                                            FontSize = 32,
+                                            [!TextBlock.ForegroundProperty] = Resource("TertiaryTextBrush"),
+                                            HorizontalAlignment = HorizontalAlignment.Center
+                                        },
+                                        new TextBlock
+                                        {
+                                            [!TextBlock.TextProperty] = new Binding("Type"),
+                                            FontSize = 11,
+                                            Margin = new Thickness(0, 4, 0, 0),
+                                            [!TextBlock.ForegroundProperty] = Resource("TertiaryTextBrush"),
+                                            HorizontalAlignment = HorizontalAlignment.Center
+                                        }
+                                    }
+                                },
+                                new Border
+                                {
+                                    [!Visual.IsVisibleProperty] = new Binding("IsNsfw"),
+                                    Background = new ImmutableSolidColorBrush(0x80000000),
+                                    HorizontalAlignment = HorizontalAlignment.Stretch,
+                                    VerticalAlignment = VerticalAlignment.Stretch,
+                                    Child = new TextBlock
+                                    {
+                                        Text = "NSFW",
+                                        FontWeight = FontWeight.Bold,
+                                        FontSize = 12,
+                                        Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
+                                        HorizontalAlignment = HorizontalAlignment.Center,
+                                        VerticalAlignment = VerticalAlignment.Center
+                                    }
+                                },
+                                new Border
+                                {
+                                    Background = new ImmutableSolidColorBrush(0x80000000),
+                                    CornerRadius = new CornerRadius(4),
+                                    Padding = new Thickness(6, 3),
+                                    HorizontalAlignment = HorizontalAlignment.Left,
+                                    VerticalAlignment = VerticalAlignment.Top,
+                                    Margin = new Thickness(8),
+                                    Child = new TextBlock
+                                    {
+                                        [!TextBlock.TextProperty] = new Binding("Type"),
+                                        FontSize = 10,
+                                        FontWeight = FontWeight.Medium,
+                                        Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF)
+                                    }
+                                }
+                            }
+                        }
+                    },
+                    new StackPanel
+                    {
+                        Margin = new Thickness(12),
+                        Spacing = 6,
+                        Children =
+                        {
+                            new TextBlock
+                            {
+                                [!TextBlock.TextProperty] = new Binding("Name"),
+                                [!ToolTip.TipProperty] = new Binding("Name"),
+                                FontWeight = FontWeight.SemiBold,
+                                FontSize = 13,
+                                [!TextBlock.ForegroundProperty] = Resource("PrimaryTextBrush"),
+                                TextTrimming = TextTrimming.CharacterEllipsis,
+                                MaxLines = 1
+                            },
+                            new TextBlock
+                            {
+                                FontSize = 11,
+                                [!TextBlock.ForegroundProperty] = Resource("TertiaryTextBrush"),
+                                Inlines = new InlineCollection
+                                {
+                                    new Run { Text = "by " },
+                                    new Run { [!Run.TextProperty] = new Binding("CreatorName"), FontWeight = FontWeight.Medium }
+                                }
+                            },
+                            new StackPanel
+                            {
+                                Orientation = Orientation.Horizontal,
+                                Spacing = 12,
+                                Margin = new Thickness(0, 4, 0, 0),
+                                Children =
+                                {
+                                    CreateCardStat("\uF019", null, new Binding("DownloadCountDisplay")),
+                                    CreateCardStat("\uF005", new ImmutableSolidColorBrush(0xFFF59E0B), new Binding("RatingDisplay")),
+                                    CreateCardStat("\uF004", new ImmutableSolidColorBrush(0xFFEC4899), new Binding("FavoriteCount") { StringFormat = "{0:N0}" })
+                                }
+                            },
+                            new TextBlock
+                            {
+                                [!TextBlock.TextProperty] = new Binding("TagsDisplay"),
+                                [!Visual.IsVisibleProperty] = new Binding("TagsDisplay") { Converter = StringConverters.IsNotNullOrEmpty },
+                                FontSize = 10,
+                                [!TextBlock.ForegroundProperty] = Resource("LocationBrush"),
+                                TextTrimming = TextTrimming.CharacterEllipsis,
+                                MaxLines = 1
+                            }
+                        }
+                    }
+                }
+            }
+        };
+        card.AddHandler(PointerPressedEvent, ModelCard_PointerPressed, RoutingStrategies.Bubble | RoutingStrategies.Direct);
+        return card;
     }
 
-    private void SelectModel_Click(object? sender, RoutedEventArgs e)
+    /// <summary>
+    /// An icon glyph (tertiary brush unless a fixed colour is given) beside a bound value.
+    /// </summary>
+    private static Control CreateCardStat(string glyph, IBrush? iconBrush, Binding valueBinding)
     {
-        // Find the parent window (ModelBrowserWindow or MainWindow) and set dialog result
-        var window = this.FindAncestorOfType<Window>();
-
-        // The control's DataContext must be the browser view model, and a detail must already be
-        // loaded. If there is no window, a different DataContext, or a null ModelDetail, the click
-        // does nothing.
-        if (window != null && DataContext is CivitaiModelBrowserControlModel vm && vm.ModelDetail != null)
+        var icon = new TextBlock
         {
-            // Only a ModelBrowserWindow host receives the selected detail as its DialogResult and
-            // is closed. In any other window the button has no effect.
-            if (window is ModelBrowserWindow modelBrowserWindow)
-            {
-                modelBrowserWindow.DialogResult = vm.ModelDetail;
-                modelBrowserWindow.Close();
-            }
+            Text = glyph,
+            [!TextBlock.FontFamilyProperty] = Resource("IconFontFamily"),
+            FontSize = 10,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        if (iconBrush != null)
+        {
+            icon.Foreground = iconBrush;
         }
+        else
+        {
+            icon[!TextBlock.ForegroundProperty] = Resource("TertiaryTextBrush");
+        }
+
+        return new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 4,
+            Children =
+            {
+                icon,
+                new TextBlock
+                {
+                    FontSize = 11,
+                    [!TextBlock.ForegroundProperty] = Resource("TertiaryTextBrush"),
+                    [!TextBlock.TextProperty] = valueBinding
+                }
+            }
+        };
     }
 }
