@@ -38,7 +38,7 @@ public class StartupService : IStartupService
         IServiceProvider serviceProvider,
         ISecureStorage secureStorage,
         ILibraryService libraryService,
-        IModelFileProvider modelFileProvider,
+        LocalModelFileProvider modelFileProvider,
         IMasterPasswordService masterPasswordService,
         IAppSettingsService appSettingsService,
         IThemeService themeService,
@@ -161,6 +161,7 @@ public class StartupService : IStartupService
                     _masterPasswordService.SetMasterPassword(wizardViewModel.MasterPassword);
                     // Load user-configurable settings after setup completion  
                     await _appSettingsService.LoadAsync();
+                    _appSettingsService.Settings.Theme = wizardViewModel.SelectedTheme;
                     // Settings must be loaded first, because the theme is taken from the loaded
                     // settings.
                     await LoadAndApplyThemeAsync();
@@ -215,6 +216,7 @@ public class StartupService : IStartupService
                     _masterPasswordService.SetMasterPassword(promptViewModel.Password);
                     // Load user-configurable settings from the now-validated data
                     await _appSettingsService.LoadAsync();
+                    if (promptViewModel.ThemeChosen) _appSettingsService.Settings.Theme = promptViewModel.SelectedTheme;
                     await LoadAndApplyThemeAsync();
                     await InitializeModelsDirectoryAsync();
                     await InitializePersistedTasksAsync();

@@ -1460,7 +1460,7 @@ public class CrossPlatformSecureStorage : ISecureStorage, IDisposable
                 AccessTokens = await ListBrileVoAccessAsync()
             };
 
-            // Collect accounts with their encrypted keys
+            // Collect accounts with their (decrypted) secrets
             var publicKeys = await GetAccountsIndexAsync();
             foreach (var publicKey in publicKeys)
             {
@@ -1557,12 +1557,8 @@ public class CrossPlatformSecureStorage : ISecureStorage, IDisposable
                         continue;
                     }
 
-                    string? secretKey = null;
-                    if (!string.IsNullOrEmpty(storedAccount.EncryptedPrivateKey))
-                    {
-                        // Decrypt private key with the same password
-                        secretKey = await _passwordService.DecryptAsync(Convert.FromBase64String(storedAccount.EncryptedPrivateKey), password);
-                    }
+                    // The export holds the secret in plain form inside the encrypted export
+                    string? secretKey = storedAccount.EncryptedPrivateKey;
 
                     await CreateAccountAsync(storedAccount.AccountInfo, secretKey);
                     importedAccounts++;

@@ -83,8 +83,16 @@ public partial class ConfirmDataDeletionDialogViewModel : ViewModelBase, IMcpCon
 
             _logger.LogWarning("User initiated complete data deletion");
 
-            // First verify the master password
-            bool isPasswordValid = await _secureStorage.ValidateMasterPasswordAsync();
+            // First verify the typed master password: it must decrypt the stored settings
+            bool isPasswordValid;
+            try
+            {
+                isPasswordValid = await _secureStorage.RetrieveAppSettingsAsync(Password) != null;
+            }
+            catch (InvalidPasswordException)
+            {
+                isPasswordValid = false;
+            }
             if (!isPasswordValid)
             {
                 ErrorMessage = "Invalid master password. Please try again.";

@@ -59,6 +59,11 @@ public partial class PasswordPromptViewModel : ViewModelBase, global::CaldaDex.S
     [global::CaldaDex.Services.Mcp.Attributes.McpEditable("selected_theme", "Selected UI theme")]
         private string _selectedTheme = "Light";
     
+    /// <summary>
+    /// Set once a theme is picked here; startup then saves it instead of applying the stored theme.
+    /// </summary>
+    public bool ThemeChosen { get; private set; }
+    
     private readonly ILogger<PasswordPromptViewModel> _logger;
     private readonly ISecureStorage _secureStorage;
     private readonly IThemeService _themeService;
@@ -220,5 +225,6 @@ public partial class PasswordPromptViewModel : ViewModelBase, global::CaldaDex.S
     {
         // Apply theme change immediately
         _themeService.ApplyTheme(value);
+        ThemeChosen = true;
     }
 }

@@ -12,6 +12,7 @@ using Avalonia.Platform;
 using Avalonia.Styling;
 using System;
 using Avalonia.Threading;
+using CaldaDex.ViewModels.Dialogs;
 
 namespace CaldaDex.Views.Dialogs
 {
@@ -94,6 +95,15 @@ namespace CaldaDex.Views.Dialogs
 
             // Setup shared titlebar drag behavior for title bar and container
             this.AttachSharedTitleBarDragHandler();
+        }
+
+        /// <summary>
+        /// Runs the parameterless constructor first, so controls and handlers exist before the view
+        /// model is bound.
+        /// </summary>
+        public InitialSetupWizard(InitialSetupWizardViewModel viewModel) : this()
+        {
+            DataContext = viewModel;
         }
 
         /// <summary>
@@ -353,10 +363,9 @@ namespace CaldaDex.Views.Dialogs
 
             var confirmPasswordBox = CreatePasswordBox("ConfirmPassword");
             var enterBinding = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
-            // The third argument is the binding anchor, so "NextStepCommand" resolves against the
-            // password box's inherited DataContext even though a KeyBinding is not in the visual
-            // tree itself.
-            enterBinding.Bind(KeyBinding.CommandProperty, new Binding("NextStepCommand"), confirmPasswordBox);
+            // A KeyBinding has no DataContext of its own, so the command is read through the
+            // password box's inherited DataContext.
+            enterBinding.Bind(KeyBinding.CommandProperty, new Binding("DataContext.CompleteSetupCommand") { Source = confirmPasswordBox });
             confirmPasswordBox.KeyBindings.Add(enterBinding);
             fields.Children.Add(confirmPasswordBox);
             step.Children.Add(fields);
@@ -662,15 +671,14 @@ namespace CaldaDex.Views.Dialogs
         private bool HandleEnterKey()
         {
             // Check if the current step allows next (e.g. password validation passed)
-            if (DataContext is InitialSetupViewModel viewModel)
+            if (DataContext is InitialSetupWizardViewModel viewModel)
             {
-                // Explicitly call next step command if allowed
-                if (viewModel.NextStepCommand.CanExecute(null))
+                // On the password step Enter acts as the visible Create Password button, so the
+                // setup is stored; elsewhere it goes to the next step.
+                System.Windows.Input.ICommand command = viewModel.IsPasswordStep ? viewModel.CompleteSetupCommand : viewModel.NextStepCommand;
+                if (command.CanExecute(null))
                 {
-                    // Enter always drives NextStepCommand, never CompleteSetupCommand, so on the
-                    // password step it runs whatever NextStepCommand does there rather than the
-                    // visible Create Password button.
-                    viewModel.NextStepCommand.Execute(null);
+                    command.Execute(null);
                     return true;
                 }
             }
