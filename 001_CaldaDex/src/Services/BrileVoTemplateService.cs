@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
+using CaldaDex.Models.Account;
 using CaldaDex.Models.Templates;
 using CaldaDex.Models.Library;
 using CaldaDex.Services.Status;
@@ -27,7 +28,7 @@ public class BrileVoTemplateService : IBrileVoTemplateService
     /// 5-minute expiry instead.
     /// </summary>
     private const int CacheMinutes = 60;
-    private const string TemplatesUrl = "https://catalog.example/servers/templates.json";
+    private static readonly string TemplatesUrl = Environment.GetEnvironmentVariable("CALDADEX_TEMPLATES_URL") ?? "https://catalog.example/servers/templates.json";
 
     private readonly ILogger<BrileVoTemplateService> _logger;
     private readonly IStatusService? _statusService;

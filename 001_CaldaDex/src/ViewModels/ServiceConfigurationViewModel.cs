@@ -1866,7 +1866,7 @@ public partial class ServiceConfigurationViewModel : ViewModelBase, IDisposable,
                     DisplayName = $"{account.Alias} ({account.PublicKey.Substring(0, 8)}...)",
                     Alias = account.Alias,
                     ManagementType = account.ManagementType,
-                    Icon = account.ManagementType == AccountManagement.UserManaged ? IconManager.Key : IconManager.Wallet
+                    Icon = account.ManagementType == AccountManagement.Managed ? IconManager.Key : IconManager.Wallet
                 });
             }
 
@@ -1895,7 +1895,7 @@ public partial class ServiceConfigurationViewModel : ViewModelBase, IDisposable,
 
             var walletAccounts = new List<WalletAccountDisplayInfo>();
 
-            // Only Managed accounts can sign, so user-managed ones are left out here. Funds
+            // Only Managed accounts can sign, so watch-only ones are left out here. Funds
             // recipients include both kinds.
             foreach (var account in accounts.Where(a => a.ManagementType == AccountManagement.Managed))
             {

@@ -265,7 +265,7 @@ public partial class WalletViewModel : ViewModelBase, IRefreshable, IMcpControll
                     iconBackground: accountInfo.HasSecretKey ? "#E6FFFA" : "#F7FAFC",
                     usdcBalance: usdcBalance,
                     eurcBalance: eurcBalance,
-                    accountType: accountInfo.HasSecretKey ? AccountManagement.Managed : AccountManagement.ExternalWatchOnly,
+                    accountType: accountInfo.HasSecretKey ? AccountManagement.Managed : AccountManagement.WatchOnly,
                     hasUsdcTrustline: hasUsdcTrustline,
                     hasEurcTrustline: hasEurcTrustline
                 );
@@ -394,7 +394,7 @@ public partial class WalletViewModel : ViewModelBase, IRefreshable, IMcpControll
                     iconBackground: "#E6FFFA",
                     usdcBalance: usdcBalance,
                     eurcBalance: eurcBalance,
-                    accountType: accountInfo.HasSecretKey ? AccountManagement.Managed : AccountManagement.ExternalWatchOnly,
+                    accountType: accountInfo.HasSecretKey ? AccountManagement.Managed : AccountManagement.WatchOnly,
                     hasUsdcTrustline: hasUsdcTrustline,
                     hasEurcTrustline: hasEurcTrustline
                 );
@@ -463,7 +463,7 @@ public partial class WalletViewModel : ViewModelBase, IRefreshable, IMcpControll
                     iconBackground: "#E6FFFA",
                     usdcBalance: usdcBalance,
                     eurcBalance: eurcBalance,
-                    accountType: accountInfo.HasSecretKey ? AccountManagement.Managed : AccountManagement.ExternalWatchOnly,
+                    accountType: accountInfo.HasSecretKey ? AccountManagement.Managed : AccountManagement.WatchOnly,
                     hasUsdcTrustline: hasUsdcTrustline,
                     hasEurcTrustline: hasEurcTrustline
                 );
@@ -532,7 +532,7 @@ public partial class WalletViewModel : ViewModelBase, IRefreshable, IMcpControll
                     iconBackground: "#F8FAFC",
                     usdcBalance: usdcBalance,
                     eurcBalance: eurcBalance,
-                    accountType: accountInfo.HasSecretKey ? AccountManagement.Managed : AccountManagement.ExternalWatchOnly,
+                    accountType: accountInfo.HasSecretKey ? AccountManagement.Managed : AccountManagement.WatchOnly,
                     hasUsdcTrustline: hasUsdcTrustline,
                     hasEurcTrustline: hasEurcTrustline
                 );
@@ -723,7 +723,7 @@ public partial class WalletViewModel : ViewModelBase, IRefreshable, IMcpControll
                         iconBackground: accountInfo.HasSecretKey ? "#E6FFFA" : "#F8FAFC",
                         usdcBalance: usdcBalance,
                         eurcBalance: eurcBalance,
-                        accountType: accountInfo.HasSecretKey ? AccountManagement.Managed : AccountManagement.ExternalWatchOnly,
+                        accountType: accountInfo.HasSecretKey ? AccountManagement.Managed : AccountManagement.WatchOnly,
                         hasUsdcTrustline: hasUsdcTrustline,
                         hasEurcTrustline: hasEurcTrustline
                     );
