@@ -58,7 +58,7 @@ public partial class StatusTask : ObservableObject
     /// </summary>
     public TimeSpan ElapsedTime => (EndTime ?? DateTime.UtcNow) - StartTime;
 
-    public bool CanClose => TaskType != StatusTaskType.Critical;
+    public bool CanClose => TaskType != StatusTaskType.Main;
 
     public string Icon
     {

@@ -40,9 +40,10 @@ public interface IStatusService
     void Untrack(string taskId);
 
     /// <summary>
-    /// Set main status message
+    /// Set main status message; isBusy shows the main task as working, autoReset clears the
+    /// message again after a few seconds
     /// </summary>
-    void SetStatus(string message, StatusType type = StatusType.Info, bool important = false);
+    void SetStatus(string message, StatusType type = StatusType.Info, bool important = false, bool isBusy = false, bool autoReset = false);
 
     /// <summary>
     /// Clear main status

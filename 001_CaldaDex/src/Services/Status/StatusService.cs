@@ -20,6 +20,7 @@ public class StatusService : IStatusService, IDisposable
 {
     private readonly ILogger<StatusService>? _logger;
     private readonly ConcurrentDictionary<string, StatusTaskBase> _trackedTasks = new();
+    private const int AutoResetDelayMs = 5000;
     
     public ObservableCollection<StatusTaskBase> ActiveTasks { get; } = new();
     public SimpleStatusTask MainStatusTask { get; }
@@ -107,15 +108,26 @@ public class StatusService : IStatusService, IDisposable
         }
     }
 
-    public void SetStatus(string message, StatusType type = StatusType.Info, bool important = false)
+    public void SetStatus(string message, StatusType type = StatusType.Info, bool important = false, bool isBusy = false, bool autoReset = false)
     {
         MainStatusTask.Description = message;
         MainStatusTask.StatusType = type;
         MainStatusTask.AddMessage(message, type);
+        MainStatusTask.IsIndeterminate = isBusy;
         
         // Important only ever sets the urgent flag; nothing here clears it, not even ClearStatus.
         if (important)
             MainStatusTask.IsUrgent = true;
+
+        // The message is cleared after the delay unless a newer one has replaced it.
+        if (autoReset)
+        {
+            Task.Delay(AutoResetDelayMs).ContinueWith(_ =>
+            {
+                if (MainStatusTask.Description == message)
+                    ClearStatus();
+            });
+        }
     }
 
     public void ClearStatus()
