@@ -44,7 +44,7 @@ namespace CaldaDex.Models.App
         private bool _showIncompatibleOffers = false;
         private bool _startWithSystem = true;
         private string _debugLogFilePath = string.Empty;
-        private string _llmEndpointUrl = "http://llm.vendor.example:40803/v1/passthrough";
+        private string _llmEndpointUrl = Environment.GetEnvironmentVariable("CALDADEX_LLM_URL") ?? "http://llm.vendor.example:40803/v1/passthrough";
         private string _llmModelName = "/models/Qwen3-32B";
         private string _llmAuthHeaderName = "brilevo";
         private bool _agentOnboardingComplete = false;

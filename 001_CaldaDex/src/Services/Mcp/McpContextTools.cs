@@ -535,6 +535,10 @@ public class McpContextTools
                 }
             }
 
+            // Status tasks the command starts are captured and returned with its result. The
+            // dispatcher carries this flow's capture onto the UI thread.
+            McpTaskCapture.Begin();
+
             // Invoke on UI thread; for navigating commands, wait briefly for the target window
             var mcpToolAttr = method.GetCustomAttribute<Attributes.McpToolAttribute>();
             var navigatesTo = mcpToolAttr?.NavigatesTo;
@@ -551,11 +555,11 @@ public class McpContextTools
                     await Task.Delay(50).ConfigureAwait(false);
                     var found = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(
                         () => _discoveryService.FindWindowInstance(navigatesTo) != null);
-                    if (found) return JsonSerializer.Serialize(new { success = true, result = (string?)null });
+                    if (found) return JsonSerializer.Serialize(new { success = true, result = (string?)null, tasks = McpTaskCapture.End() });
                 }
 
                 // Window didn't appear within timeout, but command was fired — report success anyway
-                return JsonSerializer.Serialize(new { success = true, result = (string?)null });
+                return JsonSerializer.Serialize(new { success = true, result = (string?)null, tasks = McpTaskCapture.End() });
             }
 
             object? result;
@@ -587,7 +591,7 @@ public class McpContextTools
                 }
             }
 
-            return JsonSerializer.Serialize(new { success = true, result = result?.ToString() });
+            return JsonSerializer.Serialize(new { success = true, result = result?.ToString(), tasks = McpTaskCapture.End() });
         }
         catch (Exception ex)
         {

@@ -155,7 +155,11 @@ public partial class McpToolDiscoveryService(
         var controllable = FindWindowInstance(instanceId);
         if (controllable == null) return (null, null);
 
-        var type = controllable.GetType();
+        return (controllable, FindCommandMethod(controllable.GetType(), commandName));
+    }
+
+    private static MethodInfo? FindCommandMethod(Type type, string commandName)
+    {
         var methods = type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
         foreach (var method in methods)
         {
@@ -171,10 +175,10 @@ public partial class McpToolDiscoveryService(
                 ? mcpToolAttr.Name
                 : ToSnakeCase(method.Name.Replace("Async", "").Replace("Command", ""));
             if (name.Equals(commandName, StringComparison.OrdinalIgnoreCase))
-                return (controllable, method);
+                return method;
         }
 
-        return (controllable, null);
+        return null;
     }
 
     public bool SetFieldValue(string instanceId, string fieldName, object? value, out string? error)
@@ -338,12 +342,11 @@ public partial class McpToolDiscoveryService(
         var commandStates = new Dictionary<string, bool>();
         foreach (var command in windowType.Commands)
         {
-            // Turns a registry command name into its command property name, e.g. "save_draft" ->
-            // "SaveDraftCommand". Empty segments from doubled underscores are kept as they are. If
-            // the property is missing or is not an ICommand, the command is reported as
-            // executable.
-            var commandPropertyName = string.Concat(command.Name.Split('_').Select(s => s.Length > 0 ? char.ToUpper(s[0]) + s[1..] : s)) + "Command";
-            var commandProperty = controllable.GetType().GetProperty(commandPropertyName);
+            // The command property is named from the command's method, as invoke_command names it
+            // before its CanExecute check, e.g. "SaveAsync" -> "SaveCommand". If the property is
+            // missing or is not an ICommand, the command is reported as executable.
+            var method = FindCommandMethod(controllable.GetType(), command.Name);
+            var commandProperty = method == null ? null : controllable.GetType().GetProperty(method.Name.Replace("Async", "") + "Command");
             var commandValue = commandProperty?.GetValue(controllable) as System.Windows.Input.ICommand;
             if (commandValue != null)
                 commandStates[command.Name] = commandValue.CanExecute(null);
