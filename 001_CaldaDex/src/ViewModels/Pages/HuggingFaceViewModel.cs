@@ -3,6 +3,7 @@ using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
 using ModelContextProtocol.Server;
@@ -108,21 +109,19 @@ public partial class HuggingFaceViewModel : ViewModelBase, IRefreshable, IMcpCon
         HasApiKey = false;
         IsEnabled = false;
 
-        // Runs synchronously in the constructor, so the flags are already filled in when the view
-        // binds.
-        LoadAppSettings();
+        // Starts loading in the constructor; the flags fill in when the token lookup finishes.
+        _ = LoadAppSettingsAsync();
     }
 
     public Task RefreshAsync()
     {
-        // Loads again synchronously, so a key added in settings shows up on the next refresh.
-        LoadAppSettings();
-        return Task.CompletedTask;
+        // Loads again, so a key added in settings shows up on the next refresh.
+        return LoadAppSettingsAsync();
     }
     /// <summary>
     /// Loads HuggingFace settings from AppSettings
     /// </summary>
-    private void LoadAppSettings()
+    private async Task LoadAppSettingsAsync()
     {
         try
         {
@@ -135,9 +134,11 @@ public partial class HuggingFaceViewModel : ViewModelBase, IRefreshable, IMcpCon
             // loaded yet. The key and enabled flags then keep their earlier values.
             if (appSettings != null)
             {
-                var hfSettings = appSettings.GetProviderSettings<HuggingFaceAppSettings>();
-                // An absent provider settings object and an empty token both count as no key.
-                HasApiKey = !string.IsNullOrEmpty(hfSettings?.ApiToken);
+                // The Hub token is kept in secure storage under "HuggingFaceHub", not in the
+                // settings. No storage and an empty token both count as no key.
+                var secureStorage = (Avalonia.Application.Current as App)?.Services?.GetService<ISecureStorage>();
+                var apiToken = secureStorage != null ? await secureStorage.RetrieveProviderCredentialAsync("HuggingFaceHub") : null;
+                HasApiKey = !string.IsNullOrEmpty(apiToken);
                 // Enabled always follows the key: a non-empty token turns the integration on, and
                 // a missing or empty token turns it off.
                 IsEnabled = HasApiKey; // Enable if API key is present
