@@ -46,6 +46,11 @@ public interface ILibraryService
     event EventHandler<DeploymentsChangedEventArgs>? DeploymentsChanged;
 
     /// <summary>
+    /// Event raised when Library.Models has been replaced (refresh, add, import, edit, remove).
+    /// </summary>
+    event EventHandler? ModelsChanged;
+
+    /// <summary>
     /// Refreshes the deployable models by discovering models from all accessible credential folders
     /// across all providers. This is a blocking call that waits for providers to be ready and
     /// discovers models before returning.
@@ -61,6 +66,15 @@ public interface ILibraryService
     /// <param name="cancellationToken">Cancellation token</param>
     /// <returns>The updated model with library information</returns>
     Task<MLModel> AddModelToLibraryAsync(MLModel model, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Removes a model from the library: a remote or referenced model leaves the index, a model
+    /// copied into the library folder leaves with its files when deleteFiles is true.
+    /// </summary>
+    /// <param name="model">The library model to remove</param>
+    /// <param name="deleteFiles">Delete the copied files of a model inside the library folder</param>
+    /// <returns>True if the model was removed, false otherwise</returns>
+    Task<bool> RemoveModelFromLibraryAsync(MLModel model, bool deleteFiles);
 
     /// <summary>
     /// Imports a model from a local folder into the library.

@@ -400,9 +400,10 @@ public class ModelImportTask: PersistedTask<MLModel> {
   }
 
   /// <summary>
-  /// Writes the model-metadata.json file to the specified directory.
+  /// Writes the model-metadata.json file to the specified directory. The library writes a model's
+  /// metadata through this too, so there is one format.
   /// </summary>
-  private async Task WriteMetadataAsync(
+  internal static async Task WriteMetadataAsync(
       string modelDir,
       string name,
       ServingFramework servingFramework,
