@@ -5,4 +5,22 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
-exec dotnet run --project 001_CaldaDex/src "$@"
+# --- StandIn (stubs/StandIn): one program for the outside hosts, on 127.0.0.1; stopped on exit ---
+STANDIN_URL="http://127.0.0.1:${CALDADEX_STANDIN_PORT:-5090}"
+STANDIN_LOG="${TMPDIR:-/tmp}/caldadex-standin.log"
+dotnet run --project stubs/StandIn -- --urls "$STANDIN_URL" >"$STANDIN_LOG" 2>&1 &
+STANDIN_PID=$!
+trap 'kill "$STANDIN_PID" 2>/dev/null || true' EXIT
+for _ in $(seq 240); do
+    curl -s -o /dev/null "$STANDIN_URL/" && break
+    kill -0 "$STANDIN_PID" 2>/dev/null || { echo "StandIn did not start, see $STANDIN_LOG" >&2; exit 1; }
+    sleep 0.5
+done
+curl -s -o /dev/null "$STANDIN_URL/" || { echo "StandIn did not answer on $STANDIN_URL, see $STANDIN_LOG" >&2; exit 1; }
+
+# --- Stellar RPC + Friendbot (StandIn's StellarHost); the network the app starts on is Testnet (its default) ---
+export CALDADEX_STELLAR_RPC_URL="$STANDIN_URL/stellar/rpc"
+export CALDADEX_FRIENDBOT_URL="$STANDIN_URL/friendbot/"
+
+# Not exec: the EXIT trap stops the StandIn when the app ends.
+dotnet run --project 001_CaldaDex/src "$@"

@@ -71,6 +71,16 @@ public abstract class MuxedAccount
             return signer.GenerateSignature();
         }
 
+        // Whether signature is this key's Ed25519 signature of data (the ledger stand-in checks
+        // transaction signatures with it).
+        internal bool Verify(byte[] data, byte[] signature)
+        {
+            var verifier = new Ed25519Signer();
+            verifier.Init(false, new Ed25519PublicKeyParameters(ed25519, 0));
+            verifier.BlockUpdate(data, 0, data.Length);
+            return verifier.VerifySignature(signature);
+        }
+
         public override string ToString() => AccountId;
     }
 }

@@ -24,6 +24,17 @@ public abstract class LedgerKey
         }
     }
 
+    // The ledger stand-in reads the keys the app asks for.
+    internal static LedgerKey Decode(XdrReader reader) => reader.ReadInt() switch
+    {
+        0 => new Account { account = new accountStruct { accountID = AccountID.Decode(reader) } },
+        5 => new LiquidityPool
+        {
+            liquidityPool = new liquidityPoolStruct { liquidityPoolID = new PoolID(new Hash(reader.ReadFixedOpaque(32))) }
+        },
+        var type => throw XdrReader.Unsupported(nameof(LedgerKey), type)
+    };
+
     public sealed class Account : LedgerKey
     {
         public accountStruct account = null!;

@@ -156,6 +156,10 @@ public abstract class SCVal
                 writer.WriteInt(18); // SCV_ADDRESS
                 SCAddress.Encode(writer, address.address);
                 break;
+            case ScvI128 i128:
+                writer.WriteInt(10); // SCV_I128 (the ledger stand-in answers a balance with it)
+                Int128Parts.Encode(writer, i128.i128);
+                break;
             default:
                 throw new NotSupportedException($"{value.GetType().Name} is not supported by this Stellar SDK stand-in");
         }
@@ -195,6 +199,13 @@ public abstract class SCVal
 public class Int128Parts
 {
     public ulong lo;
+
+    // lo holds the whole value, so hi is 0.
+    internal static void Encode(XdrWriter writer, Int128Parts value)
+    {
+        writer.WriteLong(0); // hi
+        writer.WriteLong(unchecked((long)value.lo));
+    }
 
     internal static Int128Parts Decode(XdrReader reader)
     {
