@@ -19,6 +19,7 @@ using CaldaDex.Services.Status;
 using CaldaDex.Services.BrileVo;
 using CaldaDex.Services.Hosts.Vast;
 using CaldaDex.Services.Hosts.HuggingFace;
+using CaldaDex.Models.Tasks;
 using CaldaDex.Services.Storage;
 using CaldaDex.Services.AutoStart;
 using CaldaDex.Services.Updates;
@@ -69,6 +70,8 @@ public partial class App : Application
 
             // Configure dependency injection
             _serviceProvider = ConfigureServices();
+            PersistedTaskSettings.PasswordService = _serviceProvider.GetRequiredService<IPasswordService>();
+            PersistedTaskSettings.MasterPasswordService = _serviceProvider.GetRequiredService<IMasterPasswordService>();
 
             // Disable both Avalonia and Data Validation validation since we handle it in ViewModels
             DisableAvaloniaDataAnnotationValidation();
@@ -434,7 +437,9 @@ public partial class App : Application
             button.Click += (_, _) => dialog.Close();
             DockPanel.SetDock(button, Dock.Bottom);
 
-            await dialog.ShowDialog(owner);
+            // A hidden window (tray mode) can't own a dialog.
+            if (owner.IsVisible) await dialog.ShowDialog(owner);
+            else dialog.Show();
         }
         catch (Exception dialogEx)
         {
@@ -572,6 +577,7 @@ public partial class App : Application
                         var dialog = new Views.Dialogs.ExistingSubscriptionDialog(dialogVm);
                         if (desktop.MainWindow != null)
                         {
+                            ShowMainWindow(desktop);
                             var dialogResult = await dialog.ShowDialog<bool?>(desktop.MainWindow);
                             return dialogResult ?? false;
                         }
@@ -610,7 +616,7 @@ public partial class App : Application
                                 navInfo.Service.Name, pricingOption.Name);
                             
                             // Bring main window to front
-                            desktop.MainWindow?.Activate();
+                            ShowMainWindow(desktop);
                             
                             // Execute the purchase command
                             await servicesViewModel.PurchasePricingOptionCommand.ExecuteAsync(pricingOption);
@@ -695,7 +701,7 @@ public partial class App : Application
                 Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     // Bring main window to front so the user sees the processing
-                    desktop.MainWindow?.Activate();
+                    ShowMainWindow(desktop);
                 });
             };
 
@@ -709,7 +715,7 @@ public partial class App : Application
                     // Just bring window to front
                     Dispatcher.UIThread.InvokeAsync(() =>
                     {
-                        desktop.MainWindow?.Activate();
+                        ShowMainWindow(desktop);
                     });
                 }
                 else if (message.StartsWith("brilevo://", StringComparison.OrdinalIgnoreCase))
@@ -726,7 +732,7 @@ public partial class App : Application
             {
                 if (link == "activate")
                 {
-                    desktop.MainWindow?.Activate();
+                    ShowMainWindow(desktop);
                 }
                 else if (link.StartsWith("brilevo://", StringComparison.OrdinalIgnoreCase))
                 {
