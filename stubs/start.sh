@@ -5,4 +5,8 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
+# The Concierge's language model: the StandIn's chat completions endpoint (stubs/StandIn/ChatHost.cs).
+STANDIN_URL=http://127.0.0.1:${STANDIN_PORT:-5080}
+export CALDADEX_LLM_URL="$STANDIN_URL/v1/passthrough"
+
 exec dotnet run --project 001_CaldaDex/src "$@"
