@@ -419,9 +419,9 @@ public partial class ClusterDetailViewModel : ObservableObject
     private async Task SaveAutoscaleConfigAsync()
     {
         if (_cpService == null) return;
-        // The mode is always sent as 1 with the current limits, even if the user has switched back
-        // to Manual before the timer fires.
-        await _cpService.UpdateScalingModeAsync(TenantId, 1 /* AutoScale */,
+        // The current mode is sent with the limits, so a save that fires after a switch back to
+        // Manual keeps the cluster in Manual.
+        await _cpService.UpdateScalingModeAsync(TenantId, IsAutoScaleMode ? 1 : 0,
             MinInstances, MaxInstances, IdleTimeoutMinutes, MaxLoad);
     }
 

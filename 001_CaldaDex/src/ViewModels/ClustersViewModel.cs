@@ -234,6 +234,7 @@ public partial class ClustersViewModel : ViewModelBase, IRefreshable, IDisposabl
                 // Only workers with TLS ready count as ready; for 3 workers with 2 TLS-ready, this
                 // shows 2 of 3.
                 vm.ReadyWorkerCount = workers.FindAll(w => w.TlsReady).Count;
+                await vm.RefreshStatusAsync();
                 await vm.RefreshSnapshotStatusAsync();
 
                 // Bubble up bookkeeping events (delete removes from list, configure navigates).

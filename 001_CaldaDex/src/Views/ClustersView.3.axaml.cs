@@ -12,11 +12,6 @@ namespace CaldaDex.Views;
 
 public partial class ClustersView : UserControl
 {
-    public ClustersView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// The bindings have no source set, so they resolve against whatever DataContext the hosting
     /// list gives each item.

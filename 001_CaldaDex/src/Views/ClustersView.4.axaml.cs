@@ -11,11 +11,6 @@ namespace CaldaDex.Views;
 
 public partial class ClustersView : UserControl
 {
-    public ClustersView()
-    {
-        InitializeComponent();
-    }
-
     private static void BindResource(AvaloniaObject target, AvaloniaProperty property, string key)
     {
         // A dynamic resource re-resolves when the theme's brushes change; a one-time lookup would

@@ -340,7 +340,7 @@ public class ControlPlaneApiService
 				HttpMethod.Put,
 				$"{baseUrl}/management/tenants/{tenantId}");
 			request.Content = JsonContent.Create(
-				new { autoGivenPublishToStandardMarketPlace = publishToMarketplace, marketplaceName, marketplaceDescription },
+				new { publishToMarketplace, marketplaceName, marketplaceDescription },
 				options: JsonOptions);
 
 			var response = await _httpClient.SendAsync(request, ct);

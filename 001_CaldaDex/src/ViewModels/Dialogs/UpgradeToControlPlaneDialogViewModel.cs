@@ -809,7 +809,7 @@ public partial class UpgradeToControlPlaneDialogViewModel : ViewModelBase, IMcpC
                 }
             };
 
-            var response = await client.PostAsJsonAsync("https://console.vast.ai/api/v0/auth/apikeys/", body);
+            var response = await client.PostAsJsonAsync($"{Environment.GetEnvironmentVariable("CALDADEX_VAST_URL") ?? "https://console.vast.ai"}/api/v0/auth/apikeys/", body);
             if (response.IsSuccessStatusCode)
             {
                 var result = await response.Content.ReadFromJsonAsync<JsonElement>();
