@@ -5,4 +5,11 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
+# Hugging Face Hub, Civitai and the template catalogue are answered by the StandIn program
+# (stubs/StandIn; HuggingFaceHost.cs, CivitaiHost.cs, TemplatesHost.cs).
+STANDIN_URL=${STANDIN_URL:-http://127.0.0.1:${STANDIN_PORT:-5080}}
+export CALDADEX_HF_URL="$STANDIN_URL"
+export CALDADEX_CIVITAI_URL="$STANDIN_URL"
+export CALDADEX_TEMPLATES_URL="$STANDIN_URL/servers/templates.json"
+
 exec dotnet run --project 001_CaldaDex/src "$@"
