@@ -5,8 +5,9 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
+STANDIN_URL=${STANDIN_URL:-http://127.0.0.1:${STANDIN_PORT:-5080}}
+
 # --- StandIn (stubs/StandIn): one program for the outside hosts, on 127.0.0.1; stopped on exit ---
-STANDIN_URL="http://127.0.0.1:${CALDADEX_STANDIN_PORT:-5090}"
 STANDIN_LOG="${TMPDIR:-/tmp}/caldadex-standin.log"
 dotnet run --project stubs/StandIn -- --urls "$STANDIN_URL" >"$STANDIN_LOG" 2>&1 &
 STANDIN_PID=$!
@@ -18,7 +19,15 @@ for _ in $(seq 240); do
 done
 curl -s -o /dev/null "$STANDIN_URL/" || { echo "StandIn did not answer on $STANDIN_URL, see $STANDIN_LOG" >&2; exit 1; }
 
-# --- Stellar RPC + Friendbot (StandIn's StellarHost); the network the app starts on is Testnet (its default) ---
+# The Concierge's language model: the StandIn's chat completions endpoint (stubs/StandIn/ChatHost.cs).
+export CALDADEX_LLM_URL="$STANDIN_URL/v1/passthrough"
+
+# Hugging Face Hub, Civitai and the template catalogue (HuggingFaceHost.cs, CivitaiHost.cs, TemplatesHost.cs).
+export CALDADEX_HF_URL="$STANDIN_URL"
+export CALDADEX_CIVITAI_URL="$STANDIN_URL"
+export CALDADEX_TEMPLATES_URL="$STANDIN_URL/servers/templates.json"
+
+# --- Stellar RPC + Friendbot (StellarHost.cs); the network the app starts on is Testnet (its default) ---
 export CALDADEX_STELLAR_RPC_URL="$STANDIN_URL/stellar/rpc"
 export CALDADEX_FRIENDBOT_URL="$STANDIN_URL/friendbot/"
 
