@@ -104,9 +104,10 @@ public class CivitaiModelProvider : IModelFileProvider, IProviderSettings
                 // request.
                 queryParams.Add($"cursor={Uri.EscapeDataString(civitaiParams.Cursor)}");
             }
-            else
+            else if (string.IsNullOrWhiteSpace(civitaiParams.SearchTerm))
             {
-                // Page is sent as given, with no lower bound checked here.
+                // Page is sent as given, with no lower bound checked here. Civitai refuses a page
+                // number together with a query, so a text search pages by cursor only.
                 queryParams.Add($"page={civitaiParams.Page}");
             }
 
