@@ -29,6 +29,12 @@ public partial class MLModelsView : UserControl
     /// </summary>
     private static DynamicResourceExtension Resource(string key) => new(key);
 
+    /// <summary>
+    /// The page (the nearest UserControl), whose DataContext holds the library commands. A code
+    /// binding cannot name the type in its path ("$parent[UserControl]"), so it is given here.
+    /// </summary>
+    private static RelativeSource PageSource => new(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) };
+
     private static Button BuildModelItem()
     {
         var item = new Button
@@ -39,7 +45,7 @@ public partial class MLModelsView : UserControl
             Padding = new Thickness(20, 15, 20, 15),
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            [!Button.CommandProperty] = new Binding("$parent[UserControl].DataContext.DeployModelCommand"),
+            [!Button.CommandProperty] = new Binding("DataContext.DeployModelCommand") { RelativeSource = PageSource },
             [!Button.CommandParameterProperty] = new Binding(),
             Margin = new Thickness(0)
         };
@@ -213,7 +219,7 @@ public partial class MLModelsView : UserControl
             Width = 32,
             Height = 32,
             CornerRadius = new CornerRadius(16),
-            [!Button.CommandProperty] = new Binding("$parent[UserControl].DataContext." + commandName),
+            [!Button.CommandProperty] = new Binding("DataContext." + commandName) { RelativeSource = PageSource },
             [!Button.CommandParameterProperty] = new Binding()
         };
         // A null key leaves the button's foreground inherited from its theme.
