@@ -61,7 +61,7 @@ public abstract class MuxedAccount
 
         public PublicKey XdrPublicKey => new PublicKey.PublicKeyTypeEd25519 { ed25519 = ed25519 };
 
-        internal byte[] Sign(byte[] data)
+        public byte[] Sign(byte[] data)
         {
             if (_seed == null)
                 throw new InvalidOperationException($"No secret seed for {AccountId}: it cannot sign");
