@@ -319,6 +319,7 @@ public partial class PricingOptionEditDialogViewModel : ViewModelBase, IMcpContr
         _originalPricingOption.Price = Price;
         _originalPricingOption.Duration = Duration;
         _originalPricingOption.DurationUnit = DurationUnit;
+        _originalPricingOption.PublicPath = PublicPath;
 
         // The strategy list is rebuilt from the enabled items instead of edited in place, and the
         // summary is refreshed only after the rebuild.

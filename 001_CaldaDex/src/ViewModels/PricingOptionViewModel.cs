@@ -623,6 +623,7 @@ namespace CaldaDex.ViewModels
             // The name is saved under the per-quote key only. A route-wide "Name" is never updated
             // here.
             _routeConfig.Metadata[$"Quote{_quoteIndex}Name"] = Name;
+            _routeConfig.Match.Path = PublicPath;
 
             // The quotes list is padded with default quotes so the index exists before it is
             // written.

@@ -42,9 +42,11 @@ public partial class PurchasePricingOptionViewModel : ViewModelBase
     private Quote? _quote;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(PurchaseCommand))]
     private AccountInfo? _selectedAccount;
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(PurchaseCommand))]
     private bool _isPurchasing;
 
     [ObservableProperty]

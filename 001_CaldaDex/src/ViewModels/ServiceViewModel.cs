@@ -69,7 +69,7 @@ namespace CaldaDex.ViewModels
             
             // Create timer that updates every second
             _expirationTimer = new System.Threading.Timer(
-                _ => UpdateExpirationTime(),
+                _ => Avalonia.Threading.Dispatcher.UIThread.Post(UpdateExpirationTime),
                 null,
                 TimeSpan.FromSeconds(1),
                 TimeSpan.FromSeconds(1)
@@ -77,8 +77,8 @@ namespace CaldaDex.ViewModels
         }
         
         /// <summary>
-        /// Runs on a thread-pool thread from the timer as well as from the constructor, so property
-        /// change notifications can be raised off the UI thread.
+        /// Runs from the constructor and, through the UI thread, from the timer, so the expiry
+        /// callback can change bound collections.
         /// </summary>
         private void UpdateExpirationTime()
         {

@@ -234,6 +234,8 @@ public partial class ServicesViewModel : ViewModelBase, IRefreshable, Services.M
             // Catalogue changes come in through this event; nothing here ever unsubscribes, so the
             // marketplace service keeps this view model reachable.
             _marketplaceService.CatalogueUpdated += OnMarketplaceCatalogueUpdated;
+            // A catalogue loaded before this view model existed raised its event to no one
+            if (_marketplaceService.IsLoaded) _ = LoadMarketplaceServicesAsync();
         }
 
         // Load data asynchronously
@@ -405,7 +407,8 @@ public partial class ServicesViewModel : ViewModelBase, IRefreshable, Services.M
         return _importedServices.Concat(_marketplaceServices)
             .FirstOrDefault(s => s.ServerUrl != null &&
                 s.ServerUrl.TrimEnd('/').ToLowerInvariant() == normalized &&
-                string.Equals(s.Id, routeId, StringComparison.OrdinalIgnoreCase));
+                (string.Equals(s.Id, routeId, StringComparison.OrdinalIgnoreCase) ||
+                 s.PricingOptions.Any(p => string.Equals(p.RouteId, routeId, StringComparison.OrdinalIgnoreCase))));
     }
 
     /// <summary>
@@ -740,8 +743,9 @@ public partial class ServicesViewModel : ViewModelBase, IRefreshable, Services.M
             _logger?.LogInformation("Opening purchase dialog for {ServiceName} - {PricingOption}",
                 service.Name, pricingOption.Name);
 
-            // Get route quote from service quote for this pricing option
-            var routeQuote = service.Quote?.Quotes?.FirstOrDefault(q => q.SignableEntity?.RouteId == pricingOption.RouteId);
+            // Get route quote from service quote for this pricing option: the route's quotes come
+            // in the order of its options
+            var routeQuote = service.Quote?.Quotes?.Where(q => q.SignableEntity?.RouteId == pricingOption.RouteId).ElementAtOrDefault(pricingOption.QuoteIndex);
             if (routeQuote == null)
             {
                 _logger?.LogError("Route quote not found for {RouteId}", pricingOption.RouteId);
@@ -941,7 +945,28 @@ public partial class ServicesViewModel : ViewModelBase, IRefreshable, Services.M
             // Clear old marketplace services
             _marketplaceServices.Clear();
 
-            await Task.CompletedTask;
+            // Each listed server's routes and quote, grouped as on the import page
+            foreach (var server in _marketplaceService.Catalogue)
+            {
+                var result = await _serviceImportService.FetchServicesAsync(server.Url);
+                if (!result.Success)
+                {
+                    _logger?.LogWarning("Marketplace server {Name} skipped: {Error}", server.Name, result.ErrorMessage);
+                    continue;
+                }
+
+                foreach (var group in _serviceImportService.TransformToServiceGroups(result.Routes!, result.Quote!, result.NormalizedServerUrl))
+                {
+                    var service = new ServiceViewModel(group.ServiceId, group.ServiceName, group.Summary,
+                        group.BackendUrl, group.Quote!, group.ServerUrl, group.PricingOptions);
+                    foreach (var pricingOption in group.PricingOptions)
+                    {
+                        pricingOption.ParentService = service;
+                    }
+                    service.OnExpired = _ => _ = FilterServicesAsync();
+                    _marketplaceServices.Add(service);
+                }
+            }
 
             _logger?.LogInformation("Loaded {Count} total services from marketplace", _marketplaceServices.Count);
 

@@ -191,10 +191,15 @@ public class DeepLinkCoordinator : IDeepLinkCoordinator
 
         if (NavigateToPurchase != null)
         {
+            // The options of all the group's routes are in one list: the requested quote of the
+            // requested route is counted from that route's first option.
+            var routeStart = service.PricingOptions.ToList().FindIndex(p =>
+                string.Equals(p.RouteId, request.RouteId, StringComparison.OrdinalIgnoreCase));
+
             await NavigateToPurchase(new PurchaseNavigationInfo
             {
                 Service = service,
-                QuoteIndex = request.QuoteIndex,
+                QuoteIndex = routeStart > 0 ? routeStart + (request.QuoteIndex ?? 0) : request.QuoteIndex,
                 OptionName = request.OptionName,
                 Callback = request.Callback
             });
@@ -224,7 +229,8 @@ public class DeepLinkCoordinator : IDeepLinkCoordinator
             fetchResult.NormalizedServerUrl);
 
         var targetGroup = serviceGroups.FirstOrDefault(g =>
-            string.Equals(g.ServiceId, request.RouteId, StringComparison.OrdinalIgnoreCase));
+            string.Equals(g.ServiceId, request.RouteId, StringComparison.OrdinalIgnoreCase) ||
+            g.PricingOptions.Any(p => string.Equals(p.RouteId, request.RouteId, StringComparison.OrdinalIgnoreCase)));
 
         if (targetGroup == null)
         {

@@ -29,4 +29,3 @@ public interface IServiceImportService
     /// </summary>
     string NormalizeServerUrl(string url);
 }
-}

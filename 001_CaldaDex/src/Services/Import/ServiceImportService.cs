@@ -174,6 +174,10 @@ public class ServiceImportService : IServiceImportService
                             routeConfig.Metadata[kvp.Key] = kvp.Value?.ToString() ?? "";
                         }
                     }
+
+                    // Routes list only metadata; the public path a route serves is kept there.
+                    if (routeConfig.Metadata.TryGetValue("PublicPath", out var publicPath))
+                        routeConfig.Match.Path = publicPath;
                 }
             }
 
@@ -263,6 +267,15 @@ public class ServiceImportService : IServiceImportService
                 {
                     Type = "CallCount",
                     Count = strategy.RateLimiterStrategyCallCount.Count
+                };
+            }
+            else if (strategy.RateLimiterStrategyCallRate != null)
+            {
+                config = new RateLimiterStrategyConfig
+                {
+                    Type = "CallRate",
+                    MaxCalls = strategy.RateLimiterStrategyCallRate.MaxCalls,
+                    WindowSeconds = strategy.RateLimiterStrategyCallRate.WindowSeconds
                 };
             }
             else if (strategy.RateLimiterStrategyCredit != null)

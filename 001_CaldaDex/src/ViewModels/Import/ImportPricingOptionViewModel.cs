@@ -14,6 +14,11 @@ public partial class ImportPricingOptionViewModel : ObservableObject
     /// </summary>
     private readonly int _quoteIndex;
 
+    /// <summary>
+    /// Position of this option's quote among its route's quotes.
+    /// </summary>
+    public int QuoteIndex => _quoteIndex;
+
     [ObservableProperty]
     private string _routeId = string.Empty;
 
