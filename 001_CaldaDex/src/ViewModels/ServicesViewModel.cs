@@ -963,7 +963,7 @@ public partial class ServicesViewModel : ViewModelBase, IRefreshable, Services.M
                     {
                         pricingOption.ParentService = service;
                     }
-                    service.OnExpired = _ => _ = FilterServicesAsync();
+                    service.OnExpired = expiredService => _ = FilterServicesAsync();
                     _marketplaceServices.Add(service);
                 }
             }

@@ -162,12 +162,12 @@ public partial class ServiceConfigurationView : UserControl
         Grid.SetColumn(optionsWrap, 0);
         body.Children.Add(optionsWrap);
 
-        // Each pricing option is built by BuildPricingOptionItem. The data parameters are ignored
+        // Each pricing option is built by XamlClosure_34.Build_4. The data parameters are ignored
         // because the built controls take their values from bindings on the item's DataContext.
         var pricingOptions = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(() => BuildPricingOptionsPanel()),
-            ItemTemplate = new FuncDataTemplate<PricingOptionViewModel>((_, _) => BuildPricingOptionItem())
+            ItemsPanel = WrapItemsPanel,
+            ItemTemplate = new FuncDataTemplate<PricingOptionViewModel>((_, _) => (Control)XamlClosure_34.Build_4(null!))
         };
         pricingOptions.Bind(ItemsControl.ItemsSourceProperty, new Binding("PricingOptions"));
         optionsWrap.Children.Add(pricingOptions);

@@ -279,11 +279,11 @@ public partial class ServiceConfigurationView : UserControl
         groupsSection.Children.Add(groupsHint);
 
         // Items are ServiceGroupViewModel instances. Each one gets the same card built by
-        // CreateServiceGroupItem, and the data context supplies its values.
+        // BuildServiceGroupCard, and the data context supplies its values.
         var serviceGroups = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel>(() => CreateServiceGroupsPanel()),
-            ItemTemplate = new FuncDataTemplate<ServiceGroupViewModel>((_, _) => CreateServiceGroupItem())
+            ItemsPanel = WrapItemsPanel,
+            ItemTemplate = new FuncDataTemplate<ServiceGroupViewModel>((_, _) => BuildServiceGroupCard())
         };
         serviceGroups.Bind(ItemsControl.ItemsSourceProperty, new Binding("DisplayServiceGroups"));
         groupsSection.Children.Add(serviceGroups);
@@ -456,10 +456,10 @@ public partial class ServiceConfigurationView : UserControl
         issues.Children.Add(noIssues);
 
         // Items are typed as object, so any error entry the view model supplies is accepted.
-        // CreateValidationErrorItem decides how it is shown.
+        // CreateErrorMessage decides how it is shown.
         var errors = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateValidationErrorItem())
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateErrorMessage())
         };
         errors.Bind(ItemsControl.ItemsSourceProperty, new Binding("ValidationErrors"));
         // This is the counterpart of the "No Issues" binding. A count of 0 hides the list, and 1
@@ -469,7 +469,7 @@ public partial class ServiceConfigurationView : UserControl
 
         var warnings = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateValidationWarningItem())
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateWarningMessage())
         };
         // Warnings are listed whenever the collection has items, independently of the error list
         // and the "No Issues" badge.

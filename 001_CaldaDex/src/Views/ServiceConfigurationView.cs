@@ -289,12 +289,11 @@ public partial class ServiceConfigurationView : UserControl
             priceChip.Child = priceText;
             chips.Children.Add(priceChip);
 
-            // Each rate-limit strategy gets its own panel and item template, built by Build_5 and
-            // Build_6 from the same service provider.
+            // Each rate-limit strategy is a chip in the view's wrapping panel.
             var rateLimits = new ItemsControl
             {
-                ItemsPanel = new FuncTemplate<Panel>(() => (Panel)Build_5(serviceProvider)),
-                ItemTemplate = new FuncDataTemplate<object>((item, scope) => (Control)Build_6(serviceProvider))
+                ItemsPanel = WrapItemsPanel,
+                ItemTemplate = new FuncDataTemplate<object>((item, scope) => CreateTagChip())
             };
             rateLimits.Bind(ItemsControl.ItemsSourceProperty, new Binding("RateLimitStrategies"));
             chips.Children.Add(rateLimits);

@@ -29,7 +29,7 @@ public partial class ServicesView : UserControl
         Resources.Add("ExpirationToColorConverter", new ExpirationToColorConverter());
         Resources.Add("ExpirationToWarningBackgroundConverter", new ExpirationToWarningBackgroundConverter());
         Resources.Add("ExpirationToWarningTextConverter", new ExpirationToWarningTextConverter());
-        Resources.Add("StringToVisibilityConverter", new StringToVisibilityConverter());
+        Resources.Add("StringToVisibilityConverter", new StringToBoolConverter());
         Resources.Add("TupleConverter", new TupleConverter());
 
         var content = new StackPanel { Margin = new Thickness(30, 20, 30, 20), Spacing = 20 };
@@ -167,7 +167,7 @@ public partial class ServicesView : UserControl
 
         var serverGroupsList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<ServerGroupViewModel>((_, _) => CreateServerGroupItem())
+            ItemTemplate = new FuncDataTemplate<ServerGroupViewModel>((_, _) => CreateServerGroupExpander())
         };
         serverGroupsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("ServerGroups"));
         panel.Children.Add(serverGroupsList);
@@ -181,8 +181,8 @@ public partial class ServicesView : UserControl
 
         var subscriptionsList = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(CreateSubscriptionsItemsPanel),
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateSubscriptionItem())
+            ItemsPanel = CreateWrapItemsPanelTemplate(),
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildSubscriptionCard())
         };
         subscriptionsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("PurchasedSubscriptions"));
         panel.Children.Add(subscriptionsList);

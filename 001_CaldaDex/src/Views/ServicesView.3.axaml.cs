@@ -20,7 +20,7 @@ public partial class ServicesView : UserControl
         new ExpirationToColorConverter(),
         new ExpirationToWarningBackgroundConverter(),
         new ExpirationToWarningTextConverter(),
-        new StringToVisibilityConverter(),
+        new StringToBoolConverter(),
         new TupleConverter()
     };
 
@@ -134,7 +134,7 @@ public partial class ServicesView : UserControl
 
         var servicesList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<ServiceViewModel>((_, _) => CreateServiceItem())
+            ItemTemplate = new FuncDataTemplate<ServiceViewModel>((_, _) => BuildServiceCard())
         };
         servicesList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Services"));
 

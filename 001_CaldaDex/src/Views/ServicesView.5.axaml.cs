@@ -25,7 +25,7 @@ namespace CaldaDex.Views
         /// Builds one service card whose fields all bind to the DataContext, so the card shows
         /// nothing until a service item is assigned; each call returns a new, unshared tree.
         /// </summary>
-        private Control BuildServiceCard()
+        private Control BuildSubscriptionCard()
         {
             // Falls back to the default font when the resource is missing, in which case the icon
             // glyphs may render as placeholder boxes.
@@ -168,8 +168,8 @@ namespace CaldaDex.Views
             // Rate limiters
             var rateLimiters = new ItemsControl
             {
-                ItemsPanel = new FuncTemplate<Panel?>(() => BuildRateLimitersPanel()),
-                ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildRateLimiterItem())
+                ItemsPanel = CreateWrapItemsPanelTemplate(),
+                ItemTemplate = CreateDisplayTextItemTemplate()
             };
             // A null or empty RateLimiters collection just renders no items; the body spacing
             // still applies around the empty control.

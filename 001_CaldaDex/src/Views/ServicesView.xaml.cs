@@ -12,11 +12,6 @@ namespace CaldaDex.Views
 {
     public partial class ServicesView : UserControl
     {
-        public ServicesView()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Builds one service card from bindings alone. Every value comes from the DataContext
         /// inherited from the item it is templated for, so the same tree works for any service
@@ -184,8 +179,8 @@ namespace CaldaDex.Views
 
             var pricingOptions = new ItemsControl
             {
-                ItemsPanel = new FuncTemplate<Panel>(BuildPricingOptionsPanel),
-                ItemTemplate = new FuncDataTemplate<ImportPricingOptionViewModel>((option, _) => BuildPricingOptionItem())
+                ItemsPanel = CreateWrapItemsPanelTemplate(),
+                ItemTemplate = new FuncDataTemplate<ImportPricingOptionViewModel>((option, _) => (Control)XamlClosure_36.Build_11(null!))
             };
             // ItemsSource comes from the card's DataContext, so the card only shows options when
             // it is templated against an item exposing PricingOptions.

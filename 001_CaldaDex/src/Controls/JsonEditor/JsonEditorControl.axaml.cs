@@ -16,6 +16,7 @@ using Microsoft.Extensions.Logging;
 using NJsonSchema;
 using TextMateSharp.Grammars;
 using Avalonia.Media;
+using Avalonia.Reactive;
 
 namespace CaldaDex.Controls.JsonEditor;
 
@@ -86,7 +87,7 @@ public partial class JsonEditorControl : UserControl
         {
             // The service provider is read by reflection. The logger may stay null, so every use
             // is null-conditional.
-            if (Avalonia.Application.Current is App app && app.GetType().GetProperty("Services") != null)
+            if (Avalonia.Application.Current is Avalonia.Application app && app.GetType().GetProperty("Services") != null)
             {
                 var services = app.GetType().GetProperty("Services")?.GetValue(app) as System.IServiceProvider;
                 _logger = services?.GetService<ILogger<JsonEditorControl>>();
@@ -102,7 +103,7 @@ public partial class JsonEditorControl : UserControl
         AttachedToVisualTree += OnAttachedToVisualTree;
         
         // Also force layout update when visibility changes
-        this.GetObservable(IsVisibleProperty).Subscribe(isVisible =>
+        this.GetObservable(IsVisibleProperty).Subscribe(new AnonymousObserver<bool>(isVisible =>
         {
             if (isVisible)
             {
@@ -119,7 +120,7 @@ public partial class JsonEditorControl : UserControl
                     }
                 }, Avalonia.Threading.DispatcherPriority.Render);
             }
-        });
+        }));
         
         _logger?.LogInformation("JsonEditorControl initialized");
     }
@@ -148,7 +149,7 @@ public partial class JsonEditorControl : UserControl
     private void SetupPropertyBindings()
     {
         // Update text editor when Text property changes (two-way binding)
-        this.GetObservable(TextProperty).Subscribe(text =>
+        this.GetObservable(TextProperty).Subscribe(new AnonymousObserver<string>(text =>
         {
             // Note: OnAttachedToVisualTree may run later, so also handle editor==null and retry
             var editor = this.FindControl<TextEditor>("TextEditor");
@@ -192,10 +193,10 @@ public partial class JsonEditorControl : UserControl
                 // change.
                 UpdateMappedRanges();
             }
-        });
+        }));
 
         // Update error renderer when Errors property changes
-        this.GetObservable(ErrorsProperty).Subscribe(errors =>
+        this.GetObservable(ErrorsProperty).Subscribe(new AnonymousObserver<System.Collections.Generic.IEnumerable<JsonError>>(errors =>
         {
             // The renderer exists only after InitializeEditor, and errors arriving before that are
             // not drawn.
@@ -205,13 +206,13 @@ public partial class JsonEditorControl : UserControl
                 var editor = this.FindControl<TextEditor>("TextEditor");
                 editor?.TextArea.TextView.InvalidateLayer(_errorRenderer.Layer);
             }
-        });
+        }));
 
         // Update mapped ranges and renderer when Mappings property changes
-        this.GetObservable(MappingsProperty).Subscribe(mappings => 
+        this.GetObservable(MappingsProperty).Subscribe(new AnonymousObserver<System.Collections.Generic.IEnumerable<MappingInfo>>(mappings => 
         {
             UpdateMappedRanges();
-        });
+        }));
     }
 
     private void UpdateMappedRanges()

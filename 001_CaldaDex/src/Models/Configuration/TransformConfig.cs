@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace CaldaDex.Models.Configuration;
 
 /// <summary>
@@ -21,4 +23,10 @@ public class TransformConfig
     /// "parameter=jsonPath" pairs separated by commas.
     /// </summary>
     public string? JsonTemplateMapping { get; set; }
+
+    /// <summary>
+    /// Transform keys this model does not know, kept as they are in the file.
+    /// </summary>
+    [JsonExtensionData]
+    public Dictionary<string, object>? AdditionalProperties { get; set; }
 }

@@ -37,7 +37,7 @@ public partial class RouteSettingsDialog : Window
     {
         // Editor events are wired only when a view model was supplied. The parameterless
         // constructor leaves _viewModel null, so mapping requests then go nowhere.
-        var jsonEditor = this.FindControl<Controls.JsonEditor.JsonEditorControl>("JsonEditor");
+        var jsonEditor = this.FindControl<CaldaDex.Controls.JsonEditor.JsonEditorControl>("JsonEditor");
         if (jsonEditor != null && _viewModel != null)
         {
             jsonEditor.MappingRequested += OnMappingRequested;
