@@ -284,10 +284,11 @@ public partial class ServiceConfigurationView : UserControl
         };
         overlay.Bind(Visual.IsVisibleProperty, new Binding("HasOverlay"));
         // Tapping anywhere on the overlay starts service-specific pricing for this card's group
-        // item, with the command resolved on the page view model.
+        // item, with the command resolved on the page view model. The action is not in the visual
+        // tree, so its bindings name their sources: this view and the overlay.
         var createPricing = new InvokeCommandAction();
-        createPricing.Bind(InvokeCommandAction.CommandProperty, ViewModelBinding("CreateServiceSpecificPricingCommand"));
-        createPricing.Bind(InvokeCommandAction.CommandParameterProperty, new Binding());
+        createPricing.Bind(InvokeCommandAction.CommandProperty, new Binding("DataContext.CreateServiceSpecificPricingCommand") { Source = this });
+        createPricing.Bind(InvokeCommandAction.CommandParameterProperty, new Binding("DataContext") { Source = overlay });
         var overlayTapped = new EventTriggerBehavior { EventName = "Tapped" };
         overlayTapped.Actions.Add(createPricing);
         Interaction.GetBehaviors(overlay).Add(overlayTapped);

@@ -387,6 +387,28 @@ public partial class ServiceConfigurationView : UserControl
         // Setting Name alone does not make the control findable by name. It must also be
         // registered in the scope that InitializeComponent attaches to this view.
         nameScope.Register("JsonEditorDirect", jsonEditor);
+        // The editor's text is not a bindable property, so it follows EditableConfigurationJson
+        // both ways through events.
+        jsonEditor.TextChanged += (_, _) =>
+        {
+            if (DataContext is ServiceConfigurationViewModel vm && vm.EditableConfigurationJson != jsonEditor.Text)
+                vm.EditableConfigurationJson = jsonEditor.Text;
+        };
+        DataContextChanged += (_, _) =>
+        {
+            if (DataContext is not ServiceConfigurationViewModel vm)
+                return;
+            jsonEditor.Text = vm.EditableConfigurationJson ?? string.Empty;
+            vm.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(ServiceConfigurationViewModel.EditableConfigurationJson))
+                    Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                    {
+                        if (jsonEditor.Text != vm.EditableConfigurationJson)
+                            jsonEditor.Text = vm.EditableConfigurationJson ?? string.Empty;
+                    });
+            };
+        };
         BindResource(jsonEditor, TemplatedControl.BackgroundProperty, "CardBackgroundBrush");
         BindResource(jsonEditor, TemplatedControl.ForegroundProperty, "PrimaryTextBrush");
         editorHost.Child = jsonEditor;

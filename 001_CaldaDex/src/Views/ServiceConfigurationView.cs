@@ -135,13 +135,13 @@ public partial class ServiceConfigurationView : UserControl
             };
             Grid.SetRowSpan(editButton, 2);
             editButton.Classes.Add("ghost");
-            editButton.Bind(Button.CommandProperty, new Binding("$parent[UserControl].DataContext.ShowPricingOptionEditDialogCommand"));
+            editButton.Bind(Button.CommandProperty, new Binding("$parent[UserControl].DataContext.ShowPricingOptionEditDialogCommand") { TypeResolver = (_, _) => typeof(UserControl) });
             // An empty Binding passes the card's own DataContext, the pricing option, as the
             // parameter to the dialog command.
             editButton.Bind(Button.CommandParameterProperty, new Binding());
             // The lock state comes from the enclosing ItemsControl's context, not the option, so
             // locking hides editing on every card at once.
-            editButton.Bind(Visual.IsVisibleProperty, new Binding("!$parent[ItemsControl].DataContext.LockedForEditing"));
+            editButton.Bind(Visual.IsVisibleProperty, new Binding("!$parent[ItemsControl].DataContext.LockedForEditing") { TypeResolver = (_, _) => typeof(ItemsControl) });
             // Each state (normal, hover, pressed) has its own transparent style so the button
             // never paints over the card's background.
             editButton.Styles.Add(TransparentStyle(x => x.OfType<Button>().Class("ghost")));
@@ -240,7 +240,7 @@ public partial class ServiceConfigurationView : UserControl
                 Converter = BoolConverters.And,
                 Bindings =
                 {
-                    new Binding("!$parent[ItemsControl].DataContext.LockedForEditing"),
+                    new Binding("!$parent[ItemsControl].DataContext.LockedForEditing") { TypeResolver = (_, _) => typeof(ItemsControl) },
                     new Binding("!IsProposed")
                 }
             });
@@ -325,7 +325,7 @@ public partial class ServiceConfigurationView : UserControl
             };
             Grid.SetRowSpan(addTierButton, 2);
             addTierButton.Classes.Add("ghost");
-            addTierButton.Bind(Button.CommandProperty, new Binding("$parent[ItemsControl].DataContext.ShowAddNewPricingTierDialogCommand"));
+            addTierButton.Bind(Button.CommandProperty, new Binding("$parent[ItemsControl].DataContext.ShowAddNewPricingTierDialogCommand") { TypeResolver = (_, _) => typeof(ItemsControl) });
             addTierButton.Bind(Visual.IsVisibleProperty, new Binding("ShowProposedOverlay"));
             // Borders are removed as well as made transparent so the ghost button leaves no
             // visible outline on the proposed card.

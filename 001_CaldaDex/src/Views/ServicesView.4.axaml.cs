@@ -142,8 +142,9 @@ public partial class ServicesView : UserControl
             purchaseButton.Bind(TemplatedControl.ForegroundProperty, purchaseButton.GetResourceObservable("CardBackgroundBrush"));
             // The binding walks up to the nearest UserControl ancestor and uses its DataContext,
             // because this card's own DataContext is the single service item, not the page view
-            // model that owns PurchasePricingOptionCommand.
-            purchaseButton.Bind(Button.CommandProperty, new Binding("$parent[UserControl].DataContext.PurchasePricingOptionCommand"));
+            // model that owns PurchasePricingOptionCommand. Built in code, the binding has no XAML
+            // namespaces, so it is told what "UserControl" is.
+            purchaseButton.Bind(Button.CommandProperty, new Binding("$parent[UserControl].DataContext.PurchasePricingOptionCommand") { TypeResolver = (_, _) => typeof(UserControl) });
             // An empty Binding passes the card's whole DataContext, so the command receives the
             // item this card was built for rather than a field of it.
             purchaseButton.Bind(Button.CommandParameterProperty, new Binding());
