@@ -9,4 +9,10 @@ cd "$(dirname "$0")/.."
 STANDIN_URL=http://127.0.0.1:${STANDIN_PORT:-5080}
 export CALDADEX_LLM_URL="$STANDIN_URL/v1/passthrough"
 
+# The marketplace catalogue and the control plane: the StandIn's MarketplaceHost (its service servers
+# are ServiceServerHost's, under /servers/) and ControlPlaneHost.
+STANDIN_URL=http://127.0.0.1:${STANDIN_PORT:-5080}
+export CALDADEX_MARKETPLACE_URL="$STANDIN_URL/marketplace/catalogue.json"
+export CALDADEX_CONTROL_PLANE_URL="$STANDIN_URL/controlplane"
+
 exec dotnet run --project 001_CaldaDex/src "$@"

@@ -48,7 +48,7 @@ namespace CaldaDex.Models.App
         private string _llmModelName = "/models/Qwen3-32B";
         private string _llmAuthHeaderName = "brilevo";
         private bool _agentOnboardingComplete = false;
-private string _controlPlaneUrl = "https://cp.vendor.example";
+private string _controlPlaneUrl = Environment.GetEnvironmentVariable("CALDADEX_CONTROL_PLANE_URL") ?? "https://cp.vendor.example";
         private string _cpAccessToken;
         private bool _enableMarketplace = true;
         private bool _enableYourServices = true;
