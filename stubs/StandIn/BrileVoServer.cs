@@ -40,7 +40,6 @@ public sealed class BrileVoServer
 
     private readonly MuxedAccount.KeyTypeEd25519 _signingKey;
     private readonly ConcurrentDictionary<string, PendingPurchase> _purchases = new();
-    private readonly ConcurrentDictionary<string, string> _redeemedPayments = new();
     private bool _recipientFunded;
 
     /// <param name="name">Names the server's keys: the same name gives the same keys on every start,
@@ -124,7 +123,7 @@ public sealed class BrileVoServer
                 ["serverFundsRecipient"] = purchase.Recipient,
                 ["currency"] = purchase.Currency,
                 ["microUnitPrice"] = purchase.MicroUnitPrice,
-                // The payment carries this as its text memo (at most 28 bytes).
+                // The payment carries this as its text memo (at most 28 bytes): it ties the payment to this purchase.
                 ["memo"] = purchase.Id
             });
         });
@@ -150,9 +149,6 @@ public sealed class BrileVoServer
             }
             if (refusal != null)
                 return Problem(refusal);
-            // A payment buys one access; the same purchase may fetch its token again.
-            if (_redeemedPayments.GetOrAdd(transactionHash, purchase.Id) != purchase.Id)
-                return Problem("This payment has already bought an access.");
 
             return Json(IssueToken(purchase));
         });

@@ -45,7 +45,6 @@ public static class ControlPlaneHost
         ["scaling"] = "autoscaleConfig",
         ["loadUnitName"] = "loadUnitName",
         ["publishToMarketplace"] = "publishToMarketplace",
-        ["autoGivenPublishToStandardMarketPlace"] = "publishToMarketplace",
         ["marketplaceName"] = "marketplaceName",
         ["marketplaceDescription"] = "marketplaceDescription"
     };

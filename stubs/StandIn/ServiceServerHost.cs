@@ -1,6 +1,6 @@
 // Stands in for BrileVo service servers: the servers a user imports services from, buys access
 // from, and calls with the token bought (the marketplace lists them, MarketplaceHost.cs). Each one
-// lives under /servers/{tenantId} of this program, with a BrileVoProxy configuration of its own:
+// lives under /services/{tenantId} of this program, with a BrileVoProxy configuration of its own:
 //   the /brilevo API (routes, quote, PurchaseInstruction, Purchase) and /Welcome, as BrileVoServer.cs
 //   answers them: quotes signed with the server's Ed25519 key, a token only for a quote paid on the
 //   Stellar ledger stand-in;
@@ -100,7 +100,7 @@ public static class ServiceServerHost
             """))
     ];
 
-    public static string PathOf(ServiceServer server) => $"/servers/{server.TenantId}";
+    public static string PathOf(ServiceServer server) => $"/services/{server.TenantId}";
 
     public static void Map(WebApplication app)
     {
