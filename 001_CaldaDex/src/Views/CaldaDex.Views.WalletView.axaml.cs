@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -388,6 +389,10 @@ public partial class WalletView : UserControl
 
         return syncIconBorder;
     }
+
+    private FuncDataTemplate<object> CreateAccountItemTemplate() => new((_, _) => BuildAccountRow());
+
+    private FuncDataTemplate<object> CreateTransactionItemTemplate() => new((_, _) => BuildTransactionRow());
 
     private static TextBlock CreateSectionTitle(string text)
     {

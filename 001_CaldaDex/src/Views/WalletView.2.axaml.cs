@@ -267,16 +267,6 @@ public partial class WalletView : UserControl
         return button;
     }
 
-    private void SetIconFont(TextBlock textBlock)
-    {
-        // If the icon font resource is missing, the text block keeps its default font and the
-        // glyph may not render; no exception is thrown.
-        if (this.FindResource("IconFontFamily") is FontFamily iconFont)
-        {
-            textBlock.FontFamily = iconFont;
-        }
-    }
-
     /// <summary>
     /// Binds to a dynamic resource rather than reading it once, so the value updates when the theme
     /// or resource dictionary changes.

@@ -11,14 +11,6 @@ namespace CaldaDex.Views;
 public partial class WalletView : UserControl
 {
     /// <summary>
-    /// Initializes a new instance of the <see cref="WalletView"/> class.
-    /// </summary>
-    public WalletView()
-    {
-        InitializeComponent();
-    }
-
-    /// <summary>
     /// Builds the row shown for a single transaction in the wallet history.
     /// </summary>
     private Control BuildTransactionRow()

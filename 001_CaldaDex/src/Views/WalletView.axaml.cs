@@ -6,11 +6,6 @@ namespace CaldaDex.Views;
 
 public partial class WalletView : UserControl
 {
-    public WalletView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// 双击账户行，打开账户详情对话框
     /// </summary>

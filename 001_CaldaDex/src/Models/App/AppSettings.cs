@@ -25,8 +25,8 @@ namespace CaldaDex.Models.App
         /// </summary>
         private List<IProviderAppSettings> _providerSettings = new List<IProviderAppSettings>();
         private NetworkType _currentNetworkType = NetworkType.Testnet;
-        private string _stellarRpcServerTestnet = "https://soroban-testnet.stellar.org";
-        private string _stellarRpcServerMainnet = "https://mainnet.sorobanrpc.com/";
+        private string _stellarRpcServerTestnet = Environment.GetEnvironmentVariable("CALDADEX_STELLAR_RPC_URL") ?? "https://soroban-testnet.stellar.org";
+        private string _stellarRpcServerMainnet = Environment.GetEnvironmentVariable("CALDADEX_STELLAR_RPC_URL") ?? "https://mainnet.sorobanrpc.com/";
         private string _stellarRpcAuthHeaderTestnet = "";
         private string _stellarRpcAuthValueTestnet = "";
         private string _stellarRpcAuthHeaderMainnet = "";

@@ -39,7 +39,7 @@ public class StellarWalletService : IWalletService
     private const string EURC_ISSUER_MAINNET = "GDHU6WRG4IEQXM5NZ4BMPKOXHW76MZM4Y2IEMFDVXBSDP6SJY4ITNPP2";
 
     // Friendbot API for funding testnet accounts
-    private const string FRIENDBOT_URL = "https://friendbot.stellar.org/";
+    private static readonly string FRIENDBOT_URL = Environment.GetEnvironmentVariable("CALDADEX_FRIENDBOT_URL") ?? "https://friendbot.stellar.org/";
 
     public StellarWalletService(
         ISecureStorage secureStorage,
