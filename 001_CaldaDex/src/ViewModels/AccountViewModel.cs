@@ -249,10 +249,10 @@ namespace CaldaDex.ViewModels
         /// <param name="balance">XLM balance</param>
         /// <param name="isActive">Whether the account is active</param>
         /// <param name="icon">Icon identifier</param>
-        /// <param name="backgroundColor">Icon background color</param>
+        /// <param name="iconBackground">Icon background color</param>
         /// <param name="usdcBalance">USDc token balance</param>
         /// <param name="eurcBalance">EURc token balance</param>
-        /// <param name="managementType">Account management type</param>
+        /// <param name="accountType">Account management type</param>
         /// <param name="hasUsdcTrustline">Whether account has USDC trustline</param>
         /// <param name="hasEurcTrustline">Whether account has EURC trustline</param>
         public SimpleAccountViewModel(
@@ -261,10 +261,10 @@ namespace CaldaDex.ViewModels
             decimal balance,
             bool isActive,
             string icon,
-            string backgroundColor,
+            string iconBackground,
             decimal usdcBalance = 0,
             decimal eurcBalance = 0,
-            AccountManagement managementType = AccountManagement.Managed,
+            AccountManagement accountType = AccountManagement.Managed,
             bool hasUsdcTrustline = true,
             bool hasEurcTrustline = true)
         {
@@ -277,8 +277,8 @@ namespace CaldaDex.ViewModels
             _eurcBalance = eurcBalance;
             _isActive = isActive;
             _icon = icon;
-            _backgroundColor = backgroundColor;
-            _managementType = managementType;
+            _backgroundColor = iconBackground;
+            _managementType = accountType;
             _hasUsdcTrustline = hasUsdcTrustline;
             _hasEurcTrustline = hasEurcTrustline;
         }

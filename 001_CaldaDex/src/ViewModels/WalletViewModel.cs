@@ -1002,7 +1002,9 @@ public partial class WalletViewModel : ViewModelBase, IRefreshable, IMcpControll
                             batchCount, scanFrom, effectiveScannedTo, rpcCount, transactions.Count);
                         
                         // The next request starts where this one stopped. The while loop ends once
-                        // scanPosition passes gap.End.
+                        // scanPosition passes gap.End, or when the service returns the ledger it was
+                        // given (up to date, or nothing read), so it cannot ask for it forever.
+                        if (effectiveScannedTo <= scanFrom) break;
                         scanPosition = effectiveScannedTo;
                         
                         if (transactions.Count > 0)

@@ -95,6 +95,7 @@ public class Transactions
     public string? Status { get; set; }
     public long Ledger { get; set; }
     public long CreatedAt { get; set; }
+    public string? TxHash { get; set; }
     public string? EnvelopeXdr { get; set; }
 
     [JsonIgnore]

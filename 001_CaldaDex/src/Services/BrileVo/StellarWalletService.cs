@@ -634,11 +634,7 @@ public class StellarWalletService : IWalletService
                 // Token transfers require the destination account to exist as Stellar accounts can't receive tokens without trustlines
                 try
                 {
-                    var destAccountInfo = await GetAccountInfoAsync(toPublicKey);
-                    // GetAccountInfoAsync reads the destination from local storage first, so a
-                    // destination that is not stored as a wallet account throws and ends up in the
-                    // catch below with the same error.
-                    result.DestinationAccountExists = destAccountInfo.IsActive;
+                    result.DestinationAccountExists = await CheckDestinationAccountExistsAsync(toPublicKey);
                     if (!result.DestinationAccountExists)
                     {
                         result.AddError("Destination account does not exist and is required for token payments");
@@ -1014,7 +1010,7 @@ public class StellarWalletService : IWalletService
 
                 return new TransactionResult
                 {
-                    TransactionId = transaction.EnvelopeXdr ?? "",
+                    TransactionId = transaction.TxHash ?? "",
                     Status = transaction.Status == "SUCCESS" ? TransactionStatus.Success : TransactionStatus.Failed,
                     FromPublicKey = effectiveSource,
                     ToPublicKey = destinationAccount,
@@ -1069,7 +1065,7 @@ public class StellarWalletService : IWalletService
 
                 return new TransactionResult
                 {
-                    TransactionId = transaction.EnvelopeXdr ?? "",
+                    TransactionId = transaction.TxHash ?? "",
                     Status = transaction.Status == "SUCCESS" ? TransactionStatus.Success : TransactionStatus.Failed,
                     FromPublicKey = effectiveSource,
                     ToPublicKey = destinationAccount,
@@ -1107,7 +1103,7 @@ public class StellarWalletService : IWalletService
 
                 return new TransactionResult
                 {
-                    TransactionId = transaction.EnvelopeXdr ?? "",
+                    TransactionId = transaction.TxHash ?? "",
                     Status = transaction.Status == "SUCCESS" ? TransactionStatus.Success : TransactionStatus.Failed,
                     FromPublicKey = effectiveSource,
                     ToPublicKey = destinationAccount,
@@ -1134,7 +1130,7 @@ public class StellarWalletService : IWalletService
                 {
                     return new TransactionResult
                     {
-                        TransactionId = transaction.EnvelopeXdr ?? "",
+                        TransactionId = transaction.TxHash ?? "",
                         Status = transaction.Status == "SUCCESS" ? TransactionStatus.Success : TransactionStatus.Failed,
                         FromPublicKey = effectiveSource,
                         ToPublicKey = "", // Contract address would need to be extracted
@@ -1167,7 +1163,7 @@ public class StellarWalletService : IWalletService
 
                     return new TransactionResult
                     {
-                        TransactionId = transaction.EnvelopeXdr ?? "",
+                        TransactionId = transaction.TxHash ?? "",
                         Status = transaction.Status == "SUCCESS" ? TransactionStatus.Success : TransactionStatus.Failed,
                         FromPublicKey = effectiveSource,
                         ToPublicKey = "",

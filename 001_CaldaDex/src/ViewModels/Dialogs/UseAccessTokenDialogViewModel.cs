@@ -75,7 +75,7 @@ public partial class UseAccessTokenDialogViewModel : ViewModelBase, IMcpControll
             string decodedToken = HttpUtility.UrlDecode(access.EncodedAccessToken);
             using var memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(decodedToken));
             var parseNodeFactory = new JsonParseNodeFactory();
-            IParseNode rootParseNode = parseNodeFactory.GetRootParseNode("application/json", memoryStream);
+            IParseNode rootParseNode = parseNodeFactory.GetRootParseNodeAsync("application/json", memoryStream).GetAwaiter().GetResult();
             
             var accessToken = rootParseNode.GetObjectValue(AccessToken.CreateFromDiscriminatorValue);
             
