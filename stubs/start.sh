@@ -7,6 +7,31 @@ cd "$(dirname "$0")/.."
 
 STANDIN_URL=${STANDIN_URL:-http://127.0.0.1:${STANDIN_PORT:-5080}}
 
+# --- SSH host (stubs/ssh/): rented instances and private VMs. Debian's sshd on 127.0.0.1:$SSH_PORT, root by
+# key, chrooted into $CALDADEX_STANDIN_ROOT/chroot (needs root, openssh-server, busybox-static). It keeps
+# running after the app ends; a later start reloads it. Exported before the StandIn starts: its Vast part
+# reports SSH_PORT and appends attached keys to $CALDADEX_STANDIN_ROOT/authorized_keys, its Docker part keeps
+# containers under $CALDADEX_STANDIN_ROOT/docker. ---
+export CALDADEX_STANDIN_ROOT=${CALDADEX_STANDIN_ROOT:-/var/lib/caldadex-standin}
+export SSH_PORT=${SSH_PORT:-2222}
+if [ "$(id -u)" -eq 0 ]; then
+    HF_ENDPOINT="$STANDIN_URL" bash stubs/ssh/prepare.sh
+    SSHD_PID=$(cat "$CALDADEX_STANDIN_ROOT/sshd.pid" 2>/dev/null || true)
+    if [ -n "$SSHD_PID" ] && kill -0 "$SSHD_PID" 2>/dev/null; then
+        kill -HUP "$SSHD_PID"
+    else
+        /usr/sbin/sshd -f "$CALDADEX_STANDIN_ROOT/sshd_config" -E "$CALDADEX_STANDIN_ROOT/sshd.log"
+    fi
+else
+    echo "stubs/ssh: sshd's chroot needs root; the SSH host stand-in is not started" >&2
+fi
+
+# Vast.ai (VastHost.cs): enter VastHost.KnownKey as the Vast.ai API key in the app's provider settings.
+export CALDADEX_VAST_URL="$STANDIN_URL"
+# Docker Engine (DockerHost.cs): in the app's Docker settings choose Remote, host 127.0.0.1, port the
+# StandIn's (STANDIN_PORT, 5080). The `docker cp` that DockerFileService runs reads DOCKER_HOST.
+export DOCKER_HOST="tcp://${STANDIN_URL#http://}"
+
 # --- StandIn (stubs/StandIn): one program for the outside hosts, on 127.0.0.1; stopped on exit ---
 STANDIN_LOG="${TMPDIR:-/tmp}/caldadex-standin.log"
 dotnet run --project stubs/StandIn -- --urls "$STANDIN_URL" >"$STANDIN_LOG" 2>&1 &
