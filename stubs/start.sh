@@ -13,7 +13,8 @@ STANDIN_URL=${STANDIN_URL:-http://127.0.0.1:${STANDIN_PORT:-5080}}
 # reports SSH_PORT and appends attached keys to $CALDADEX_STANDIN_ROOT/authorized_keys, its Docker part keeps
 # containers under $CALDADEX_STANDIN_ROOT/docker. ---
 export CALDADEX_STANDIN_ROOT=${CALDADEX_STANDIN_ROOT:-/var/lib/caldadex-standin}
-export SSH_PORT=${SSH_PORT:-2222}
+# 22022: the app looks for a worker's SSH port among its mapped ports from 20000 up.
+export SSH_PORT=${SSH_PORT:-22022}
 if [ "$(id -u)" -eq 0 ]; then
     HF_ENDPOINT="$STANDIN_URL" bash stubs/ssh/prepare.sh
     SSHD_PID=$(cat "$CALDADEX_STANDIN_ROOT/sshd.pid" 2>/dev/null || true)
