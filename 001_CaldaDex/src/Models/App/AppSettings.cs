@@ -25,8 +25,8 @@ namespace CaldaDex.Models.App
         /// </summary>
         private List<IProviderAppSettings> _providerSettings = new List<IProviderAppSettings>();
         private NetworkType _currentNetworkType = NetworkType.Testnet;
-        private string _stellarRpcServerTestnet = "https://soroban-testnet.stellar.org";
-        private string _stellarRpcServerMainnet = "https://mainnet.sorobanrpc.com/";
+        private string _stellarRpcServerTestnet = Environment.GetEnvironmentVariable("CALDADEX_STELLAR_RPC_URL") ?? "https://soroban-testnet.stellar.org";
+        private string _stellarRpcServerMainnet = Environment.GetEnvironmentVariable("CALDADEX_STELLAR_RPC_URL") ?? "https://mainnet.sorobanrpc.com/";
         private string _stellarRpcAuthHeaderTestnet = "";
         private string _stellarRpcAuthValueTestnet = "";
         private string _stellarRpcAuthHeaderMainnet = "";
@@ -48,7 +48,7 @@ namespace CaldaDex.Models.App
         private string _llmModelName = "/models/Qwen3-32B";
         private string _llmAuthHeaderName = "brilevo";
         private bool _agentOnboardingComplete = false;
-private string _controlPlaneUrl = "https://cp.vendor.example";
+private string _controlPlaneUrl = Environment.GetEnvironmentVariable("CALDADEX_CONTROL_PLANE_URL") ?? "https://cp.vendor.example";
         private string _cpAccessToken;
         private bool _enableMarketplace = true;
         private bool _enableYourServices = true;
