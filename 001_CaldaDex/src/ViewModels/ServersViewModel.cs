@@ -87,6 +87,15 @@ public partial class ServersViewModel : ViewModelBase, IRefreshable, IMcpControl
     [ObservableProperty]
     private InstanceViewModel? _selectedInstance;
 
+    /// <summary>
+    /// A page shown in place of the instance list; the list shows while it is null.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsOnSubPage))]
+    private ViewModelBase? _currentSubPage;
+
+    public bool IsOnSubPage => CurrentSubPage != null;
+
     // MCP Lists
     [McpState("instances", "List of all cloud instances with status and configuration")]
     public ObservableCollection<InstanceViewModel> Instances { get; }
@@ -407,7 +416,7 @@ public partial class ServersViewModel : ViewModelBase, IRefreshable, IMcpControl
                 $"{currentNetwork} Network Templates"
             );
 
-            var templateSelectionViewModel = new TemplateSelectionPageViewModel(_templateService, _logger as ILogger<TemplateSelectionPageViewModel>, additionalConstraint: networkFilter);
+            var templateSelectionViewModel = new TemplateSelectionPageViewModel(_templateService, _logger as ILogger<TemplateSelectionPageViewModel>, templateConstraint: networkFilter);
             templateSelectionViewModel.BackRequested += OnTemplateSelectionBackRequested;
             templateSelectionViewModel.ContinueRequested += OnTemplateSelectionContinueRequested;
 

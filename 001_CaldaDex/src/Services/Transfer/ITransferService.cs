@@ -9,7 +9,7 @@ namespace CaldaDex.Services.Transfer;
 public interface ITransferService
 {
     /// <summary>
-    /// Creates and starts a new transfer.
+    /// Creates a new transfer; the caller runs it with ResumeAsync.
     /// </summary>
     FileTransferTask CreateTransferAsync(TransferRequest request, CancellationToken cancellationToken = default);
 

@@ -42,7 +42,7 @@ namespace CaldaDex.Services.Transfer
         }
 
         /// <summary>
-        /// Create and start a new file transfer
+        /// Create a new file transfer; the caller runs it with ResumeAsync
         /// </summary>
         public FileTransferTask CreateTransferAsync(TransferRequest request, CancellationToken cancellationToken = default)
         {
@@ -53,9 +53,6 @@ namespace CaldaDex.Services.Transfer
             // fails at once.
             _activeTasks[state.Id] = task;
             _logger?.LogInformation("Created transfer task: {TransferId} - {DisplayName}", state.Id, request.DisplayName);
-
-            // Start execution in background
-            _ = ExecuteTaskAsync(task, cancellationToken);
 
             return task;
         }

@@ -140,6 +140,45 @@ public partial class FilterOffersViewModel : ObservableObject, IMcpControllable
     }
 
     [RelayCommand]
+    [Description("Fill in the quick filter for BrileVo API servers")]
+    private void UseBrileVoFilter()
+    {
+        LoadFromCriteria(SearchCriteria.ForBrileVo());
+    }
+
+    [RelayCommand]
+    [Description("Fill in the quick filter for cheap development machines")]
+    private void UseDevelopmentFilter()
+    {
+        LoadFromCriteria(new SearchCriteria
+        {
+            MaxHourlyRate = 0.3m,
+            MinGpuMemoryGB = 8,
+            MinMemoryGB = 16,
+            MaxResults = 50,
+            MinReliabilityScore = 80f,
+            SortBy = SearchSortOrder.Price
+        });
+    }
+
+    [RelayCommand]
+    [Description("Fill in the quick filter for machines suited to ML training")]
+    private void UseMLTrainingFilter()
+    {
+        LoadFromCriteria(new SearchCriteria
+        {
+            MaxHourlyRate = 3.0m,
+            MinGpuMemoryGB = 24,
+            MinMemoryGB = 64,
+            MaxResults = 50,
+            MinReliabilityScore = 95f,
+            MinDownloadSpeedMbps = 200f,
+            MinUploadSpeedMbps = 100f,
+            SortBy = SearchSortOrder.Performance
+        });
+    }
+
+    [RelayCommand]
     [Description("Reset all filter criteria to default values")]
     private async Task ResetAsync()
     {

@@ -93,7 +93,7 @@ public class DockerFileService : IHostFileService
         }
     }
 
-    public async Task<(bool Success, string Output, string Error)> ExecuteCommandAsync(
+    public async Task<(bool success, string output, string error)> ExecuteCommandAsync(
         Instance instance,
         string command,
         TimeSpan? timeout = null,

@@ -334,9 +334,9 @@ public class PrivateVMFileService : IHostFileService {
         // With the root flag the command runs as root; without it, docker exec uses the
         // container's default user.
         var userFlag = asRoot ? "-u root " : "";
-        // The command text is passed to docker exec as given, so any quoting it needs must already
-        // be in place.
-        var dockerCommand = $"docker exec {userFlag}{containerName} {command}";
+        // The command runs through sh -c inside the container (as Docker's exec does), so
+        // operators like && and > apply there, not on the host.
+        var dockerCommand = $"docker exec {userFlag}{containerName} sh -c '{command.Replace("'", "'\\''")}'";
 
         return await ExecuteHostSshCommandAsync(instance, dockerCommand, timeout);
     }
@@ -403,10 +403,10 @@ public class PrivateVMFileService : IHostFileService {
             return containerName?.ToString();
         }
 
-        // Fallback: extract from Id (privatevm_{vmId}_{containerName})
-        var parts = instance.Id.Split('_', 3);
-        if (parts.Length >= 3 && parts[0] == "privatevm") {
-            return parts[2];
+        // Fallback: extract from Id (privatevm_{vmId}_{containerName}, vmId being privatevm_{guid})
+        var parts = instance.Id.Split('_', 4);
+        if (parts.Length >= 4 && parts[0] == "privatevm") {
+            return parts[3];
         }
 
         return null;
@@ -421,11 +421,11 @@ public class PrivateVMFileService : IHostFileService {
         }
 
         if (string.IsNullOrEmpty(vmId)) {
-            var parts = instance.Id.Split('_', 3);
-            if (parts.Length >= 3 && parts[0] == "privatevm") {
-                // The prefix is added back because VM ids are compared in their full
-                // "privatevm_..." form when the list is searched.
-                vmId = "privatevm_" + parts[1];
+            var parts = instance.Id.Split('_', 4);
+            if (parts.Length >= 4 && parts[0] == "privatevm") {
+                // VM ids are compared in their full "privatevm_{guid}" form when the list is
+                // searched.
+                vmId = parts[1] + "_" + parts[2];
             }
         }
 

@@ -390,16 +390,16 @@ public class PrivateVMHostingProvider : HostingProviderBase, IProvisioningOperat
     {
         try
         {
-            // Instance ID format: privatevm_{vmId}_{containerName}
-            var parts = instanceId.Split('_', 3, StringSplitOptions.None);
-            if (parts.Length < 3 || parts[0] != "privatevm")
+            // Instance ID format: privatevm_{vmId}_{containerName}, where vmId is privatevm_{guid}
+            var parts = instanceId.Split('_', 4, StringSplitOptions.None);
+            if (parts.Length < 4 || parts[0] != "privatevm")
             {
                 _logger?.LogWarning("Invalid private VM instance ID format: {InstanceId}", instanceId);
                 return null;
             }
             
-            var vmId = parts[1];
-            var containerName = parts[2];
+            var vmId = parts[1] + "_" + parts[2];
+            var containerName = parts[3];
             
             // Find the VM entry
             var vm = await GetVMByIdAsync(vmId);

@@ -767,7 +767,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
         return await _fileService.ReadFileContentAsync(instance, remotePath, Models.Hosting.RetryProfile.Provisioning);
     }
 
-    async Task<(bool Success, string Output, string Error)> IProvisioningOperations.ExecuteCommandAsync(
+    async Task<(bool success, string output, string error)> IProvisioningOperations.ExecuteCommandAsync(
         InstanceProvisioningState state,
         string command,
         CancellationToken cancellationToken)
