@@ -184,9 +184,9 @@ public partial class OfferViewModel : ObservableObject
     /// </summary>
     private static string DetermineBadge(Offer offer)
     {
-        // Both conditions must hold. The price must be strictly below 2.00 and the scaled score
+        // Both conditions must hold. The price must be strictly below 2.00 and the 0-1 score
         // strictly above 0.95.
-        if (offer.ReliabilityScore / 100f > 0.95 && offer.HourlyRate < 2.0m) return "\uF06D Best Value";
+        if (offer.ReliabilityScore > 0.95 && offer.HourlyRate < 2.0m) return "\uF06D Best Value";
         // 24 GB counts as high performance, because the comparison is inclusive.
         if (offer.GpuMemoryGB >= 24) return "⚡ High Performance";
         if (offer.HourlyRate < 1.50m) return "\uF51E Budget Friendly";

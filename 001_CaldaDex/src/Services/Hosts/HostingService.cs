@@ -580,7 +580,7 @@ namespace CaldaDex.Services.Hosts
                 // instance uses the same path.
                 var template = new BrileVoTemplate();
                 var appSettingsPath = template.StandardPaths.AppSettings;
-                var configurationJson = await fileService.ReadFileContentAsync(instance, appSettingsPath, RetryProfile.Provisioning);
+                var configurationJson = await fileService.ReadFileContentAsync(instance, appSettingsPath, RetryProfile.Quick);
 
                 // A null read is treated as "no config yet" and logged at debug level, not as an
                 // error.

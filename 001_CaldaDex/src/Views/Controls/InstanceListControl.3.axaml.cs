@@ -13,11 +13,6 @@ namespace CaldaDex.Views.Controls;
 
 public partial class InstanceListControl : UserControl
 {
-    public InstanceListControl()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one group card whose bindings are relative, so it shows nothing until its DataContext
     /// is a group item with GroupName, StatusSummary, TotalHourlyCost, Icon and Instances.

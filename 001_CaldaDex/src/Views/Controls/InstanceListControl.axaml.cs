@@ -96,7 +96,7 @@ public partial class InstanceListControl : UserControl
 
         var itemsControl = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildInstanceGroup())
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildInstanceGroupExpander())
         };
         itemsControl.Bind(ItemsControl.ItemsSourceProperty,
             new Binding(nameof(GroupedInstances)) { Source = this });
