@@ -72,6 +72,28 @@ public class MinimumSpecs
     public int MinGpuMemoryGB { get; set; }
     public int MinRamGB { get; set; }
     public int MinDiskGB { get; set; }
+
+    /// <summary>
+    /// GPU models the template runs on ("*" matches any text, e.g. "RTX-*"); empty allows any.
+    /// </summary>
+    public List<string>? SupportedGpuModels { get; set; }
+
+    /// <summary>
+    /// GPU models the template does not run on ("*" matches any text, e.g. "Tesla-*").
+    /// </summary>
+    public List<string>? ExcludedGpuModels { get; set; }
+
+    public int? MinGpuCount { get; set; }
+    public int? MaxGpuCount { get; set; }
+
+    /// <summary>
+    /// NVIDIA compute capability bounds in "sm_86" form.
+    /// </summary>
+    public string? MinComputeCapability { get; set; }
+    public string? MaxComputeCapability { get; set; }
+
+    public string? MinCudaDriverVersion { get; set; }
+    public double? MinCudaVersion { get; set; }
 }
 
 public class DefaultConfiguration
