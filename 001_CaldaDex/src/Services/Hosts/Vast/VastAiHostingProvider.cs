@@ -13,6 +13,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using VastAiDotNet;
+using Instance = CaldaDex.Models.Hosting.Instance;
 
 namespace CaldaDex.Services.Hosts.Vast;
 
