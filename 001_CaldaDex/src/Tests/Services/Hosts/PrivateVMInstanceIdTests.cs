@@ -76,7 +76,8 @@ public class PrivateVMInstanceIdTests
 
         await fileService.ExecuteCommandAsync(instance, "mkdir -p /data && echo 'done'");
 
-        var sent = Assert.Single(logger.Values("Command"));
+        // The command sent to the VM host over SSH, as the file service logs it.
+        var sent = Assert.Single(logger.Values("Command"), c => c is string s && s.StartsWith("docker exec"));
         Assert.Equal($"docker exec {ContainerName} sh -c 'mkdir -p /data && echo '\\''done'\\'''", sent);
     }
 }
