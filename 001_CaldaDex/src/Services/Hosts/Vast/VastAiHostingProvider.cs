@@ -13,6 +13,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using VastAiDotNet;
+using Instance = CaldaDex.Models.Hosting.Instance;
 
 namespace CaldaDex.Services.Hosts.Vast;
 
@@ -767,7 +769,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
         return await _fileService.ReadFileContentAsync(instance, remotePath, Models.Hosting.RetryProfile.Provisioning);
     }
 
-    async Task<(bool Success, string Output, string Error)> IProvisioningOperations.ExecuteCommandAsync(
+    async Task<(bool success, string output, string error)> IProvisioningOperations.ExecuteCommandAsync(
         InstanceProvisioningState state,
         string command,
         CancellationToken cancellationToken)
