@@ -279,11 +279,11 @@ public partial class ServiceConfigurationView : UserControl
         groupsSection.Children.Add(groupsHint);
 
         // Items are ServiceGroupViewModel instances. Each one gets the same card built by
-        // CreateServiceGroupItem, and the data context supplies its values.
+        // BuildServiceGroupCard, and the data context supplies its values.
         var serviceGroups = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel>(() => CreateServiceGroupsPanel()),
-            ItemTemplate = new FuncDataTemplate<ServiceGroupViewModel>((_, _) => CreateServiceGroupItem())
+            ItemsPanel = WrapItemsPanel,
+            ItemTemplate = new FuncDataTemplate<ServiceGroupViewModel>((_, _) => BuildServiceGroupCard())
         };
         serviceGroups.Bind(ItemsControl.ItemsSourceProperty, new Binding("DisplayServiceGroups"));
         groupsSection.Children.Add(serviceGroups);
@@ -387,6 +387,28 @@ public partial class ServiceConfigurationView : UserControl
         // Setting Name alone does not make the control findable by name. It must also be
         // registered in the scope that InitializeComponent attaches to this view.
         nameScope.Register("JsonEditorDirect", jsonEditor);
+        // The editor's text is not a bindable property, so it follows EditableConfigurationJson
+        // both ways through events.
+        jsonEditor.TextChanged += (_, _) =>
+        {
+            if (DataContext is ServiceConfigurationViewModel vm && vm.EditableConfigurationJson != jsonEditor.Text)
+                vm.EditableConfigurationJson = jsonEditor.Text;
+        };
+        DataContextChanged += (_, _) =>
+        {
+            if (DataContext is not ServiceConfigurationViewModel vm)
+                return;
+            jsonEditor.Text = vm.EditableConfigurationJson ?? string.Empty;
+            vm.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(ServiceConfigurationViewModel.EditableConfigurationJson))
+                    Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                    {
+                        if (jsonEditor.Text != vm.EditableConfigurationJson)
+                            jsonEditor.Text = vm.EditableConfigurationJson ?? string.Empty;
+                    });
+            };
+        };
         BindResource(jsonEditor, TemplatedControl.BackgroundProperty, "CardBackgroundBrush");
         BindResource(jsonEditor, TemplatedControl.ForegroundProperty, "PrimaryTextBrush");
         editorHost.Child = jsonEditor;
@@ -456,10 +478,10 @@ public partial class ServiceConfigurationView : UserControl
         issues.Children.Add(noIssues);
 
         // Items are typed as object, so any error entry the view model supplies is accepted.
-        // CreateValidationErrorItem decides how it is shown.
+        // CreateErrorMessage decides how it is shown.
         var errors = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateValidationErrorItem())
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateErrorMessage())
         };
         errors.Bind(ItemsControl.ItemsSourceProperty, new Binding("ValidationErrors"));
         // This is the counterpart of the "No Issues" binding. A count of 0 hides the list, and 1
@@ -469,7 +491,7 @@ public partial class ServiceConfigurationView : UserControl
 
         var warnings = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateValidationWarningItem())
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateWarningMessage())
         };
         // Warnings are listed whenever the collection has items, independently of the error list
         // and the "No Issues" badge.
