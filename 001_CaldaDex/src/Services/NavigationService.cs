@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Extensions.Logging;
 using CaldaDex.ViewModels;
+using CaldaDex.ViewModels.Import;
 
 namespace CaldaDex.Services;
 

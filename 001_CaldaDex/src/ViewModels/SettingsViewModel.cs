@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Serilog;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
