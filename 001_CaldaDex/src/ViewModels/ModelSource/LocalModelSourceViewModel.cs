@@ -90,8 +90,9 @@ public partial class LocalModelSourceViewModel : ViewModelBase, IModelSourceBrow
 	/// <inheritdoc/>
 	public void OnActivated()
 	{
-		// Keep field contents; clear transient banner only.
+		// Keep field contents; clear the transient banner and the last add's busy state.
 		ErrorMessage = null;
+		IsAdding = false;
 	}
 
 	/// <inheritdoc/>
@@ -216,8 +217,8 @@ public partial class LocalModelSourceViewModel : ViewModelBase, IModelSourceBrow
 			return;
 		}
 
-		// IsAdding is cleared only on the failure paths; a successful add leaves it true, and the
-		// ModelSelected handler takes over from here.
+		// A successful add leaves IsAdding true while the ModelSelected handler closes the dialog;
+		// OnActivated clears it when the dialog opens again.
 		IsAdding = true;
 		if (CopyToLibrary)
 		{
