@@ -58,7 +58,8 @@ public partial class StatusPopupWindow : Window
     {
         if (e.PropertyName == nameof(StatusPopupViewModel.StateColorBrushKey))
         {
-            UpdateStateColor();
+            // Tasks change state on background threads; the binding is made on the UI thread.
+            Avalonia.Threading.Dispatcher.UIThread.Post(UpdateStateColor);
         }
     }
 

@@ -1085,10 +1085,13 @@ public class StellarWalletService : IWalletService
             }
 
             // Check for PathPayment operations (conversions)
-            if (operation.body is Stellar.Operation.bodyUnion.PathPaymentStrictReceive pathReceiveBody)
+            if (operation.body is Stellar.Operation.bodyUnion.PathPaymentStrictReceive or Stellar.Operation.bodyUnion.PathPaymentStrictSend)
             {
-                var pathOp = pathReceiveBody.pathPaymentStrictReceiveOp;
-                var destinationAccount = GetAccountId(pathOp.destination);
+                // The app's own conversions are strict-send: they carry the amount sent, not the amount received.
+                var (pathDestination, pathAmount) = operation.body is Stellar.Operation.bodyUnion.PathPaymentStrictReceive pathReceiveBody
+                    ? (pathReceiveBody.pathPaymentStrictReceiveOp.destination, pathReceiveBody.pathPaymentStrictReceiveOp.destAmount)
+                    : (((Stellar.Operation.bodyUnion.PathPaymentStrictSend)operation.body).pathPaymentStrictSendOp.destination, ((Stellar.Operation.bodyUnion.PathPaymentStrictSend)operation.body).pathPaymentStrictSendOp.sendAmount);
+                var destinationAccount = GetAccountId(pathDestination);
 
                 var isSource = effectiveSource == publicKey;
                 var isDestination = destinationAccount == publicKey;
@@ -1098,8 +1101,8 @@ public class StellarWalletService : IWalletService
                     return null;
                 }
 
-                // For path payments, use the destination amount
-                var amount = (decimal)pathOp.destAmount / 10_000_000;
+                // For strict-receive path payments, use the destination amount
+                var amount = (decimal)pathAmount / 10_000_000;
 
                 return new TransactionResult
                 {
