@@ -163,9 +163,9 @@ public class TransactionCacheService : ITransactionCacheService
     /// <inheritdoc />
     public async Task<List<ScannedLedgerRange>> GetUnscannedRangesAsync(NetworkType networkType, long currentLedger, long lookbackLedgers)
     {
-        // Clamped at zero so a lookback larger than the chain height starts at ledger 0, e.g.
-        // current 100 and lookback 500 gives 0..100.
-        var oldestLedger = Math.Max(0, currentLedger - lookbackLedgers);
+        // Clamped at the first ledger (1) so a lookback larger than the chain height starts there,
+        // e.g. current 100 and lookback 500 gives 1..100; RPC refuses a start ledger of 0.
+        var oldestLedger = Math.Max(1, currentLedger - lookbackLedgers);
         var cache = await LoadCacheAsync(networkType);
         
         List<ScannedLedgerRange> gaps;
