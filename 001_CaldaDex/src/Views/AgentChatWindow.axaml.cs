@@ -29,7 +29,8 @@ public partial class AgentChatWindow : Window
         var inputBox = this.FindControl<TextBox>("InputTextBox");
         if (inputBox is not null)
         {
-            inputBox.KeyDown += OnInputKeyDown;
+            // Tunnel: the TextBox (AcceptsReturn) handles Return itself before a bubbling handler sees it.
+            inputBox.AddHandler(KeyDownEvent, OnInputKeyDown, RoutingStrategies.Tunnel);
         }
     }
 

@@ -580,7 +580,8 @@ public class McpContextTools
             {
                 await task;
                 var resultType = task.GetType();
-                if (resultType.IsGenericType)
+                // The declared type: an async Task method's runtime task is a Task<VoidTaskResult>.
+                if (method.ReturnType.IsGenericType)
                 {
                     var resultProperty = resultType.GetProperty("Result");
                     result = resultProperty?.GetValue(task);

@@ -306,6 +306,10 @@ public partial class McpToolDiscoveryService(
         if (Avalonia.Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime desktop)
             return null;
 
+        // The main window stays out of desktop.Windows until first shown (the Concierge opens first).
+        if (desktop.MainWindow?.DataContext is IMcpControllable main && main.McpAreaId.Equals(instanceId, StringComparison.OrdinalIgnoreCase))
+            return main;
+
         foreach (var window in desktop.Windows)
         {
             if (window.DataContext is IMcpControllable controllable && controllable.McpAreaId.Equals(instanceId, StringComparison.OrdinalIgnoreCase))
