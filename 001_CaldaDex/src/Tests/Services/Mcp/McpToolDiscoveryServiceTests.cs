@@ -28,6 +28,19 @@ public class McpToolDiscoveryServiceTests
         Assert.StartsWith("Invalid Stellar public key", vm.ErrorMessage);
     }
 
+    /// <summary>
+    /// A command whose method returns a plain Task reports no result value.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Void_Async_Command_Reports_No_Result()
+    {
+        var tools = new McpContextTools(new McpToolDiscoveryService(new PageNavigation(new AddExternalAccountDialogViewModel())), new NoStepFeedback());
+
+        var result = await tools.InvokeCommand("dialog.add_external_account", "add_external_account");
+
+        Assert.Contains("\"result\":null", result);
+    }
+
     private sealed class PageNavigation(ViewModelBase page) : INavigationService
     {
         public ViewModelBase? CurrentPage => page;
