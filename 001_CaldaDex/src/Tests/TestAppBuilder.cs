@@ -1,13 +1,12 @@
 using Avalonia;
 using Avalonia.Headless;
-using Avalonia.Headless.XUnit;
 using Avalonia.Themes.Fluent;
 
-// Every [Fact]/[Theory] runs on the headless Avalonia dispatcher, since some tests create windows.
-// The test framework starts its session only under xunit's "aggressive" parallel algorithm
-// (xunit.runner.json); with the default one every test fails with a NullReferenceException.
+// Every [Fact]/[Theory] runs on the headless Avalonia dispatcher, since some tests create windows
+// (HeadlessTestFramework, in place of Avalonia's [AvaloniaTestFramework] whose session disposal races).
 [assembly: AvaloniaTestApplication(typeof(CaldaDex.Tests.TestAppBuilder))]
-[assembly: AvaloniaTestFramework]
+[assembly: TestFramework("CaldaDex.Tests.HeadlessTestFramework", "CaldaDex.Tests")]
+[assembly: CaldaDex.Tests.RunDispatcherJobsAfterTest]
 
 namespace CaldaDex.Tests;
 
