@@ -7,7 +7,8 @@ namespace CaldaDex;
 
 /// <summary>
 /// Finds the view for a view model by name: XxxViewModel -> XxxView. In simplified mode a view
-/// of the same name under Views.Simplified is preferred where one exists.
+/// of the same name under Views.Simplified is preferred where one exists. A wizard page's view
+/// model XxxPageViewModel is shown by the view XxxPage.
 /// </summary>
 public class ViewLocator : IDataTemplate
 {
@@ -30,6 +31,8 @@ public class ViewLocator : IDataTemplate
         var type = IsSimplifiedMode
             ? Type.GetType(name.Replace(".Views.", ".Views.Simplified.", StringComparison.Ordinal)) ?? Type.GetType(name)
             : Type.GetType(name);
+        if (type == null && name.EndsWith("PageView", StringComparison.Ordinal))
+            type = Type.GetType(name[..^"View".Length]);
 
         if (type != null)
         {
