@@ -95,12 +95,13 @@ public partial class DockerSettingsViewModel : ProviderSettingsViewModelBase, IM
                 var dockerSettings = appSettings.GetProviderSettings<DockerAppSettings>();
                 if (dockerSettings != null)
                 {
-                    IsEnabled = dockerSettings.IsEnabled;
                     // Only the Remote endpoint type maps to true; Local, and any other value,
                     // shows as local mode.
                     IsRemote = dockerSettings.EndpointType == DockerEndpointType.Remote;
                     RemoteHost = dockerSettings.RemoteHost ?? string.Empty;
                     RemotePort = dockerSettings.RemotePort;
+                    // Set last: its change hook saves, and must save the loaded endpoint.
+                    IsEnabled = dockerSettings.IsEnabled;
 
                     // A status line appears only for an enabled provider, for example "Remote:
                     // myhost:2376" or "Local Docker configured"; a disabled one keeps whatever
