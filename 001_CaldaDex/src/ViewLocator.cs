@@ -6,7 +6,7 @@ using CaldaDex.ViewModels;
 namespace CaldaDex;
 
 /// <summary>
-/// Finds the view for a view model by name: XxxViewModel -> XxxView. In simplified mode a view
+/// Finds the view for a view model by name: XxxViewModel -> XxxView (XxxPageViewModel -> XxxPage). In simplified mode a view
 /// of the same name under Views.Simplified is preferred where one exists.
 /// </summary>
 public class ViewLocator : IDataTemplate
@@ -30,6 +30,9 @@ public class ViewLocator : IDataTemplate
         var type = IsSimplifiedMode
             ? Type.GetType(name.Replace(".Views.", ".Views.Simplified.", StringComparison.Ordinal)) ?? Type.GetType(name)
             : Type.GetType(name);
+        // The wizard pages' views are named XxxPage, without the View suffix.
+        if (type == null && name.EndsWith("PageView", StringComparison.Ordinal))
+            type = Type.GetType(name[..^4]);
 
         if (type != null)
         {
