@@ -14,7 +14,7 @@ using Avalonia.Styling;
 
 #pragma warning restore IDE0005
 
-namespace CaldaDex.Views;
+namespace CaldaDex.Views.Import;
 
 public partial class ServiceImportView : UserControl
 {
