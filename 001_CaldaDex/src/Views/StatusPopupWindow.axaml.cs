@@ -58,7 +58,8 @@ public partial class StatusPopupWindow : Window
     {
         if (e.PropertyName == nameof(StatusPopupViewModel.StateColorBrushKey))
         {
-            UpdateStateColor();
+            // A task's state can change on a worker thread; the glyph is updated on the UI thread.
+            Avalonia.Threading.Dispatcher.UIThread.Post(UpdateStateColor);
         }
     }
 
