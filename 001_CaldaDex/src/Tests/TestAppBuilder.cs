@@ -7,6 +7,8 @@ using Avalonia.Themes.Fluent;
 [assembly: AvaloniaTestApplication(typeof(CaldaDex.Tests.TestAppBuilder))]
 [assembly: TestFramework("CaldaDex.Tests.HeadlessTestFramework", "CaldaDex.Tests")]
 [assembly: CaldaDex.Tests.RunDispatcherJobsAfterTest]
+// Job tests point process-wide settings (XDG_CONFIG_HOME, CALDADEX_*) at their own folders and stand-ins.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace CaldaDex.Tests;
 
