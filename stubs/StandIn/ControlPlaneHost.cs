@@ -56,6 +56,13 @@ public static class ControlPlaneHost
     private static readonly ConcurrentDictionary<string, Tenant> Tenants = new();
     private static int _nextWorkerId = 900000;
 
+    /// <summary>Tenants registered or updated with publishToMarketplace true: their cluster and root document.</summary>
+    public static IEnumerable<(JsonObject Cluster, JsonNode? Config)> MarketplaceTenants =>
+        Tenants.Values.Where(t => t.Cluster["publishToMarketplace"]?.GetValue<bool>() == true)
+            .OrderBy(t => t.Id).Select(t => (t.Cluster, t.Config));
+
+    public const string Path = BasePath;
+
     public static readonly BrileVoServer BrileVo = new("control-plane", """
         {
           "BrileVoProxy": {
