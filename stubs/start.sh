@@ -16,6 +16,8 @@ export CALDADEX_STANDIN_ROOT=${CALDADEX_STANDIN_ROOT:-/var/lib/caldadex-standin}
 # 22022: the app looks for a worker's SSH port among its mapped ports from 20000 up.
 export SSH_PORT=${SSH_PORT:-22022}
 if [ "$(id -u)" -eq 0 ]; then
+    dpkg -s openssh-server busybox-static >/dev/null 2>&1 || {
+        apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq openssh-server busybox-static; }
     HF_ENDPOINT="$STANDIN_URL" bash stubs/ssh/prepare.sh
     SSHD_PID=$(cat "$CALDADEX_STANDIN_ROOT/sshd.pid" 2>/dev/null || true)
     if [ -n "$SSHD_PID" ] && kill -0 "$SSHD_PID" 2>/dev/null; then
