@@ -111,9 +111,9 @@ public static class HuggingFaceHost
             "A private fine-tune of tinychat-1b on support tickets.",
             id => LlmFiles(id, "LlamaForCausalLM", "llama", shards: 1, kb: 1536), isPrivate: true),
         // Six community fine-tunes, so a plain search fills more than one 20-model page.
-        .. Enumerable.Range(1, 6).Select(n => Model($"community/tinychat-1b-ft-{n}", "transformers", "text-generation", ["safetensors", "llama", "base_model:finetune:northwind-ai/tinychat-1b"],
-            100 * n, n, 0.1 * n, "2025-01-0" + n, "2025-02-0" + n, "apache-2.0", $"Community fine-tune {n} of tinychat-1b.",
-            id => LlmFiles(id, "LlamaForCausalLM", "llama", shards: 1, kb: 1536))),
+        .. Enumerable.Range(1, 6).Select(n => Model($"community/bert-tiny-sentiment-ft-{n}", "transformers", "text-classification", ["safetensors", "bert", "base_model:finetune:textsmith/bert-tiny-sentiment"],
+            100 * n, n, 0.1 * n, "2025-01-0" + n, "2025-02-0" + n, "apache-2.0", $"Community fine-tune {n} of bert-tiny-sentiment.",
+            id => [Blob(id, "model.safetensors", 64), Text(id, "config.json", J(new { architectures = new[] { "BertForSequenceClassification" }, model_type = "bert" }))])),
     ];
 
     public static void Map(WebApplication app)
