@@ -1,7 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using CaldaDex.Models.App;
 using CaldaDex.Models.Configuration;
 using CaldaDex.Models.Library;
@@ -25,7 +21,7 @@ namespace CaldaDex.Tests.Jobs;
 /// on the ML Models page, and the template catalogue.
 /// </summary>
 [Collection("StandIn")]
-public class ModelsJobTests : IClassFixture<ModelHubsStandIn>, IDisposable
+public class ModelsJobTests : IDisposable
 {
     private const string KnownHfToken = "hf_StandInReadTokenForTheLocalHub0001";
     private const string KnownCivitaiKey = "civitai-standin-key-0000000000000001";
@@ -35,10 +31,9 @@ public class ModelsJobTests : IClassFixture<ModelHubsStandIn>, IDisposable
     private readonly CrossPlatformSecureStorage _secureStorage;
     private readonly InMemoryAppSettingsService _settings = new();
 
-    public ModelsJobTests(StandInFixture standIn, ModelHubsStandIn hubs)
+    public ModelsJobTests(StandInFixture standIn)
     {
         Environment.SetEnvironmentVariable("CALDADEX_TEMPLATES_URL", standIn.Url + "/servers/templates.json");
-        _ = hubs;
 
         // The secure storage keeps its files under the user's config folder, read when it is made.
         _masterPassword.SetMasterPassword("Correct-Horse-1");
@@ -222,69 +217,4 @@ public class ModelsJobTests : IClassFixture<ModelHubsStandIn>, IDisposable
         DefaultsProxy.Create<IWalletService>(),
         new StatusService(),
         _secureStorage);
-}
-
-/// <summary>
-/// The providers read CALDADEX_HF_URL and CALDADEX_CIVITAI_URL once, when their type is first used,
-/// and other tests may use those types before the shared stand-in has its port. So the port for the
-/// hubs is chosen (and the variables set) when the test assembly loads, and a StandIn of its own is
-/// started on it for these tests.
-/// </summary>
-public sealed class ModelHubsStandIn : IDisposable
-{
-    private static string _url = "";
-    private readonly Process _process;
-
-    [ModuleInitializer]
-    internal static void PointTheHubsAtALoopbackPort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        _url = $"http://127.0.0.1:{port}";
-        Environment.SetEnvironmentVariable("CALDADEX_HF_URL", _url);
-        Environment.SetEnvironmentVariable("CALDADEX_CIVITAI_URL", _url);
-    }
-
-    public ModelHubsStandIn()
-    {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "CaldaDex.sln")))
-            root = Path.GetDirectoryName(root) ?? throw new InvalidOperationException("CaldaDex.sln not found");
-        var dll = Path.Combine(root, "stubs", "StandIn", "bin", "Debug", "net10.0", "StandIn.dll");
-
-        _process = Process.Start(new ProcessStartInfo("dotnet", [dll, "--urls", _url])
-        {
-            WorkingDirectory = Path.GetDirectoryName(dll)!,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        })!;
-        _process.OutputDataReceived += (_, _) => { };
-        _process.ErrorDataReceived += (_, _) => { };
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
-
-        using var http = new HttpClient();
-        for (var i = 0; i < 300; i++)
-        {
-            try
-            {
-                http.GetAsync(_url + "/").GetAwaiter().GetResult();
-                return;
-            }
-            catch (HttpRequestException)
-            {
-                if (_process.HasExited) break;
-                Thread.Sleep(100);
-            }
-        }
-        throw new InvalidOperationException("StandIn did not start on " + _url);
-    }
-
-    public void Dispose()
-    {
-        if (!_process.HasExited) _process.Kill(entireProcessTree: true);
-        _process.Dispose();
-    }
 }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 
 namespace CaldaDex.Tests.StandIn;
 
@@ -10,15 +11,29 @@ namespace CaldaDex.Tests.StandIn;
 /// </summary>
 public sealed class StandInFixture : IDisposable
 {
+    private static string _url = "";
     private readonly Process _process;
 
-    public StandInFixture()
+    /// <summary>
+    /// The Hugging Face and Civitai providers read their URL once, when their type is first used,
+    /// which other tests may do before this fixture starts: so the port is chosen, and those
+    /// variables set, when the test assembly loads.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void ChoosePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        Url = $"http://127.0.0.1:{port}";
+        _url = $"http://127.0.0.1:{port}";
+        Environment.SetEnvironmentVariable("CALDADEX_HF_URL", _url);
+        Environment.SetEnvironmentVariable("CALDADEX_CIVITAI_URL", _url);
+    }
+
+    public StandInFixture()
+    {
+        Url = _url;
 
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "CaldaDex.sln")))
