@@ -11,6 +11,8 @@ using CaldaDex.ViewModels;
 using CaldaDex.ViewModels.Dialogs;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using CaldaDex.Tests.Services.Wallet;
+using CaldaDex.Tests.Services.Library;
 
 namespace CaldaDex.Tests.Jobs;
 
@@ -24,7 +26,7 @@ namespace CaldaDex.Tests.Jobs;
 public sealed class WalletJobTests
 {
     private readonly IHttpClientFactory _httpClientFactory;
-    private readonly SettingsHolder _settings;
+    private readonly InMemoryAppSettingsService _settings;
 
     public WalletJobTests(StandInFixture standIn)
     {
@@ -32,14 +34,14 @@ public sealed class WalletJobTests
         // AppSettings reads CALDADEX_STELLAR_RPC_URL when it is built: both are set first.
         Environment.SetEnvironmentVariable("CALDADEX_STELLAR_RPC_URL", standIn.Url + "/stellar/rpc");
         Environment.SetEnvironmentVariable("CALDADEX_FRIENDBOT_URL", standIn.Url + "/friendbot/");
-        _settings = new SettingsHolder(new AppSettings { CurrentNetworkType = NetworkType.Testnet });
+        _settings = new InMemoryAppSettingsService { Settings = { CurrentNetworkType = NetworkType.Testnet } };
         _httpClientFactory = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
     }
 
     private StellarWalletService NewWallet(ISecureStorage storage) =>
         new(storage, _httpClientFactory, null!, _settings, NullLogger<StellarWalletService>.Instance);
 
-    private static ISecureStorage NewStorage() => DispatchProxy.Create<ISecureStorage, MemoryStorage>();
+    private static ISecureStorage NewStorage() => DispatchProxy.Create<ISecureStorage, WalletTestHost.InMemorySecureStorage>();
 
     private static async Task<AccountInfo> FundedAccountAsync(StellarWalletService wallet, string name)
     {
@@ -211,51 +213,5 @@ public sealed class WalletJobTests
         Assert.InRange(await wallet.GetBalanceAsync(other.PublicKey, Currency.XLM), 9_999m, 10_000m);
         Assert.Equal(TransactionStatus.Success, (await wallet.TransferAsync(imported.PublicKey, other.PublicKey, 1m, Currency.XLM)).Status);
         Assert.NotEqual(TransactionStatus.Success, (await wallet.TransferAsync(watched.PublicKey, imported.PublicKey, 1m, Currency.XLM)).Status);
-    }
-
-    private sealed class SettingsHolder(AppSettings settings) : IAppSettingsService
-    {
-        public AppSettings Settings => settings;
-        public bool IsLoaded => true;
-        public Task LoadAsync() => Task.CompletedTask;
-        public Task ReloadAsync() => Task.CompletedTask;
-        public void Clear() { }
-    }
-
-    /// <summary>
-    /// The account members of ISecureStorage the wallet calls, kept in a dictionary.
-    /// </summary>
-    public class MemoryStorage : DispatchProxy
-    {
-        private readonly Dictionary<string, (AccountInfo Info, string? Secret)> _accounts = new();
-
-        protected override object? Invoke(MethodInfo? method, object?[]? args)
-        {
-            lock (_accounts)
-            {
-                switch (method!.Name)
-                {
-                    case nameof(ISecureStorage.CreateAccountAsync):
-                        var info = (AccountInfo)args![0]!;
-                        _accounts[info.PublicKey] = (info, (string?)args[1]);
-                        return Task.FromResult(true);
-                    case nameof(ISecureStorage.UpdateAccountAsync):
-                        var updated = (AccountInfo)args![0]!;
-                        _accounts[updated.PublicKey] = (updated, _accounts.GetValueOrDefault(updated.PublicKey).Secret);
-                        return Task.FromResult(true);
-                    case nameof(ISecureStorage.RetrieveAccountAsync):
-                        return Task.FromResult(_accounts.TryGetValue((string)args![0]!, out var found) ? found.Info : null);
-                    case nameof(ISecureStorage.RetrieveAccountSecretAsync):
-                        return Task.FromResult(_accounts.TryGetValue((string)args![0]!, out var withSecret) ? withSecret.Secret : null);
-                    case nameof(ISecureStorage.ListAccountsAsync):
-                        return Task.FromResult(_accounts.Values.Select(a => a.Info).ToList());
-                    case nameof(ISecureStorage.ListAccountsByNetworkAsync):
-                        var network = (NetworkType)args![0]!;
-                        return Task.FromResult(_accounts.Values.Select(a => a.Info).Where(a => a.NetworkType == network).ToList());
-                    default:
-                        throw new NotSupportedException(method.Name);
-                }
-            }
-        }
     }
 }

@@ -10,20 +10,9 @@ using CaldaDex.Services.Ssh;
 using CaldaDex.Services.Storage;
 using Microsoft.Extensions.Logging.Abstractions;
 using VastAiDotNet;
+using CaldaDex.Tests.Services.Library;
 
 namespace CaldaDex.Tests.Services.Hosts;
-
-/// <summary>
-/// Settings held in memory, as AppSettingsService holds them once loaded.
-/// </summary>
-public class InMemoryAppSettingsService : IAppSettingsService
-{
-    public AppSettings Settings { get; } = new();
-    public bool IsLoaded => true;
-    public Task LoadAsync() => Task.CompletedTask;
-    public Task ReloadAsync() => Task.CompletedTask;
-    public void Clear() { }
-}
 
 /// <summary>
 /// The hosting providers built from their real classes, with stubs for the services the tested

@@ -6,6 +6,7 @@ using CaldaDex.Services.Hosts;
 using CaldaDex.Services.Status;
 using CaldaDex.Services.Storage;
 using Microsoft.Extensions.Logging.Abstractions;
+using CaldaDex.Tests.Services.Library;
 
 namespace CaldaDex.Tests.Services.Hosts;
 

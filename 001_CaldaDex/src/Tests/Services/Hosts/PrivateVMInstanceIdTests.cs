@@ -4,6 +4,7 @@ using CaldaDex.Services.Hosts.PrivateVM;
 using CaldaDex.Services.Ssh;
 using CaldaDex.Services.Storage;
 using Microsoft.Extensions.Logging;
+using CaldaDex.Tests.Services.Library;
 
 namespace CaldaDex.Tests.Services.Hosts;
 

@@ -8,6 +8,7 @@ using CaldaDex.Models.App;
 using CaldaDex.Services.BrileVo;
 using CaldaDex.Services.Storage;
 using Microsoft.Extensions.Logging.Abstractions;
+using CaldaDex.Tests.Services.Library;
 
 namespace CaldaDex.Tests.Services.Wallet;
 
@@ -27,9 +28,9 @@ internal sealed class WalletTestHost
     public WalletTestHost()
     {
         var storage = DispatchProxy.Create<ISecureStorage, InMemorySecureStorage>();
-        var settings = new AppSettings { CurrentNetworkType = NetworkType.Testnet, StellarRpcServerTestnet = "http://stellar-rpc.invalid/" };
+        var settings = new InMemoryAppSettingsService { Settings = { CurrentNetworkType = NetworkType.Testnet, StellarRpcServerTestnet = "http://stellar-rpc.invalid/" } };
         Service = new StellarWalletService(storage, new Factory(new RpcHandler(this)), null!,
-            new SettingsService(settings), NullLogger<StellarWalletService>.Instance);
+            settings, NullLogger<StellarWalletService>.Instance);
     }
 
     private static string AccountKey(string accountId) => Stellar.LedgerKeyXdr.EncodeToBase64(new Stellar.LedgerKey.Account
@@ -101,15 +102,6 @@ internal sealed class WalletTestHost
         public HttpClient CreateClient(string name) => new(handler, disposeHandler: false);
     }
 
-    private sealed class SettingsService(AppSettings settings) : IAppSettingsService
-    {
-        public AppSettings Settings => settings;
-        public bool IsLoaded => true;
-        public Task LoadAsync() => Task.CompletedTask;
-        public Task ReloadAsync() => Task.CompletedTask;
-        public void Clear() { }
-    }
-
     /// <summary>
     /// The account members of ISecureStorage the wallet service calls, kept in a dictionary.
     /// </summary>
@@ -119,22 +111,30 @@ internal sealed class WalletTestHost
 
         protected override object? Invoke(MethodInfo? method, object?[]? args)
         {
-            switch (method!.Name)
+            lock (_accounts)
             {
-                case nameof(ISecureStorage.CreateAccountAsync):
-                    var info = (AccountInfo)args![0]!;
-                    _accounts[info.PublicKey] = (info, (string?)args[1]);
-                    return Task.FromResult(true);
-                case nameof(ISecureStorage.UpdateAccountAsync):
-                    var updated = (AccountInfo)args![0]!;
-                    _accounts[updated.PublicKey] = (updated, _accounts.GetValueOrDefault(updated.PublicKey).Secret);
-                    return Task.FromResult(true);
-                case nameof(ISecureStorage.RetrieveAccountAsync):
-                    return Task.FromResult(_accounts.TryGetValue((string)args![0]!, out var found) ? found.Info : null);
-                case nameof(ISecureStorage.RetrieveAccountSecretAsync):
-                    return Task.FromResult(_accounts.TryGetValue((string)args![0]!, out var withSecret) ? withSecret.Secret : null);
-                default:
-                    throw new NotSupportedException(method.Name);
+                switch (method!.Name)
+                {
+                    case nameof(ISecureStorage.CreateAccountAsync):
+                        var info = (AccountInfo)args![0]!;
+                        _accounts[info.PublicKey] = (info, (string?)args[1]);
+                        return Task.FromResult(true);
+                    case nameof(ISecureStorage.UpdateAccountAsync):
+                        var updated = (AccountInfo)args![0]!;
+                        _accounts[updated.PublicKey] = (updated, _accounts.GetValueOrDefault(updated.PublicKey).Secret);
+                        return Task.FromResult(true);
+                    case nameof(ISecureStorage.RetrieveAccountAsync):
+                        return Task.FromResult(_accounts.TryGetValue((string)args![0]!, out var found) ? found.Info : null);
+                    case nameof(ISecureStorage.RetrieveAccountSecretAsync):
+                        return Task.FromResult(_accounts.TryGetValue((string)args![0]!, out var withSecret) ? withSecret.Secret : null);
+                    case nameof(ISecureStorage.ListAccountsAsync):
+                        return Task.FromResult(_accounts.Values.Select(a => a.Info).ToList());
+                    case nameof(ISecureStorage.ListAccountsByNetworkAsync):
+                        var network = (NetworkType)args![0]!;
+                        return Task.FromResult(_accounts.Values.Select(a => a.Info).Where(a => a.NetworkType == network).ToList());
+                    default:
+                        throw new NotSupportedException(method.Name);
+                }
             }
         }
     }
