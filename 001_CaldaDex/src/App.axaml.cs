@@ -46,6 +46,8 @@ using CaldaDex.ViewModels.ModelSource;
 using CaldaDex.ViewModels.Pages;
 using CaldaDex.Services.ControlPlane;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("CaldaDex.Tests")]
+
 namespace CaldaDex;
 
 public partial class App : Application
@@ -147,7 +149,7 @@ public partial class App : Application
         base.OnFrameworkInitializationCompleted();
     }
 
-    private ServiceProvider ConfigureServices()
+    internal ServiceProvider ConfigureServices()
     {
         var services = new ServiceCollection();
 
