@@ -16,8 +16,12 @@
 //   GET  /management/tenants/{id}/status                -> ClusterStatusDto
 //   GET  /management/workers                            -> [workerId] of every tenant
 //   GET  /tenant/{id}/snapshot/status                   -> SnapshotStatusDto
+//   POST /tenant/{id}/snapshot                          starts (again) the snapshot upload -> 202; the SSH
+//                                                       host's publish_snapshot calls it (stubs/ssh/startup-functions.sh)
 // A worker is this machine's SSH stand-in: ip 127.0.0.1, port mapping "ssh" = env SSH_PORT (2222).
-// Registration starts the tenant's snapshot upload, which completes over SnapshotUploadTime; a
+// Registration adopts the instance being upgraded as the first worker (its Vast id as workerId): the
+// newest running instance of the providerApiKey's account started from the snapshotId image
+// (VastHost). The snapshot upload completes SnapshotUploadTime after publish_snapshot starts it; a
 // worker can be added once the snapshot is complete and is TLS-ready WorkerTlsTime after that.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -156,10 +160,14 @@ public static class ControlPlaneHost
                     ["marketplaceDescription"] = body["marketplaceDescription"]?.DeepClone(),
                     ["createdAt"] = DateTimeOffset.UtcNow
                 },
-                Config = ParseOrNull(BrileVoServer.Text(body["devAppSettings"])),
-                // The app starts publish_snapshot on the instance right after registering.
-                SnapshotStartedAt = DateTimeOffset.UtcNow
+                Config = ParseOrNull(BrileVoServer.Text(body["devAppSettings"]))
             };
+            if (VastHost.NewestRunningInstance(BrileVoServer.Text(body["providerApiKey"]), BrileVoServer.Text(body["snapshotId"])) is { } instanceId)
+            {
+                var ports = (body["portMappings"] as JsonObject)?.DeepClone().AsObject() ?? new JsonObject();
+                ports["ssh"] = SshPort;
+                tenant.Workers.Add(NewWorker(tenant, instanceId.ToString(), ports));
+            }
             if (!Tenants.TryAdd(subdomain, tenant))
                 return Refused($"{subdomain} is already taken.", StatusCodes.Status409Conflict);
             return Results.Text(tenant.Cluster.ToJsonString(), "application/json", statusCode: StatusCodes.Status201Created);
@@ -219,18 +227,7 @@ public static class ControlPlaneHost
             {
                 if (SnapshotState(tenant) != "completed")
                     return Refused($"{id} has no completed snapshot to start a worker from.", StatusCodes.Status409Conflict);
-                var workerId = Interlocked.Increment(ref _nextWorkerId).ToString();
-                var worker = new JsonObject
-                {
-                    ["tenantId"] = tenant.Id,
-                    ["workerId"] = workerId,
-                    ["ip"] = "127.0.0.1",
-                    ["portMappings"] = new JsonObject { ["ssh"] = SshPort },
-                    ["dnsHash"] = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(4)),
-                    ["registeredAt"] = DateTimeOffset.UtcNow,
-                    ["lastRequestAt"] = null,
-                    ["activeConnections"] = 0
-                };
+                var worker = NewWorker(tenant, Interlocked.Increment(ref _nextWorkerId).ToString(), new JsonObject { ["ssh"] = SshPort });
                 lock (tenant.Workers)
                     tenant.Workers.Add(worker);
                 return Results.Text(Worker(worker).ToJsonString(), "application/json", statusCode: StatusCodes.Status201Created);
@@ -283,7 +280,26 @@ public static class ControlPlaneHost
                     ["errorMessage"] = null
                 });
             }));
+
+        authorized.MapPost("/tenant/{id}/snapshot", (HttpContext context, string id) =>
+            WithTenant(context, id, tenant =>
+            {
+                tenant.SnapshotStartedAt = DateTimeOffset.UtcNow;
+                return Results.Accepted();
+            }));
     }
+
+    private static JsonObject NewWorker(Tenant tenant, string workerId, JsonObject portMappings) => new()
+    {
+        ["tenantId"] = tenant.Id,
+        ["workerId"] = workerId,
+        ["ip"] = "127.0.0.1",
+        ["portMappings"] = portMappings,
+        ["dnsHash"] = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(4)),
+        ["registeredAt"] = DateTimeOffset.UtcNow,
+        ["lastRequestAt"] = null,
+        ["activeConnections"] = 0
+    };
 
     private static string? ClientAccount(HttpContext context) => context.Items["clientAccount"] as string;
 

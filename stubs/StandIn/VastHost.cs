@@ -474,6 +474,19 @@ public static class VastHost
         };
     }
 
+    /// <summary>
+    /// The newest running instance on the account of <paramref name="apiKey"/> started from
+    /// <paramref name="image"/>, or null: the control plane stand-in adopts it as a cluster's first worker.
+    /// </summary>
+    public static int? NewestRunningInstance(string? apiKey, string? image)
+    {
+        lock (Gate)
+            return apiKey != null && Keys.Contains(apiKey)
+                ? Rentals.Values.Where(r => r.Image == image && r.IntendedRunning && DateTimeOffset.UtcNow >= r.ChangeDoneAt)
+                    .OrderByDescending(r => r.StartDate).Select(r => (int?)r.Id).FirstOrDefault()
+                : null;
+    }
+
     private static int SshPort() =>
         int.TryParse(Environment.GetEnvironmentVariable("SSH_PORT"), out var port) ? port : 2222;
 

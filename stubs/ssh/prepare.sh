@@ -9,7 +9,8 @@
 # chroot or key file below a group- or world-writable folder such as /tmp):
 #   image/           what the BrileVo server image holds: busybox with its applets in /bin,
 #                    /app/config/appsettings.json (stubs/ssh/appsettings.json), /startup.sh
-#                    (stubs/ssh/startup.sh), /certs, `hf` (stubs/ssh/hf), the commands busybox
+#                    (stubs/ssh/startup.sh), /lib/startup-functions.sh (publish_snapshot), /certs,
+#                    `hf` (stubs/ssh/hf), the commands busybox
 #                    lacks (stubs/ssh/shims: bash, nohup, printenv, wget). Rebuilt every run;
 #                    the Docker Engine stand-in (stubs/StandIn/DockerHost.cs) copies it per container.
 #   chroot/          the sessions' root: the instance itself (a copy of image/, kept between runs,
@@ -53,6 +54,7 @@ build_rootfs() {
     # sshd runs it inside the chroot; wget leaves out options busybox doesn't know.
     install -m 755 "$HERE/shims/bash" "$HERE/shims/nohup" "$HERE/shims/printenv" "$dir/bin/"
     install -m 755 "$HERE/shims/wget" "$HERE/hf" "$dir/usr/local/bin/"
+    install -m 644 "$HERE/startup-functions.sh" "$dir/lib/startup-functions.sh"
 
     printf 'root:x:0:0:root:/root:/bin/sh\n' > "$dir/etc/passwd"
     printf 'root:x:0:\n' > "$dir/etc/group"
