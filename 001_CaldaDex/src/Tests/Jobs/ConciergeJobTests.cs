@@ -6,13 +6,11 @@ using System.Text.Json.Nodes;
 using CaldaDex.Services;
 using CaldaDex.Services.Agent;
 using CaldaDex.Services.Mcp;
-using CaldaDex.Services.Status;
 using CaldaDex.Services.Storage;
 using CaldaDex.Tests.StandIn;
 using CaldaDex.ViewModels;
 using CaldaDex.ViewModels.Pages;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 
 namespace CaldaDex.Tests.Jobs;
 
@@ -145,36 +143,12 @@ public sealed class ConciergeJobTests : IDisposable
     }
 
     /// <summary>
-    /// The services these jobs use, registered as App.ConfigureServices registers them, then the
-    /// steps App takes before the Concierge opens (master password entered, settings loaded).
+    /// The provider App.ConfigureServices builds, then the steps App takes before the Concierge
+    /// opens (master password entered, settings loaded).
     /// </summary>
     private async Task<ServiceProvider> StartAppAsync()
     {
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton<IPasswordService, PasswordService>();
-        services.AddSingleton<ISecureStorage, CrossPlatformSecureStorage>();
-        services.AddSingleton<IMasterPasswordService, MasterPasswordService>();
-        services.AddSingleton<IAppSettingsService, AppSettingsService>();
-        services.AddSingleton<IStatusService, StatusService>();
-        services.AddSingleton<INavigationService, NavigationService>();
-        services.AddSingleton<IStepFeedbackService, StepFeedbackService>();
-        services.AddSingleton<McpToolDiscoveryService>();
-        services.AddSingleton<McpContextTools>();
-        services.AddSingleton<McpServerService>();
-        services.AddSingleton<IUserMemoryService, UserMemoryService>();
-        services.AddSingleton<AgentToolExecutor>();
-        services.AddHttpClient<AgentService>(client =>
-        {
-            client.Timeout = TimeSpan.FromMinutes(2);
-        });
-        services.AddSingleton<IAgentService>(sp => sp.GetRequiredService<AgentService>());
-        services.AddSingleton<AgentChatViewModel>();
-        services.AddSingleton<HuggingFaceViewModel>(provider => new HuggingFaceViewModel(
-            provider.GetRequiredService<IAppSettingsService>(),
-            provider.GetService<ILogger<HuggingFaceViewModel>>()
-        ));
-        var provider = services.BuildServiceProvider();
+        var provider = new App().ConfigureServices();
         _providers.Add(provider);
 
         provider.GetRequiredService<IMasterPasswordService>().SetMasterPassword("Correct-Horse-1");

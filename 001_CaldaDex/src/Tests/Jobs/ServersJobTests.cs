@@ -2,26 +2,18 @@ using CaldaDex.Models.App;
 using CaldaDex.Models.Hosting;
 using CaldaDex.Models.Tasks;
 using CaldaDex.Services;
-using CaldaDex.Services.BrileVo;
-using CaldaDex.Services.Certificates;
 using CaldaDex.Services.Hosts;
 using CaldaDex.Services.Hosts.Docker;
-using CaldaDex.Services.Hosts.PrivateVM;
 using CaldaDex.Services.Hosts.Vast;
-using CaldaDex.Services.Ssh;
-using CaldaDex.Services.Status;
 using CaldaDex.Services.Storage;
 using CaldaDex.Tests.StandIn;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
-using VastAiDotNet;
-using Instance = CaldaDex.Models.Hosting.Instance;
 
 namespace CaldaDex.Tests.Jobs;
 
 /// <summary>
-/// The server jobs through HostingService and the hosting providers, registered as
-/// App.ConfigureServices registers them, against the Vast and Docker parts of the stand-in.
+/// The server jobs through HostingService and the hosting providers in the provider
+/// App.ConfigureServices builds, against the Vast and Docker parts of the stand-in.
 /// The SSH host is not started for tests, so the provisioning task's SSH steps are left out:
 /// renting, starting and waiting go through the provider's IProvisioningOperations calls as the
 /// task makes them. Docker's container create needs the image folder stubs/ssh/prepare.sh lays
@@ -57,52 +49,7 @@ public sealed class ServersJobTests : IAsyncLifetime
         Environment.SetEnvironmentVariable("CALDADEX_VAST_URL", _standIn.Url);
         Environment.SetEnvironmentVariable("CALDADEX_TEMPLATES_URL", _standIn.Url + "/servers/templates.json");
 
-        var services = new ServiceCollection();
-        services.AddLogging();
-
-        // As App.ConfigureServices registers the hosting part.
-        services.AddTransient<BrileVoVastAuthHandler>();
-        services.AddTransient<PollyRetryHandler>(provider => new PollyRetryHandler(
-            provider.GetService<ILogger<PollyRetryHandler>>(),
-            provider.GetService<IStatusService>()!
-        ));
-        services.AddHttpClient<BrileVoVastClient>(client =>
-        {
-            client.Timeout = TimeSpan.FromSeconds(30);
-        })
-        .AddHttpMessageHandler<PollyRetryHandler>()
-        .AddHttpMessageHandler<BrileVoVastAuthHandler>();
-
-        services.AddSingleton<IHostingProvider, VastAiHostingProvider>();
-        services.AddSingleton<PrivateVMHostingProvider>();
-        services.AddSingleton<IHostingProvider>(sp => sp.GetRequiredService<PrivateVMHostingProvider>());
-        services.AddSingleton<DockerHostingProvider>();
-        services.AddSingleton<IHostingProvider>(sp => sp.GetRequiredService<DockerHostingProvider>());
-
-        services.AddSingleton<VastAiHostingFileService>();
-        services.AddSingleton<PrivateVMFileService>();
-        services.AddSingleton<DockerFileService>();
-        services.AddSingleton<SshKeyService>();
-        services.AddSingleton<SshFileService>();
-        services.AddSingleton<CertificateService>();
-
-        services.AddSingleton<IPasswordService, PasswordService>();
-        services.AddSingleton<ISecureStorage, CrossPlatformSecureStorage>();
-        services.AddSingleton<IMasterPasswordService, MasterPasswordService>();
-        services.AddSingleton<IAppSettingsService, AppSettingsService>();
-
-        services.AddSingleton<IStatusService, StatusService>();
-        services.AddSingleton<IWalletService, StellarWalletService>();
-        services.AddSingleton<IBrileVoService, BrileVoService>();
-
-        services.AddHttpClient<BrileVoTemplateService>(client =>
-        {
-            client.Timeout = TimeSpan.FromSeconds(10);
-        });
-        services.AddSingleton<IBrileVoTemplateService, BrileVoTemplateService>();
-
-        services.AddSingleton<IHostingService, HostingService>();
-        _services = services.BuildServiceProvider();
+        _services = new App().ConfigureServices();
 
         // Unlocked with the master password and loaded, as after start-up.
         _services.GetRequiredService<IMasterPasswordService>().SetMasterPassword("Servers-Job-1");

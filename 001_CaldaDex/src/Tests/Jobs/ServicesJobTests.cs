@@ -17,8 +17,8 @@ using Microsoft.Extensions.DependencyInjection;
 namespace CaldaDex.Tests.Jobs;
 
 /// <summary>
-/// The marketplace, import, purchase and control plane jobs through the app's services wired as
-/// App.ConfigureServices wires them, against the StandIn's service servers, marketplace, Stellar
+/// The marketplace, import, purchase and control plane jobs through the app's services in the
+/// provider App.ConfigureServices builds, against the StandIn's service servers, marketplace, Stellar
 /// ledger and control plane. Storage is the real encrypted-file storage in a temp folder.
 /// Not covered: ServiceConfigurationViewModel's apply (it writes appsettings.json over SSH).
 /// </summary>
@@ -37,19 +37,7 @@ public sealed class ServicesJobTests : IDisposable
         Environment.SetEnvironmentVariable("CALDADEX_MARKETPLACE_URL", standIn.Url + "/marketplace/catalogue.json");
         Environment.SetEnvironmentVariable("CALDADEX_CONTROL_PLANE_URL", standIn.Url + "/controlplane");
 
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton<IPasswordService, PasswordService>();
-        services.AddSingleton<ISecureStorage, CrossPlatformSecureStorage>();
-        services.AddSingleton<IMasterPasswordService, MasterPasswordService>();
-        services.AddSingleton<IAppSettingsService, AppSettingsService>();
-        services.AddSingleton<IStatusService, StatusService>();
-        services.AddSingleton<IWalletService, StellarWalletService>();
-        services.AddSingleton<IBrileVoService, BrileVoService>();
-        services.AddSingleton<IServiceImportService, ServiceImportService>();
-        services.AddSingleton<IMarketplaceService, MarketplaceService>();
-        services.AddHttpClient<ControlPlaneApiService>();
-        _provider = services.BuildServiceProvider();
+        _provider = new App().ConfigureServices();
 
         // The storage folder is fixed when the storage is built: under a temp XDG_CONFIG_HOME.
         _configHome = Directory.CreateTempSubdirectory("caldadex-services-");
