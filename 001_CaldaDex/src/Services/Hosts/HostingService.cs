@@ -383,6 +383,8 @@ namespace CaldaDex.Services.Hosts
 
                 // Wait for the task to complete
                 await statusTask;
+                instance.Status = InstanceStatus.Running;
+                InstancesChanged?.Invoke(this, new InstancesChangedEventArgs(InstanceChangeType.Updated, instance));
 
                 // Reports true once the provider task finishes without throwing. The task's own
                 // result value is not inspected.
@@ -414,6 +416,11 @@ namespace CaldaDex.Services.Hosts
 
                 // Wait for the task to complete
                 var result = await statusTask;
+                if (result)
+                {
+                    instance.Status = InstanceStatus.Stopped;
+                    InstancesChanged?.Invoke(this, new InstancesChangedEventArgs(InstanceChangeType.Updated, instance));
+                }
 
                 // Unlike start, stop passes on the provider's own boolean result.
                 return result;

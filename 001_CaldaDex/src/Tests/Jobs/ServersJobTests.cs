@@ -163,9 +163,17 @@ public sealed class ServersJobTests : IAsyncLifetime
     {
         await SetVastKeyAsync();
         var (_, rented) = await RentAsync(9_100_105);
+        var listed = await RefreshUntilAsync(rented.Id, InstanceStatus.Creating);
+        var updates = new List<InstanceStatus>();
+        Hosting.InstancesChanged += (_, e) =>
+        {
+            if (e.ChangeType == InstanceChangeType.Updated && e.Instance.Id == rented.Id) updates.Add(e.Instance.Status);
+        };
 
-        Assert.True(await Hosting.StopInstanceAsync(rented));
+        Assert.True(await Hosting.StopInstanceAsync(listed));
 
+        // The Instances page hears of the stop through InstancesChanged, with no refresh.
+        Assert.Equal([InstanceStatus.Stopped], updates);
         await RefreshUntilAsync(rented.Id, InstanceStatus.Stopped);
     }
 

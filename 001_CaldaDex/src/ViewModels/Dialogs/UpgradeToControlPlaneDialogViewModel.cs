@@ -82,6 +82,7 @@ public partial class UpgradeToControlPlaneDialogViewModel : ViewModelBase, IMcpC
     [ObservableProperty]
     [McpState("subdomain", "Desired subdomain for {subdomain}.infer.host")]
     [McpEditable("subdomain", "Set the desired subdomain")]
+    [NotifyPropertyChangedFor(nameof(SuccessMessage))]
     private string _subdomain = string.Empty;
 
     [ObservableProperty]
