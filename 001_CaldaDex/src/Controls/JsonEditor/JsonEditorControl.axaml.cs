@@ -293,7 +293,7 @@ public partial class JsonEditorControl : UserControl
                         if (paths.Contains(currentPath))
                         {
                             // record start and end (quote characters inclusive)
-                            int start = (int)reader.TokenStartIndex;
+                            int start = System.Text.Encoding.UTF8.GetCharCount(jsonBytes, 0, (int)reader.TokenStartIndex);
                             var display = "\"" + currentPropertyName + "\"";
                             // The end is the name length plus two quote characters. A name "host"
                             // at offset 10 ends at 16.
@@ -368,6 +368,7 @@ public partial class JsonEditorControl : UserControl
     {
         var editor = this.FindControl<TextEditor>("TextEditor");
         if (editor == null) return;
+        if (_errorRenderer != null) return;
 
         // Register error renderer
         _errorRenderer = new JsonErrorRenderer();
