@@ -101,6 +101,7 @@ public class Instance
             Name = freshApiData.Name;
             
         // Update status, including error message if status changed
+        var wasFailed = this.Status == InstanceStatus.Failed;
         if (this.Status != freshApiData.Status)
         {
             // The setter raises its own StatusChanged; a message change just below raises a second
@@ -108,11 +109,11 @@ public class Instance
             this.Status = freshApiData.Status;
         }
         
-        // Checked after the status update, so once the instance is Failed its message is never
-        // replaced, and empty incoming messages never clear one.
+        // Checked against the status from before the update, so while the instance stays Failed its
+        // message is never replaced, and empty incoming messages never clear one.
         if (!string.IsNullOrEmpty(freshApiData.StatusMessage) && 
             StatusMessage != freshApiData.StatusMessage &&
-            this.Status != InstanceStatus.Failed) // Don't override failed status with status message
+            !(wasFailed && this.Status == InstanceStatus.Failed)) // Don't override failed status with status message
         {
             StatusMessage = freshApiData.StatusMessage;
         }
