@@ -208,6 +208,7 @@ public class AgentService : IAgentService
                     // errMsg.
                     if (IsActionTool(tc.Function.Name)) actionToolExecutedThisTurn = true;
                     var result = await _toolExecutor.ExecuteToolCallAsync(tc);
+                    ct.ThrowIfCancellationRequested();
                     _logger?.LogInformation("Tool {ToolName} returned (resultLen={Len})",
                         tc.Function.Name, result?.Length ?? 0);
                     var (annotatedResult, errMsg) = AnnotateToolFailureIfAny2(tc.Function.Name, result);
@@ -252,13 +253,12 @@ public class AgentService : IAgentService
                     {
                         _logger?.LogWarning("Respond claims action with NO action tools called this turn. Forcing retry. Message: {Msg}",
                             responseText.Length > 200 ? responseText[..200] + "..." : responseText);
-                        // This removes the two newest entries. With a lone respond_to_user call
-                        // these are its stub result and the assistant tool_calls turn, so the
-                        // rejected reply is not left in history for the next request.
-                        if (_conversationHistory.Count >= 2)
+                        // This removes this round's entries: one tool result per call and the
+                        // assistant tool_calls turn, so the rejected reply is not left in history
+                        // for the next request.
+                        if (_conversationHistory.Count >= toolCalls.Count + 1)
                         {
-                            _conversationHistory.RemoveAt(_conversationHistory.Count - 1); // tool result
-                            _conversationHistory.RemoveAt(_conversationHistory.Count - 1); // assistant tool_calls
+                            _conversationHistory.RemoveRange(_conversationHistory.Count - toolCalls.Count - 1, toolCalls.Count + 1); // tool results and assistant tool_calls
                         }
                         // The forcing instruction goes in as a user message. The retry uses up one
                         // of the MaxToolCallRounds, so repeated rejections end in the round-limit
