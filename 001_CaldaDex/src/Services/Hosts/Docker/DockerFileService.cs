@@ -207,10 +207,10 @@ public class DockerFileService : IHostFileService
                 Directory.CreateDirectory(localDir);
             }
 
-            // Read the file content by running cat in the container
+            // Read the file content as base64 text by running base64 in the container
             (bool success, string content, string error) = await ExecuteCommandAsync(
                 instance,
-                $"cat {QuoteForShell(remotePath)}",
+                $"base64 {QuoteForShell(remotePath)}",
                 retryProfile: RetryProfile.Provisioning);
 
             if (!success)
@@ -220,7 +220,7 @@ public class DockerFileService : IHostFileService
             }
 
             // Write content directly to local file
-            await File.WriteAllTextAsync(localPath, content);
+            await File.WriteAllBytesAsync(localPath, Convert.FromBase64String(content));
 
             _logger.LogDebug(
                 "Successfully copied from container {Id}:{RemotePath} to {LocalPath}",
@@ -261,8 +261,8 @@ public class DockerFileService : IHostFileService
             }
 
             // Read local file content and write directly to container
-            string content = await File.ReadAllTextAsync(localPath);
-            return await WriteFileContentAsync(instance, remotePath, content);
+            byte[] content = await File.ReadAllBytesAsync(localPath);
+            return await WriteFileBytesAsync(instance, remotePath, content);
         }
         catch (Exception ex)
         {
