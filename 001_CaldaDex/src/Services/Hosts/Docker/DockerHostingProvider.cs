@@ -282,10 +282,11 @@ public class DockerHostingProvider : HostingProviderBase, IProvisioningOperation
 
             // Get known templates for matching
             var templates = await _templateService.GetTemplatesAsync();
-            // ToDictionary throws on a duplicate key, so two templates with the same DockerImage,
-            // even differing only by case, make the whole listing fail. The outer catch then
-            // returns an empty list.
-            var templatesByImage = templates.ToDictionary(t => t.DockerImage, t => t, StringComparer.OrdinalIgnoreCase);
+            // Templates sharing the same DockerImage, even differing only by case, map to the
+            // first such template.
+            var templatesByImage = templates
+                .GroupBy(t => t.DockerImage, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
             // List running containers
             var listParams = new ContainersListParameters
