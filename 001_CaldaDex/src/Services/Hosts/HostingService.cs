@@ -85,11 +85,14 @@ namespace CaldaDex.Services.Hosts
                         var instances = await deploymentProvider.ListInstancesAsync(cancellationToken);
                         allFreshInstances.AddRange(instances);
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!(ex is OperationCanceledException && cancellationToken.IsCancellationRequested))
                     {
                         _logger.LogWarning(ex, "Failed to list instances from provider {Provider}", deploymentProvider.ProviderType);
                     }
                 }
+                // Providers turn a cancelled listing into an empty list, so a cancelled refresh stops
+                // here before step 3 drops their instances.
+                cancellationToken.ThrowIfCancellationRequested();
 
                 // Update status bar with discovery summary
                 _statusService?.SetStatus("Checking machine accounts...", StatusType.Info, autoReset: false);
@@ -189,7 +192,7 @@ namespace CaldaDex.Services.Hosts
                 }
 
                 // 6. Population of cached configs
-                foreach (var instance in _managedInstances)
+                foreach (var instance in _managedInstances.ToList())
                 {
                     instance.CachedConfiguration = await this.GetInstanceConfigurationAsync(instance);
                 }
