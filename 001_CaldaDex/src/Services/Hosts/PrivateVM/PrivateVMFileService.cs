@@ -79,16 +79,15 @@ public class PrivateVMFileService : IHostFileService {
                 Directory.CreateDirectory(localDir);
             }
 
-            // Read file content via docker exec
-            var (success, content, error) = await ExecuteDockerCommandAsync(instance, $"cat \"{remotePath}\"");
+            // Read file content as base64 text via docker exec
+            var (success, content, error) = await ExecuteDockerCommandAsync(instance, $"base64 \"{remotePath}\"");
             if (!success) {
                 _logger.LogError("Failed to read file from container: {Error}", error);
                 return false;
             }
 
-            // The text read from the container is written out as UTF-8 and replaces any existing
-            // local file.
-            await File.WriteAllTextAsync(localPath, content);
+            // The decoded bytes replace any existing local file.
+            await File.WriteAllBytesAsync(localPath, Convert.FromBase64String(content));
             _logger.LogDebug("Successfully copied from container {Id}:{RemotePath} to {LocalPath}",
                 instance.Id, remotePath, localPath);
             return true;
@@ -108,9 +107,9 @@ public class PrivateVMFileService : IHostFileService {
                 return false;
             }
 
-            // The file is read as text and then sent through the UTF-8 base64 path.
-            var content = await File.ReadAllTextAsync(localPath);
-            return await WriteFileContentAsync(instance, remotePath, content);
+            // The file is read as raw bytes and then sent through the binary base64 path.
+            var content = await File.ReadAllBytesAsync(localPath);
+            return await WriteFileBytesAsync(instance, remotePath, content);
         } catch (Exception ex) {
             _logger.LogError(ex, "Exception copying file to container {Id}:{RemotePath}", instance.Id, remotePath);
             return false;
@@ -169,16 +168,25 @@ public class PrivateVMFileService : IHostFileService {
                 bytes.Length, instance.Id, remotePath);
 
             // Base64 encode to avoid shell escaping issues with binary data
-            var base64Content = Convert.ToBase64String(bytes);
-            // This path writes raw bytes, so binary content is written unchanged; no text encoding
-            // step is involved.
-            var command = $"sh -c 'echo \"{base64Content}\" | base64 -d > \"{remotePath}\"'";
+            // The bytes are sent in chunks so each command argument stays small; the first chunk
+            // creates or truncates the file and later chunks append to it.
+            const int chunkSize = 64 * 1024;
+            var offset = 0;
+            do {
+                var length = Math.Min(chunkSize, bytes.Length - offset);
+                var base64Content = Convert.ToBase64String(bytes, offset, length);
+                var redirect = offset == 0 ? ">" : ">>";
+                // This path writes raw bytes, so binary content is written unchanged; no text encoding
+                // step is involved.
+                var command = $"sh -c 'echo \"{base64Content}\" | base64 -d {redirect} \"{remotePath}\"'";
 
-            var (success, _, error) = await ExecuteDockerCommandAsync(instance, command, asRoot: true);
-            if (!success) {
-                _logger.LogError("Failed to write binary file to container: {Error}", error);
-                return false;
-            }
+                var (success, _, error) = await ExecuteDockerCommandAsync(instance, command, asRoot: true);
+                if (!success) {
+                    _logger.LogError("Failed to write binary file to container: {Error}", error);
+                    return false;
+                }
+                offset += length;
+            } while (offset < bytes.Length);
 
             _logger.LogDebug("Successfully wrote {ByteCount} bytes to container {Id}:{RemotePath}",
                 bytes.Length, instance.Id, remotePath);
