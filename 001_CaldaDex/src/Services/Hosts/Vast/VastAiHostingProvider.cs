@@ -204,7 +204,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
         {
             searchQuery.Inet_down = new Dictionary<string, object>
             {
-                ["gte"] = (double)(criteria.MinDownloadSpeedMbps.Value / 8.0f) // Convert mbps to MB/s unit of API
+                ["gte"] = (double)criteria.MinDownloadSpeedMbps.Value // API inet_down is in Mbps
             };
         }
 
