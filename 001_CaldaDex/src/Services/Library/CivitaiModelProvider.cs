@@ -23,8 +23,8 @@ public class CivitaiModelProvider : IModelFileProvider, IProviderSettings
     private readonly IAppSettingsService _appSettingsService;
     private readonly ILogger<CivitaiModelProvider>? _logger;
     /// <summary>
-    /// One client is shared by every call, so the Authorization header set on it applies to every
-    /// request until the next reset.
+    /// One client is shared by every call, so the Authorization header is set on each request
+    /// rather than on the client.
     /// </summary>
     private readonly HttpClient _httpClient;
 
@@ -125,11 +125,11 @@ public class CivitaiModelProvider : IModelFileProvider, IProviderSettings
             // The URL holds the search term, but never the API key, which travels in a header.
             _logger?.LogDebug("Searching Civitai models with URL: {Url}", searchUrl);
 
-            // This must run before each request, because it first clears the shared header and
-            // then reapplies the key currently in storage.
-            await SetupAuthorizationAsync();
+            // The key currently in storage is read for each request and set on that request only.
+            using var request = new HttpRequestMessage(HttpMethod.Get, searchUrl);
+            request.Headers.Authorization = await GetAuthorizationAsync();
 
-            var response = await _httpClient.GetAsync(searchUrl, cancellationToken);
+            var response = await _httpClient.SendAsync(request, cancellationToken);
 
             if (!response.IsSuccessStatusCode)
             {
@@ -251,9 +251,10 @@ public class CivitaiModelProvider : IModelFileProvider, IProviderSettings
             var modelUrl = $"{CivitaiApiBaseUrl}/models/{modelId}";
             _logger?.LogDebug("Getting model details from: {Url}", modelUrl);
 
-            await SetupAuthorizationAsync();
+            using var request = new HttpRequestMessage(HttpMethod.Get, modelUrl);
+            request.Headers.Authorization = await GetAuthorizationAsync();
 
-            var response = await _httpClient.GetAsync(modelUrl, cancellationToken);
+            var response = await _httpClient.SendAsync(request, cancellationToken);
 
             if (!response.IsSuccessStatusCode)
             {
@@ -558,24 +559,21 @@ public class CivitaiModelProvider : IModelFileProvider, IProviderSettings
         }
     }
 
-    private async Task SetupAuthorizationAsync()
+    private async Task<AuthenticationHeaderValue?> GetAuthorizationAsync()
     {
-        // The header is cleared before the lookup, so a key removed since the last call is never
-        // sent again.
-        _httpClient.DefaultRequestHeaders.Authorization = null;
         try
         {
             var apiKey = await _secureStorage.RetrieveProviderCredentialAsync(ProviderCredentialId);
             if (!string.IsNullOrEmpty(apiKey))
             {
-                _httpClient.DefaultRequestHeaders.Authorization =
-                    new AuthenticationHeaderValue("Bearer", apiKey);
+                return new AuthenticationHeaderValue("Bearer", apiKey);
             }
         }
         catch
         {
             // No credential or password not set; proceed unauthenticated
         }
+        return null;
     }
 
     // Civitai API response models
