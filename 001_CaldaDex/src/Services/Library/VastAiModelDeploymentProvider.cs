@@ -132,11 +132,11 @@ public class VastAiModelDeploymentProvider : IModelDeploymentProvider
                         var metadata = System.Text.Json.JsonSerializer.Deserialize<MLModel>(content, _jsonOptions);
                         if (metadata != null)
                         {
-                            var deploymentDir = Path.GetDirectoryName(metadataFile.Trim());
+                            var deploymentDir = Path.GetDirectoryName(metadataFile.Trim())!.Replace('\\', '/');
                             // The model file is expected beside its metadata, so only the file
                             // name from the stored FilePath is kept and rejoined with the
                             // directory where the metadata was found.
-                            var modelFilePath = Path.Combine(deploymentDir!, Path.GetFileName(metadata.FilePath));
+                            var modelFilePath = $"{deploymentDir}/{Path.GetFileName(metadata.FilePath)}";
                             
                             var deployment = new ModelDeployment
                             {
@@ -206,9 +206,8 @@ public class VastAiModelDeploymentProvider : IModelDeploymentProvider
             
             // Append the actual model filename to the directory path
             var modelFileName = Path.GetFileName(model.FilePath);
-            // Path.Combine uses the local separator, so on Windows the remote path can contain a
-            // backslash before the file name.
-            destinationPath = Path.Combine(destinationPath, modelFileName).ToString();
+            // The remote path is joined with a forward slash whatever the local separator is.
+            destinationPath = $"{destinationPath.TrimEnd('/')}/{modelFileName}";
 
             // Create deployment object with Deploying status
             var deployment = ModelDeployment.Deploying(model, instance, destinationPath);
@@ -290,7 +289,7 @@ public class VastAiModelDeploymentProvider : IModelDeploymentProvider
                 "Instance ready, transferring model files...");
 
             // Create destination directories on remote instance
-            var createDirResult = await instance.HostingProvider.FileService.CreateDirectoryAsync(instance, Path.GetDirectoryName(deployment.DestinationPath));
+            var createDirResult = await instance.HostingProvider.FileService.CreateDirectoryAsync(instance, Path.GetDirectoryName(deployment.DestinationPath)!.Replace('\\', '/'));
             if (!createDirResult)
             {
                 deployment.UpdateStatusAndMessage(ModelDeploymentStatus.Failed, 
@@ -315,7 +314,7 @@ public class VastAiModelDeploymentProvider : IModelDeploymentProvider
             
             // The metadata name and location must match what DiscoverDeploymentsAsync searches
             // for, or deployed models will not be found later.
-            var remoteMetadataPath = Path.Combine(Path.GetDirectoryName(deployment.DestinationPath)!, "model-metadata.json");
+            var remoteMetadataPath = $"{Path.GetDirectoryName(deployment.DestinationPath)!.Replace('\\', '/')}/model-metadata.json";
             // Serialised with the same camelCase options used when reading it back during
             // discovery, so property names round-trip.
             var metadata = JsonSerializer.Serialize(model, _jsonOptions);
