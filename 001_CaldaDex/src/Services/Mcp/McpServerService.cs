@@ -32,7 +32,7 @@ public class McpServerService : IDisposable
     private readonly List<object> _toolSources = new();
     private WebApplication? _app;
     private Task? _serverTask;
-    private readonly CancellationTokenSource _cts = new();
+    private CancellationTokenSource _cts = new();
 
     /// <summary>
     /// Updated by StartAsync before the server is built, so BaseUrl reflects the requested port
@@ -40,7 +40,7 @@ public class McpServerService : IDisposable
     /// </summary>
     public int Port { get; private set; } = 5959;
     /// <summary>
-    /// Cleared on failed start and on successful stop, so a failed start can be retried.
+    /// Cleared on failed start and on stop, so a failed start can be retried.
     /// </summary>
     public bool IsRunning => _app != null;
     public string BaseUrl => $"http://localhost:{Port}";
@@ -117,9 +117,10 @@ public class McpServerService : IDisposable
             // Register cancellation to stop the web server gracefully
             _cts.Token.Register(() => _app?.StopAsync());
 
-            // Not awaited, so StartAsync returns once the host is launched; the task is awaited in
-            // StopAsync.
-            _serverTask = _app.RunAsync();
+            // Startup is awaited so bind failures reach the catch below; the shutdown wait is not
+            // awaited here and is awaited in StopAsync.
+            await _app.StartAsync();
+            _serverTask = RunUntilShutdownAsync(_app);
 
             _logger?.LogInformation("MCP server started on {BaseUrl}", BaseUrl);
         }
@@ -128,6 +129,7 @@ public class McpServerService : IDisposable
             _logger?.LogError(ex, "Failed to start MCP server on port {Port}", port);
             // Errors from build or launch leave the service not running, then rethrow to the
             // caller.
+            if (_app != null) await _app.DisposeAsync();
             _app = null;
             throw;
         }
@@ -159,9 +161,20 @@ public class McpServerService : IDisposable
         }
         catch (Exception ex)
         {
-            // Failures are logged and swallowed, so _app stays set and IsRunning remains true.
+            // Failures are logged and swallowed; the service is marked not running so it can restart.
             _logger?.LogError(ex, "Error stopping MCP server");
+            _app = null;
+            _serverTask = null;
         }
+
+        _cts.Dispose();
+        _cts = new CancellationTokenSource();
+    }
+
+    private static async Task RunUntilShutdownAsync(WebApplication app)
+    {
+        await app.WaitForShutdownAsync();
+        await app.DisposeAsync();
     }
 
     public void Dispose()
