@@ -299,10 +299,10 @@ public class SshFileService
                 directoryPath, instanceId);
 
             var linuxPath = LinuxPath(directoryPath);
-            // The chmod runs only if mkdir succeeds. Both paths are shell-quoted after LinuxPath
-            // mapping.
+            // The mode applies only to a directory that mkdir creates. The path is shell-quoted
+            // after LinuxPath mapping.
             var (success, _, error) = await ExecuteCommandAsync(
-                instanceId, hostname, $"mkdir -p {ShellQuote(linuxPath)} && chmod 777 {ShellQuote(linuxPath)}", port);
+                instanceId, hostname, $"mkdir -p -m 755 {ShellQuote(linuxPath)}", port);
 
             if (!success)
             {
@@ -371,7 +371,7 @@ public class SshFileService
             {
                 using var sftpClient = await _sshKeyService.CreateSftpClientAsync(instanceId, hostname, port);
                 
-                if (!await Task.Run(() => sftpClient.Exists(remotePath)))
+                if (!await Task.Run(() => sftpClient.Exists(LinuxPath(remotePath))))
                 {
                     _logger.LogDebug(
                         "File {RemotePath} does not exist on instance {InstanceId}",
