@@ -22,6 +22,7 @@ public class FileTransferTask : PersistedTask<FileTransfer>
     private readonly HttpClient _httpClient;
 
     private CancellationTokenSource? _cts;
+    private volatile bool _abortRequested;
     private FileTransfer _state;
     private const int DefaultBufferSize = 81920;
     private const int ProgressUpdateIntervalMs = 250;
@@ -84,6 +85,7 @@ public class FileTransferTask : PersistedTask<FileTransfer>
         // A linked source lets PauseAsync cancel just this run while the caller's token can still
         // cancel it from outside. It is disposed and cleared in the finally block, so every call
         // to ResumeAsync needs a fresh one.
+        _abortRequested = false;
         _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
         try
@@ -134,7 +136,7 @@ public class FileTransferTask : PersistedTask<FileTransfer>
             _state.Status = FileTransferStatus.Completed;
             CompleteWithCleanup($"Transfer completed: {_state.ProgressDisplay}");
         }
-        catch (OperationCanceledException) when (_cts.IsCancellationRequested && !cancellationToken.IsCancellationRequested)
+        catch (OperationCanceledException) when (_cts.IsCancellationRequested && !cancellationToken.IsCancellationRequested && !_abortRequested)
         {
             // User clicked pause
             _state.Status = FileTransferStatus.Paused;
@@ -181,6 +183,7 @@ public class FileTransferTask : PersistedTask<FileTransfer>
         // Cancel is requested before partial files are deleted. An HTTP or local copy stream may
         // still hold the file open for a moment, and the empty catch then leaves the file in
         // place.
+        _abortRequested = true;
         _cts?.Cancel();
 
         // Delete partial local files (HTTP downloads, local copies)
@@ -338,7 +341,7 @@ public class FileTransferTask : PersistedTask<FileTransfer>
             var relativePath = Path.GetRelativePath(sourceDir, localFilePath);
             // SFTP paths use forward slashes, so Windows separators in the relative path are
             // converted. For example "sub\a.txt" becomes "dest/sub/a.txt".
-            var remoteFilePath = $"{destDir}/{relativePath.Replace('\\', '/')}";
+            var remoteFilePath = NormalizeRemotePath($"{destDir}/{relativePath.Replace('\\', '/')}");
 
             // Ensure remote directory exists for this file
             var remoteFileDir = GetRemoteDirectory(remoteFilePath);
@@ -680,7 +683,10 @@ public class FileTransferTask : PersistedTask<FileTransfer>
         var lastProgressUpdate = DateTime.MinValue;
         var lastCheckpoint = DateTime.MinValue;
 
-        using var sftpStream = sftpClient.OpenWrite(remotePath);
+        using var sftpStream = sftpClient.Open(
+            remotePath,
+            _state.TransferredBytes > 0 ? FileMode.OpenOrCreate : FileMode.Create,
+            FileAccess.Write);
 
         // Continue writing where the previous run stopped when resuming
         if (_state.TransferredBytes > 0)
