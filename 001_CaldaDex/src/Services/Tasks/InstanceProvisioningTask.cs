@@ -24,6 +24,7 @@ public class InstanceProvisioningTask : PersistedTask<Instance>
     private readonly IBrileVoService _brileVoService;
     private readonly ILogger? _logger;
     private CancellationTokenSource? _cts;
+    private volatile bool _abortRequested;
 
     private InstanceProvisioningState _state;
 
@@ -112,6 +113,7 @@ public class InstanceProvisioningTask : PersistedTask<Instance>
         // the run. It is disposed and cleared in the finally block, so each ResumeAsync call gets
         // a fresh source.
         _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        _abortRequested = false;
 
         try
         {
@@ -182,7 +184,7 @@ public class InstanceProvisioningTask : PersistedTask<Instance>
                 CompleteWithCleanup("Instance provisioned successfully");
             }
         }
-        catch (OperationCanceledException) when (_cts.IsCancellationRequested && !cancellationToken.IsCancellationRequested)
+        catch (OperationCanceledException) when (_cts.IsCancellationRequested && !cancellationToken.IsCancellationRequested && !_abortRequested)
         {
             // Paused by user
             await CheckpointAsync();
@@ -224,6 +226,7 @@ public class InstanceProvisioningTask : PersistedTask<Instance>
     public override Task AbortAsync()
     {
         // The run's own catch handlers may also report the cancellation once the loop observes it.
+        _abortRequested = true;
         _cts?.Cancel();
         AbortWithCleanup("Provisioning aborted by user");
         return Task.CompletedTask;
@@ -347,9 +350,9 @@ public class InstanceProvisioningTask : PersistedTask<Instance>
         AddMessage("Configuring SSH access...", StatusType.Info);
         UpdateProgress(35, "Configuring SSH access...");
 
-        // SshKeyGenerated is checkpointed before the attach call. On resume, the block is skipped
-        // entirely once a key has been generated.
-        if (!_state.SshKeyGenerated)
+        // SshKeyGenerated is checkpointed before the attach call. On resume, the block runs again
+        // until the key has been attached.
+        if (!_state.SshKeyAttached)
         {
             // Generate SSH key pair
             var (privateKeyFile, publicKey) = await _sshKeyService.GenerateKeyPairAsync(_state.InstanceId!);
@@ -360,6 +363,10 @@ public class InstanceProvisioningTask : PersistedTask<Instance>
             var attached = await _operations.AttachSshKeyAsync(_state, publicKey, cancellationToken);
             _state.SshKeyAttached = attached;
             await CheckpointAsync();
+            if (!attached)
+            {
+                throw new InvalidOperationException("Failed to attach SSH key");
+            }
         }
 
         // For re-deployment (existing instance), skip certificate and configuration phases
