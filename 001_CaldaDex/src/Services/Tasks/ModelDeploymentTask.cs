@@ -30,6 +30,7 @@ public class ModelDeploymentTask : PersistedTask<ModelDeployment>
     private readonly Func<MLModel, Instance, string, Task>? _finalizeDeployment;
     private readonly ILogger? _logger;
     private CancellationTokenSource? _cts;
+    private volatile bool _abortRequested;
     private ModelDeploymentState _state;
 
     // Instance readiness polling
@@ -261,6 +262,7 @@ public class ModelDeploymentTask : PersistedTask<ModelDeployment>
     {
         // A fresh linked source is made on every resume. PauseAsync cancels only this source,
         // which is what lets the pause catch separate a pause from caller cancellation.
+        _abortRequested = false;
         _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
         try
@@ -310,7 +312,7 @@ public class ModelDeploymentTask : PersistedTask<ModelDeployment>
                 CompleteWithCleanup($"Deployment of {model.Name} completed");
             }
         }
-        catch (OperationCanceledException) when (_cts.IsCancellationRequested && !cancellationToken.IsCancellationRequested)
+        catch (OperationCanceledException) when (_cts.IsCancellationRequested && !cancellationToken.IsCancellationRequested && !_abortRequested)
         {
             // Paused by user
             await CheckpointAsync();
@@ -353,6 +355,7 @@ public class ModelDeploymentTask : PersistedTask<ModelDeployment>
     {
         // Abort cancels any running work and marks the task aborted straight away, without waiting
         // for ResumeAsync to unwind.
+        _abortRequested = true;
         _cts?.Cancel();
         AbortWithCleanup("Deployment aborted by user");
         return Task.CompletedTask;
