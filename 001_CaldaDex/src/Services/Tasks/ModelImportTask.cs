@@ -19,6 +19,7 @@ namespace CaldaDex.Services.Tasks;
 /// </remarks>
 public class ModelImportTask: PersistedTask<MLModel> {
   private CancellationTokenSource? _cts;
+  private volatile bool _abortRequested;
   private ModelImport _state;
   private readonly IModelFileProvider _modelFileProvider;
   private const int DefaultBufferSize = 81920; // 80KB buffer for file copying
@@ -99,6 +100,7 @@ public class ModelImportTask: PersistedTask<MLModel> {
   {
     // The linked source lets PauseAsync cancel this run without touching the caller's token. A
     // fresh one is created on every resume because the finally block disposes it.
+    _abortRequested = false;
     _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
     try
@@ -136,7 +138,7 @@ public class ModelImportTask: PersistedTask<MLModel> {
 
       CompleteWithCleanup($"Import completed: {_state.ProgressDisplay}");
     }
-    catch (OperationCanceledException) when (_cts.IsCancellationRequested && !cancellationToken.IsCancellationRequested)
+    catch (OperationCanceledException) when (_cts.IsCancellationRequested && !cancellationToken.IsCancellationRequested && !_abortRequested)
     {
       // The checkpoint is written before PauseTask so the UI never shows Paused ahead of the saved
       // progress.
@@ -189,6 +191,7 @@ public class ModelImportTask: PersistedTask<MLModel> {
   {
     // Cancelling first stops the copy loop before the destination folder is deleted. Deletion may
     // still race with a write in flight, which is why errors are swallowed below.
+    _abortRequested = true;
     _cts?.Cancel();
 
     // Clean up partial copy if in copy mode
