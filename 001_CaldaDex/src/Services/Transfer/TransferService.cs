@@ -133,8 +133,8 @@ namespace CaldaDex.Services.Transfer
                 return Task.CompletedTask;
             }
 
-            // The cutoff is maxAge before now. For example, with maxAge of 7 days, any state file
-            // last written more than 7 days ago is deleted.
+            // The cutoff is maxAge before now. For example, with maxAge of 7 days, any completed
+            // transfer's state file last written more than 7 days ago is deleted.
             var cutoffTime = DateTime.UtcNow - maxAge;
             var files = Directory.GetFiles(TasksDirectory, "transfer-*.json");
 
@@ -143,9 +143,10 @@ namespace CaldaDex.Services.Transfer
                 try
                 {
                     var fileInfo = new FileInfo(file);
-                    // This uses the file's write time, not its status, so files of unfinished
-                    // transfers are deleted too once they are old enough.
-                    if (fileInfo.LastWriteTimeUtc < cutoffTime)
+                    // This uses the file's write time and its saved status, so files of unfinished
+                    // transfers are kept.
+                    if (fileInfo.LastWriteTimeUtc < cutoffTime &&
+                        JsonSerializer.Deserialize<FileTransfer>(File.ReadAllText(file))?.Status == FileTransferStatus.Completed)
                     {
                         File.Delete(file);
                         _logger?.LogDebug("Cleaned up old transfer state: {File}", file);
