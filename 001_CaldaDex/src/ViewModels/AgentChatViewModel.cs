@@ -78,8 +78,8 @@ public partial class AgentChatViewModel : ViewModelBase, IMcpControllable
             Content = ""
         };
         AddMessageOnUiThread(assistantMessage);
-        IsProcessing = true;
-        IsWaitingForResponse = true;
+        SetProcessingOnUiThread(true);
+        SetWaitingOnUiThread(true);
 
         try
         {
