@@ -137,10 +137,13 @@ public partial class ClusterDetailViewModel : ObservableObject
         _autoscaleDebounce = new Timer(1500) { AutoReset = false };
         // Elapsed is raised on a thread-pool thread, so the save runs off the UI thread and reads
         // the four settings at the moment the timer fires. With AutoReset off it fires once per
-        // restart, and the async lambda is async void, so an exception thrown by the save is not
-        // caught here.
+        // restart, and the async lambda is async void, so an exception thrown by the save is
+        // caught here and the values already shown are kept.
         _autoscaleDebounce.Elapsed += async (_, _) =>
-            await SaveAutoscaleConfigAsync().ConfigureAwait(false);
+        {
+            try { await SaveAutoscaleConfigAsync().ConfigureAwait(false); }
+            catch { /* keep current state on error */ }
+        };
     }
 
     [RelayCommand]
