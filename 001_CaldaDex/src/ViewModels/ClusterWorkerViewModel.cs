@@ -31,7 +31,7 @@ public partial class ClusterWorkerViewModel : ObservableObject
 
     /// <summary>
     /// SSH connection string for this worker.
-    /// Uses the first mapped host port in the 20000–70000 range if available,
+    /// Uses the host port mapped to container port 22, else the first mapped host port in the 20000–70000 range if available,
     /// falls back to direct IP:22.
     /// </summary>
     public string? SshConnectionString
@@ -42,7 +42,9 @@ public partial class ClusterWorkerViewModel : ObservableObject
             if (string.IsNullOrEmpty(Ip)) return null;
 
             // Find the SSH host port among the port mappings
-            var host = PortMappings?.Values.FirstOrDefault(p => p > 20_000 && p < 70_000);
+            var host = PortMappings is not null && PortMappings.TryGetValue("22", out var sshPort)
+                ? sshPort
+                : PortMappings?.Values.FirstOrDefault(p => p > 20_000 && p < 70_000);
             // Without mappings, or when no port falls in range, this uses port 22; for example,
             // {"22": 20022} gives "ssh root@ip -p 20022".
             var port = host is null or 0 ? 22 : host.Value;
