@@ -228,17 +228,17 @@ public partial class AccountDetailsDialogViewModel : ViewModelBase, IMcpControll
     partial void OnAccountNameChanged(string value)
     {
         ErrorMessage = null;
-        // The comparison is against the values from when the dialog opened. This also stops the
-        // assignments in the constructor from triggering a save.
-        if (value != _originalAccount.Name) AutoSaveAsync();
+        // The comparison is against the values from when the dialog opened, unless a save already
+        // happened. This also stops the assignments in the constructor from triggering a save.
+        if (value != _originalAccount.Name || HasChanges) AutoSaveAsync();
     }
 
     partial void OnSelectedIconChanged(string value)
     {
         ErrorMessage = null;
-        // The same rule as for the name applies: only a value that differs from the opening icon
-        // is saved.
-        if (value != _originalAccount.Icon) AutoSaveAsync();
+        // The same rule as for the name applies: a value that differs from the opening icon, or
+        // any value after a save, is saved.
+        if (value != _originalAccount.Icon || HasChanges) AutoSaveAsync();
     }
 
     #region Computed Properties
