@@ -31,6 +31,7 @@ public partial class ConvertDialogViewModel : ViewModelBase, IDisposable, IMcpCo
 
     private DispatcherTimer? _quoteRefreshTimer;
     private bool _isDisposed;
+    private int _quoteRequestId;
 
     /// <summary>
     /// Area ID for MCP
@@ -242,6 +243,7 @@ public partial class ConvertDialogViewModel : ViewModelBase, IDisposable, IMcpCo
         if (_swapService == null || SourceAmount <= 0 || _isDisposed) return;
         if (SelectedSourceCurrency == SelectedDestinationCurrency) return;
 
+        var requestId = _quoteRequestId;
         try
         {
             var quote = await _swapService.GetSwapQuoteAsync(
@@ -258,7 +260,7 @@ public partial class ConvertDialogViewModel : ViewModelBase, IDisposable, IMcpCo
 
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
-                if (_isDisposed) return;
+                if (_isDisposed || requestId != _quoteRequestId) return;
 
                 // Unlike UpdateQuoteAsync, an invalid polled quote leaves _currentQuote and
                 // EstimatedDestinationAmount unchanged. The displays may therefore still show the
@@ -380,8 +382,10 @@ public partial class ConvertDialogViewModel : ViewModelBase, IDisposable, IMcpCo
     {
         // A zero or negative amount clears the quote so the displays show "-" and the swap cannot
         // run.
+        var requestId = ++_quoteRequestId;
         if (_swapService == null || SourceAmount <= 0)
         {
+            IsLoading = false; // a request still in flight is stale and leaves it set
             HasValidQuote = false;
             _currentQuote = null;
             OnPropertyChanged(nameof(ExchangeRateDisplay));
@@ -395,6 +399,7 @@ public partial class ConvertDialogViewModel : ViewModelBase, IDisposable, IMcpCo
         if (SelectedSourceCurrency == SelectedDestinationCurrency)
         {
             ErrorMessage = "Source and destination currencies must be different";
+            IsLoading = false;
             HasValidQuote = false;
             return;
         }
@@ -404,6 +409,8 @@ public partial class ConvertDialogViewModel : ViewModelBase, IDisposable, IMcpCo
             IsLoading = true;
             LoadingMessage = "Getting quote...";
             ErrorMessage = null;
+            HasValidQuote = false;
+            OnPropertyChanged(nameof(CanExecuteSwap));
 
             var quote = await _swapService.GetSwapQuoteAsync(
                 _accountPublicKey,
@@ -411,6 +418,8 @@ public partial class ConvertDialogViewModel : ViewModelBase, IDisposable, IMcpCo
                 SelectedDestinationCurrency,
                 SourceAmount,
                 SlippageTolerance);
+
+            if (requestId != _quoteRequestId) return;
 
             if (quote.IsValid)
             {
@@ -432,12 +441,14 @@ public partial class ConvertDialogViewModel : ViewModelBase, IDisposable, IMcpCo
         }
         catch (Exception ex)
         {
+            if (requestId != _quoteRequestId) return;
             ErrorMessage = $"Failed to get quote: {ex.Message}";
             HasValidQuote = false;
         }
         finally
         {
-            IsLoading = false;
+            if (requestId == _quoteRequestId)
+                IsLoading = false;
         }
     }
 
