@@ -59,7 +59,7 @@ public partial class TestnetFundingDialogViewModel : ViewModelBase, IMcpControll
     public string? McpParentAreaId => "wallet";
 
     /// <summary>
-    /// Creates the view model and starts funding
+    /// Creates the view model; funding starts once the public key is set
     /// </summary>
     public TestnetFundingDialogViewModel(IWalletService walletService, ILogger<TestnetFundingDialogViewModel>? logger = null)
     {
@@ -68,8 +68,15 @@ public partial class TestnetFundingDialogViewModel : ViewModelBase, IMcpControll
         // skipped.
         _logger = logger!;
         
-        // Start the funding process immediately
-        _ = StartFundingProcessAsync();
+        // Funding starts in OnPublicKeyChanged once the public key is set
+    }
+
+    partial void OnPublicKeyChanged(string value)
+    {
+        if (_walletService != null && !string.IsNullOrEmpty(value))
+        {
+            _ = StartFundingProcessAsync();
+        }
     }
 
     /// <summary>
@@ -78,6 +85,7 @@ public partial class TestnetFundingDialogViewModel : ViewModelBase, IMcpControll
     public TestnetFundingDialogViewModel(string accountName, string publicKey, IWalletService walletService, ILogger<TestnetFundingDialogViewModel>? logger = null)
     {
         AccountName = accountName;
+        // Set before the service, so OnPublicKeyChanged does not start a second funding run
         PublicKey = publicKey;
         _walletService = walletService;
         _logger = logger!;
