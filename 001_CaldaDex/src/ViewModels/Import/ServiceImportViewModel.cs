@@ -84,10 +84,10 @@ public partial class ServiceImportViewModel : ViewModelBase
     {
         try
         {
-            // Cancellation can only happen during the delay. Once the fetch has started, a newer
-            // edit does not stop it.
+            // Cancellation stops the delay. Once the fetch has started, a newer edit does not stop
+            // the request, but its result is then discarded.
             await Task.Delay(DebounceMilliseconds, cancellationToken);
-            await FetchServicesAsync();
+            await FetchServicesAsync(cancellationToken);
         }
         catch (TaskCanceledException)
         {
@@ -99,7 +99,7 @@ public partial class ServiceImportViewModel : ViewModelBase
     /// The old groups are cleared before the request, so the list stays empty if the request fails
     /// or reports an error.
     /// </summary>
-    private async Task FetchServicesAsync()
+    private async Task FetchServicesAsync(CancellationToken token)
     {
         if (_serviceImportService is null)
         {
@@ -116,6 +116,11 @@ public partial class ServiceImportViewModel : ViewModelBase
             // Reads the current URL at send time, which can differ from the text that started the
             // debounce.
             var result = await _serviceImportService.FetchServicesAsync(ServerUrl);
+
+            if (token.IsCancellationRequested)
+            {
+                return;
+            }
 
             // A reported failure shows the service's own message. Thrown exceptions are caught
             // below and prefixed instead.
@@ -140,6 +145,11 @@ public partial class ServiceImportViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
+            if (token.IsCancellationRequested)
+            {
+                return;
+            }
+
             _logger?.LogError(ex, "Failed to fetch services from {ServerUrl}", ServerUrl);
             ErrorMessage = $"Failed to fetch services: {ex.Message}";
         }
