@@ -7,6 +7,7 @@ namespace CaldaDex.ViewModels;
 public partial class InstanceGroupViewModel : ObservableObject
 {
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ExpandIcon))]
     private bool _isExpanded = true;
 
     public string GroupName { get; set; } = string.Empty;
