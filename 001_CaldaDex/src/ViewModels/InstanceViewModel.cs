@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Avalonia.Threading;
 using CaldaDex.Models.Hosting;
 using System;
 using System.Diagnostics;
@@ -252,6 +253,13 @@ public partial class InstanceViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(CanStop));
         OnPropertyChanged(nameof(CanReinject));
         OnPropertyChanged(nameof(CanOpenBrileVo));
+        // StatusChanged can be raised off the UI thread, and MergeFrom copies the address and ports
+        // after the status, so both are raised again afterwards on the UI thread.
+        Dispatcher.UIThread.Post(() =>
+        {
+            OnPropertyChanged(nameof(CanOpenBrileVo));
+            OpenBrileVoCommand.NotifyCanExecuteChanged();
+        });
         OnPropertyChanged(nameof(CanUpgrade));
     }
 
