@@ -388,14 +388,29 @@ public partial class HuggingFaceModelBrowserViewModel : ViewModelBase, IModelSou
         // twice.
         if (IsLoadingMore || !HasMoreResults) return;
 
+        // OnDeactivated cancels the search's source without replacing it, so paging after the
+        // browser is shown again needs a live one.
+        if (_searchCts is null || _searchCts.IsCancellationRequested)
+            _searchCts = new CancellationTokenSource();
+        var searchCts = _searchCts;
+        var ct = searchCts.Token;
+
         try
         {
             IsLoadingMore = true;
             // The page is advanced before the request is sent and stepped back if the load fails.
-            // This keeps _currentPage pointing at the last page that loaded. LoadMore passes no
-            // token, so a search that starts at the same time cannot cancel it.
+            // This keeps _currentPage pointing at the last page that loaded. LoadMore uses the
+            // current search's token, so a search that starts at the same time cancels it.
             _currentPage++;
-            await LoadModelsPageAsync(CancellationToken.None);
+            await LoadModelsPageAsync(ct);
+        }
+        catch (Exception) when (searchCts != _searchCts)
+        {
+            // A newer search has cleared the list and reset the page counter; this page is dropped.
+        }
+        catch (OperationCanceledException)
+        {
+            _currentPage--; // Revert so the same page can be requested again
         }
         catch (Exception ex)
         {
@@ -663,6 +678,7 @@ public partial class HuggingFaceModelBrowserViewModel : ViewModelBase, IModelSou
         };
 
         var searchResult = await _provider.SearchModelsAsync(parameters, ct) as HuggingFaceSearchResult;
+        ct.ThrowIfCancellationRequested();
 
         // A result that is not a HuggingFaceSearchResult is ignored without any message. The list
         // stays empty and HasMoreResults keeps its current value.
