@@ -30,6 +30,7 @@ public partial class OfferSelectionPageViewModel : ViewModelBase, IMcpControllab
     // Auto-refresh timer for search criteria changes
     private readonly System.Timers.Timer _loadOffersTimer;
     private bool _isLoadingOffers;
+    private bool _reloadPending;
 
     [ObservableProperty] [McpState("is_loading", "Whether the page is currently loading offers")] private bool _isLoading;
     [ObservableProperty] [McpState("status_message", "Current status message displayed to user")] private string? _statusMessage;
@@ -133,13 +134,14 @@ public partial class OfferSelectionPageViewModel : ViewModelBase, IMcpControllab
     /// Runs on a thread-pool thread because System.Timers.Timer raises Elapsed there. Being async
     /// void, any exception that escaped would end the process, so all failures stop at the catch.
     /// _isLoadingOffers stays true for the whole awaited load, including its 2-second status delay,
-    /// and LoadOffersAsync drops any reload requested in that window.
+    /// and a reload requested in that window is scheduled once it ends.
     /// </summary>
     private async void OnLoadOffersTimerElapsed(object? sender, ElapsedEventArgs e)
     {
         try
         {
             _isLoadingOffers = true;
+            _reloadPending = false;
             await ActualLoadOffersAsync();
         }
         catch (Exception ex)
@@ -149,6 +151,7 @@ public partial class OfferSelectionPageViewModel : ViewModelBase, IMcpControllab
         finally
         {
             _isLoadingOffers = false;
+            if (_reloadPending) _ = LoadOffersAsync();
         }
     }
 
@@ -177,13 +180,16 @@ public partial class OfferSelectionPageViewModel : ViewModelBase, IMcpControllab
                 // The provider list is rebuilt only when the set of names changes or the list is
                 // empty, so a reload with the same providers keeps the user's pick. ProviderOption
                 // is a record, so reselecting an equal option raises no change. A change that does
-                // fire lands while _isLoadingOffers is true, so it schedules no second load.
+                // fire lands while _isLoadingOffers is true. This load already filters by the
+                // provider picked here (below), so that change schedules no second load; a reload
+                // requested earlier in the load still runs.
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     var existingTypes = AvailableProviders.Select(p => p.ProviderType).ToHashSet();
                     var newTypes = providerTypes.ToHashSet();
                     if (!existingTypes.SetEquals(newTypes) || AvailableProviders.Count == 0)
                     {
+                        var reloadWasPending = _reloadPending;
                         var previousSelection = SelectedProvider;
                         AvailableProviders.Clear();
                         AvailableProviders.Add(new ProviderOption("All Providers", null));
@@ -207,6 +213,7 @@ public partial class OfferSelectionPageViewModel : ViewModelBase, IMcpControllab
                                 .FirstOrDefault(p => p.ProviderType == previousSelection.ProviderType)
                                 ?? AvailableProviders.FirstOrDefault();
                         }
+                        _reloadPending = reloadWasPending;
                     }
                 });
 
@@ -268,7 +275,8 @@ public partial class OfferSelectionPageViewModel : ViewModelBase, IMcpControllab
     /// </summary>
     private async Task LoadOffersAsync()
     {
-        if (_isLoadingOffers) return; // Skip while a load is in progress
+        _reloadPending = true;
+        if (_isLoadingOffers) return; // Deferred until the running load ends
 
         _loadOffersTimer.Stop();
         _loadOffersTimer.Start();
@@ -494,9 +502,8 @@ public partial class OfferSelectionPageViewModel : ViewModelBase, IMcpControllab
         // Make sure machine accounts are loaded
         await EnsureMachineAccountsLoaded();
 
-        // Ranks every loaded offer, incompatible ones included, so the pick can differ from
-        // LowestPriceOffer.
-        var cheapestOffer = AvailableOffers
+        // Ranks compatible offers only, like LowestPriceOffer.
+        var cheapestOffer = CompatibleOffers
             .OrderBy(o => o.HourlyPrice)
             .FirstOrDefault();
 
@@ -544,9 +551,9 @@ public partial class OfferSelectionPageViewModel : ViewModelBase, IMcpControllab
         // Make sure machine accounts are loaded
         await EnsureMachineAccountsLoaded();
 
-        // Same ranking as the highest-performance card, but over every loaded offer with no
+        // Same ranking as the highest-performance card, but over every compatible offer with no
         // distinct-pick exclusions.
-        var highestPerfOffer = AvailableOffers
+        var highestPerfOffer = CompatibleOffers
             .OrderByDescending(o => GetGpuScore(o.GpuModel))
             .ThenByDescending(o => o.UptimePercentage)
             .FirstOrDefault();
@@ -561,8 +568,8 @@ public partial class OfferSelectionPageViewModel : ViewModelBase, IMcpControllab
     }
 
     /// <summary>
-    /// Only schedules a load when the list is empty and no load is running. Offers may still be
-    /// absent on return.
+    /// Schedules a load when the list is empty and no load is running, then waits for any scheduled
+    /// or running load to finish. Offers may still be absent on return.
     /// </summary>
     private async Task EnsureOffersLoaded()
     {
@@ -570,6 +577,8 @@ public partial class OfferSelectionPageViewModel : ViewModelBase, IMcpControllab
         {
             await LoadOffersAsync();
         }
+        while (_reloadPending || _isLoadingOffers)
+            await Task.Delay(100);
     }
 
     /// <summary>
