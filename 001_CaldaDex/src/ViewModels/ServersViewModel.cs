@@ -210,6 +210,9 @@ public partial class ServersViewModel : ViewModelBase, IRefreshable, IMcpControl
                     continue;
                 }
 
+                if (_instanceViewModels.ContainsKey(instance.Id))
+                    continue;
+
                 var instanceViewModel = new InstanceViewModel(instance);
                 _instanceViewModels[instance.Id] = instanceViewModel;
                 Instances.Add(instanceViewModel);
