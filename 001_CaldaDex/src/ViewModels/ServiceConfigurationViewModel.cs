@@ -91,7 +91,7 @@ public partial class ServiceConfigurationViewModel : ViewModelBase, IDisposable,
     /// Instance info for MCP bindings
     /// </summary>
     [McpState("instance_info", "Summary of the instance being configured")]
-    public string InstanceInfo => $"Instance {_instance.Id} ({_instance.HostingProvider.ProviderDisplayName}) - {_instance.GpuModel} @ ${_instance.HourlyRate:F3}/hr";
+    public string InstanceInfo => $"Instance {_instance?.Id ?? "unknown"} ({_instance?.HostingProvider.ProviderDisplayName ?? "Unknown Provider"}) - {_instance?.GpuModel} @ ${_instance?.HourlyRate ?? 0m:F3}/hr";
 
     /// <summary>
     /// Builds a shallow copy that drops every route belonging to a proposed pricing option. Global,
