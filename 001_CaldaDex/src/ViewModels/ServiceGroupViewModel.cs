@@ -51,7 +51,7 @@ namespace CaldaDex.ViewModels
         
         // Properties for UI binding
         public string DisplayName => ServiceName;
-        public int PricingOptionCount => PricingOptions.Count;
+        public int PricingOptionCount => PricingOptions.Count(p => !p.IsProposed);
         /// <summary>
         /// For example, one option gives "1 pricing option available" and three give "3 pricing
         /// options available".
@@ -186,7 +186,7 @@ namespace CaldaDex.ViewModels
             UpdateProposedPricingOption();
             
             // Both counts are computed, so they need explicit notifications after the collection
-            // changes. UpdateProposedPricingOption runs first so that the counts include any
+            // changes. UpdateProposedPricingOption runs first so that the notifications follow any
             // template it adds.
             OnPropertyChanged(nameof(PricingOptionCount));
             OnPropertyChanged(nameof(Summary));
