@@ -669,6 +669,9 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable, IRefreshabl
         }
     }
     
+    // The logger the last ReconfigureDebugLogging made, disposed when the next one replaces it.
+    private static Serilog.Core.Logger? _reconfiguredLogger;
+
     /// <summary>
     /// Reconfigures Serilog logging with the new debug path while preserving the default log dir
     /// </summary>
@@ -707,7 +710,11 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable, IRefreshabl
             
             // This replaces the static Serilog logger for the whole process, not just for this
             // view model.
-            Serilog.Log.Logger = loggerConfig.CreateLogger();
+            // Only a logger made by an earlier reconfigure is disposed: the startup logger stays
+            // open, since the app's ILogger provider writes through it.
+            var previous = _reconfiguredLogger;
+            Serilog.Log.Logger = _reconfiguredLogger = loggerConfig.CreateLogger();
+            previous?.Dispose();
             _logger?.LogInformation("Debug logging reconfigured. Path: {DebugLogPath}", string.IsNullOrWhiteSpace(debugLogPath) ? "(default only)" : debugLogPath);
         }
         catch (Exception ex)
