@@ -179,11 +179,11 @@ public partial class WalletViewModel : ViewModelBase, IRefreshable, IMcpControll
                 await RefreshAsync();
             }
             
-            // Catch up on historical transactions since last ledger
-            _ = CatchUpHistoricalTransactionsAsync();
-            
             // Start transaction polling to listen for new incoming transactions
             await StartTransactionPollingAsync();
+            
+            // Catch up on historical transactions since last ledger
+            _ = CatchUpHistoricalTransactionsAsync();
         }
         catch (Exception ex)
         {
@@ -305,7 +305,13 @@ public partial class WalletViewModel : ViewModelBase, IRefreshable, IMcpControll
     private async void OnNetworkTypeChanged(object? sender, NetworkType networkType)
     {
         _logger?.LogInformation("Network type changed to {NetworkType}, refreshing accounts from blockchain", networkType);
+        StopTransactionPolling();
+        RecentTransactions.Clear();
+        _seenTransactionIds.Clear();
+        RecentTransactionsCount = 0;
         await RefreshAsync();
+        await StartTransactionPollingAsync();
+        _ = CatchUpHistoricalTransactionsAsync();
     }
 
     private Avalonia.Controls.Window? GetMainWindow()
@@ -954,6 +960,7 @@ public partial class WalletViewModel : ViewModelBase, IRefreshable, IMcpControll
             {
                 var scanPosition = gap.Start;
                 var newTransactionsForGap = new List<CachedTransaction>();
+                var gapHadErrors = false;
                 
                 _logger?.LogDebug("Scanning gap: {Start} to {End}", gap.Start, gap.End);
                 
@@ -1003,8 +1010,14 @@ public partial class WalletViewModel : ViewModelBase, IRefreshable, IMcpControll
                         
                         // The next request starts where this one stopped. The while loop ends once
                         // scanPosition passes gap.End, or when the service returns the ledger it was
-                        // given (up to date, or nothing read), so it cannot ask for it forever.
-                        if (effectiveScannedTo <= scanFrom) break;
+                        // given (up to date, or nothing read), so it cannot ask for it forever. The
+                        // service also returns it when a request fails, so stopping short of the gap
+                        // end leaves the gap unsaved.
+                        if (effectiveScannedTo <= scanFrom)
+                        {
+                            gapHadErrors |= scanFrom < gap.End;
+                            break;
+                        }
                         scanPosition = effectiveScannedTo;
                         
                         if (transactions.Count > 0)
@@ -1062,6 +1075,7 @@ public partial class WalletViewModel : ViewModelBase, IRefreshable, IMcpControll
                         // ledgers count toward progress even though nothing was read from them.
                         scanPosition += 100;
                         ledgersScannedTotal += 100;
+                        gapHadErrors = true;
                     }
                     
                     // Brief pause between batches
@@ -1069,6 +1083,11 @@ public partial class WalletViewModel : ViewModelBase, IRefreshable, IMcpControll
                 }
                 
                 // Save this gap's scanned range to cache
+                if (gapHadErrors)
+                {
+                    _logger?.LogWarning("Gap {Start}-{End} had failed batches; left unscanned for a later sync", gap.Start, gap.End);
+                    continue;
+                }
                 await _transactionCacheService.AddScannedRangeAsync(networkType, newTransactionsForGap, gap);
                 _logger?.LogDebug("Saved scanned range {Start}-{End} with {TxCount} transactions",
                     gap.Start, gap.End, newTransactionsForGap.Count);
