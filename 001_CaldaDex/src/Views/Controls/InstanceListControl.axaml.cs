@@ -56,7 +56,10 @@ public partial class InstanceListControl : UserControl
     public InstanceListControl()
     {
         InitializeComponent();
+    }
 
+    static InstanceListControl()
+    {
         // Watch for changes to GroupedInstances to update HasInstances
         GroupedInstancesProperty.Changed.AddClassHandler<InstanceListControl>((control, args) =>
         {
