@@ -49,6 +49,10 @@ public partial class MainWindow : Window
         {
             Setters = { new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent) }
         });
+        button.Styles.Add(new Style(x => x.OfType<Button>().Descendant().OfType<TextBlock>().Class("name"))
+        {
+            Setters = { new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("PrimaryTextBrush")) }
+        });
         button.Styles.Add(new Style(x => x.OfType<Button>().Class(":pointerover"))
         {
             Setters = { new Setter(TemplatedControl.BackgroundProperty, new DynamicResourceExtension("HoverBrush")) }
@@ -108,7 +112,7 @@ public partial class MainWindow : Window
             FontSize = 14
         };
         name.Bind(TextBlock.TextProperty, new Binding("Name"));
-        name.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("PrimaryTextBrush"));
+        name.Classes.Add("name");
         texts.Children.Add(name);
 
         var description = new TextBlock
