@@ -114,7 +114,7 @@ public partial class MainWindow : Window
         nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
         // A resource observable keeps the brush in step with resource changes such as a theme
         // switch.
-        nameText.Bind(TextBlock.ForegroundProperty, nameText.GetResourceObservable("PrimaryTextBrush"));
+        nameText.Bind(TextBlock.ForegroundProperty, nameText.GetResourceObservable("PrimaryTextBrush"), BindingPriority.Style);
         textPanel.Children.Add(nameText);
 
         var descriptionText = new TextBlock
