@@ -536,7 +536,7 @@ public partial class CivitaiModelBrowserControl : UserControl
                     },
                     new Border
                     {
-                        [!Visual.IsVisibleProperty] = new Binding("Models.Count") { Converter = ObjectConverters.IsNull },
+                        [!Visual.IsVisibleProperty] = new Binding("!Models.Count"),
                         Padding = new Thickness(40),
                         Child = new StackPanel
                         {
