@@ -34,7 +34,7 @@ public partial class ServiceConfigurationView : UserControl
         };
         // Dynamic resources let the colors follow theme changes after the card has been built.
         card.Bind(Border.BackgroundProperty, new DynamicResourceExtension("CardBackgroundBrush"));
-        card.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("CardBorderBrush"));
+        card.Bind(Border.BorderBrushProperty, card.GetResourceObservable("CardBorderBrush"), BindingPriority.Style);
 
         // The outline styles only match while the card is visible, and the Tag holds the unlocked
         // state as the text "True" or "False". The binding converts the bool into that text, so
@@ -150,6 +150,7 @@ public partial class ServiceConfigurationView : UserControl
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
             ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+            RowDefinitions = new RowDefinitions("Auto,*"),
             Margin = new Thickness(12)
         };
         content.Children.Add(body);
@@ -160,6 +161,7 @@ public partial class ServiceConfigurationView : UserControl
             HorizontalAlignment = HorizontalAlignment.Stretch
         };
         Grid.SetColumn(optionsWrap, 0);
+        Grid.SetRowSpan(optionsWrap, 2);
         body.Children.Add(optionsWrap);
 
         // Each pricing option is built by XamlClosure_34.Build_4. The data parameters are ignored
@@ -172,8 +174,8 @@ public partial class ServiceConfigurationView : UserControl
         pricingOptions.Bind(ItemsControl.ItemsSourceProperty, new Binding("PricingOptions"));
         optionsWrap.Children.Add(pricingOptions);
 
-        // The remove and actions hosts share column 1. One is aligned to the top and the other to
-        // the bottom, so they stack at opposite ends of the column rather than overlapping.
+        // The remove and actions hosts share column 1 in separate rows. One is aligned to the top
+        // and the other to the bottom, so they stack at opposite ends of the column rather than overlapping.
         var removeHost = new Border
         {
             HorizontalAlignment = HorizontalAlignment.Right,
@@ -211,6 +213,7 @@ public partial class ServiceConfigurationView : UserControl
             Background = Brushes.Transparent
         };
         Grid.SetColumn(actionsHost, 1);
+        Grid.SetRow(actionsHost, 1);
         body.Children.Add(actionsHost);
 
         var actions = new StackPanel { Spacing = 8 };
@@ -252,7 +255,7 @@ public partial class ServiceConfigurationView : UserControl
         routeSettingsButton.Bind(Button.ForegroundProperty, new DynamicResourceExtension("CardBackgroundBrush"));
         // Route settings can only be opened while the card is locked, so they are disabled during
         // name editing.
-        routeSettingsButton.Bind(InputElement.IsEnabledProperty, new Binding("!LockedForEditing"));
+        routeSettingsButton.Bind(InputElement.IsEnabledProperty, new Binding("LockedForEditing"));
         routeSettingsButton.Bind(Button.CommandProperty, ViewModelBinding("OpenRouteSettingsCommand"));
         routeSettingsButton.Bind(Button.CommandParameterProperty, new Binding());
 
