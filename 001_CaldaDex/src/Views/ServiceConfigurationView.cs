@@ -192,7 +192,15 @@ public partial class ServiceConfigurationView : UserControl
                 Padding = new Thickness(16, 10, 16, 10)
             };
             Grid.SetRow(header, 0);
-            header.Bind(Border.BackgroundProperty, new DynamicResourceExtension("NeutralBackgroundBrush"));
+            // The header fill sits on its own layer with hit testing off, so clicks on the header
+            // padding fall through to the edit button while the remove button still takes clicks.
+            var headerBackground = new Border
+            {
+                CornerRadius = new CornerRadius(18, 18, 0, 0),
+                IsHitTestVisible = false
+            };
+            Grid.SetRow(headerBackground, 0);
+            headerBackground.Bind(Border.BackgroundProperty, new DynamicResourceExtension("NeutralBackgroundBrush"));
 
             var headerGrid = new Grid
             {
@@ -253,6 +261,7 @@ public partial class ServiceConfigurationView : UserControl
             removeGlyph.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("CardBackgroundBrush"));
             removeButton.Content = removeGlyph;
             headerGrid.Children.Add(removeButton);
+            layout.Children.Add(headerBackground);
             layout.Children.Add(header);
 
             // Hit testing is off so clicks on the price and rate-limit chips open the edit dialog.
