@@ -205,7 +205,11 @@ public class PrivateVMHostingProvider : HostingProviderBase, IProvisioningOperat
             
             // Get all available templates to identify BrileVo containers
             var templates = await _templateService.GetTemplatesAsync();
-            var templatesByImage = templates.ToDictionary(t => t.DockerImage, t => t, StringComparer.OrdinalIgnoreCase);
+            // Templates sharing the same DockerImage, even differing only by case, map to the
+            // first such template.
+            var templatesByImage = templates
+                .GroupBy(t => t.DockerImage, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
             
             // For each registered VM, query Docker over SSH for containers
             foreach (var vm in settings.VMs)
