@@ -57,9 +57,6 @@ public class HuggingFaceHubModelProvider : IModelFileProvider, IProviderSettings
         ModelSearchParameters parameters,
         CancellationToken cancellationToken = default)
     {
-        // Add authentication header if needed
-        await SetupAuthorizationAsync();
-
         // Convert generic parameters to HuggingFace-specific parameters
         var hfParams = HuggingFaceSearchParameters.FromGeneric(parameters);
 
@@ -102,7 +99,10 @@ public class HuggingFaceHubModelProvider : IModelFileProvider, IProviderSettings
 
         try
         {
-            var response = await _httpClient.GetAsync(url, cancellationToken);
+            // Add authentication header if needed, on this request only
+            using var request = new HttpRequestMessage(HttpMethod.Get, url);
+            request.Headers.Authorization = await GetAuthorizationAsync();
+            var response = await _httpClient.SendAsync(request, cancellationToken);
             response.EnsureSuccessStatusCode();
 
             var json = await response.Content.ReadAsStringAsync(cancellationToken);
@@ -154,12 +154,12 @@ public class HuggingFaceHubModelProvider : IModelFileProvider, IProviderSettings
     {
         try
         {
-            await SetupAuthorizationAsync();
-
             // blobs=true is what asks the hub for per-file sizes; without it the file sizes and
             // the total come out as 0.
             var url = $"{HuggingFaceApiBaseUrl}/models/{modelId}?blobs=true";
-            var response = await _httpClient.GetAsync(url, cancellationToken);
+            using var request = new HttpRequestMessage(HttpMethod.Get, url);
+            request.Headers.Authorization = await GetAuthorizationAsync();
+            var response = await _httpClient.SendAsync(request, cancellationToken);
             response.EnsureSuccessStatusCode();
 
             var json = await response.Content.ReadAsStringAsync(cancellationToken);
@@ -428,12 +428,10 @@ public class HuggingFaceHubModelProvider : IModelFileProvider, IProviderSettings
 
     #endregion
 
-    private async Task SetupAuthorizationAsync()
+    private async Task<System.Net.Http.Headers.AuthenticationHeaderValue?> GetAuthorizationAsync()
     {
-        // The shared client keeps its default headers across calls, so the old token is cleared
-        // first; this way a deleted token stops being sent.
-        _httpClient.DefaultRequestHeaders.Authorization = null;
-
+        // The header is built for each request from the token now in storage, so a deleted token
+        // stops being sent and the shared client's default headers are never changed.
         try
         {
             // Any failure to read the token leaves the request unauthenticated rather than failing
@@ -441,16 +439,14 @@ public class HuggingFaceHubModelProvider : IModelFileProvider, IProviderSettings
             var token = await _secureStorage.RetrieveProviderCredentialAsync(ProviderCredentialId);
             if (!string.IsNullOrEmpty(token))
             {
-                // This changes a header on the single client instance, so requests that overlap
-                // read whichever token was set last.
-                _httpClient.DefaultRequestHeaders.Authorization =
-                    new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+                return new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             }
         }
         catch
         {
             // Ignore if we can't retrieve the saved settings - continue without authentication
         }
+        return null;
     }
 
     // HuggingFace Hub API response models
