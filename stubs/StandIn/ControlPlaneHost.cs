@@ -18,7 +18,7 @@
 //   GET  /tenant/{id}/snapshot/status                   -> SnapshotStatusDto
 //   POST /tenant/{id}/snapshot                          starts (again) the snapshot upload -> 202; the SSH
 //                                                       host's publish_snapshot calls it (stubs/ssh/startup-functions.sh)
-// A worker is this machine's SSH stand-in: ip 127.0.0.1, port mapping "ssh" = env SSH_PORT (2222).
+// A worker is this machine's SSH stand-in: ip 127.0.0.1, port mapping "22" (its container port) = env SSH_PORT (2222).
 // Registration adopts the instance being upgraded as the first worker (its Vast id as workerId): the
 // newest running instance of the providerApiKey's account started from the snapshotId image
 // (VastHost). The snapshot upload completes SnapshotUploadTime after publish_snapshot starts it; a
@@ -165,7 +165,7 @@ public static class ControlPlaneHost
             if (VastHost.NewestRunningInstance(BrileVoServer.Text(body["providerApiKey"]), BrileVoServer.Text(body["snapshotId"])) is { } instanceId)
             {
                 var ports = (body["portMappings"] as JsonObject)?.DeepClone().AsObject() ?? new JsonObject();
-                ports["ssh"] = SshPort;
+                ports["22"] = SshPort;
                 tenant.Workers.Add(NewWorker(tenant, instanceId.ToString(), ports));
             }
             if (!Tenants.TryAdd(subdomain, tenant))
@@ -227,7 +227,7 @@ public static class ControlPlaneHost
             {
                 if (SnapshotState(tenant) != "completed")
                     return Refused($"{id} has no completed snapshot to start a worker from.", StatusCodes.Status409Conflict);
-                var worker = NewWorker(tenant, Interlocked.Increment(ref _nextWorkerId).ToString(), new JsonObject { ["ssh"] = SshPort });
+                var worker = NewWorker(tenant, Interlocked.Increment(ref _nextWorkerId).ToString(), new JsonObject { ["22"] = SshPort });
                 lock (tenant.Workers)
                     tenant.Workers.Add(worker);
                 return Results.Text(Worker(worker).ToJsonString(), "application/json", statusCode: StatusCodes.Status201Created);
