@@ -244,8 +244,11 @@ public partial class ClusterDetailViewModel : ObservableObject
 
         try
         {
-            // First mapped port in the high range; 22 when no mappings are recorded.
-            int snapshotPort = worker.PortMappings?.Values.FirstOrDefault(p => p > 20000 && p < 70000) ?? 22;
+            // The host port mapped to container port 22, else the first mapped port in the high
+            // range; 22 when no mappings are recorded.
+            int snapshotPort = worker.PortMappings is { } ports && ports.TryGetValue("22", out var sshPort)
+                ? sshPort
+                : worker.PortMappings?.Values.FirstOrDefault(p => p > 20000 && p < 70000) ?? 22;
             var (success, _, uploadError) = await _cpService.PublishSnapshotAsync(
                 TenantId, worker.WorkerId, worker.Ip!, snapshotPort);
 
