@@ -254,12 +254,23 @@ public partial class CivitaiModelBrowserViewModel : ViewModelBase, IModelSourceB
         if (IsLoadingMore || !HasMoreResults || string.IsNullOrEmpty(_nextCursor))
             return;
 
+        // OnDeactivated cancels the search's source without replacing it, so paging after the
+        // browser is shown again needs a live one.
+        if (_searchCts is null || _searchCts.IsCancellationRequested)
+            _searchCts = new CancellationTokenSource();
+        var searchCts = _searchCts;
+
         try
         {
             IsLoadingMore = true;
-            // Paging runs with no token, so OnDeactivated or a new search does not stop it; a page
-            // may arrive after the list was cleared for a new search.
-            await FetchModelsAsync(CancellationToken.None, append: true);
+            // Paging runs with the current search's token, so a new search cancels it and a page
+            // that arrives after the list was cleared is dropped.
+            await FetchModelsAsync(searchCts.Token, append: true);
+        }
+        catch (Exception) when (searchCts.IsCancellationRequested)
+        {
+            // A newer search, which clears the list and the cursor, or leaving the browser
+            // cancelled this page; it is dropped.
         }
         catch (Exception ex)
         {
@@ -355,6 +366,7 @@ public partial class CivitaiModelBrowserViewModel : ViewModelBase, IModelSourceB
         // A result of any other type is treated as "no more pages" and leaves the existing list
         // untouched.
         var searchResult = await _provider.SearchModelsAsync(parameters, cancellationToken) as CivitaiSearchResult;
+        cancellationToken.ThrowIfCancellationRequested();
         if (searchResult == null)
         {
             HasMoreResults = false;
