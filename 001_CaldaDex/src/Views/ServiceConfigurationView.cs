@@ -34,7 +34,8 @@ public partial class ServiceConfigurationView : UserControl
                 VerticalAlignment = VerticalAlignment.Top
             };
             card.Bind(Border.BackgroundProperty, new DynamicResourceExtension("CardBackgroundBrush"));
-            card.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("CardBorderBrush"));
+            // At style priority, so the active style's accent border below can replace it.
+            card.Bind(Border.BorderBrushProperty, card.GetResourceObservable("CardBorderBrush"), BindingPriority.Style);
             card.Bind(Layoutable.WidthProperty, new Binding("CardWidth"));
             // The active and inactive styles below match on Tag, so Tag carries
             // ShowAnimatedOverlay instead of holding any other data.
