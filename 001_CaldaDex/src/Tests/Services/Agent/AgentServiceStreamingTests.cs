@@ -47,6 +47,35 @@ public class AgentServiceStreamingTests
             .GetProperty("tool_calls")[0].GetProperty("function").GetProperty("arguments").GetString());
     }
 
+    /// <summary>
+    /// A round with a read tool and a respond_to_user that claims an action never taken is
+    /// rejected; the retry request still pairs every assistant tool call id with a tool result.
+    /// </summary>
+    [Fact]
+    public async Task Rejected_Success_Claim_Leaves_No_Unpaired_Tool_Call_Ids()
+    {
+        var handler = new LlmHandler(
+            Sse(
+                """{"choices":[{"delta":{"role":"assistant","tool_calls":[{"index":0,"id":"call_1","type":"function","function":{"name":"list_windows","arguments":"{}"}},{"index":1,"id":"call_2","type":"function","function":{"name":"respond_to_user","arguments":"{\"message\":\"I've switched to the dark theme.\"}"}}]},"finish_reason":"tool_calls"}]}"""),
+            Sse(
+                """{"choices":[{"delta":{"tool_calls":[{"index":0,"id":"call_3","type":"function","function":{"name":"respond_to_user","arguments":"{\"message\":\"No theme control is open.\"}"}}]},"finish_reason":"tool_calls"}]}"""));
+        var memory = new RecordingMemory();
+        var mcpTools = new McpContextTools(new McpToolDiscoveryService(new NoNavigation()), new NoStepFeedback());
+        var settings = new SettingsService(new AppSettings { LlmEndpointUrl = "http://llm.test/v1/chat/completions", LlmAuthHeaderName = "" });
+        var agent = new AgentService(new HttpClient(handler), new AgentToolExecutor(mcpTools, memory), mcpTools,
+            settings, DispatchProxy.Create<ISecureStorage, UnusedProxy>(), memory);
+
+        await foreach (var _ in agent.SendMessageAsync("Please switch to the dark theme")) { }
+
+        Assert.Equal(2, handler.Bodies.Count);
+        var messages = System.Text.Json.JsonDocument.Parse(handler.Bodies[1]).RootElement.GetProperty("messages").EnumerateArray().ToList();
+        var callIds = messages.Where(m => m.TryGetProperty("tool_calls", out var t) && t.ValueKind == System.Text.Json.JsonValueKind.Array)
+            .SelectMany(m => m.GetProperty("tool_calls").EnumerateArray().Select(c => c.GetProperty("id").GetString()));
+        var resultIds = messages.Where(m => m.GetProperty("role").GetString() == "tool")
+            .Select(m => m.GetProperty("tool_call_id").GetString()).ToHashSet();
+        Assert.All(callIds, id => Assert.Contains(id, resultIds));
+    }
+
     private static string Sse(params string[] chunks) =>
         string.Concat(chunks.Select(c => $"data: {c}\n\n")) + "data: [DONE]\n\n";
 
