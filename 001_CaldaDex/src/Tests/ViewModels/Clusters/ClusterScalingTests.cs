@@ -61,6 +61,19 @@ public class ClusterScalingTests
         Assert.True((await cp.ReloadAsync()).IsManualMode);
     }
 
+    [Fact]
+    public void Ssh_Command_Uses_The_Host_Port_Mapped_To_Container_Port_22()
+    {
+        var worker = new ClusterWorkerViewModel(new WorkerDto
+        {
+            WorkerId = "w1",
+            Ip = "127.0.0.1",
+            PortMappings = new Dictionary<string, int> { ["api"] = 41080, ["22"] = 41022 },
+        });
+
+        Assert.Equal("ssh root@127.0.0.1 -p 41022", worker.SshConnectionString);
+    }
+
     /// <summary>
     /// One tenant on an in-memory control plane behind ControlPlaneApiService: the management
     /// token from the vault is required, PUT bodies are merged (scaling{} becomes autoscaleConfig).
