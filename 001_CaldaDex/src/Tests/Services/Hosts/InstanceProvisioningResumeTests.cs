@@ -105,6 +105,69 @@ public class InstanceProvisioningResumeTests
         }
     }
 
+    /// <summary>
+    /// Stopped after the SSH key was generated but before it was attached: the resumed run
+    /// attaches a key before going on. The key file goes under XDG_DATA_HOME in a temp folder.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Restored_Task_Attaches_A_Generated_But_Unattached_Key()
+    {
+        var home = Directory.CreateTempSubdirectory("caldadex-provisioning-home-");
+        var previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        var masterPassword = new MasterPasswordService(NullLogger<MasterPasswordService>.Instance);
+        masterPassword.SetMasterPassword("correct horse battery staple");
+        PersistedTaskSettings.TasksDirectory = home.CreateSubdirectory("tasks").FullName;
+        PersistedTaskSettings.PasswordService = new PasswordService();
+        PersistedTaskSettings.MasterPasswordService = masterPassword;
+
+        try
+        {
+            // GetFolderPath returns "" for a folder that doesn't exist yet, so the folder is made.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", home.CreateSubdirectory(".local/share").FullName);
+            var state = new InstanceProvisioningState
+            {
+                Id = "prov-2",
+                InstanceId = "4243",
+                TemplateId = "testnet-server",
+                MachineAccountPublicKey = "GABCDEFGHIJKLMNOPQRSTUVWXYZ234567ABCDEFGHIJKLMNOPQRSTUVW",
+                IsFirstDeployment = false,
+                SigningKey = "SSECRETSEEDFORTESTS",
+                SigningKeyDerived = true,
+                SshHost = "127.0.0.1",
+                SshPort = 2222,
+                SshKeyGenerated = true,
+                SshKeyAttached = false,
+                Phase = ProvisioningPhase.AttachingSshKey,
+                ProviderTypeName = "VastAi"
+            };
+            var operations = new RecordingOperations(AppSettingsJson);
+            var template = new BrileVoTemplate { Id = "testnet-server", Name = "Testnet server" };
+
+            var task = InstanceProvisioningTask.FromPersistedState(
+                state,
+                operations,
+                new SshKeyService(),
+                new CertificateService(),
+                _ => Task.FromResult(template),
+                Stub.Of<IWalletService>(),
+                Stub.Of<IBrileVoService>());
+
+            await task.ResumeAsync();
+
+            Assert.Equal(StatusTaskState.Completed, task.State);
+            Assert.True(state.SshKeyAttached);
+            Assert.Equal(
+                new[] { nameof(IProvisioningOperations.AttachSshKeyAsync), nameof(IProvisioningOperations.ExecuteCommandAsync) },
+                operations.Calls.Where(c => c != nameof(IProvisioningOperations.GetInstance)));
+            Assert.True(File.Exists(Path.Combine(home.FullName, ".local/share/CaldaDex/SshKeys/4243.key")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
+            home.Delete(recursive: true);
+        }
+    }
+
     private class RecordingOperations : IProvisioningOperations
     {
         private readonly string _configuration;
