@@ -2,11 +2,13 @@ using CaldaDex.Models.App;
 using CaldaDex.Models.Hosting;
 using CaldaDex.Models.Tasks;
 using CaldaDex.Services;
+using CaldaDex.Services.BrileVo;
 using CaldaDex.Services.Hosts;
 using CaldaDex.Services.Hosts.Docker;
 using CaldaDex.Services.Hosts.Vast;
 using CaldaDex.Services.Storage;
 using CaldaDex.Tests.StandIn;
+using CaldaDex.ViewModels.Pages;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CaldaDex.Tests.Jobs;
@@ -202,6 +204,60 @@ public sealed class ServersJobTests : IAsyncLifetime
 
         Assert.DoesNotContain(Hosting.Instances, i => i.Id == rented.Id);
         Assert.DoesNotContain(await Vast.ListInstancesAsync(CancellationToken.None), i => i.Id == rented.Id);
+    }
+
+    [Fact]
+    public async Task Cancelled_Refresh_Keeps_Managed_Instances()
+    {
+        await SetVastKeyAsync();
+        var (_, rented) = await RentAsync(9_100_110);
+        await RefreshUntilAsync(rented.Id, InstanceStatus.Creating);
+
+        await Hosting.RefreshInstancesAsync(new CancellationToken(canceled: true));
+
+        Assert.Contains(Hosting.Instances, i => i.Id == rented.Id);
+    }
+
+    /// <summary>
+    /// The stand-in never fails an instance, so the fresh data is given as a refresh passes it to MergeFrom.
+    /// </summary>
+    [Fact]
+    public void Merged_Status_Takes_The_Message_Of_A_Failure_And_Of_The_Recovery()
+    {
+        var instance = new Instance { HostingProvider = Vast, Id = "21400999", Status = InstanceStatus.Running, StatusMessage = "success, running" };
+
+        instance.MergeFrom(new Instance { HostingProvider = Vast, Id = "21400999", Status = InstanceStatus.Failed, StatusMessage = "Error: no space left on device" });
+        Assert.Equal((InstanceStatus.Failed, "Error: no space left on device"), (instance.Status, instance.StatusMessage));
+
+        instance.MergeFrom(new Instance { HostingProvider = Vast, Id = "21400999", Status = InstanceStatus.Running, StatusMessage = "success, running again" });
+        Assert.Equal((InstanceStatus.Running, "success, running again"), (instance.Status, instance.StatusMessage));
+    }
+
+    /// <summary>
+    /// A wildcard exclusion is not sent to the API, so the cheapest stand-in offer (9100103, an RTX 3090)
+    /// is still listed, as incompatible. The quick pick runs right after the page opens, before its first
+    /// search is done. With no funded machine account the pick deploys nothing.
+    /// </summary>
+    [Fact]
+    public async Task Quick_Select_Lowest_Price_Picks_A_Compatible_Offer()
+    {
+        await SetVastKeyAsync();
+        var template = (await _services.GetRequiredService<IBrileVoTemplateService>().GetTemplateAsync("brilevo-server-testnet"))!;
+        template.MinimumSpecs.ExcludedGpuModels = ["RTX-30*"];
+        var page = new OfferSelectionPageViewModel(template, Hosting,
+            _services.GetRequiredService<IWalletService>(), _services.GetRequiredService<IAppSettingsService>());
+        try
+        {
+            await page.SelectLowestPriceCommand.ExecuteAsync(null);
+
+            Assert.NotNull(page.SelectedOffer);
+            Assert.NotEqual("9100103", page.SelectedOffer.Id);
+            Assert.True(page.SelectedOffer.Compatibility?.IsCompatible);
+        }
+        finally
+        {
+            page.Dispose();
+        }
     }
 
     [Fact]

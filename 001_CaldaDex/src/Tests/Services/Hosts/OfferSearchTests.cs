@@ -74,6 +74,7 @@ public class OfferSearchTests
             MaxHourlyRate = 1.5m,
             MinGpuMemoryGB = 16,
             MinReliabilityScore = 95,
+            MinDownloadSpeedMbps = 200,
             PreferredGpuModels = new List<string> { "RTX 4090", "RTX 3090" },
             MaxResults = 20
         });
@@ -89,6 +90,7 @@ public class OfferSearchTests
         Assert.Equal(1.5, q.GetProperty("dph_total").GetProperty("lte").GetDouble());
         Assert.Equal(16000, q.GetProperty("gpu_ram").GetProperty("gte").GetInt32());
         Assert.Equal(0.95, q.GetProperty("reliability2").GetProperty("gte").GetDouble(), 3);
+        Assert.Equal(200, q.GetProperty("inet_down").GetProperty("gte").GetDouble());
         Assert.Equal(new[] { "RTX 4090", "RTX 3090" },
             q.GetProperty("gpu_name").GetProperty("in").EnumerateArray().Select(e => e.GetString()));
     }
