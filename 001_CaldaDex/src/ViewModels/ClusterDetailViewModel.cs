@@ -137,10 +137,13 @@ public partial class ClusterDetailViewModel : ObservableObject
         _autoscaleDebounce = new Timer(1500) { AutoReset = false };
         // Elapsed is raised on a thread-pool thread, so the save runs off the UI thread and reads
         // the four settings at the moment the timer fires. With AutoReset off it fires once per
-        // restart, and the async lambda is async void, so an exception thrown by the save is not
-        // caught here.
+        // restart, and the async lambda is async void, so an exception thrown by the save is
+        // caught here and the values already shown are kept.
         _autoscaleDebounce.Elapsed += async (_, _) =>
-            await SaveAutoscaleConfigAsync().ConfigureAwait(false);
+        {
+            try { await SaveAutoscaleConfigAsync().ConfigureAwait(false); }
+            catch { /* keep current state on error */ }
+        };
     }
 
     [RelayCommand]
@@ -241,8 +244,11 @@ public partial class ClusterDetailViewModel : ObservableObject
 
         try
         {
-            // First mapped port in the high range; 22 when no mappings are recorded.
-            int snapshotPort = worker.PortMappings?.Values.FirstOrDefault(p => p > 20000 && p < 70000) ?? 22;
+            // The host port mapped to container port 22, else the first mapped port in the high
+            // range; 22 when no mappings are recorded.
+            int snapshotPort = worker.PortMappings is { } ports && ports.TryGetValue("22", out var sshPort)
+                ? sshPort
+                : worker.PortMappings?.Values.FirstOrDefault(p => p > 20000 && p < 70000) ?? 22;
             var (success, _, uploadError) = await _cpService.PublishSnapshotAsync(
                 TenantId, worker.WorkerId, worker.Ip!, snapshotPort);
 
