@@ -1,140 +1,36 @@
 using System;
-using Microsoft.Extensions.Logging;
 
 namespace CaldaDex.Services;
 
 /// <summary>
-/// Event data raised when the master password state changes
+/// Service for managing the master password used for provider settings encryption
 /// </summary>
-public class MasterPasswordChangedEventArgs : EventArgs
+public interface IMasterPasswordService
 {
     /// <summary>
-    /// Whether a master password is currently set in memory
+    /// Whether master password has been set
     /// </summary>
-    public bool HasPassword { get; }
-    
-    public MasterPasswordChangedEventArgs(bool hasPassword)
-    {
-        HasPassword = hasPassword;
-    }
-}
-
-/// <summary>
-/// Service for securely managing master password in memory during application session
-/// </summary>
-public class MasterPasswordService : IMasterPasswordService, IDisposable
-{
-    private readonly ILogger<MasterPasswordService> _logger;
-    private System.Security.SecureString? _masterPassword;
+    bool HasMasterPassword { get; }
     
     /// <summary>
-    /// SetMasterPassword never stores an empty value, so in practice this reports whether a
-    /// password has been set and not yet cleared.
+    /// Set the master password for the application session
     /// </summary>
-    public bool HasMasterPassword => _masterPassword != null && _masterPassword.Length > 0;
+    /// <param name="masterPassword">Password to use for encrypting/decrypting provider settings</param>
+    void SetMasterPassword(string masterPassword);
     
-    public event EventHandler<MasterPasswordChangedEventArgs>? MasterPasswordChanged;
-
-    public MasterPasswordService(ILogger<MasterPasswordService> logger)
-    {
-        _logger = logger;
-    }
-
     /// <summary>
-    /// Set the master password for the current session using SecureString
+    /// Get the current master password
     /// </summary>
-    /// <param name="masterPassword">Master password to store in memory</param>
-    public void SetMasterPassword(string masterPassword)
-    {
-        // The argument is checked before the disposed state. An empty value on a disposed instance
-        // therefore throws ArgumentException, not ObjectDisposedException.
-        if (string.IsNullOrEmpty(masterPassword))
-        {
-            throw new ArgumentException("Master password cannot be null or empty", nameof(masterPassword));
-        }
-
-        if (_disposed) throw new ObjectDisposedException(nameof(MasterPasswordService));
-
-        // Replacing a password raises MasterPasswordChanged twice: first with false from this
-        // clear, then with true below.
-        ClearMasterPassword();
-        _masterPassword = new System.Security.SecureString();
-        foreach (char c in masterPassword)
-        {
-            _masterPassword.AppendChar(c);
-        }
-        // Once read-only, the value cannot be edited in place. Every change has to go through a
-        // new SecureString.
-        _masterPassword.MakeReadOnly();
-        _logger.LogDebug("Master password set for current session using SecureString");
-        MasterPasswordChanged?.Invoke(this, new MasterPasswordChangedEventArgs(true));
-    }
-
+    /// <returns>The master password, or null if not set</returns>
+    string? GetMasterPassword();
+    
     /// <summary>
-    /// Get the stored master password from SecureString
+    /// Clear the current master password (typically on logout)
     /// </summary>
-    /// <returns>Master password or null if not set</returns>
-    public string? GetMasterPassword()
-    {
-        if (_disposed) throw new ObjectDisposedException(nameof(MasterPasswordService));
-        if (_masterPassword == null || _masterPassword.Length == 0)
-        {
-            return null;
-        }
-
-        IntPtr valuePtr = IntPtr.Zero;
-        try
-        {
-            // The returned string is an ordinary managed copy. Only this unmanaged buffer is
-            // zeroed and freed here.
-            valuePtr = System.Runtime.InteropServices.Marshal.SecureStringToGlobalAllocUnicode(_masterPassword);
-            return System.Runtime.InteropServices.Marshal.PtrToStringUni(valuePtr);
-        }
-        finally
-        {
-            if (valuePtr != IntPtr.Zero)
-            {
-                System.Runtime.InteropServices.Marshal.ZeroFreeGlobalAllocUnicode(valuePtr);
-            }
-        }
-    }
-
+    void ClearMasterPassword();
+    
     /// <summary>
-    /// Clear the master password from memory and secure SecureString
+    /// Event raised when master password is changed or cleared
     /// </summary>
-    public void ClearMasterPassword()
-    {
-        // This does nothing, and raises no event, when no password is held. It is not blocked
-        // after Dispose.
-        if (_masterPassword != null)
-        {
-            _masterPassword.Dispose();
-            _masterPassword = null;
-            _logger.LogDebug("Master password cleared from memory");
-            MasterPasswordChanged?.Invoke(this, new MasterPasswordChangedEventArgs(false));
-        }
-    }
-
-    private bool _disposed = false;
-
-    public void Dispose()
-    {
-        Dispose(true);
-        GC.SuppressFinalize(this);
-    }
-
-    /// <summary>
-    /// The password is released only on the disposing path. A second call does nothing.
-    /// </summary>
-    protected virtual void Dispose(bool disposing)
-    {
-        if (!_disposed)
-        {
-            if (disposing)
-            {
-                ClearMasterPassword();
-            }
-            _disposed = true;
-        }
-    }
+    event EventHandler<MasterPasswordChangedEventArgs>? MasterPasswordChanged;
 }

@@ -22,7 +22,7 @@ public partial class HuggingFaceModelBrowserControl : UserControl
         new FuncTemplate<Panel?>(() => new StackPanel { Spacing = 8 });
 
     /// <summary>
-    /// The control has no markup; its tree is built in code (HuggingFaceModelBrowserControl.2.cs).
+    /// The control has no markup; its tree is built in code (HuggingFaceModelBrowserControl.Layout.cs).
     /// </summary>
     private void InitializeComponent() => BuildLayout();
 

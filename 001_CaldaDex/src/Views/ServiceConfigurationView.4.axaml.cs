@@ -1,8 +1,0 @@
-using Avalonia.Controls;
-
-namespace CaldaDex.Views
-{
-    public partial class ServiceConfigurationView : UserControl
-    {
-    }
-}
