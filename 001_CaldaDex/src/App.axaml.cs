@@ -236,12 +236,12 @@ public partial class App : Application
         // Register Marketplace Service
         services.AddSingleton<IMarketplaceService, MarketplaceService>();
 
-        // Register DeepLink services (Phase 5)
+        // Register DeepLink services
         services.AddSingleton<IDeepLinkCoordinator, DeepLinkCoordinator>();
         services.AddSingleton<IDeepLinkService, DeepLinkService>();
         services.AddSingleton<IProtocolRegistrationService, ProtocolRegistrationService>();
 
-        // Register Library Services (Phase 2)
+        // Register Library Services
         services.AddSingleton<IModelDeploymentProvider, DefaultModelDeploymentProvider>();
         services.AddSingleton<Lazy<IEnumerable<IModelFileProvider>>>(sp => 
             new Lazy<IEnumerable<IModelFileProvider>>(() => sp.GetServices<IModelFileProvider>()));
@@ -259,7 +259,7 @@ public partial class App : Application
         services.AddSingleton<ITransferService>(sp => sp.GetRequiredService<TransferService>());
         services.AddSingleton<ILibraryService, BrileVoLibraryService>();
 
-        // Register Hosting Services (Phase 3)
+        // Register Hosting Services
         services.AddSingleton<IHostingService, HostingService>();
 
         // Register Model Source Providers (unified local + HF browsers)
