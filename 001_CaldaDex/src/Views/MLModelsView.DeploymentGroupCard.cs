@@ -14,13 +14,13 @@ namespace CaldaDex.Views;
 
 public partial class MLModelsView : UserControl
 {
-	private partial class XamlClosure_26
+	private partial class DeploymentGroupTemplates
 	{
 		/// <summary>
 		/// Builds one collapsible card per model group: a header with hosting location, count
 		/// badge, hourly total and a Show Web button, and a body listing the group's deployments.
 		/// </summary>
-		public static object Build_2()
+		public static object BuildDeploymentGroupCard()
 		{
 			var expander = new Expander
 			{

@@ -241,7 +241,7 @@ public partial class MLModelsView : UserControl
 
         var groupsList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_26.Build_2())
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)DeploymentGroupTemplates.BuildDeploymentGroupCard())
         };
         groupsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("DeploymentGroups"));
 

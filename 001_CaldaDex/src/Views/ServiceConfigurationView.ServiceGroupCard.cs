@@ -164,12 +164,12 @@ public partial class ServiceConfigurationView : UserControl
         Grid.SetRowSpan(optionsWrap, 2);
         body.Children.Add(optionsWrap);
 
-        // Each pricing option is built by XamlClosure_34.Build_4. The data parameters are ignored
+        // Each pricing option is built by PricingOptionCardTemplates.BuildPricingOptionCard. The data parameters are ignored
         // because the built controls take their values from bindings on the item's DataContext.
         var pricingOptions = new ItemsControl
         {
             ItemsPanel = WrapItemsPanel,
-            ItemTemplate = new FuncDataTemplate<PricingOptionViewModel>((_, _) => (Control)XamlClosure_34.Build_4(null!))
+            ItemTemplate = new FuncDataTemplate<PricingOptionViewModel>((_, _) => (Control)PricingOptionCardTemplates.BuildPricingOptionCard(null!))
         };
         pricingOptions.Bind(ItemsControl.ItemsSourceProperty, new Binding("PricingOptions"));
         optionsWrap.Children.Add(pricingOptions);

@@ -17,9 +17,9 @@ namespace CaldaDex.Views;
 
 public partial class ServiceConfigurationView : UserControl
 {
-    private partial class XamlClosure_34
+    private partial class PricingOptionCardTemplates
     {
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static object BuildPricingOptionCard(IServiceProvider serviceProvider)
         {
             // Root card for one pricing option. MinWidth 120 still applies when the bound
             // CardWidth is smaller, and the right margin of 24 spaces it from the next card in the

@@ -12,13 +12,13 @@ namespace CaldaDex.Views;
 
 public partial class ServicesView : UserControl
 {
-    private partial class XamlClosure_36
+    private partial class ServiceCardTemplates
     {
         /// <summary>
         /// Builds a horizontal WrapPanel whose orientation is set at Template priority, so a style
         /// or local value elsewhere can still override it.
         /// </summary>
-        public static object Build_10(IServiceProvider serviceProvider)
+        public static object BuildTemplatedWrapPanel(IServiceProvider serviceProvider)
         {
             var panel = new WrapPanel();
             panel.SetValue(WrapPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
@@ -29,7 +29,7 @@ public partial class ServicesView : UserControl
         /// Builds one service card: header row 0 with the name, body row 1 with price and
         /// strategies, footer row 2 with the purchase button.
         /// </summary>
-        public static object Build_11(IServiceProvider serviceProvider)
+        public static object BuildServiceCard(IServiceProvider serviceProvider)
         {
             var card = new Border
             {
@@ -117,8 +117,8 @@ public partial class ServicesView : UserControl
 
             var strategies = new ItemsControl
             {
-                ItemsPanel = new FuncTemplate<Panel>(() => (Panel)Build_12(serviceProvider)),
-                ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_13(serviceProvider))
+                ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildStrategiesPanel(serviceProvider)),
+                ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildStrategyChip(serviceProvider))
             };
             strategies.Bind(ItemsControl.ItemsSourceProperty, new Binding("RateLimitStrategies"));
             wrapPanel.Children.Add(strategies);
@@ -179,7 +179,7 @@ public partial class ServicesView : UserControl
             return card;
         }
 
-        public static object Build_12(IServiceProvider serviceProvider)
+        public static object BuildStrategiesPanel(IServiceProvider serviceProvider)
         {
             var panel = new WrapPanel();
             panel.SetValue(WrapPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);

@@ -9,9 +9,9 @@ namespace CaldaDex.Views;
 
 public partial class ServicesView : UserControl
 {
-    private partial class XamlClosure_36
+    private partial class ServiceCardTemplates
     {
-        public static object? Build_13(IServiceProvider serviceProvider)
+        public static object? BuildStrategyChip(IServiceProvider serviceProvider)
         {
             var border = new Border();
             // Bound to a resource observable rather than assigned once, so the background follows
@@ -34,7 +34,7 @@ public partial class ServicesView : UserControl
             return border;
         }
 
-        public static object? Build_14(IServiceProvider serviceProvider)
+        public static object? BuildWrapPanel(IServiceProvider serviceProvider)
         {
             var wrapPanel = new WrapPanel();
             // Items run left to right and wrap to a new row when the width runs out.

@@ -180,7 +180,7 @@ namespace CaldaDex.Views
             var pricingOptions = new ItemsControl
             {
                 ItemsPanel = CreateWrapItemsPanelTemplate(),
-                ItemTemplate = new FuncDataTemplate<ImportPricingOptionViewModel>((option, _) => (Control)XamlClosure_36.Build_11(null!))
+                ItemTemplate = new FuncDataTemplate<ImportPricingOptionViewModel>((option, _) => (Control)ServiceCardTemplates.BuildServiceCard(null!))
             };
             // ItemsSource comes from the card's DataContext, so the card only shows options when
             // it is templated against an item exposing PricingOptions.

@@ -8,7 +8,7 @@ namespace CaldaDex.Views.ModelSource;
 
 public partial class CivitaiModelBrowserControl : UserControl
 {
-    private partial class XamlClosure_27
+    private partial class ModelCardTemplates
     {
         /// <summary>
         /// Builds one model card as a detached tree and returns its root Border; the caller
@@ -16,7 +16,7 @@ public partial class CivitaiModelBrowserControl : UserControl
         /// gets BeginInit before configuration and EndInit after its children are attached, so
         /// property changes settle once per element rather than on every assignment.
         /// </summary>
-        public static object Build_2(IServiceProvider serviceProvider)
+        public static object BuildModelCard(IServiceProvider serviceProvider)
         {
             // The context tracks a parent stack; resource lookups and bindings resolve against
             // whatever parent is on top. Every PushParent below must be matched by a PopParent on
