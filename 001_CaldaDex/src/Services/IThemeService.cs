@@ -10,7 +10,7 @@ public interface IThemeService
     /// <summary>
     /// Apply the specified theme to the application.
     /// </summary>
-    /// <param name="theme">Theme using ThemeOptions constants ('system', 'light', 'dark')</param>
+    /// <param name="theme">Theme name ('system', 'light', 'dark')</param>
     void ApplyTheme(string theme);
     
     /// <summary>
@@ -22,6 +22,6 @@ public interface IThemeService
     /// <summary>
     /// Get the current theme name for persistence.
     /// </summary>
-    /// <returns>Theme name using ThemeOptions constants</returns>
+    /// <returns>Theme name ('system', 'light', 'dark')</returns>
     string GetCurrentThemeName();
 }

@@ -11,7 +11,7 @@ using System.Diagnostics;
 namespace CaldaDex.ViewModels;
 
 /// <summary>
-/// Groups a cloud instance with its deployed model services for display in RentalsPage.
+/// Groups a cloud instance with its deployed model services for display on the ML Models page.
 /// Shows instance header + web URL + nested model services (bases + LoRAs).
 /// </summary>
 public partial class InstanceDeploymentGroupViewModel : ObservableObject, IDisposable

@@ -412,7 +412,7 @@ public partial class ServicesViewModel : ViewModelBase, IRefreshable, Services.M
     }
 
     /// <summary>
-    /// Handles services imported from ServiceImportPage
+    /// Handles services imported from ServiceImportView
     /// </summary>
     private void OnServicesImported(List<ServiceViewModel> importedServices)
     {

@@ -21,7 +21,7 @@ public class Instance
 
     /// <summary>
     /// Strongly-typed configuration fetched from the live BrileVo Hub
-    /// container. Populated and refreshed on demand by InstanceConfigurationService;
+    /// container. Populated and refreshed on demand by HostingService;
     /// never persisted.
     /// </summary>
     public BrileVoConfiguration? CachedConfiguration { get; set; }

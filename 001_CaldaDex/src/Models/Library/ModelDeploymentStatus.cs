@@ -1,14 +1,14 @@
 namespace CaldaDex.Models.Library;
 
 /// <summary>
-/// Runtime deployment status of a bundled model, tracked by ModelLibraryService.
+/// Runtime deployment status of a bundled model, tracked by BrileVoLibraryService.
 /// </summary>
 public enum ModelDeploymentStatus
 {
-    /// <summary>No container is running and no n8n outer side checked yet.</summary>
+    /// <summary>No container is running, or its state has not been checked yet.</summary>
     Unknown,
 
-    /// <summary>A container is being created (creating tier in-container).</summary>
+    /// <summary>A container is being created.</summary>
     Deploying,
 
     /// <summary>Container(s) are running and reachable.</summary>

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace CaldaDex.Models.Library;
 
 /// <summary>
-/// Classification of a standalone model file found by ModelImportService scan.
+/// Classification of a standalone model file.
 /// Determines card accents and action labels in the model view.
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter<ModelKind>))]

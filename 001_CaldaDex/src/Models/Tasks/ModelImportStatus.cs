@@ -1,8 +1,8 @@
 namespace CaldaDex.Models.Tasks;
 
 /// <summary>
-/// Terminal + lifecycle states shared across all three operation tasks
-/// (ModelImportTask, ModelExportTask, ModelMigrateTask). Mirrors FileTransferStatus
+/// Terminal + lifecycle states of a model operation task (ModelImportTask).
+/// Mirrors FileTransferStatus
 /// but scoped to model storage so later summarization/UI code can pattern-match
 /// on a model-specific type.
 /// </summary>

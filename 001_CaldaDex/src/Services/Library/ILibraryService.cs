@@ -9,7 +9,7 @@ namespace CaldaDex.Services.Library;
 
 /// <summary>
 /// Service for managing the AI model library and deployments.
-/// This service coordinates between ModelProvider (discovery) and delegates to specialized sub-services.
+/// This service coordinates between the model file providers (discovery) and delegates to specialized sub-services.
 /// </summary>
 public interface ILibraryService
 {
@@ -40,8 +40,7 @@ public interface ILibraryService
 
     /// <summary>
     /// Event raised when deployments are added, updated, or removed.
-    /// This is a general event for backward compatibility. For more specific events,
-    /// consider subscribing to DeploymentsService.DeploymentChangesChanged.
+    /// This is a general event for backward compatibility.
     /// </summary>
     event EventHandler<DeploymentsChangedEventArgs>? DeploymentsChanged;
 
@@ -100,7 +99,7 @@ public interface ILibraryService
     /// <summary>
     /// Infers the appropriate serving framework for a given folder path using
     /// the current provider's inference strategy. When the provider has its
-    /// own determination logic (PoloProvider), that takes precedence.
+    /// own determination logic, that takes precedence.
     /// </summary>
     /// <param name="folderPath">The folder path to analyze</param>
     /// <returns>The inferred serving framework</returns>
