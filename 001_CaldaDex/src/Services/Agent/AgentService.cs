@@ -211,7 +211,7 @@ public class AgentService : IAgentService
                     ct.ThrowIfCancellationRequested();
                     _logger?.LogInformation("Tool {ToolName} returned (resultLen={Len})",
                         tc.Function.Name, result?.Length ?? 0);
-                    var (annotatedResult, errMsg) = AnnotateToolFailureIfAny2(tc.Function.Name, result);
+                    var (annotatedResult, errMsg) = AnnotateToolFailureAndGetError(tc.Function.Name, result);
                     // A null tool name is recorded as "tool".
                     if (errMsg != null) actionToolFailures.Add((tc.Function.Name ?? "tool", errMsg));
                     _conversationHistory.Add(ChatMessage.Tool(tc.Id, annotatedResult));
@@ -935,11 +935,11 @@ public class AgentService : IAgentService
     }
 
     /// <summary>
-    /// Wraps AnnotateToolFailureIfAny and also returns the parsed `"error"`
-    /// field, so the caller can record tool failures for the
-    /// post-respond false-success check.
+    /// Annotates the result as AnnotateToolFailureIfAny does and also returns the
+    /// parsed `"error"` field (null when the tool did not fail), so the caller can
+    /// record tool failures for the post-respond false-success check.
     /// </summary>
-    private (string Annotated, string? Error) AnnotateToolFailureIfAny2(string? toolName, string? result)
+    private (string Annotated, string? Error) AnnotateToolFailureAndGetError(string? toolName, string? result)
     {
         // Failure is detected by reference, because AnnotateToolFailureIfAny returns the same
         // string instance whenever it leaves a result unchanged. The empty check covers a null
