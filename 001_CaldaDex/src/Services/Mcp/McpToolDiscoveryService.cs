@@ -212,8 +212,8 @@ public partial class McpToolDiscoveryService(
 
             // All leading underscores are trimmed before the default name is built, e.g.
             // "_pageSize" -> "page_size".
-            var fieldName2 = editableAttr.Name ?? ToSnakeCase(field.Name.TrimStart('_'));
-            if (!fieldName2.Equals(fieldName, StringComparison.OrdinalIgnoreCase)) continue;
+            var editableName = editableAttr.Name ?? ToSnakeCase(field.Name.TrimStart('_'));
+            if (!editableName.Equals(fieldName, StringComparison.OrdinalIgnoreCase)) continue;
 
             // Maps a backing field to its generated public property by dropping the one-character
             // prefix and capitalizing the next letter, e.g. "_isBusy" -> "IsBusy". The field name
@@ -255,8 +255,8 @@ public partial class McpToolDiscoveryService(
             var editableAttr = property.GetCustomAttribute<McpEditableAttribute>();
             if (editableAttr == null) continue;
 
-            var propName2 = editableAttr.Name ?? ToSnakeCase(property.Name);
-            if (!propName2.Equals(fieldName, StringComparison.OrdinalIgnoreCase)) continue;
+            var editableName = editableAttr.Name ?? ToSnakeCase(property.Name);
+            if (!editableName.Equals(fieldName, StringComparison.OrdinalIgnoreCase)) continue;
 
             if (!property.CanWrite)
             {
