@@ -148,16 +148,16 @@ public partial class ImportPricingOptionViewModel : ObservableObject
         {
             // Duration is not rounded, so a value such as 36 hours shows as "2 days" under F0;
             // only exactly 1 drops the trailing "s".
-            var num = Duration;
+            var duration = Duration;
             var unit = DurationUnit;
 
             // If the value is 1, singularize the unit
-            if (num == decimal.One)
+            if (duration == decimal.One)
                 unit = unit.TrimEnd('s');
 
             // F0 rounds for display only; Duration itself keeps the fraction, so 90 minutes (1.5
             // hours) prints as "2 hours".
-            return $"{num:F0} {unit}";
+            return $"{duration:F0} {unit}";
         }
     }
 
