@@ -463,7 +463,7 @@ public partial class MainWindowViewModel : ViewModelBase, IMcpControllable
             {
                 PageType.Wallet => _serviceProvider.GetRequiredService<WalletViewModel>() as ViewModelBase,
                 PageType.Servers => _serviceProvider.GetRequiredService<ServersViewModel>(),
-                PageType.MLModels => CreateMLModelsPageWithEventHandlers(),
+                PageType.MLModels => CreateMLModelsPage(),
                 PageType.Services => _serviceProvider.GetRequiredService<ServicesViewModel>(),
                 PageType.MarketplaceBrowse => _serviceProvider.GetRequiredService<MarketplaceBrowseViewModel>(),
                 PageType.YourAccess => _serviceProvider.GetRequiredService<YourAccessViewModel>(),
@@ -774,7 +774,7 @@ public partial class MainWindowViewModel : ViewModelBase, IMcpControllable
     /// <summary>
     /// Create ML Models page
     /// </summary>
-    private ViewModelBase CreateMLModelsPageWithEventHandlers()
+    private ViewModelBase CreateMLModelsPage()
     {
         // A new ML Models page is resolved from the container on every navigation; whether that is
         // a new instance depends on its registration.
