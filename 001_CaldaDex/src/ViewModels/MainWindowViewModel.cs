@@ -778,9 +778,7 @@ public partial class MainWindowViewModel : ViewModelBase, IMcpControllable
     {
         // A new ML Models page is resolved from the container on every navigation; whether that is
         // a new instance depends on its registration.
-        var mlModelsViewModel = _serviceProvider.GetRequiredService<MLModelsViewModel>();
-
-        return mlModelsViewModel;
+        return _serviceProvider.GetRequiredService<MLModelsViewModel>();
     }
 
     #region Navigation Service Event Handlers
