@@ -618,7 +618,7 @@ public class ModelDeploymentTask : PersistedTask<ModelDeployment>
             HttpUrl = model.FolderPath
         };
 
-        var transferTask = _transferService.CreateTransferAsync(transferRequest, cancellationToken);
+        var transferTask = _transferService.CreateTransfer(transferRequest, cancellationToken);
 
         // The transfer id is saved and checkpointed before the transfer starts, so persisted state
         // already names the sub-task if the run is paused mid-stream.
@@ -686,7 +686,7 @@ public class ModelDeploymentTask : PersistedTask<ModelDeployment>
                 HttpUrl = model.FolderPath
             };
 
-            var downloadTask = _transferService.CreateTransferAsync(downloadRequest, cancellationToken);
+            var downloadTask = _transferService.CreateTransfer(downloadRequest, cancellationToken);
 
             _state.TransferTaskId = downloadTask.Id;
             await CheckpointAsync();

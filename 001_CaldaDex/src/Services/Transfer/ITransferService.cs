@@ -11,7 +11,7 @@ public interface ITransferService
     /// <summary>
     /// Creates a new transfer; the caller runs it with ResumeAsync.
     /// </summary>
-    FileTransferTask CreateTransferAsync(TransferRequest request, CancellationToken cancellationToken = default);
+    FileTransferTask CreateTransfer(TransferRequest request, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Gets active transfers.

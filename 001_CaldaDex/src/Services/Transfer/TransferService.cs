@@ -44,7 +44,7 @@ namespace CaldaDex.Services.Transfer
         /// <summary>
         /// Create a new file transfer; the caller runs it with ResumeAsync
         /// </summary>
-        public FileTransferTask CreateTransferAsync(TransferRequest request, CancellationToken cancellationToken = default)
+        public FileTransferTask CreateTransfer(TransferRequest request, CancellationToken cancellationToken = default)
         {
             var state = CreateFileTransfer(request);
             var task = new FileTransferTask(state, _sshKeyService, _httpClient);
