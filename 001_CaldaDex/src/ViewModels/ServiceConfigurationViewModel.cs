@@ -1591,7 +1591,7 @@ public partial class ServiceConfigurationViewModel : ViewModelBase, IDisposable,
 
             // Only the deepest errors are kept, so a failed oneOf or anyOf reports the specific
             // mismatches rather than a generic branch failure.
-            GetLeafErrors(errors, leafErrors);
+            CollectLeafErrors(errors, leafErrors);
 
             // Convert leaf errors to user-friendly messages
             foreach (var error in leafErrors)
@@ -1620,7 +1620,7 @@ public partial class ServiceConfigurationViewModel : ViewModelBase, IDisposable,
     /// <summary>
     /// Recursively collects leaf validation errors
     /// </summary>
-    private void GetLeafErrors(ICollection<NJsonSchema.Validation.ValidationError> errors, List<NJsonSchema.Validation.ValidationError> result)
+    private void CollectLeafErrors(ICollection<NJsonSchema.Validation.ValidationError> errors, List<NJsonSchema.Validation.ValidationError> result)
     {
         foreach (var err in errors)
         {
@@ -1628,7 +1628,7 @@ public partial class ServiceConfigurationViewModel : ViewModelBase, IDisposable,
                 cse.Errors != null && cse.Errors.Count > 0)
             {
                 // Recurse to find leaf errors
-                GetLeafErrors(cse.Errors.Values.SelectMany(e => e).ToList(), result);
+                CollectLeafErrors(cse.Errors.Values.SelectMany(e => e).ToList(), result);
             }
             else
             {
