@@ -227,8 +227,7 @@ public partial class WalletViewModel : ViewModelBase, IRefreshable, IMcpControll
                 {
                     _logger?.LogDebug("Refreshing blockchain data for account: {AccountName} ({PublicKey})", account.Alias, account.PublicKey);
                     
-                    var refreshedAccount = await _walletService.GetAccountInfoAsync(account.PublicKey);
-                    return refreshedAccount;
+                    return await _walletService.GetAccountInfoAsync(account.PublicKey);
                 }
                 catch (Exception ex)
                 {

@@ -315,9 +315,7 @@ public class StellarWalletService : IWalletService
         {
             _logger.LogDebug("Loading all accounts");
 
-            var accounts = await _secureStorage.ListAccountsAsync();
-
-            return accounts;
+            return await _secureStorage.ListAccountsAsync();
         }
         catch (Exception ex)
         {
@@ -335,9 +333,7 @@ public class StellarWalletService : IWalletService
         {
             _logger.LogDebug("Loading accounts for network: {NetworkType}", networkType);
 
-            var accounts = await _secureStorage.ListAccountsByNetworkAsync(networkType);
-
-            return accounts;
+            return await _secureStorage.ListAccountsByNetworkAsync(networkType);
         }
         catch (Exception ex)
         {
@@ -2056,25 +2052,19 @@ public class StellarWalletService : IWalletService
                         // Only the low 64 bits of the int128 are read, so a balance needing the
                         // high word would come out wrong. Example: lo = 15,000,000 gives 1.5.
                         var balanceStroops = i128Val.i128.lo; // int128 balance in stroops
-                        var balance = (decimal)balanceStroops / 10_000_000; // Convert from stroops (7 decimal places) to token units
-
-                        return balance;
+                        return (decimal)balanceStroops / 10_000_000; // Convert from stroops (7 decimal places) to token units
                     }
                     if (result is Stellar.SCVal.ScvI64 i64Val)
                     {
                         var balanceStroops = i64Val.i64;
-                        var balance = (decimal)balanceStroops / 10_000_000;
-
-                        return balance;
+                        return (decimal)balanceStroops / 10_000_000;
                     }
                     if (result is Stellar.SCVal.ScvU64 u64Val)
                     {
                         // The ulong-to-decimal conversion cannot overflow, unlike a cast through
                         // long.
                         var balanceStroops = u64Val.u64;
-                        var balance = (decimal)balanceStroops / 10_000_000;
-
-                        return balance;
+                        return (decimal)balanceStroops / 10_000_000;
                     }
                 }
             }
@@ -2201,8 +2191,7 @@ public class StellarWalletService : IWalletService
             Transaction = encodedEnvelope
         };
 
-        var simulationResult = await client.SimulateTransactionAsync(simulateRequest);
-        return simulationResult;
+        return await client.SimulateTransactionAsync(simulateRequest);
     }
 
     /// <summary>
@@ -2457,8 +2446,7 @@ public class StellarWalletService : IWalletService
             }
 
             // Use carefully curated hardcoded fees based on real Stellar testnet usage
-            var hardcodedFee = GetHardcodedFee(currency);
-            return hardcodedFee;
+            return GetHardcodedFee(currency);
         }
         catch (Exception ex)
         {

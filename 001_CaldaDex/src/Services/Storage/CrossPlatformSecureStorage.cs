@@ -599,9 +599,7 @@ public class CrossPlatformSecureStorage : ISecureStorage, IDisposable
                 EncryptedAccountData = Convert.ToBase64String(encryptedAccountData)
             };
             
-            var containerJson = JsonSerializer.Serialize(exportContainer, _jsonOptions);
-            
-            return containerJson;
+            return JsonSerializer.Serialize(exportContainer, _jsonOptions);
         }
         catch (Exception ex)
         {
@@ -700,8 +698,7 @@ public class CrossPlatformSecureStorage : ISecureStorage, IDisposable
                 }
             }
             
-            var containerJson = JsonSerializer.Serialize(backupContainer, _jsonOptions);
-            return containerJson;
+            return JsonSerializer.Serialize(backupContainer, _jsonOptions);
         }
         catch (Exception ex)
         {

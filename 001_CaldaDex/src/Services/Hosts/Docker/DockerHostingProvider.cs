@@ -91,8 +91,7 @@ public class DockerHostingProvider : HostingProviderBase, IProvisioningOperation
                 config = new DockerClientConfiguration(endpoint);
             }
 
-            var client = config.CreateClient();
-            return client;
+            return config.CreateClient();
         }
         catch (Exception ex)
         {
