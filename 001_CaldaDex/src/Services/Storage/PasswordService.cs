@@ -85,7 +85,7 @@ public class PasswordService : IPasswordService
         return RandomNumberGenerator.GetBytes(SaltSize);
     }
 
-    public byte[] DeriveKey(string password, byte[] salt, int iterations = 100000, int keyLength = 32)
+    public byte[] DeriveKey(string password, byte[] salt, int iterations = Iterations, int keyLength = KeySize)
     {
         return Rfc2898DeriveBytes.Pbkdf2(password, salt, iterations, HashAlgorithmName.SHA256, keyLength);
     }
