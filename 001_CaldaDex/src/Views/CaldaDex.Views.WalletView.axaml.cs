@@ -419,8 +419,8 @@ public partial class WalletView : UserControl
 
     private static void BindResource(AvaloniaObject target, AvaloniaProperty property, string resourceKey)
     {
-        // The cast to IBinding selects the Bind overload for bindings. The dynamic resource then
-        // follows theme or resource changes after construction instead of capturing one value.
-        target.Bind(property, (IBinding)new DynamicResourceExtension(resourceKey));
+        // The dynamic resource follows theme or resource changes after construction instead of
+        // capturing one value.
+        target.Bind(property, new DynamicResourceExtension(resourceKey));
     }
 }
