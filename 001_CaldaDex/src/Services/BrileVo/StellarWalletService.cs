@@ -86,8 +86,8 @@ public class StellarWalletService : IWalletService
                 }
             }
 
-            // Wrap in adapter for Stellar SDK compatibility
-            var clientFactory = new HttpClientWrapper(httpClient);
+            // The Stellar SDK takes a client factory; this one hands out the client built above
+            var clientFactory = new SharedHttpClientFactory(httpClient);
 
             // Create Stellar RPC client with proper configuration
             var client = new Stellar.RPC.StellarRPCClient(clientFactory);

@@ -4,13 +4,13 @@ using System.Net.Http;
 namespace CaldaDex.Services.BrileVo;
 
 /// <summary>
-/// Simple wrapper to make an existing HttpClient work as an IHttpClientFactory.
+/// An IHttpClientFactory that hands out one existing HttpClient, shared by every caller.
 /// </summary>
-internal class HttpClientWrapper : IHttpClientFactory
+internal class SharedHttpClientFactory : IHttpClientFactory
 {
     private readonly HttpClient _httpClient;
 
-    public HttpClientWrapper(HttpClient httpClient)
+    public SharedHttpClientFactory(HttpClient httpClient)
     {
         _httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
     }
