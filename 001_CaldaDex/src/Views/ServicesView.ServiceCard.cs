@@ -1,75 +1,48 @@
-using System;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Avalonia.Media.Immutable;
+using CaldaDex.ViewModels.Import;
 
-namespace CaldaDex.Views;
-
-public partial class ServicesView : UserControl
+namespace CaldaDex.Views
 {
-    private partial class ServiceCardTemplates
+    public partial class ServicesView : UserControl
     {
         /// <summary>
-        /// Builds a horizontal WrapPanel whose orientation is set at Template priority, so a style
-        /// or local value elsewhere can still override it.
+        /// Builds one service card from bindings alone. Every value comes from the DataContext
+        /// inherited from the item it is templated for, so the same tree works for any service
+        /// item.
         /// </summary>
-        public static object BuildTemplatedWrapPanel(IServiceProvider serviceProvider)
+        private Control BuildServiceCard()
         {
-            var panel = new WrapPanel();
-            panel.SetValue(WrapPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
-            return panel;
-        }
-
-        /// <summary>
-        /// Builds one service card: header row 0 with the name, body row 1 with price and
-        /// strategies, footer row 2 with the purchase button.
-        /// </summary>
-        public static object BuildServiceCard(IServiceProvider serviceProvider)
-        {
-            var card = new Border
+            // Header: icon, service details and price
+            var categoryIcon = new TextBlock
             {
-                CornerRadius = new CornerRadius(18, 18, 18, 18),
-                Padding = new Thickness(0, 0, 0, 0),
-                Margin = new Thickness(0, 0, 24, 12),
-                BorderThickness = new Thickness(1, 1, 1, 1),
-                MinWidth = 120,
-                VerticalAlignment = VerticalAlignment.Top
+                FontSize = 16,
+                VerticalAlignment = VerticalAlignment.Center
             };
-            // Brushes come from resource lookups that stay bound, so a theme or resource change
-            // repaints the card without rebuilding it.
-            card.Bind(Border.BackgroundProperty, card.GetResourceObservable("CardBackgroundBrush"));
-            card.Bind(Border.BorderBrushProperty, card.GetResourceObservable("CardBorderBrush"));
-            // CardWidth is read from the item's DataContext; MinWidth 120 still applies if that
-            // value is smaller.
-            card.Bind(Layoutable.WidthProperty, new Binding("CardWidth"));
+            // The icon text is bound, while the font is set separately. Both are needed for the
+            // glyph to display.
+            categoryIcon.Bind(TextBlock.TextProperty, new Binding("CategoryIcon"));
+            SetIconFont(categoryIcon);
 
-            var grid = new Grid
+            var iconBorder = new Border
             {
-                VerticalAlignment = VerticalAlignment.Top,
-                RowDefinitions = new RowDefinitions("Auto,Auto,Auto")
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(8),
+                Padding = new Thickness(8),
+                Margin = new Thickness(0, 0, 15, 0),
+                Child = categoryIcon
             };
-            card.Child = grid;
-
-            // Header with the service name
-            var header = new Border
-            {
-                CornerRadius = new CornerRadius(18, 18, 0, 0),
-                Padding = new Thickness(16, 10, 16, 10)
-            };
-            Grid.SetRow(header, 0);
-            header.Bind(Border.BackgroundProperty, header.GetResourceObservable("NeutralBackgroundBrush"));
-            grid.Children.Add(header);
-
-            var headerPanel = new StackPanel
-            {
-                HorizontalAlignment = HorizontalAlignment.Left
-            };
-            header.Child = headerPanel;
+            BindResource(iconBorder, Border.BackgroundProperty, "CardBackgroundBrush");
+            BindResource(iconBorder, Border.BorderBrushProperty, "BorderBrush");
+            // The column indexes here and on the details and price panels must match the
+            // headerGrid column definitions. Without them, all three children stack in column 0.
+            Grid.SetColumn(iconBorder, 0);
 
             var nameText = new TextBlock
             {
@@ -77,113 +50,182 @@ public partial class ServicesView : UserControl
                 FontWeight = FontWeight.Medium
             };
             nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
-            nameText.Bind(TextBlock.ForegroundProperty, nameText.GetResourceObservable("PrimaryTextBrush"));
-            headerPanel.Children.Add(nameText);
+            BindResource(nameText, TextBlock.ForegroundProperty, "PrimaryTextBrush");
 
-            // Body with price summary and rate limit strategies
-            var body = new StackPanel
+            var descriptionText = new TextBlock
             {
-                Margin = new Thickness(15, 12, 15, 12),
-                Spacing = 8
+                FontSize = 12,
+                TextWrapping = TextWrapping.Wrap,
+                Margin = new Thickness(0, 2, 0, 2)
             };
-            Grid.SetRow(body, 1);
-            grid.Children.Add(body);
+            descriptionText.Bind(TextBlock.TextProperty, new Binding("Description"));
+            BindResource(descriptionText, TextBlock.ForegroundProperty, "TertiaryTextBrush");
 
-            // Price badge and strategy chips share this panel, so the strategies wrap onto new
-            // lines beside or under the price when the card is narrow.
-            var wrapPanel = new WrapPanel
+            var categoryText = new TextBlock { FontSize = 10 };
+            categoryText.Bind(TextBlock.TextProperty, new Binding("CategoryDisplay"));
+            BindResource(categoryText, TextBlock.ForegroundProperty, "SecondaryTextBrush");
+
+            var categoryBadge = new Border
             {
-                Orientation = Orientation.Horizontal
+                CornerRadius = new CornerRadius(4),
+                Padding = new Thickness(4, 2, 4, 2),
+                Child = categoryText
             };
-            body.Children.Add(wrapPanel);
+            BindResource(categoryBadge, Border.BackgroundProperty, "HeaderBackgroundBrush");
 
-            var priceBorder = new Border
-            {
-                CornerRadius = new CornerRadius(16, 16, 16, 16),
-                Padding = new Thickness(12, 8, 12, 8),
-                Margin = new Thickness(0, 0, 6, 4)
-            };
-            priceBorder.Bind(Border.BackgroundProperty, priceBorder.GetResourceObservable("WarningBackgroundBrush"));
-            wrapPanel.Children.Add(priceBorder);
+            var ratingText = new TextBlock { FontSize = 10 };
+            ratingText.Bind(TextBlock.TextProperty, new Binding("RatingDisplay"));
+            BindResource(ratingText, TextBlock.ForegroundProperty, "WarningBrush");
 
-            var priceText = new TextBlock
-            {
-                FontSize = 10,
-                FontWeight = FontWeight.Normal
-            };
-            priceText.Bind(TextBlock.TextProperty, new Binding("PriceSummary"));
-            priceText.Bind(TextBlock.ForegroundProperty, priceText.GetResourceObservable("PrimaryTextBrush"));
-            priceBorder.Child = priceText;
+            var providerText = new TextBlock { FontSize = 10 };
+            providerText.Bind(TextBlock.TextProperty, new Binding("Provider"));
+            BindResource(providerText, TextBlock.ForegroundProperty, "LocationBrush");
 
-            var strategies = new ItemsControl
-            {
-                ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildStrategiesPanel(serviceProvider)),
-                ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildStrategyChip(serviceProvider))
-            };
-            strategies.Bind(ItemsControl.ItemsSourceProperty, new Binding("RateLimitStrategies"));
-            wrapPanel.Children.Add(strategies);
-
-            // Footer with the purchase button
-            var footer = new Border
-            {
-                Margin = new Thickness(15, 0, 15, 15)
-            };
-            Grid.SetRow(footer, 2);
-            grid.Children.Add(footer);
-
-            var purchaseButton = new Button
-            {
-                Background = new ImmutableSolidColorBrush(0xFF38A169),
-                BorderThickness = new Thickness(0, 0, 0, 0),
-                Padding = new Thickness(12, 8, 12, 8),
-                CornerRadius = new CornerRadius(12, 12, 12, 12),
-                HorizontalAlignment = HorizontalAlignment.Stretch
-            };
-            purchaseButton.Bind(TemplatedControl.ForegroundProperty, purchaseButton.GetResourceObservable("CardBackgroundBrush"));
-            // The binding walks up to the nearest UserControl ancestor and uses its DataContext,
-            // because this card's own DataContext is the single service item, not the page view
-            // model that owns PurchasePricingOptionCommand. Built in code, the binding has no XAML
-            // namespaces, so it is told what "UserControl" is.
-            purchaseButton.Bind(Button.CommandProperty, new Binding("$parent[UserControl].DataContext.PurchasePricingOptionCommand") { TypeResolver = (_, _) => typeof(UserControl) });
-            // An empty Binding passes the card's whole DataContext, so the command receives the
-            // item this card was built for rather than a field of it.
-            purchaseButton.Bind(Button.CommandParameterProperty, new Binding());
-            footer.Child = purchaseButton;
-
-            var buttonContent = new StackPanel
+            var tagsPanel = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
-                Spacing = 6,
-                HorizontalAlignment = HorizontalAlignment.Center
+                Spacing = 10,
+                Margin = new Thickness(0, 5, 0, 0)
             };
-            purchaseButton.Content = buttonContent;
+            tagsPanel.Children.Add(categoryBadge);
+            tagsPanel.Children.Add(ratingText);
+            tagsPanel.Children.Add(providerText);
 
-            var iconText = new TextBlock
-            {
-                Text = "\uF07A",
-                FontSize = 12,
-                VerticalAlignment = VerticalAlignment.Center
-            };
-            iconText.Bind(TextBlock.FontFamilyProperty, iconText.GetResourceObservable("IconFontFamily"));
-            buttonContent.Children.Add(iconText);
+            var detailsPanel = new StackPanel();
+            Grid.SetColumn(detailsPanel, 1);
+            detailsPanel.Children.Add(nameText);
+            detailsPanel.Children.Add(descriptionText);
+            detailsPanel.Children.Add(tagsPanel);
 
-            var purchaseText = new TextBlock
+            var pricingText = new TextBlock
             {
-                Text = "Purchase",
-                FontSize = 12,
+                FontSize = 14,
                 FontWeight = FontWeight.Medium,
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(20, 0, 20, 0)
+            };
+            Grid.SetColumn(pricingText, 2);
+            pricingText.Bind(TextBlock.TextProperty, new Binding("PricingDisplay"));
+            BindResource(pricingText, TextBlock.ForegroundProperty, "SecondaryTextBrush");
+
+            // Columns are Auto, star and Auto. The icon and price keep their natural widths, and
+            // the details column takes the remaining space, so long descriptions wrap rather than
+            // push the price off the card.
+            var headerGrid = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto")
+            };
+            headerGrid.Children.Add(iconBorder);
+            headerGrid.Children.Add(detailsPanel);
+            headerGrid.Children.Add(pricingText);
+
+            var headerBorder = new Border { Child = headerGrid };
+            BindResource(headerBorder, Decorator.PaddingProperty, "LargePadding");
+
+            // Content: quote expiration and pricing options
+            var clockIcon = new TextBlock
+            {
+                Text = "\uF017",
+                FontSize = 14,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            buttonContent.Children.Add(purchaseText);
+            SetIconFont(clockIcon);
+            BindResource(clockIcon, TextBlock.ForegroundProperty, "WarningBrush");
 
-            return card;
+            var expirationText = new TextBlock
+            {
+                FontSize = 12,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            // StringFormat wraps the bound value in the sentence. A null value still leaves the
+            // text empty, and the border visibility binding below hides it anyway.
+            expirationText.Bind(TextBlock.TextProperty, new Binding("ExpirationTimeRemaining")
+            {
+                StringFormat = "Quote expires in {0}"
+            });
+            BindResource(expirationText, TextBlock.ForegroundProperty, "WarningBrush");
+
+            var expirationPanel = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 8
+            };
+            expirationPanel.Children.Add(clockIcon);
+            expirationPanel.Children.Add(expirationText);
+
+            var expirationBorder = new Border
+            {
+                CornerRadius = new CornerRadius(8),
+                Padding = new Thickness(12),
+                Margin = new Thickness(0, 0, 0, 15),
+                Child = expirationPanel
+            };
+            BindResource(expirationBorder, Border.BackgroundProperty, "WarningBackgroundBrush");
+            // The warning box is hidden whenever ExpirationTimeRemaining is null or empty, so
+            // services without a quote deadline show no empty "Quote expires in" banner.
+            expirationBorder.Bind(Visual.IsVisibleProperty, new Binding("ExpirationTimeRemaining")
+            {
+                Converter = StringConverters.IsNotNullOrEmpty
+            });
+
+            var pricingTitle = new TextBlock
+            {
+                Text = "Available Pricing Options:",
+                FontSize = 14,
+                FontWeight = FontWeight.SemiBold,
+                Margin = new Thickness(0, 0, 0, 12)
+            };
+            BindResource(pricingTitle, TextBlock.ForegroundProperty, "PrimaryTextBrush");
+
+            var pricingOptions = new ItemsControl
+            {
+                ItemsPanel = CreateWrapItemsPanelTemplate(),
+                ItemTemplate = new FuncDataTemplate<ImportPricingOptionViewModel>((option, _) => (Control)PricingOptionCardTemplates.BuildPricingOptionCard(null!))
+            };
+            // ItemsSource comes from the card's DataContext, so the card only shows options when
+            // it is templated against an item exposing PricingOptions.
+            pricingOptions.Bind(ItemsControl.ItemsSourceProperty, new Binding("PricingOptions"));
+
+            var pricingPanel = new StackPanel();
+            pricingPanel.Children.Add(expirationBorder);
+            pricingPanel.Children.Add(pricingTitle);
+            pricingPanel.Children.Add(pricingOptions);
+
+            var contentPanel = new StackPanel { Margin = new Thickness(20, 10, 20, 20) };
+            contentPanel.Children.Add(pricingPanel);
+
+            // Cards start collapsed, so only the header is laid out until the user opens one. The
+            // "card-expander" class lets styles target these expanders specifically.
+            var expander = new Expander
+            {
+                IsExpanded = false,
+                Margin = new Thickness(0, 0, 0, 10),
+                Header = headerBorder,
+                Content = contentPanel
+            };
+            expander.Classes.Add("card-expander");
+
+            return new Border { Child = expander };
         }
 
-        public static object BuildStrategiesPanel(IServiceProvider serviceProvider)
+        private static void BindResource(AvaloniaObject target, AvaloniaProperty property, string resourceKey)
         {
-            var panel = new WrapPanel();
-            panel.SetValue(WrapPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
-            return panel;
+            // A dynamic resource binding re-resolves when the resource changes, so brushes and
+            // padding follow theme switches without rebuilding the card. Resolution starts from
+            // the target element, so the key must be reachable from where the control sits in the
+            // tree.
+            target.Bind(property, new DynamicResourceExtension(resourceKey));
+        }
+
+        private void SetIconFont(TextBlock textBlock)
+        {
+            // The icon font is looked up once, when the card is built. If the resource is missing
+            // or is not a FontFamily, the text block keeps its inherited font, and glyphs like the
+            // clock may not render.
+            if (this.FindResource("IconFontFamily") is FontFamily fontFamily)
+            {
+                textBlock.FontFamily = fontFamily;
+            }
         }
     }
 }

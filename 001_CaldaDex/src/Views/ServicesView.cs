@@ -9,7 +9,7 @@ namespace CaldaDex.Views;
 
 public partial class ServicesView : UserControl
 {
-    private partial class ServiceCardTemplates
+    private partial class PricingOptionCardTemplates
     {
         public static object? BuildStrategyChip(IServiceProvider serviceProvider)
         {
