@@ -62,9 +62,9 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
         _brileVoService = brileVoService ?? throw new ArgumentNullException(nameof(brileVoService));
     }
 
-    private Q2 CreateSearchQuery(SearchCriteria criteria)
+    private OfferSearchQuery CreateSearchQuery(SearchCriteria criteria)
     {
-        var searchQuery = new Q2
+        var searchQuery = new OfferSearchQuery
         {
             // Add default filters for reliable hosts
             Verified = new Dictionary<string, object> { ["eq"] = true },
@@ -72,7 +72,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
             Rented = new Dictionary<string, object> { ["eq"] = false },
             External = new Dictionary<string, object> { ["eq"] = false },
 
-            Type = Q2Type.OnDemand,
+            Type = OfferSearchType.OnDemand,
 
             Static_ip = new Dictionary<string, object> { ["eq"] = true }
         };
@@ -229,7 +229,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
             var searchQuery = CreateSearchQuery(criteria);
 
             // Call the Vast.ai API
-            var searchBody = new Body34
+            var searchBody = new SearchOffersRequest
             {
                 Q = searchQuery
             };
@@ -949,7 +949,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
     }
 
     // Conversion methods
-    Offer ConvertFromVastAiOffer(Offers vastAiOffer)
+    Offer ConvertFromVastAiOffer(VastOffer vastAiOffer)
     {
         return new Offer
         {
@@ -1178,7 +1178,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
     /// Builds the raw details dictionary from the Vast.ai offer with specific fields
     /// that have been missing from the offer card display
     /// </summary>
-    private static Dictionary<string, string> BuildRawDetails(Offers offer)
+    private static Dictionary<string, string> BuildRawDetails(VastOffer offer)
     {
         var details = new Dictionary<string, string>();
 

@@ -34,8 +34,8 @@ namespace VastAiDotNet
         }
 
         /// <summary>search offers (PUT /api/v0/search/asks/)</summary>
-        public Task<Response34> AsksPUT2Async(Body34 body, CancellationToken cancellationToken = default)
-            => SendAsync<Response34>(HttpMethod.Put, "api/v0/search/asks/", body, cancellationToken);
+        public Task<SearchOffersResponse> AsksPUT2Async(SearchOffersRequest body, CancellationToken cancellationToken = default)
+            => SendAsync<SearchOffersResponse>(HttpMethod.Put, "api/v0/search/asks/", body, cancellationToken);
 
         /// <summary>create instance by accepting an offer (PUT /api/v0/asks/{id}/)</summary>
         public Task<Response13> AsksPUTAsync(int id, Body13 body, CancellationToken cancellationToken = default)

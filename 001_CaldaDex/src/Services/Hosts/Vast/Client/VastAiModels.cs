@@ -29,15 +29,15 @@ namespace VastAiDotNet
 
     /// <summary>Body of PUT /api/v0/search/asks/</summary>
     [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "14.0.7.0 (NJsonSchema v11.0.0.0 (Newtonsoft.Json v13.0.0.0))")]
-    public partial class Body34
+    public partial class SearchOffersRequest
     {
         [JsonProperty("q", NullValueHandling = NullValueHandling.Ignore)]
-        public Q2 Q { get; set; }
+        public OfferSearchQuery Q { get; set; }
     }
 
     /// <summary>Offer search query: each filter is an operator object such as {"gte": 24000}.</summary>
     [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "14.0.7.0 (NJsonSchema v11.0.0.0 (Newtonsoft.Json v13.0.0.0))")]
-    public partial class Q2
+    public partial class OfferSearchQuery
     {
         [JsonProperty("verified", NullValueHandling = NullValueHandling.Ignore)]
         public object Verified { get; set; }
@@ -53,7 +53,7 @@ namespace VastAiDotNet
 
         [JsonProperty("type", NullValueHandling = NullValueHandling.Ignore)]
         [JsonConverter(typeof(StringEnumConverter))]
-        public Q2Type? Type { get; set; }
+        public OfferSearchType? Type { get; set; }
 
         [JsonProperty("limit", NullValueHandling = NullValueHandling.Ignore)]
         public int? Limit { get; set; }
@@ -87,7 +87,7 @@ namespace VastAiDotNet
     }
 
     [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "14.0.7.0 (NJsonSchema v11.0.0.0 (Newtonsoft.Json v13.0.0.0))")]
-    public enum Q2Type
+    public enum OfferSearchType
     {
         [EnumMember(Value = @"on-demand")]
         OnDemand = 0,
@@ -101,15 +101,15 @@ namespace VastAiDotNet
 
     /// <summary>Response of PUT /api/v0/search/asks/</summary>
     [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "14.0.7.0 (NJsonSchema v11.0.0.0 (Newtonsoft.Json v13.0.0.0))")]
-    public partial class Response34
+    public partial class SearchOffersResponse
     {
         [JsonProperty("offers", NullValueHandling = NullValueHandling.Ignore)]
-        public ICollection<Offers> Offers { get; set; }
+        public ICollection<VastOffer> Offers { get; set; }
     }
 
     /// <summary>One machine offer from the search.</summary>
     [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "14.0.7.0 (NJsonSchema v11.0.0.0 (Newtonsoft.Json v13.0.0.0))")]
-    public partial class Offers
+    public partial class VastOffer
     {
         [JsonProperty("id", NullValueHandling = NullValueHandling.Ignore)]
         public int Id { get; set; }
