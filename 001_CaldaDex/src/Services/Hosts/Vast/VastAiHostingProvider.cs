@@ -403,7 +403,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
                 {
                     // Call the API to get the specific instance
                     var response = await _vastClient.InstancesGETAsync(vastAiInstanceId);
-                    var vastAiInstance = response.Instances;
+                    var vastAiInstance = response.Instance;
                     return await ConvertFromVastAiInstanceAsync(vastAiInstance);
                 }
                 catch (ApiException apiEx) when (
@@ -597,7 +597,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
             throw new InvalidOperationException($"Template not found: {state.TemplateId}");
         }
 
-        var createRequest = new Body13
+        var createRequest = new CreateInstanceRequest
         {
             Client_id = "me",
             Image = dockerImage,
@@ -1263,7 +1263,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
         return string.IsNullOrWhiteSpace(str) ? "-" : str;
     }
 
-    private Dictionary<string, List<PortMapping>> ConvertPortMappings(IDictionary<string, ICollection<Anonymous8>>? ports)
+    private Dictionary<string, List<PortMapping>> ConvertPortMappings(IDictionary<string, ICollection<VastPortBinding>>? ports)
     {
         var portMappings = new Dictionary<string, List<PortMapping>>();
 

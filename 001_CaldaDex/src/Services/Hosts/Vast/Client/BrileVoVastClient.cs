@@ -38,16 +38,16 @@ namespace VastAiDotNet
             => SendAsync<SearchOffersResponse>(HttpMethod.Put, "api/v0/search/asks/", body, cancellationToken);
 
         /// <summary>create instance by accepting an offer (PUT /api/v0/asks/{id}/)</summary>
-        public Task<Response13> AsksPUTAsync(int id, Body13 body, CancellationToken cancellationToken = default)
-            => SendAsync<Response13>(HttpMethod.Put, $"api/v0/asks/{Uri.EscapeDataString(id.ToString(System.Globalization.CultureInfo.InvariantCulture))}/", body, cancellationToken);
+        public Task<CreateInstanceResponse> AsksPUTAsync(int id, CreateInstanceRequest body, CancellationToken cancellationToken = default)
+            => SendAsync<CreateInstanceResponse>(HttpMethod.Put, $"api/v0/asks/{Uri.EscapeDataString(id.ToString(System.Globalization.CultureInfo.InvariantCulture))}/", body, cancellationToken);
 
         /// <summary>show instances (GET /api/v0/instances/)</summary>
-        public Task<Response22> InstancesGET2Async(CancellationToken cancellationToken = default)
-            => SendAsync<Response22>(HttpMethod.Get, "api/v0/instances/", null, cancellationToken);
+        public Task<InstanceListResponse> InstancesGET2Async(CancellationToken cancellationToken = default)
+            => SendAsync<InstanceListResponse>(HttpMethod.Get, "api/v0/instances/", null, cancellationToken);
 
         /// <summary>show instance (GET /api/v0/instances/{id}/)</summary>
-        public Task<Response23> InstancesGETAsync(int id, CancellationToken cancellationToken = default)
-            => SendAsync<Response23>(HttpMethod.Get, $"api/v0/instances/{Uri.EscapeDataString(id.ToString(System.Globalization.CultureInfo.InvariantCulture))}/", null, cancellationToken);
+        public Task<InstanceResponse> InstancesGETAsync(int id, CancellationToken cancellationToken = default)
+            => SendAsync<InstanceResponse>(HttpMethod.Get, $"api/v0/instances/{Uri.EscapeDataString(id.ToString(System.Globalization.CultureInfo.InvariantCulture))}/", null, cancellationToken);
 
         /// <summary>manage instance state (PUT /api/v0/instances/{id}/)</summary>
         public Task<Response25> InstancesPUTAsync(int id, Body25 body, CancellationToken cancellationToken = default)

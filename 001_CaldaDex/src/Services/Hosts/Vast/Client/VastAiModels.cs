@@ -210,7 +210,7 @@ namespace VastAiDotNet
 
     /// <summary>Body of PUT /api/v0/asks/{id}/</summary>
     [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "14.0.7.0 (NJsonSchema v11.0.0.0 (Newtonsoft.Json v13.0.0.0))")]
-    public partial class Body13
+    public partial class CreateInstanceRequest
     {
         [JsonProperty("client_id", NullValueHandling = NullValueHandling.Ignore)]
         public string Client_id { get; set; }
@@ -236,7 +236,7 @@ namespace VastAiDotNet
 
     /// <summary>Response of PUT /api/v0/asks/{id}/</summary>
     [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "14.0.7.0 (NJsonSchema v11.0.0.0 (Newtonsoft.Json v13.0.0.0))")]
-    public partial class Response13
+    public partial class CreateInstanceResponse
     {
         [JsonProperty("success", NullValueHandling = NullValueHandling.Ignore)]
         public bool Success { get; set; }
@@ -247,7 +247,7 @@ namespace VastAiDotNet
 
     /// <summary>Response of GET /api/v0/instances/</summary>
     [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "14.0.7.0 (NJsonSchema v11.0.0.0 (Newtonsoft.Json v13.0.0.0))")]
-    public partial class Response22
+    public partial class InstanceListResponse
     {
         [JsonProperty("instances", NullValueHandling = NullValueHandling.Ignore)]
         public ICollection<Instance> Instances { get; set; }
@@ -255,10 +255,10 @@ namespace VastAiDotNet
 
     /// <summary>Response of GET /api/v0/instances/{id}/</summary>
     [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "14.0.7.0 (NJsonSchema v11.0.0.0 (Newtonsoft.Json v13.0.0.0))")]
-    public partial class Response23
+    public partial class InstanceResponse
     {
         [JsonProperty("instances", NullValueHandling = NullValueHandling.Ignore)]
-        public Instance Instances { get; set; }
+        public Instance Instance { get; set; }
     }
 
     /// <summary>A rented instance.</summary>
@@ -368,7 +368,7 @@ namespace VastAiDotNet
         public float? Uptime_mins { get; set; }
 
         [JsonProperty("ports", NullValueHandling = NullValueHandling.Ignore)]
-        public IDictionary<string, ICollection<Anonymous8>> Ports { get; set; }
+        public IDictionary<string, ICollection<VastPortBinding>> Ports { get; set; }
 
         [JsonProperty("extra_env", NullValueHandling = NullValueHandling.Ignore)]
         public object Extra_env { get; set; }
@@ -388,7 +388,7 @@ namespace VastAiDotNet
 
     /// <summary>One host binding of a container port, e.g. {"HostIp": "0.0.0.0", "HostPort": "40123"}.</summary>
     [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "14.0.7.0 (NJsonSchema v11.0.0.0 (Newtonsoft.Json v13.0.0.0))")]
-    public partial class Anonymous8
+    public partial class VastPortBinding
     {
         [JsonProperty("HostIp", NullValueHandling = NullValueHandling.Ignore)]
         public string HostIp { get; set; }
