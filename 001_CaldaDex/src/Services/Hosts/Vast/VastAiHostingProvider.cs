@@ -510,7 +510,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
             _logger?.LogInformation("Stopping Vast.ai instance {InstanceId}", instance.Id);
             statusTask.UpdateProgress(50, "Sending stop request...");
 
-            var requestBody = new Body25 { State = Body25State.Stopped };
+            var requestBody = new InstanceStateRequest { State = InstanceState.Stopped };
             var response = await _vastClient.InstancesPUTAsync(instanceId, requestBody);
 
             if (response.Success)
@@ -660,7 +660,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
             throw new InvalidOperationException($"Invalid Vast.ai instance ID: {state.InstanceId}");
         }
 
-        var requestBody = new Body25 { State = Body25State.Running };
+        var requestBody = new InstanceStateRequest { State = InstanceState.Running };
         var response = await _vastClient.InstancesPUTAsync(vastAiInstanceId, requestBody);
 
         if (!response.Success)
@@ -726,7 +726,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
         // Vast.ai returns 200 with success: false and "ssh_key already set" if key already exists
         var sshResponse = await _vastClient.SshPOSTAsync(
             vastAiInstanceId,
-            new Body { Ssh_key = publicKey });
+            new AttachSshKeyRequest { Ssh_key = publicKey });
 
         // Check response - treat "already set" as success
         if (!sshResponse.Success)

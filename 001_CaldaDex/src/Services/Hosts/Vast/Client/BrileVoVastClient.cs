@@ -50,16 +50,16 @@ namespace VastAiDotNet
             => SendAsync<InstanceResponse>(HttpMethod.Get, $"api/v0/instances/{Uri.EscapeDataString(id.ToString(System.Globalization.CultureInfo.InvariantCulture))}/", null, cancellationToken);
 
         /// <summary>manage instance state (PUT /api/v0/instances/{id}/)</summary>
-        public Task<Response25> InstancesPUTAsync(int id, Body25 body, CancellationToken cancellationToken = default)
-            => SendAsync<Response25>(HttpMethod.Put, $"api/v0/instances/{Uri.EscapeDataString(id.ToString(System.Globalization.CultureInfo.InvariantCulture))}/", body, cancellationToken);
+        public Task<InstanceStateResponse> InstancesPUTAsync(int id, InstanceStateRequest body, CancellationToken cancellationToken = default)
+            => SendAsync<InstanceStateResponse>(HttpMethod.Put, $"api/v0/instances/{Uri.EscapeDataString(id.ToString(System.Globalization.CultureInfo.InvariantCulture))}/", body, cancellationToken);
 
         /// <summary>destroy instance (DELETE /api/v0/instances/{id}/)</summary>
-        public Task<Response26> InstancesDELETEAsync(int id, CancellationToken cancellationToken = default)
-            => SendAsync<Response26>(HttpMethod.Delete, $"api/v0/instances/{Uri.EscapeDataString(id.ToString(System.Globalization.CultureInfo.InvariantCulture))}/", null, cancellationToken);
+        public Task<DestroyInstanceResponse> InstancesDELETEAsync(int id, CancellationToken cancellationToken = default)
+            => SendAsync<DestroyInstanceResponse>(HttpMethod.Delete, $"api/v0/instances/{Uri.EscapeDataString(id.ToString(System.Globalization.CultureInfo.InvariantCulture))}/", null, cancellationToken);
 
         /// <summary>attach ssh key (POST /api/v0/instances/{id}/ssh/)</summary>
-        public Task<Response> SshPOSTAsync(int id, Body body, CancellationToken cancellationToken = default)
-            => SendAsync<Response>(HttpMethod.Post, $"api/v0/instances/{Uri.EscapeDataString(id.ToString(System.Globalization.CultureInfo.InvariantCulture))}/ssh/", body, cancellationToken);
+        public Task<AttachSshKeyResponse> SshPOSTAsync(int id, AttachSshKeyRequest body, CancellationToken cancellationToken = default)
+            => SendAsync<AttachSshKeyResponse>(HttpMethod.Post, $"api/v0/instances/{Uri.EscapeDataString(id.ToString(System.Globalization.CultureInfo.InvariantCulture))}/ssh/", body, cancellationToken);
 
         private async Task<T> SendAsync<T>(HttpMethod method, string path, object? body, CancellationToken cancellationToken)
         {

@@ -399,15 +399,15 @@ namespace VastAiDotNet
 
     /// <summary>Body of PUT /api/v0/instances/{id}/</summary>
     [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "14.0.7.0 (NJsonSchema v11.0.0.0 (Newtonsoft.Json v13.0.0.0))")]
-    public partial class Body25
+    public partial class InstanceStateRequest
     {
         [JsonProperty("state", NullValueHandling = NullValueHandling.Ignore)]
         [JsonConverter(typeof(StringEnumConverter))]
-        public Body25State? State { get; set; }
+        public InstanceState? State { get; set; }
     }
 
     [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "14.0.7.0 (NJsonSchema v11.0.0.0 (Newtonsoft.Json v13.0.0.0))")]
-    public enum Body25State
+    public enum InstanceState
     {
         [EnumMember(Value = @"running")]
         Running = 0,
@@ -418,7 +418,7 @@ namespace VastAiDotNet
 
     /// <summary>Response of PUT /api/v0/instances/{id}/</summary>
     [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "14.0.7.0 (NJsonSchema v11.0.0.0 (Newtonsoft.Json v13.0.0.0))")]
-    public partial class Response25
+    public partial class InstanceStateResponse
     {
         [JsonProperty("success", NullValueHandling = NullValueHandling.Ignore)]
         public bool Success { get; set; }
@@ -426,7 +426,7 @@ namespace VastAiDotNet
 
     /// <summary>Response of DELETE /api/v0/instances/{id}/</summary>
     [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "14.0.7.0 (NJsonSchema v11.0.0.0 (Newtonsoft.Json v13.0.0.0))")]
-    public partial class Response26
+    public partial class DestroyInstanceResponse
     {
         [JsonProperty("success", NullValueHandling = NullValueHandling.Ignore)]
         public bool Success { get; set; }
@@ -434,7 +434,7 @@ namespace VastAiDotNet
 
     /// <summary>Body of POST /api/v0/instances/{id}/ssh/</summary>
     [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "14.0.7.0 (NJsonSchema v11.0.0.0 (Newtonsoft.Json v13.0.0.0))")]
-    public partial class Body
+    public partial class AttachSshKeyRequest
     {
         [JsonProperty("ssh_key", NullValueHandling = NullValueHandling.Ignore)]
         public string Ssh_key { get; set; }
@@ -442,7 +442,7 @@ namespace VastAiDotNet
 
     /// <summary>Response of POST /api/v0/instances/{id}/ssh/</summary>
     [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "14.0.7.0 (NJsonSchema v11.0.0.0 (Newtonsoft.Json v13.0.0.0))")]
-    public partial class Response
+    public partial class AttachSshKeyResponse
     {
         [JsonProperty("success", NullValueHandling = NullValueHandling.Ignore)]
         public bool Success { get; set; }
