@@ -234,7 +234,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
                 Q = searchQuery
             };
 
-            var response = await _vastClient.AsksPUT2Async(searchBody);
+            var response = await _vastClient.SearchAsksAsync(searchBody);
 
             // Convert Vast.ai offers to abstract format
             var abstractOffers = response.Offers?.Select(ConvertFromVastAiOffer).ToList() ?? new List<Offer>();
@@ -315,7 +315,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
         {
             _logger?.LogDebug("Listing Vast.ai instances");
 
-            var response = await _vastClient.InstancesGET2Async();
+            var response = await _vastClient.ListInstancesAsync();
             // A null Instances collection throws here and is caught by the outer handler, which
             // returns an empty list.
             var vastAiInstances = response.Instances.ToList();
@@ -402,7 +402,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
                 try
                 {
                     // Call the API to get the specific instance
-                    var response = await _vastClient.InstancesGETAsync(vastAiInstanceId);
+                    var response = await _vastClient.GetInstanceAsync(vastAiInstanceId);
                     var vastAiInstance = response.Instance;
                     return await ConvertFromVastAiInstanceAsync(vastAiInstance);
                 }
@@ -511,7 +511,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
             statusTask.UpdateProgress(50, "Sending stop request...");
 
             var requestBody = new InstanceStateRequest { State = InstanceState.Stopped };
-            var response = await _vastClient.InstancesPUTAsync(instanceId, requestBody);
+            var response = await _vastClient.SetInstanceStateAsync(instanceId, requestBody);
 
             if (response.Success)
             {
@@ -554,7 +554,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
             _logger?.LogInformation("Destroying Vast.ai instance {InstanceId}", instance.Id);
             statusTask.UpdateProgress(50, "Sending destroy request...");
 
-            var response = await _vastClient.InstancesDELETEAsync(instanceId);
+            var response = await _vastClient.DestroyInstanceAsync(instanceId);
 
             if (response.Success)
             {
@@ -614,7 +614,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
             Label = $"{template.Id}-{DateTime.UtcNow:yyyyMMdd-HHmmss}"
         };
 
-        var createResponse = await _vastClient.AsksPUTAsync(offerId, createRequest);
+        var createResponse = await _vastClient.AcceptAskAsync(offerId, createRequest);
 
         // New_contract is the new instance id; zero or negative means no rental happened.
         if (createResponse.New_contract <= 0)
@@ -661,7 +661,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
         }
 
         var requestBody = new InstanceStateRequest { State = InstanceState.Running };
-        var response = await _vastClient.InstancesPUTAsync(vastAiInstanceId, requestBody);
+        var response = await _vastClient.SetInstanceStateAsync(vastAiInstanceId, requestBody);
 
         if (!response.Success)
         {
@@ -724,7 +724,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
         _logger?.LogInformation("Attaching SSH key to Vast.ai instance {InstanceId}", state.InstanceId);
 
         // Vast.ai returns 200 with success: false and "ssh_key already set" if key already exists
-        var sshResponse = await _vastClient.SshPOSTAsync(
+        var sshResponse = await _vastClient.AttachSshKeyAsync(
             vastAiInstanceId,
             new AttachSshKeyRequest { Ssh_key = publicKey });
 

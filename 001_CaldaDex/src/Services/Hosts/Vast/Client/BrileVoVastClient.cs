@@ -34,31 +34,31 @@ namespace VastAiDotNet
         }
 
         /// <summary>search offers (PUT /api/v0/search/asks/)</summary>
-        public Task<SearchOffersResponse> AsksPUT2Async(SearchOffersRequest body, CancellationToken cancellationToken = default)
+        public Task<SearchOffersResponse> SearchAsksAsync(SearchOffersRequest body, CancellationToken cancellationToken = default)
             => SendAsync<SearchOffersResponse>(HttpMethod.Put, "api/v0/search/asks/", body, cancellationToken);
 
         /// <summary>create instance by accepting an offer (PUT /api/v0/asks/{id}/)</summary>
-        public Task<CreateInstanceResponse> AsksPUTAsync(int id, CreateInstanceRequest body, CancellationToken cancellationToken = default)
+        public Task<CreateInstanceResponse> AcceptAskAsync(int id, CreateInstanceRequest body, CancellationToken cancellationToken = default)
             => SendAsync<CreateInstanceResponse>(HttpMethod.Put, $"api/v0/asks/{Uri.EscapeDataString(id.ToString(System.Globalization.CultureInfo.InvariantCulture))}/", body, cancellationToken);
 
         /// <summary>show instances (GET /api/v0/instances/)</summary>
-        public Task<InstanceListResponse> InstancesGET2Async(CancellationToken cancellationToken = default)
+        public Task<InstanceListResponse> ListInstancesAsync(CancellationToken cancellationToken = default)
             => SendAsync<InstanceListResponse>(HttpMethod.Get, "api/v0/instances/", null, cancellationToken);
 
         /// <summary>show instance (GET /api/v0/instances/{id}/)</summary>
-        public Task<InstanceResponse> InstancesGETAsync(int id, CancellationToken cancellationToken = default)
+        public Task<InstanceResponse> GetInstanceAsync(int id, CancellationToken cancellationToken = default)
             => SendAsync<InstanceResponse>(HttpMethod.Get, $"api/v0/instances/{Uri.EscapeDataString(id.ToString(System.Globalization.CultureInfo.InvariantCulture))}/", null, cancellationToken);
 
         /// <summary>manage instance state (PUT /api/v0/instances/{id}/)</summary>
-        public Task<InstanceStateResponse> InstancesPUTAsync(int id, InstanceStateRequest body, CancellationToken cancellationToken = default)
+        public Task<InstanceStateResponse> SetInstanceStateAsync(int id, InstanceStateRequest body, CancellationToken cancellationToken = default)
             => SendAsync<InstanceStateResponse>(HttpMethod.Put, $"api/v0/instances/{Uri.EscapeDataString(id.ToString(System.Globalization.CultureInfo.InvariantCulture))}/", body, cancellationToken);
 
         /// <summary>destroy instance (DELETE /api/v0/instances/{id}/)</summary>
-        public Task<DestroyInstanceResponse> InstancesDELETEAsync(int id, CancellationToken cancellationToken = default)
+        public Task<DestroyInstanceResponse> DestroyInstanceAsync(int id, CancellationToken cancellationToken = default)
             => SendAsync<DestroyInstanceResponse>(HttpMethod.Delete, $"api/v0/instances/{Uri.EscapeDataString(id.ToString(System.Globalization.CultureInfo.InvariantCulture))}/", null, cancellationToken);
 
         /// <summary>attach ssh key (POST /api/v0/instances/{id}/ssh/)</summary>
-        public Task<AttachSshKeyResponse> SshPOSTAsync(int id, AttachSshKeyRequest body, CancellationToken cancellationToken = default)
+        public Task<AttachSshKeyResponse> AttachSshKeyAsync(int id, AttachSshKeyRequest body, CancellationToken cancellationToken = default)
             => SendAsync<AttachSshKeyResponse>(HttpMethod.Post, $"api/v0/instances/{Uri.EscapeDataString(id.ToString(System.Globalization.CultureInfo.InvariantCulture))}/ssh/", body, cancellationToken);
 
         private async Task<T> SendAsync<T>(HttpMethod method, string path, object? body, CancellationToken cancellationToken)
