@@ -33,7 +33,7 @@ using CaldaDex.Services.Transfer;
 using CaldaDex.Services.Ssh;
 using CaldaDex.Services.Certificates;
 using Serilog;
-using VastAiDotNet;
+using CaldaDex.Services.Hosts.Vast.Client;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using CaldaDex.Converters;

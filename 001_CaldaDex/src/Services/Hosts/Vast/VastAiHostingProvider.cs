@@ -13,7 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using VastAiDotNet;
+using CaldaDex.Services.Hosts.Vast.Client;
 using Instance = CaldaDex.Models.Hosting.Instance;
 
 namespace CaldaDex.Services.Hosts.Vast;
@@ -978,7 +978,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
         };
     }
 
-    async Task<Instance> ConvertFromVastAiInstanceAsync(VastAiDotNet.Instance instance, Models.Templates.BrileVoTemplate? template = null)
+    async Task<Instance> ConvertFromVastAiInstanceAsync(CaldaDex.Services.Hosts.Vast.Client.Instance instance, Models.Templates.BrileVoTemplate? template = null)
     {
         // Use provided template or match image name
         string imageProperty = instance.Image_uuid;

@@ -9,7 +9,7 @@ using CaldaDex.Services.Hosts.Vast;
 using CaldaDex.Services.Ssh;
 using CaldaDex.Services.Storage;
 using Microsoft.Extensions.Logging.Abstractions;
-using VastAiDotNet;
+using CaldaDex.Services.Hosts.Vast.Client;
 using CaldaDex.Tests.Services.Library;
 
 namespace CaldaDex.Tests.Services.Hosts;

@@ -8,7 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 
-namespace VastAiDotNet
+namespace CaldaDex.Services.Hosts.Vast.Client
 {
     /// <summary>
     /// Typed client for the Vast.ai REST API (the calls the hosting provider makes). The HttpClient

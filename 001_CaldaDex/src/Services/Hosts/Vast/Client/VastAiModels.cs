@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 
-namespace VastAiDotNet
+namespace CaldaDex.Services.Hosts.Vast.Client
 {
     /// <summary>
     /// Extension data arrives as JSON tokens; callers read the values as CLR primitives
