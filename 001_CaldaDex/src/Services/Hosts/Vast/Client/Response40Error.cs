@@ -1,4 +1,4 @@
-namespace CaldaDex
+namespace CaldaDex.Services.Hosts.Vast.Client
 {
     using System	= global::System;
 
