@@ -3,7 +3,7 @@ namespace CaldaDex.Services.Hosts.Vast.Client
     using System	= global::System;
 
     [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "14.0.7.0 (NJsonSchema v11.0.0.0 (Newtonsoft.Json v13.0.0.0))")]
-    public enum Response183Msg
+    public enum DeleteVolumeListingMsg
     {
 
         [System.Runtime.Serialization.EnumMember(Value = @"You must pass in `id` in the body of the request")]
