@@ -82,7 +82,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
         {
             // Goes through AdditionalProperties because the query type has no typed property for
             // total hourly price.
-            searchQuery.AdditionalProperties["dph_total"] = new Dictionary<string, object> { ["lte"] = (double)(double)criteria.MaxHourlyRate.Value };
+            searchQuery.AdditionalProperties["dph_total"] = new Dictionary<string, object> { ["lte"] = (double)criteria.MaxHourlyRate.Value };
         }
 
         if (criteria.MinGpuMemoryGB.HasValue)
@@ -97,7 +97,7 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
             // Convert percentage to decimal scale (0-100% → 0-1.0) for Vast.ai API
             var reliabilityValue = criteria.MinReliabilityScore.Value / 100.0f;
             // Example: a minimum score of 95 becomes 0.95.
-            searchQuery.Reliability2 = new Dictionary<string, object> { ["gte"] = (double)(double)reliabilityValue };
+            searchQuery.Reliability2 = new Dictionary<string, object> { ["gte"] = (double)reliabilityValue };
         }
 
         if (criteria.PreferredRegions?.Any() == true)
