@@ -1327,10 +1327,10 @@ public class VastAiHostingProvider : HostingProviderBase, IProvisioningOperation
                 // Handle "[["BRILEVO_MACHINE_ACCOUNT","key"]]" format
                 if (json.StartsWith("["))
                 {
-                    var array = System.Text.Json.JsonSerializer.Deserialize<string[][]>(json);
-                    if (array != null)
+                    var envPairs = System.Text.Json.JsonSerializer.Deserialize<string[][]>(json);
+                    if (envPairs != null)
                     {
-                        foreach (var pair in array)
+                        foreach (var pair in envPairs)
                         {
                             if (pair.Length == 2 && pair[0] == "BRILEVO_MACHINE_ACCOUNT")
                             {
