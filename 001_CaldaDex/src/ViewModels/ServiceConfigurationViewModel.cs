@@ -926,11 +926,11 @@ public partial class ServiceConfigurationViewModel : ViewModelBase, IDisposable,
             var editItem = RateLimiterEditItems.FirstOrDefault(i => i.Type == strategy.Type);
             if (editItem != null)
             {
-                // Only a Count, BytesPerSecond or Bytes value is read back. A CallRate uses
-                // MaxCalls and a Credit uses Credits, so both show 0 here.
+                // Each type keeps its value in its own field: Count, MaxCalls (CallRate), Credits
+                // (Credit), BytesPerSecond or Bytes.
                 editItem.IsEnabled = true;
                 // Set the value from the actual strategy data
-                editItem.Value = strategy.Count ?? strategy.BytesPerSecond ?? strategy.Bytes ?? 0;
+                editItem.Value = strategy.Count ?? strategy.MaxCalls ?? strategy.Credits ?? strategy.BytesPerSecond ?? strategy.Bytes ?? 0;
             }
         }
     }

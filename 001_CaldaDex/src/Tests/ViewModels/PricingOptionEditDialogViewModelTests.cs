@@ -120,4 +120,21 @@ public class PricingOptionEditDialogViewModelTests
 
         Assert.Equal("/api/forecast/{**catch-all}", route.Match.Path);
     }
+
+    /// <summary>
+    /// Editing a route's rate limiters and pressing Done keeps a call-rate limit's value.
+    /// </summary>
+    [Fact]
+    public async Task Rate_Limiter_Edit_Keeps_A_Call_Rate_Limit()
+    {
+        var (page, _, _) = await OpenEditDialogAsync();
+        var route = page.Routes.Single();
+        route.RateLimitStrategies.Clear();
+        route.RateLimitStrategies.Add(new RateLimiterStrategyViewModel(new RateLimiterStrategyConfig { Type = "CallRate", MaxCalls = 30, WindowSeconds = 60 }));
+
+        page.EditRateLimiters();
+        page.DoneEditingRateLimiters();
+
+        Assert.Equal(30, Assert.Single(route.RateLimitStrategies).MaxCalls);
+    }
 }
