@@ -372,7 +372,7 @@ public partial class McpToolDiscoveryService(
             InstanceId = typeId,
             TypeId = typeId,
             Title = controllable.McpDescription,
-            IsModal = window?.ShowActivated ?? false,
+            IsModal = window?.IsDialog ?? false,
             IsFocused = isFocused,
             TrackedTaskId = trackedTaskId,
             CommandStates = commandStates
