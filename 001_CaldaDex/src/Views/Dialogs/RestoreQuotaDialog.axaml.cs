@@ -74,11 +74,11 @@ public partial class RestoreQuotaDialog : Window
     }
 
     /// <summary>
-    /// Sets Replace on every quota row whatever the selection.
+    /// Sets Replace on the selected quota rows.
     /// </summary>
     private void ReplaceSelected_Click(object? sender, RoutedEventArgs e)
     {
-        foreach (var item in QuotaResources)
+        foreach (var item in QuotaResources.Where(q => q.IsSelected))
             item.Replace = true;
     }
 
