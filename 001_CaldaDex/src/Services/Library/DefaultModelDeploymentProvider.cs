@@ -352,15 +352,20 @@ public class DefaultModelDeploymentProvider : IModelDeploymentProvider
 
     private async Task<string> ReadModelsConfigAsync(Instance instance, string configPath)
     {
-        var (success, output, _) = await instance.HostingProvider!.FileService!.ExecuteCommandAsync(
+        var (success, output, error) = await instance.HostingProvider!.FileService!.ExecuteCommandAsync(
             instance,
-            $"cat {configPath}",
+            $"test ! -e {configPath} || cat {configPath}",
             retryProfile: RetryProfile.Provisioning);
 
-        // A failed cat, or an empty file, falls back to an empty model_config_list. Adding a model
-        // then yields a config with only that model, so a read failure can drop earlier entries
-        // when the file is written back.
-        return success && !string.IsNullOrEmpty(output)
+        // A missing file (the first deployment) or an empty one reads as an empty
+        // model_config_list. A failed read throws, so callers write nothing back and the earlier
+        // entries stay.
+        if (!success)
+        {
+            throw new InvalidOperationException($"Failed to read models.config: {error}");
+        }
+
+        return !string.IsNullOrEmpty(output)
             ? output
             : "model_config_list {\n}";
     }
@@ -462,7 +467,7 @@ public class DefaultModelDeploymentProvider : IModelDeploymentProvider
                 var existingModels = tfConfigManager.ParseConfig(existingConfigContent);
 
                 // Removal rewrites the whole config from the parsed list. As with adding, a failed
-                // read leaves an empty list and wipes other entries.
+                // read throws before anything is written, so other entries stay.
                 var updatedModels = tfConfigManager.RemoveModel(existingModels, modelName);
 
                 var newConfigContent = tfConfigManager.GenerateConfig(updatedModels);

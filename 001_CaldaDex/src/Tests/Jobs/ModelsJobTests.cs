@@ -1,12 +1,16 @@
 using CaldaDex.Models.App;
 using CaldaDex.Models.Configuration;
+using CaldaDex.Models.Hosting;
 using CaldaDex.Models.Library;
+using CaldaDex.Models.Templates;
 using CaldaDex.Services;
 using CaldaDex.Services.BrileVo;
 using CaldaDex.Services.Hosts;
 using CaldaDex.Services.Library;
 using CaldaDex.Services.Status;
 using CaldaDex.Services.Storage;
+using CaldaDex.Services.Transfer;
+using CaldaDex.Tests.Services.Hosts;
 using CaldaDex.Tests.Services.Library;
 using CaldaDex.Tests.StandIn;
 using CaldaDex.ViewModels;
@@ -194,6 +198,18 @@ public class ModelsJobTests : IDisposable
         Assert.All(all, t => Assert.False(string.IsNullOrEmpty(t.DockerImage)));
     }
 
+    [Fact]
+    public async Task TensorFlowDeployment_FailedConfigRead_WritesNoConfig()
+    {
+        var commands = Stub.Of<IHostFileService>(out var fileService);
+        commands.Answers[nameof(IHostFileService.ExecuteCommandAsync)] = _ => (false, string.Empty, "connection reset");
+
+        await TensorFlowDeploymentProvider().FinalizeDeploymentAsync(new MLModel { Name = "added" }, TensorFlowInstance(fileService), "/models/added/1");
+
+        // Writing the config back would drop the entries of the models already deployed.
+        Assert.DoesNotContain(commands.Calls, c => ((string)c.Args[1]!).StartsWith("cat >"));
+    }
+
     private BrileVoLibraryService CreateLibrary()
     {
         var settings = new InMemoryAppSettingsService();
@@ -217,4 +233,23 @@ public class ModelsJobTests : IDisposable
         DefaultsProxy.Create<IWalletService>(),
         new StatusService(),
         _secureStorage);
+
+    private DefaultModelDeploymentProvider TensorFlowDeploymentProvider() => new(Stub.Of<IHostingService>(),
+        Stub.Of<IBrileVoTemplateService>(), Stub.Of<ITransferService>(),
+        new InstanceModelFileProvider(Stub.Of<IHostingService>(), _secureStorage, _settings, NullLogger<InstanceModelFileProvider>.Instance),
+        _secureStorage, NullLogger<DefaultModelDeploymentProvider>.Instance);
+
+    private static Instance TensorFlowInstance(IHostFileService fileService)
+    {
+        Stub.Of<IHostingProvider>(out var host).Answers["get_FileService"] = _ => fileService;
+        return new Instance
+        {
+            Id = "tf-instance",
+            HostingProvider = host,
+            BrileVoTemplate = new BrileVoTemplate
+            {
+                ModelDeploymentConfiguration = new ModelDeploymentConfiguration { ServingFramework = ServingFramework.TensorFlowServing }
+            }
+        };
+    }
 }
