@@ -353,7 +353,7 @@ public class PrivateVMHostingProvider : HostingProviderBase, IProvisioningOperat
         // Docker status examples: "Up 2 hours", "Exited (0) 3 days ago", "Created", "Restarting", "Paused"
         var lower = statusText.ToLowerInvariant();
         
-        if (lower.StartsWith("up"))
+        if (lower.StartsWith("up") || lower == "running")
             return InstanceStatus.Running;
         else if (lower.StartsWith("exited"))
             return InstanceStatus.Stopped;

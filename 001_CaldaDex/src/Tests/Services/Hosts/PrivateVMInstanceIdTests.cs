@@ -5,6 +5,7 @@ using CaldaDex.Services.Ssh;
 using CaldaDex.Services.Storage;
 using Microsoft.Extensions.Logging;
 using CaldaDex.Tests.Services.Library;
+using System.Reflection;
 
 namespace CaldaDex.Tests.Services.Hosts;
 
@@ -80,6 +81,21 @@ public class PrivateVMInstanceIdTests
         // The command sent to the VM host over SSH, as the file service logs it.
         var sent = Assert.Single(logger.Values("Command"), c => c is string s && s.StartsWith("docker exec"));
         Assert.Equal($"docker exec {ContainerName} sh -c 'mkdir -p /data && echo '\\''done'\\'''", sent);
+    }
+
+    /// <summary>
+    /// A running container reads as Running both from docker ps ("Up 2 hours") and from docker
+    /// inspect's .State.Status ("running").
+    /// </summary>
+    [Theory]
+    [InlineData("Up 2 hours")]
+    [InlineData("running")]
+    public void Running_Container_Status_Is_Running(string statusText)
+    {
+        var provider = Providers.PrivateVM(SettingsWithVm(), Stub.Of<ISecureStorage>());
+        var parse = typeof(PrivateVMHostingProvider).GetMethod("ParseDockerStatus", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+        Assert.Equal(InstanceStatus.Running, parse.Invoke(provider, new object[] { statusText }));
     }
 }
 
