@@ -33,6 +33,13 @@ namespace CaldaDex.Models.App
 		public string SshUsername { get; set; } = string.Empty;
 
 		/// <summary>
+		/// SHA-256 fingerprint of the VM's SSH host key, pinned when the VM is registered; only this
+		/// host key is trusted. A VM registered without one is pinned by its first connection, and
+		/// that pin is stored the next time the VM list is saved.
+		/// </summary>
+		public string? HostKeyFingerprint { get; set; }
+
+		/// <summary>
 		/// SSH private key, excluded from JSON serialization.
 		/// </summary>
 		[JsonIgnore]

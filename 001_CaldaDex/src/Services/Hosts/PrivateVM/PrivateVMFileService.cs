@@ -244,7 +244,7 @@ public class PrivateVMFileService : IHostFileService {
 
             // One SSH connection serves every step of the folder copy, from the temp folder
             // through docker cp to the cleanup.
-            using var client = CreateSshClient(vmEntry.SshHost, vmEntry.SshPort, vmEntry.SshUsername, sshPrivateKey);
+            using var client = CreateSshClient(vmEntry.SshHost, vmEntry.SshPort, vmEntry.SshUsername, sshPrivateKey, vmEntry);
             client.Connect();
 
             // Create temp directory on host
@@ -268,6 +268,8 @@ public class PrivateVMFileService : IHostFileService {
 
             // Create SFTP client for uploads
             using (var sftpClient = new SftpClient(client.ConnectionInfo)) {
+                // The SFTP connection is a second connection, held to the same pinned host key.
+                sftpClient.HostKeyReceived += (_, e) => e.CanTrust = e.FingerPrintSHA256 == vmEntry.HostKeyFingerprint;
                 // The keep-alive stops the idle side of the link from being dropped during long
                 // uploads.
                 sftpClient.KeepAliveInterval = TimeSpan.FromSeconds(30);
@@ -371,7 +373,7 @@ public class PrivateVMFileService : IHostFileService {
         try {
             _logger.LogDebug("Executing host SSH command on {Host}: {Command}", vmEntry.SshHost, command);
 
-            using var client = CreateSshClient(vmEntry.SshHost, vmEntry.SshPort, vmEntry.SshUsername, sshPrivateKey);
+            using var client = CreateSshClient(vmEntry.SshHost, vmEntry.SshPort, vmEntry.SshUsername, sshPrivateKey, vmEntry);
             client.Connect();
 
             // Run SSH command on a background thread to prevent UI blocking
@@ -446,7 +448,7 @@ public class PrivateVMFileService : IHostFileService {
         return vms.FirstOrDefault(vm => vm.Id == vmId);
     }
 
-    private static SshClient CreateSshClient(string hostname, int port, string username, string sshPrivateKey) {
+    private static SshClient CreateSshClient(string hostname, int port, string username, string sshPrivateKey, PrivateVMEntry vmEntry) {
         var keyBytes = System.Text.Encoding.UTF8.GetBytes(sshPrivateKey);
         // PrivateKeyFile parses the key while it is being constructed, so the stream can be
         // disposed when the method returns.
@@ -464,6 +466,8 @@ public class PrivateVMFileService : IHostFileService {
         // Keep-alive packets every 30 seconds hold the connection open while a long command
         // produces no output.
         client.KeepAliveInterval = TimeSpan.FromSeconds(30);
+        // Only the pinned host key is trusted; a VM with no pin yet is pinned by this connection.
+        client.HostKeyReceived += (_, e) => e.CanTrust = e.FingerPrintSHA256 == (vmEntry.HostKeyFingerprint ??= e.FingerPrintSHA256);
 
         return client;
     }

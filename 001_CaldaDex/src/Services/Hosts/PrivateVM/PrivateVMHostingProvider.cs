@@ -1008,7 +1008,10 @@ public class PrivateVMHostingProvider : HostingProviderBase, IProvisioningOperat
                 vm.SshUsername,
                 new PrivateKeyAuthenticationMethod(vm.SshUsername, privateKeyFile));
             
-            return new SshClient(connectionInfo);
+            var sshClient = new SshClient(connectionInfo);
+            // Only the pinned host key is trusted; a VM with no pin yet is pinned by this connection.
+            sshClient.HostKeyReceived += (_, e) => e.CanTrust = e.FingerPrintSHA256 == (vm.HostKeyFingerprint ??= e.FingerPrintSHA256);
+            return sshClient;
         }
         catch (Exception ex)
         {
@@ -1050,6 +1053,8 @@ public class PrivateVMHostingProvider : HostingProviderBase, IProvisioningOperat
             
             using var testClient = new SshClient(connectionInfo);
             testClient.ConnectionInfo.Timeout = TimeSpan.FromSeconds(30);
+            // The host key seen here is pinned; later connections trust only this key.
+            testClient.HostKeyReceived += (_, e) => vmEntry.HostKeyFingerprint = e.FingerPrintSHA256;
             testClient.Connect();
             
             // Run a simple command to verify connectivity
