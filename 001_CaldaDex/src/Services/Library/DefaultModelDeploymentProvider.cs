@@ -8,6 +8,7 @@ using CaldaDex.Services.Tasks;
 using CaldaDex.Services.Transfer;
 using Microsoft.Extensions.Logging;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
@@ -27,6 +28,9 @@ public class DefaultModelDeploymentProvider : IModelDeploymentProvider
     private readonly InstanceModelFileProvider _instanceProvider;
     private readonly ILogger<DefaultModelDeploymentProvider> _logger;
     private readonly JsonSerializerOptions _jsonOptions;
+    // One lock per instance id around each read-merge-write of /config/models.config. The provider
+    // is registered as a singleton, so every deployment in the process shares these locks.
+    private readonly ConcurrentDictionary<string, SemaphoreSlim> _configLocks = new();
 
     public DefaultModelDeploymentProvider(
         IHostingService hostingService,
@@ -314,30 +318,40 @@ public class DefaultModelDeploymentProvider : IModelDeploymentProvider
     {
         try
         {
-            // Read, merge and write are separate remote commands with no lock. Two deployments
-            // finalizing on the same instance at once can overwrite each other's entry.
+            // Read, merge and write are separate remote commands, held under the instance's config
+            // lock so two deployments finalizing on the same instance at once keep both entries.
             var tfConfigManager = new TensorFlowServingConfigManager(_logger);
 
             _logger.LogInformation("Updating TensorFlow Serving config for model {ModelName} on instance {InstanceId}",
                 modelName, instance.Id);
 
-            // Read existing config
-            var existingConfigContent = await ReadModelsConfigAsync(instance, "/config/models.config");
-            var existingModels = tfConfigManager.ParseConfig(existingConfigContent);
+            var configLock = _configLocks.GetOrAdd(instance.Id, _ => new SemaphoreSlim(1, 1));
+            await configLock.WaitAsync();
+            List<TensorFlowServingConfigManager.ModelConfig> updatedModels;
+            try
+            {
+                // Read existing config
+                var existingConfigContent = await ReadModelsConfigAsync(instance, "/config/models.config");
+                var existingModels = tfConfigManager.ParseConfig(existingConfigContent);
 
-            _logger.LogDebug("Found {Count} existing models in config", existingModels.Count);
+                _logger.LogDebug("Found {Count} existing models in config", existingModels.Count);
 
-            // Add or update the model
-            var updatedModels = tfConfigManager.AddOrUpdateModel(
-                existingModels,
-                modelName,
-                remoteModelDir,
-                "tensorflow"
-            );
+                // Add or update the model
+                updatedModels = tfConfigManager.AddOrUpdateModel(
+                    existingModels,
+                    modelName,
+                    remoteModelDir,
+                    "tensorflow"
+                );
 
-            // Generate and write new config
-            var newConfigContent = tfConfigManager.GenerateConfig(updatedModels);
-            await WriteModelsConfigAsync(instance, "/config/models.config", newConfigContent);
+                // Generate and write new config
+                var newConfigContent = tfConfigManager.GenerateConfig(updatedModels);
+                await WriteModelsConfigAsync(instance, "/config/models.config", newConfigContent);
+            }
+            finally
+            {
+                configLock.Release();
+            }
 
             _logger.LogInformation("Successfully updated TensorFlow Serving config. Now serving {Count} models including {ModelName}",
                 updatedModels.Count, modelName);
@@ -463,15 +477,26 @@ public class DefaultModelDeploymentProvider : IModelDeploymentProvider
             if (framework == ServingFramework.TensorFlowServing)
             {
                 var tfConfigManager = new TensorFlowServingConfigManager(_logger);
-                var existingConfigContent = await ReadModelsConfigAsync(instance, "/config/models.config");
-                var existingModels = tfConfigManager.ParseConfig(existingConfigContent);
+                // Held under the same per-instance lock as adding, so a concurrent add keeps its entry.
+                var configLock = _configLocks.GetOrAdd(instance.Id, _ => new SemaphoreSlim(1, 1));
+                await configLock.WaitAsync();
+                List<TensorFlowServingConfigManager.ModelConfig> updatedModels;
+                try
+                {
+                    var existingConfigContent = await ReadModelsConfigAsync(instance, "/config/models.config");
+                    var existingModels = tfConfigManager.ParseConfig(existingConfigContent);
 
-                // Removal rewrites the whole config from the parsed list. As with adding, a failed
-                // read throws before anything is written, so other entries stay.
-                var updatedModels = tfConfigManager.RemoveModel(existingModels, modelName);
+                    // Removal rewrites the whole config from the parsed list. As with adding, a failed
+                    // read throws before anything is written, so other entries stay.
+                    updatedModels = tfConfigManager.RemoveModel(existingModels, modelName);
 
-                var newConfigContent = tfConfigManager.GenerateConfig(updatedModels);
-                await WriteModelsConfigAsync(instance, "/config/models.config", newConfigContent);
+                    var newConfigContent = tfConfigManager.GenerateConfig(updatedModels);
+                    await WriteModelsConfigAsync(instance, "/config/models.config", newConfigContent);
+                }
+                finally
+                {
+                    configLock.Release();
+                }
 
                 _logger.LogInformation("Removed {ModelName} from TensorFlow Serving config. Now serving {Count} models",
                     modelName, updatedModels.Count);

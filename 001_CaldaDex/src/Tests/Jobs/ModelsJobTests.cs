@@ -210,6 +210,40 @@ public class ModelsJobTests : IDisposable
         Assert.DoesNotContain(commands.Calls, c => ((string)c.Args[1]!).StartsWith("cat >"));
     }
 
+    [Fact]
+    public async Task TensorFlowDeployments_FinalizingAtOnce_KeepBothEntries()
+    {
+        var config = "model_config_list {\n}";
+        var commands = Stub.Of<IHostFileService>(out var fileService);
+        var provider = TensorFlowDeploymentProvider();
+        var instance = TensorFlowInstance(fileService);
+        var second = Task.CompletedTask;
+        var secondStarted = false;
+        commands.Answers[nameof(IHostFileService.ExecuteCommandAsync)] = args =>
+        {
+            var command = (string)args[1]!;
+            if (command.StartsWith("cat >"))
+            {
+                config = command[(command.IndexOf('\n') + 1)..];
+                return (true, string.Empty, string.Empty);
+            }
+            var read = config;
+            // The second finalization starts after the first has read the config, before it writes.
+            if (!secondStarted)
+            {
+                secondStarted = true;
+                second = provider.FinalizeDeploymentAsync(new MLModel { Name = "second" }, instance, "/models/second/1");
+            }
+            return (true, read, string.Empty);
+        };
+
+        await provider.FinalizeDeploymentAsync(new MLModel { Name = "first" }, instance, "/models/first/1");
+        await second;
+
+        Assert.Contains("name: \"first\"", config);
+        Assert.Contains("name: \"second\"", config);
+    }
+
     private BrileVoLibraryService CreateLibrary()
     {
         var settings = new InMemoryAppSettingsService();
