@@ -904,9 +904,10 @@ public class StellarWalletService : IWalletService
             long newFromLedger;
             if (totalTransactionsScanned > 0)
             {
-                // Start after the highest ledger we've seen
-                // so the same data is not read again
-                newFromLedger = maxLedgerWithTransactions + 1;
+                // Start after the highest ledger we've seen, unless the page came back full and that
+                // ledger is past fromLedger: then its rest may be unread, so start at it again
+                newFromLedger = totalTransactionsScanned >= getTransactionsParams.Pagination.Limit && maxLedgerWithTransactions > fromLedger
+                    ? maxLedgerWithTransactions : maxLedgerWithTransactions + 1;
                 _logger.LogDebug("Scanned ledgers {From} to {To} (max ledger in batch: {Max})",
                     fromLedger, newFromLedger, maxLedgerWithTransactions);
             }

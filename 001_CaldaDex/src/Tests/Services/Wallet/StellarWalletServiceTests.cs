@@ -130,4 +130,23 @@ public class StellarWalletServiceTests
         Assert.True(result.IsValid, string.Join("; ", result.Errors));
         Assert.True(result.DestinationAccountExists);
     }
+
+    /// <summary>
+    /// A getTransactions page that fills up partway through a ledger leaves the next poll at that
+    /// ledger, so its remaining transactions are read; a page filled by the start ledger alone
+    /// still moves past it.
+    /// </summary>
+    [Fact]
+    public async Task Poll_After_A_Full_Page_Restarts_At_Its_Last_Ledger()
+    {
+        var host = new WalletTestHost { LatestLedger = 20 };
+        host.TransactionLedgers.AddRange(Enumerable.Repeat(10L, 150).Concat(Enumerable.Repeat(11L, 100)));
+
+        var (_, next, scanned) = await host.Service.GetTransactionsSinceLedgerAsync(10, [AccountId]);
+        Assert.Equal(200, scanned);
+        Assert.Equal(11, next);
+
+        host.TransactionLedgers.InsertRange(0, Enumerable.Repeat(9L, 200));
+        Assert.Equal(10, (await host.Service.GetTransactionsSinceLedgerAsync(9, [AccountId])).NewFromLedger);
+    }
 }

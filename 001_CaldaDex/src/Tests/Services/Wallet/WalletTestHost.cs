@@ -23,6 +23,9 @@ internal sealed class WalletTestHost
     public Dictionary<string, (long Stroops, long Sequence)> LedgerAccounts { get; } = new();
     public Dictionary<string, long> TokenBalances { get; } = new();
     public List<string> SentEnvelopes { get; } = new();
+    /// <summary>The ledger of each transaction getTransactions pages through, in order.</summary>
+    public List<long> TransactionLedgers { get; } = new();
+    public long LatestLedger { get; set; }
     public StellarWalletService Service { get; }
 
     public WalletTestHost()
@@ -80,6 +83,12 @@ internal sealed class WalletTestHost
             case "sendTransaction":
                 SentEnvelopes.Add(parameters!["transaction"]!.GetValue<string>());
                 return new JsonObject { ["status"] = "PENDING", ["hash"] = Convert.ToHexString(new byte[32]).ToLowerInvariant() };
+            case "getLatestLedger":
+                return new JsonObject { ["sequence"] = LatestLedger };
+            case "getTransactions":
+                var start = parameters!["startLedger"]!.GetValue<long>();
+                var page = TransactionLedgers.Where(l => l >= start).Take(parameters["pagination"]!["limit"]!.GetValue<int>());
+                return new JsonObject { ["transactions"] = new JsonArray(page.Select(l => (JsonNode)new JsonObject { ["ledger"] = l }).ToArray()) };
             case "getTransaction":
                 return new JsonObject { ["status"] = "SUCCESS", ["ledger"] = 1000 };
             default:
