@@ -160,8 +160,10 @@ public class CrossPlatformSecureStorage : ISecureStorage, IDisposable
 
     /// <summary>
     /// Only the metadata changes. The stored secret is read back and written again alongside it.
-    /// HasSecretKey is recomputed from that secret, so any value the caller set is ignored. The
-    /// index is not touched, because the account must already exist.
+    /// If the caller's HasSecretKey is set but no secret could be read, nothing is written and
+    /// false is returned, so a failed read never drops the key. Otherwise HasSecretKey is
+    /// recomputed from that secret. The index is not touched, because the account must already
+    /// exist.
     /// </summary>
     public async Task<bool> UpdateAccountAsync(CaldaDex.Models.Account.AccountInfo accountInfo)
     {
@@ -183,6 +185,10 @@ public class CrossPlatformSecureStorage : ISecureStorage, IDisposable
             
             // Retrieve existing secret
             var existingSecret = await RetrieveAccountSecretAsync(accountInfo.PublicKey);
+            if (accountInfo.HasSecretKey && string.IsNullOrEmpty(existingSecret))
+            {
+                throw new InvalidOperationException($"Secret of account {accountInfo.PublicKey} could not be read");
+            }
             accountInfo.HasSecretKey = !string.IsNullOrEmpty(existingSecret);
             
             // Create stored account structure

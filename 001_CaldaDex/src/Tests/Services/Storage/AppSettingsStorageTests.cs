@@ -58,4 +58,40 @@ public class AppSettingsStorageTests
             configHome.Delete(true);
         }
     }
+
+    /// <summary>
+    /// Updating an account's metadata while its secret cannot be read (the master password is
+    /// wrong) fails and leaves the stored secret in place.
+    /// </summary>
+    [Fact]
+    public async Task Account_Update_With_Unreadable_Secret_Keeps_The_Secret()
+    {
+        var configHome = Directory.CreateTempSubdirectory("caldadex-storage-");
+        var previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome.FullName);
+        try
+        {
+            var master = new MasterPasswordService(NullLogger<MasterPasswordService>.Instance);
+            master.SetMasterPassword("Correct-Horse-1");
+            using var storage = new CrossPlatformSecureStorage(
+                NullLogger<CrossPlatformSecureStorage>.Instance, new PasswordService(), master);
+            if (!storage.ProviderName.Contains("File Storage"))
+            {
+                return;
+            }
+            var account = new CaldaDex.Models.Account.AccountInfo { PublicKey = "GABC", Alias = "Main" };
+            Assert.True(await storage.CreateAccountAsync(account, "SSECRET"));
+
+            master.SetMasterPassword("Wrong-Horse-1");
+            Assert.False(await storage.UpdateAccountAsync(account));
+
+            master.SetMasterPassword("Correct-Horse-1");
+            Assert.Equal("SSECRET", await storage.RetrieveAccountSecretAsync("GABC"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
+            configHome.Delete(true);
+        }
+    }
 }
