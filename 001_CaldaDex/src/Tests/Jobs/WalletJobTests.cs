@@ -129,6 +129,32 @@ public sealed class WalletJobTests
     }
 
     /// <summary>
+    /// Once the payment dialog's accounts have loaded, a source name that matches none of them
+    /// leaves no sender: the payment is not sent from the account resolved before.
+    /// </summary>
+    [Fact]
+    public async Task Send_Payment_From_An_Unknown_Account_Name_Sends_Nothing()
+    {
+        var wallet = NewWallet(NewStorage());
+        var from = await FundedAccountAsync(wallet, "From");
+        var to = await FundedAccountAsync(wallet, "To");
+        var fromBalance = await wallet.GetBalanceAsync(from.PublicKey, Currency.XLM);
+
+        var dialog = new PaymentDialogViewModel("From", from.PublicKey, fromBalance, NetworkType.Testnet, wallet)
+        {
+            UseCustomAddress = true,
+            CustomAddress = to.PublicKey,
+            PaymentAmount = 25m,
+        };
+        await dialog.AccountsLoadedTask;
+        dialog.FromAccountName = "Nobody";
+        await dialog.SendPaymentCommand.ExecuteAsync(null);
+
+        await Task.Delay(2000);
+        Assert.Equal(fromBalance, await wallet.GetBalanceAsync(from.PublicKey, Currency.XLM));
+    }
+
+    /// <summary>
     /// The convert dialog quotes XLM to USDC from the pool and its swap (PathPaymentStrictSend)
     /// delivers at least the quote less the slippage.
     /// </summary>

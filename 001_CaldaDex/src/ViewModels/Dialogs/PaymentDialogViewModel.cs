@@ -27,7 +27,8 @@ namespace CaldaDex.ViewModels.Dialogs {
     public partial class PaymentDialogViewModel : ViewModelBase, IMcpControllable {
         /// <summary>
         /// Empty when built from the assistant path; filled later by name lookup once accounts
-        /// load. Every balance query and the transfer use this key as the sender.
+        /// load, and emptied again by a name that then matches no account. Every balance query and
+        /// the transfer use this key as the sender.
         /// </summary>
         private string _fromAccountPublicKey;
         private NetworkType _networkType;
@@ -327,11 +328,14 @@ namespace CaldaDex.ViewModels.Dialogs {
             if (string.IsNullOrWhiteSpace(value)) return;
             var match = AvailableAccounts.FirstOrDefault(a =>
                 a.Name.Equals(value, StringComparison.OrdinalIgnoreCase));
-            // With no match, for example before accounts have loaded, the key and balance stay
-            // unchanged. LoadAccountsAsync retries after loading.
+            // With no match before accounts have loaded, the key and balance stay unchanged, and
+            // LoadAccountsAsync retries after loading. Once they have loaded, a name that matches
+            // none clears the key, so no payment goes from the previously resolved sender.
             if (match != null) {
                 _fromAccountPublicKey = match.PublicKey;
                 _ = UpdateAvailableBalanceAsync();
+            } else if (AccountsLoadedTask.IsCompleted) {
+                _fromAccountPublicKey = string.Empty;
             }
         }
 
