@@ -252,8 +252,25 @@ public class StellarSwapService : ISwapService
             
             _logger.LogInformation("Swap transaction submitted: {Hash}", sendResult.Hash);
             
-            // Wait for ledger processing
-            var finalResult = await WaitForTransactionCompletion(client, sendResult.Hash);
+            // Wait for ledger processing; a submitted swap not confirmed in time may still be
+            // applied, so it is reported pending with its hash rather than failed
+            GetTransactionResult finalResult;
+            try
+            {
+                finalResult = await WaitForTransactionCompletion(client, sendResult.Hash);
+            }
+            catch (TimeoutException)
+            {
+                return new SwapResult
+                {
+                    TransactionId = sendResult.Hash,
+                    Status = TransactionStatus.Pending,
+                    SourceCurrency = sourceCurrency,
+                    DestinationCurrency = destinationCurrency,
+                    SourceAmount = sourceAmount,
+                    AccountPublicKey = accountPublicKey
+                };
+            }
             
             // FAILED is returned by the poll, so a transaction that went through to the ledger but
             // failed there is reported here and not raised as an exception.
@@ -668,8 +685,8 @@ public class StellarSwapService : ISwapService
         var attempts = 0;
         
         // The wait budget is roughly maxAttempts * delayMs, which is 10 seconds by default, and
-        // after that a TimeoutException is raised. That exception is caught by ExecuteSwapAsync,
-        // which then reports failure even though the transaction may still be applied later.
+        // after that a TimeoutException is raised. ExecuteSwapAsync catches it and reports the
+        // swap pending, since the transaction may still be applied later.
         while (attempts < maxAttempts)
         {
             var transaction = await client.GetTransactionAsync(new Stellar.RPC.GetTransactionParams

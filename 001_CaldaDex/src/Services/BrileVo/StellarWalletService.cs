@@ -2336,8 +2336,25 @@ public class StellarWalletService : IWalletService
 
             _logger.LogInformation("Transaction submitted successfully: {Hash}", sendResult.Hash);
 
-            // Wait for transaction completion
-            var finalResult = await WaitForTransactionCompletion(sendResult.Hash);
+            // Wait for transaction completion; a submitted payment not confirmed in time may still
+            // succeed, so it is reported pending with its hash rather than failed
+            Stellar.RPC.GetTransactionResult finalResult;
+            try
+            {
+                finalResult = await WaitForTransactionCompletion(sendResult.Hash);
+            }
+            catch (TimeoutException)
+            {
+                return new TransactionResult
+                {
+                    TransactionId = sendResult.Hash,
+                    Status = TransactionStatus.Pending,
+                    FromPublicKey = sourceKeyPair!.AccountId,
+                    ToPublicKey = destinationPublicKey,
+                    Amount = amount,
+                    Memo = memo
+                };
+            }
 
             return new TransactionResult
             {

@@ -2,6 +2,8 @@ using System.Security.Cryptography;
 using System.Text;
 using CaldaDex.Models;
 using CaldaDex.Models.Account;
+using CaldaDex.Services.BrileVo;
+using Microsoft.Extensions.Logging.Abstractions;
 using Org.BouncyCastle.Math.EC.Rfc8032;
 
 namespace CaldaDex.Tests.Services.Wallet;
@@ -148,5 +150,38 @@ public class StellarWalletServiceTests
 
         host.TransactionLedgers.InsertRange(0, Enumerable.Repeat(9L, 200));
         Assert.Equal(10, (await host.Service.GetTransactionsSinceLedgerAsync(9, [AccountId])).NewFromLedger);
+    }
+
+    /// <summary>
+    /// A submitted payment the network has not confirmed when the wait runs out is reported
+    /// pending with its hash, not failed.
+    /// </summary>
+    [Fact]
+    public async Task Transfer_Not_Confirmed_In_Time_Is_Pending_With_Its_Hash()
+    {
+        var host = await HostWithImportedAccountAsync();
+        host.GetTransactionStatus = "NOT_FOUND";
+
+        var result = await host.Service.TransferAsync(AccountId, Destination, 2.5m, Currency.XLM);
+
+        Assert.Equal(TransactionStatus.Pending, result.Status);
+        Assert.Equal(new string('0', 64), result.TransactionId);
+    }
+
+    /// <summary>
+    /// A submitted swap the network has not confirmed when the wait runs out is reported pending
+    /// with its hash, not failed.
+    /// </summary>
+    [Fact]
+    public async Task Swap_Not_Confirmed_In_Time_Is_Pending_With_Its_Hash()
+    {
+        var host = await HostWithImportedAccountAsync();
+        host.GetTransactionStatus = "NOT_FOUND";
+        var swap = new StellarSwapService(host.Storage, host.Service, host.HttpClientFactory, null!, host.Settings, NullLogger<StellarSwapService>.Instance);
+
+        var result = await swap.ExecuteSwapAsync(AccountId, Currency.XLM, Currency.USDC, 10m, 1m);
+
+        Assert.Equal(TransactionStatus.Pending, result.Status);
+        Assert.Equal(new string('0', 64), result.TransactionId);
     }
 }

@@ -26,14 +26,18 @@ internal sealed class WalletTestHost
     /// <summary>The ledger of each transaction getTransactions pages through, in order.</summary>
     public List<long> TransactionLedgers { get; } = new();
     public long LatestLedger { get; set; }
+    /// <summary>The status getTransaction answers for every hash.</summary>
+    public string GetTransactionStatus { get; set; } = "SUCCESS";
+    public ISecureStorage Storage { get; } = DispatchProxy.Create<ISecureStorage, InMemorySecureStorage>();
+    public InMemoryAppSettingsService Settings { get; } = new() { Settings = { CurrentNetworkType = NetworkType.Testnet, StellarRpcServerTestnet = "http://stellar-rpc.invalid/" } };
+    public IHttpClientFactory HttpClientFactory { get; }
     public StellarWalletService Service { get; }
 
     public WalletTestHost()
     {
-        var storage = DispatchProxy.Create<ISecureStorage, InMemorySecureStorage>();
-        var settings = new InMemoryAppSettingsService { Settings = { CurrentNetworkType = NetworkType.Testnet, StellarRpcServerTestnet = "http://stellar-rpc.invalid/" } };
-        Service = new StellarWalletService(storage, new Factory(new RpcHandler(this)), null!,
-            settings, NullLogger<StellarWalletService>.Instance);
+        HttpClientFactory = new Factory(new RpcHandler(this));
+        Service = new StellarWalletService(Storage, HttpClientFactory, null!,
+            Settings, NullLogger<StellarWalletService>.Instance);
     }
 
     private static string AccountKey(string accountId) => Stellar.LedgerKeyXdr.EncodeToBase64(new Stellar.LedgerKey.Account
@@ -90,7 +94,7 @@ internal sealed class WalletTestHost
                 var page = TransactionLedgers.Where(l => l >= start).Take(parameters["pagination"]!["limit"]!.GetValue<int>());
                 return new JsonObject { ["transactions"] = new JsonArray(page.Select(l => (JsonNode)new JsonObject { ["ledger"] = l }).ToArray()) };
             case "getTransaction":
-                return new JsonObject { ["status"] = "SUCCESS", ["ledger"] = 1000 };
+                return new JsonObject { ["status"] = GetTransactionStatus, ["ledger"] = 1000 };
             default:
                 throw new NotSupportedException(method);
         }
