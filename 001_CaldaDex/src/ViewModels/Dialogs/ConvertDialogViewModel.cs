@@ -549,6 +549,8 @@ public partial class ConvertDialogViewModel : ViewModelBase, IDisposable, IMcpCo
                         minimumReceived);
                     if (result.Status == TransactionStatus.Success)
                         task.Complete(result, $"Swapped {result.SourceAmount:F2} {result.SourceCurrency} → {result.DestinationAmount:F2} {result.DestinationCurrency}");
+                    else if (result.Status == TransactionStatus.Pending)
+                        task.Complete(result, $"Swap of {result.SourceAmount:F2} {result.SourceCurrency} → {result.DestinationCurrency} submitted, not yet confirmed (transaction {result.TransactionId})");
                     else
                         task.Fail(new Exception(result.ErrorMessage ?? "Swap failed"), result.ErrorMessage ?? "Swap failed");
                 }

@@ -287,6 +287,8 @@ namespace CaldaDex.ViewModels.Dialogs {
 
                         if (result.Status == TransactionStatus.Success)
                             task.Complete(result, $"Sent {amount} {currencyToSend}");
+                        else if (result.Status == TransactionStatus.Pending)
+                            task.Complete(result, $"Submitted {amount} {currencyToSend}, not yet confirmed (transaction {result.TransactionId})");
                         else
                             task.Fail(new Exception(result.ErrorMessage ?? "Payment failed"), result.ErrorMessage ?? "Payment failed");
                     }
